@@ -1,0 +1,28 @@
+namespace TesArenaRemake.UnityPrototype.GameStart
+{
+    public enum ArenaApplicationStartupStillV07
+    {
+        Title,
+        Quote
+    }
+
+    internal enum ArenaDirectCinematicStartupSegmentV07
+    {
+        Intro,
+        IntroFadeToBlack,
+        TitleFadeIn,
+        TitleHold,
+        TitleFadeToBlack,
+        Quote,
+        HistoricalScrollOpen,
+        HistoricalScroll01,
+        HistoricalScroll02,
+        HistoricalScroll03,
+        HistoricalScrollClose,
+        /// <summary>
+        /// Complete is declared after every playable segment, so it has the largest value of this
+        /// enum.
+        /// </summary>
+        Complete
+    }
+}

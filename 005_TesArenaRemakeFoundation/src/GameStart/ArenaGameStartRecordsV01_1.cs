@@ -1,0 +1,5 @@
+using TesArenaRemake.Foundation.Save;
+
+namespace TesArenaRemake.Foundation.GameStart
+{
+}

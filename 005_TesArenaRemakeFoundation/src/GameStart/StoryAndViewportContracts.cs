@@ -1,0 +1,20 @@
+using TesArenaRemake.Foundation.Arena;
+
+namespace TesArenaRemake.Foundation.GameStart;
+
+/// <summary>
+/// The modern profile is zero, so it is the default HUD profile.
+/// </summary>
+public enum ArenaHudProfileV01 { ModernMinimal, ClassicArena }
+
+public enum ArenaQuestDialogueChoiceV01 { None, Accept, Decline, Continue, Exit }
+
+/// <summary>
+/// Active is zero, so a default journal status is active.
+/// </summary>
+public enum ArenaJournalStatusV01 { Active, Completed, Failed }
+
+public enum ArenaVitalIdV03 { Health, Fatigue, MagickaOrSpellPoints }
+
+public enum ArenaServiceFamilyV01
+    { EquipmentStore, Inn, Temple, MagesGuild, NonCommercial }

@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace TesArenaRemake.Foundation;
+
+/// <summary>
+/// Raw map coordinates are kept beside their engine conversions.
+/// </summary>
+public sealed record MifStartPointMetadata(int Index, int X, int Y, double UnityX, double UnityY);
+
+/// <summary>
+/// Optional members stay null when a tag does not carry that data; records compare by value.
+/// </summary>
+public sealed record MifTagMetadata(
+    string Tag,
+    int Offset,
+    int Size,
+    int AdvanceBytes,
+    string InfoReference = null,
+    int? NameStringLength = null,
+    int? Value = null,
+    int? RecordCount = null,
+    int? RecordSize = null,
+    LayerMetadata Layer = null);
+
+public sealed record MifLevelMetadata(
+    int Index,
+    int Offset,
+    int LevelSize,
+    int ParsedBytes,
+    IReadOnlyList<string> InfoReferences,
+    IReadOnlyList<MifTagMetadata> Tags);

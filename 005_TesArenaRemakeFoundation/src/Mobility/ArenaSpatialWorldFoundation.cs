@@ -1,0 +1,6 @@
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+
+namespace TesArenaRemake.Foundation.Mobility
+{
+}

@@ -1,0 +1,45 @@
+namespace TesArenaRemake.Foundation.P27;
+
+/// <summary>
+/// Values start at one, so a default zero value matches no service mode.
+/// </summary>
+public enum ArenaP27ServiceMode : byte
+{
+    EquipmentPurchase = 1,
+    MagesGuildItemPurchase = 2,
+    TavernRoom = 3,
+    InventorySale = 4,
+}
+
+/// <summary>
+/// Committed is zero, so an uninitialised disposition reads as committed.
+/// </summary>
+public enum ArenaP27TransactionDisposition : byte
+{
+    Committed = 0,
+    Cancelled = 1,
+    InsufficientGold = 2,
+    Rejected = 3,
+    Invalid = 4,
+}
+
+/// <summary>
+/// Zero is the guard-response case, so a default value selects it.
+/// </summary>
+public enum ArenaP27LegalStateDisposition : byte
+{
+    GuardResponseAdmissionOnly = 0,
+    NoDedicatedLegalStateProven = 1,
+}
+
+/// <summary>
+/// Explicit byte values keep stored dispositions stable if members are reordered.
+/// </summary>
+public enum ArenaP27NegotiationDisposition : byte
+{
+    AskPresented = 0,
+    Accepted = 1,
+    Counteroffered = 2,
+    Rejected = 3,
+    Cancelled = 4,
+}
