@@ -1,10 +1,13 @@
 namespace TesArenaRemake.UnityPrototype.GameStart
 {
+    // built copy: ArenaApplicationStartupStillV07.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public enum ArenaApplicationStartupStillV07
     {
         Title,
         Quote
     }
+#endif
 
     internal enum ArenaDirectCinematicStartupSegmentV07
     {

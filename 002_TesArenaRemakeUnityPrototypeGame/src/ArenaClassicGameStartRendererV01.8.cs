@@ -198,6 +198,8 @@ public sealed partial class ArenaClassicGameStartRendererV01 : IDisposable
     public static readonly RectInt SpellmakerEditorDoneRectangle = new(220, 181, 74, 13);
 }
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 /// <summary>
 /// Right text defaults to empty, so a line without a second column needs only text and colour.
 /// </summary>
@@ -217,7 +219,10 @@ public sealed class ArenaClassicInventoryLineV02
         RightText = rightText;
     }
 }
+#endif
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 /// <summary>
 /// Read-only record of one drawn stat value: its text, font, target box, origin and measured width.
 /// </summary>
@@ -249,7 +254,10 @@ public sealed class ArenaStatScreenDrawTraceV01
         OccupiedBounds = occupiedBounds;
     }
 }
+#endif
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 public sealed class ArenaInGameCharacterSheetDrawTraceV01
 {
     public ArenaInGameCharacterSheetFieldIdV01 FieldId { get; }
@@ -272,13 +280,19 @@ public sealed class ArenaInGameCharacterSheetDrawTraceV01
         MeasuredWidth = measuredWidth;
     }
 }
+#endif
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 public sealed class ArenaSourceJournalLineV01(string text, bool special)
 {
     public string Text { get; } = text;
     public bool Special { get; } = special;
 }
+#endif
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 /// <summary>
 /// HasMore tells whether another page follows. The flag is set independently of how many lines the
 /// page holds.
@@ -288,6 +302,7 @@ public sealed class ArenaSourceJournalPageV01(IReadOnlyList<ArenaSourceJournalLi
     public IReadOnlyList<ArenaSourceJournalLineV01> Lines { get; } = lines;
     public bool HasMore { get; } = hasMore;
 }
+#endif
 
 public sealed class ArenaKeyboardMenuFocusV01
 {
@@ -456,6 +471,8 @@ public sealed class ArenaKeyboardMenuFocusV01
     }
 }
 
+// built copy: ArenaClassicRaceCreationV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 public sealed class ArenaClassicInputOwnershipV01
 {
     /// <summary>
@@ -519,3 +536,4 @@ public sealed class ArenaClassicInputOwnershipV01
         return true;
     }
 }
+#endif

@@ -34,6 +34,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         GameStartPrisonVision
     }
 
+    // built copy: ArenaNewGameStoryStillV07.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public enum ArenaNewGameStoryStillV07
     {
         Scroll01,
@@ -49,6 +51,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         Intro08,
         Intro09
     }
+#endif
 
     internal enum ArenaDirectCinematicAdoptionStageV07
     {

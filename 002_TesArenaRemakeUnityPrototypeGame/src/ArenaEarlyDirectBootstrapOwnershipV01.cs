@@ -5,6 +5,8 @@ using TesArenaRemake.UnityPrototype.WorldRuntime;
 
 namespace TesArenaRemake.UnityPrototype.GameStart;
 
+// built copy: ArenaEarlyDirectBootstrapTransactionV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
 [DefaultExecutionOrder(-10000)]
 [DisallowMultipleComponent]
 internal sealed class ArenaEarlyDirectBootstrapTransactionV01
@@ -68,6 +70,7 @@ internal sealed class ArenaEarlyDirectBootstrapTransactionV01
                StringComparison.Ordinal)
            && ReferenceEquals(LoaderIdentity, loaderIdentity);
 }
+#endif
 
 /// <summary>
 /// At most one current transaction exists for a source session. Replacement

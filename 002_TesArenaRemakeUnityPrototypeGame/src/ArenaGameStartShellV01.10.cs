@@ -493,6 +493,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     (BindingDown("East.Menu") || BindingDown("Menu"));
         }
 
+        // built copy: PrepareDirectBootstrapForSession in ArenaGameStartShellV01.45.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
         private IEnumerator PrepareDirectBootstrapForSession(
             long expectedSession,
             long expectedCharacter)
@@ -565,6 +567,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 yield break;
             }
         }
+#endif
 
         private static string CurrentDirectBootstrapSourceIdentityV01()
         {

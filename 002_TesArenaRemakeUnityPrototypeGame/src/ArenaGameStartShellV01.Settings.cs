@@ -15,8 +15,11 @@ namespace TesArenaRemake.UnityPrototype.GameStart;
 
 public sealed partial class ArenaGameStartShellV01
 {
+    // built copy: these fields are declared in ArenaGameStartShellV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     private ArenaLauncherInstallValidationV01 launcherInstallValidation;
     private ArenaClassicGameStartRendererV01 vanilla;
+#endif
 
     void HandleLauncherOriginalGameInput()
     {

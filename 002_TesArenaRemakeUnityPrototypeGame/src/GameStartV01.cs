@@ -24,6 +24,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         Spell3
     }
 
+    // built copy: ArenaClassicHudActionV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public enum ArenaClassicHudActionV01
     {
         None,
@@ -39,6 +41,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         MessageScrollUp,
         MessageScrollDown
     }
+#endif
 
     public enum ArenaControllerTextEntryActionV01
     {
@@ -48,20 +51,28 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         Cancel
     }
 
+    // built copy: ArenaSourceLevelUpPresentationAuthorityV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public static class ArenaSourceLevelUpPresentationAuthorityV01
     {
         public const int ReadyStatusPhysical = 0x50925;
         public const string ReadyStatus = "You have gained a level of experience!";
         public const string FanfareSourceName = "FANFARE1.VOC";
     }
+#endif
 
+    // built copy: ArenaGameStartCinematicActionV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public enum ArenaGameStartCinematicActionV01
     {
         None,
         EnterImperialDungeons,
         ReturnToMainMenuAfterDeath
     }
+#endif
 
+    // built copy: ArenaSourceWorldMapButtonV01.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
     public enum ArenaSourceWorldMapButtonV01
     {
         None,
@@ -69,4 +80,5 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         Search,
         Exit
     }
+#endif
 }

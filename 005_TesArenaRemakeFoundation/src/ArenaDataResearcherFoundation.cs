@@ -15,6 +15,8 @@ namespace TesArenaRemake.Foundation
         Other
     }
 
+// Duplicate copy left out of the build; the built copy is in IArenaSourceSession.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public interface IArenaSourceSession
     {
         string RootPath { get; }
@@ -33,7 +35,10 @@ namespace TesArenaRemake.Foundation
         /// </summary>
         void VerifyStillValid();
     }
+#endif
 
+// Duplicate copy left out of the build; the built copy is in IArenaRuntimeContentService.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public interface IArenaRuntimeContentService
     {
         IArenaSourceSession SourceSession { get; }
@@ -44,7 +49,10 @@ namespace TesArenaRemake.Foundation
         T Require<T>(ArenaContentRequest<T> request);
         void ClearCache();
     }
+#endif
 
+// Duplicate copy left out of the build; the built copy is in ArenaContentService.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public interface IArenaContentDecoder<T>
     {
         string Identity { get; }
@@ -54,4 +62,5 @@ namespace TesArenaRemake.Foundation
         /// </summary>
         long MeasureBytes(T content);
     }
+#endif
 }

@@ -30,3 +30,15 @@ public sealed record MifLevelMetadata(
     int ParsedBytes,
     IReadOnlyList<string> InfoReferences,
     IReadOnlyList<MifTagMetadata> Tags);
+
+/// <summary>
+/// Result of MifParser.Parse: header, level count, tag counts over all levels, the levels and any
+/// structural issues met while reading.
+/// </summary>
+public sealed record MifMetadata(
+    string Filename,
+    MifHeaderMetadata Header,
+    int LevelCount,
+    IReadOnlyDictionary<string, int> TagCounts,
+    IReadOnlyList<MifLevelMetadata> Levels,
+    IReadOnlyList<string> Issues);

@@ -8,6 +8,8 @@ using System.Buffers.Binary;
 
 namespace TesArenaRemake.Foundation.GameStart
 {
+// Duplicate copy left out of the build; the built copy is in ArenaDosPlayerRecordV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public sealed class ArenaDosPlayerRecordV01
     {
         public uint RandomSeed { get; init; }
@@ -41,7 +43,10 @@ namespace TesArenaRemake.Foundation.GameStart
         public ushort ActiveEffects { get; init; }
         public ushort ShieldValue { get; init; }
     }
+#endif
 
+// Duplicate copy left out of the build; the built copy is in ArenaDosPlayerRecordV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public sealed class ArenaDosPlayerDataV01
     {
         public uint Gold { get; init; }
@@ -88,7 +93,10 @@ namespace TesArenaRemake.Foundation.GameStart
         public bool ReturnToWilderness { get { return (Flags2 & 0x4000) != 0; } }
         public bool StartingDungeon { get { return (Flags7 & 1) != 0; } }
     }
+#endif
 
+// Duplicate copy left out of the build; the built copy is in ArenaDosPlayerRecordV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public sealed class ArenaDosSaveSlotV01
     {
         public int SlotNumber { get; init; }
@@ -110,6 +118,7 @@ namespace TesArenaRemake.Foundation.GameStart
         public IReadOnlyDictionary<string, string> SourceFileSha256 { get; init; }
             = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
+#endif
 
     public static class ArenaDosSaveReaderV01
     {

@@ -58,7 +58,165 @@ namespace TesArenaRemake.Foundation.GameStart
         RaceClassGuidancePage,
         RaceFinalMessage,
         RaceCommit,
-        RaceTransitionToAttributes
+        RaceTransitionToAttributes,
+        /// <summary>
+        /// Screens of the game shell (launcher, menus, cinematics, gameplay panels), after the 45 above so
+        /// their values stay as they were.
+        /// </summary>
+        AddictionChoiceV07,
+        AddictionDiceV07,
+        AddictionResultV07,
+        Appearance,
+        AppearanceAdjustment,
+        AppearanceSelection,
+        AppearanceSelectionV07,
+        Attribute,
+        AttributeAdjustment,
+        AttributeAllocationV07,
+        AttributeBudget,
+        AttributeGeneration,
+        AttributesAllocation,
+        BrandingIntro,
+        BrandingStill,
+        BrandingTransition,
+        CharacterCreationAttributes,
+        CharacterCreationClassChoice,
+        CharacterCreationClassPath,
+        CharacterCreationConfirm,
+        CharacterCreationDerivedPreview,
+        CharacterCreationHandoff,
+        CharacterCreationIdentityPreview,
+        CharacterCreationName,
+        CharacterCreationPreview,
+        CharacterCreationQuestionnaire,
+        CharacterCreationQuestionnaireResult,
+        CharacterCreationRace,
+        CharacterName,
+        CharacterNameV07,
+        CharacterResultV07,
+        Cinematic,
+        Class,
+        ClassConfirmationV07,
+        ClassMethod,
+        ClassMethodGeneratedInstruction,
+        ClassMethodInstruction,
+        ClassPathSelection,
+        ClassQuestionnaire,
+        ClassQuestionnaireResult,
+        ClassRecommendation,
+        ClassicCharacterCreationV01,
+        ClassicSettingsLauncher,
+        ClassicWorldV01,
+        ClassificationMethod,
+        ClassificationQuestionnaireV07,
+        ClimateStage,
+        ConfirmClassV07,
+        ConfirmationRows,
+        ControlProfile,
+        Derived,
+        DerivedReview,
+        DerivedStatistics,
+        DirectCinematicLoading,
+        DirectClassConfirmation,
+        DirectClassSelection,
+        DosShell,
+        DungeonActivation,
+        DungeonPreparing,
+        EnterThyName,
+        EnteringDungeon,
+        FinalConfirmation,
+        FinalQuestionResult,
+        FinalRaceConfirmationV07,
+        FinalTransitionV07,
+        GameLoading,
+        GameQuote,
+        GameStartPrisonVision,
+        GameStartPrisonVisionFadeToBlack,
+        GameplayPauseOverlay,
+        GameplayTransition,
+        Gender,
+        GenderSelection,
+        GenderSelectionV07,
+        HistoricalPageV07,
+        HistoricalScrollCloseV07,
+        HistoricalScrollOpenV07,
+        HistoricalScrollPageSequence,
+        InGame,
+        Intro,
+        LauncherResolution,
+        LegacyOptions,
+        LoadPreparation,
+        Loading,
+        LoginCredits,
+        MapPortEntry,
+        MapTransitionBlockedV01,
+        Menu,
+        MethodOpenV07,
+        MethodSelectionV07,
+        NameEntry,
+        NewGameCloseV01,
+        NewGameIntroduction,
+        NewGamePresenter,
+        NewGamePresenterExit,
+        NewGameStoryV01,
+        OpeningAnimationV07,
+        OpeningAudioV07,
+        OpeningFadeOutV07,
+        OpeningNarrative1,
+        OpeningNarrative2,
+        Origin,
+        PauseMenu,
+        PlayableGame,
+        PlayableRuntime,
+        Playing,
+        PresenterDuration,
+        PresenterToIntro,
+        PressAnyKey,
+        ProceduralAttributeAllocationV07,
+        ProceduralAttributeTransitionV07,
+        Product,
+        Proposed,
+        Provenance,
+        ProvinceStage,
+        PublisherBrand,
+        PublisherToQuote,
+        QuoteOpeningV07,
+        RaceAudienceQuestion,
+        RaceInformation,
+        RaceMainStory,
+        RaceMap,
+        RaceMessage,
+        RaceNarration,
+        RaceSelection,
+        RaceSelectionV07,
+        RaceTransitionV07,
+        RebindConflict,
+        ReviewRacialBonuses,
+        RiaFadeToBlackDelayV01,
+        RiaPresentationV01,
+        SexSelection,
+        SourceIntroduction,
+        SourceRiaPresentation,
+        SourceRiaTransition,
+        SourceScroll,
+        Splash,
+        SplashMenuSilence,
+        SplashRobe,
+        SplashRobeSkipped,
+        TamrielMap,
+        TargetWhich,
+        ThanksOpenV07,
+        ThanksViewingV07,
+        TitleFadeInV07,
+        TitleFadeOutV07,
+        TitleHoldV07,
+        TitlePlaceholder,
+        Transitioning,
+        TransitioningMap,
+        Validation,
+        VictoryOpenV08,
+        World,
+        WorldRunning
     }
 
     /// <summary>
@@ -160,6 +318,8 @@ namespace TesArenaRemake.Foundation.GameStart
         SpellCast
     }
 
+// Duplicate copy left out of the build; the built copy is in ArenaGameplayInputStateMachineV03.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// Input states in gameplay, from captured look through locked, paused and dead.
     /// </summary>
@@ -173,6 +333,7 @@ namespace TesArenaRemake.Foundation.GameStart
         Dead,
         GameplayCursorZones
     }
+#endif
 
     /// <summary>
     /// Separate audio channels so each can carry its own volume.
@@ -269,6 +430,8 @@ namespace TesArenaRemake.Foundation.GameStart
         MagesGuildMagicItem
     }
 
+// Duplicate copy left out of the build; the built copy is in ArenaCinematicCommitBoundaryV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// Points at which a cinematic's outcome can be committed, from before playback to after the
     /// destination loads.
@@ -280,4 +443,5 @@ namespace TesArenaRemake.Foundation.GameStart
         AfterDismissal,
         AfterDestinationLoad
     }
+#endif
 }

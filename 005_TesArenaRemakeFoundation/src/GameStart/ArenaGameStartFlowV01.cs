@@ -1,5 +1,7 @@
 namespace TesArenaRemake.Foundation.GameStart
 {
+// Duplicate copy left out of the build; the built copy is in ArenaGameStartCharacterCreation.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// Each value is set explicitly, so renumbering or reusing one changes the meaning of any
     /// number already stored or compared.
@@ -52,6 +54,9 @@ namespace TesArenaRemake.Foundation.GameStart
         RaceCommit = 43,
         RaceTransitionToAttributes = 44,
     }
+#endif
+// Duplicate copy left out of the build; the built copy is in ArenaGameplayInputStateMachineV03.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// GameplayLookCaptured is 0, so a field that is never assigned reads as this state.
     /// </summary>
@@ -65,6 +70,7 @@ namespace TesArenaRemake.Foundation.GameStart
         Dead = 5,
         GameplayCursorZones = 6,
     }
+#endif
     /// <summary>
     /// RandomSelector is the only member and is 0, so a default-initialized field already holds it.
     /// </summary>

@@ -20,6 +20,8 @@ namespace TesArenaRemake.Foundation.GameStart
         byte Parameter4,
         byte Parameter5);
 
+// Duplicate copy left out of the build; the built copy is in ArenaOriginalHolidayRuntimeV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// Parses the holiday table once per module array and caches it. Later calls return the same
     /// list.
@@ -121,4 +123,5 @@ namespace TesArenaRemake.Foundation.GameStart
         public static byte TempleDonationMinimumQuarters(uint worldMinutes)
         { var holiday=At(worldMinutes); return holiday?.ServiceType==0x05?holiday.Parameter5:(byte)4; }
     }
+#endif
 }

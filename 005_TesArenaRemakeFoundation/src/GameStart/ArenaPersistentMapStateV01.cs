@@ -7,8 +7,10 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// <summary>
 /// Closed presentation-independent map-loop state; world truth remains kernel-owned.
 /// </summary>
-public sealed class ArenaPersistentMapStateV01
+public sealed partial class ArenaPersistentMapStateV01
 {
+    // Duplicate members left out of the build; the built copies are in ArenaMapTransitionDestinationRuntimeV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public string MapId { get; set; } = "";
     public string LocationId { get; set; } = "";
     public long GameSessionGenerationId { get; set; }
@@ -42,6 +44,7 @@ public sealed class ArenaPersistentMapStateV01
     public Dictionary<string, string> TransitionStateById { get; set; } = new(StringComparer.Ordinal);
     public long MutationSequence { get; set; }
     public bool IsLoaded { get; set; }
+#endif
 
     /// <summary>
     /// Rejects impossible fields before desktop/mobile adapters can persist a run.
@@ -66,6 +69,8 @@ public sealed class ArenaPersistentMapStateV01
             throw new InvalidOperationException("PERSISTENT_MAP_STATE_COLLECTION_INVALID");
     }
 
+    // Duplicate members left out of the build; the built copies are in ArenaMapTransitionDestinationRuntimeV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     private static bool InvalidTextState(IReadOnlyDictionary<string, string> values) => values.Any(pair => string.IsNullOrWhiteSpace(pair.Key) || string.IsNullOrWhiteSpace(pair.Value));
     /// <summary>
     /// Refuses resume when any source, session, or world identity differs from the loaded plan.
@@ -83,4 +88,5 @@ public sealed class ArenaPersistentMapStateV01
             || WorldGenerationId != plan.WorldGenerationId)
             throw new InvalidOperationException("PERSISTENT_MAP_STATE_IDENTITY_MISMATCH");
     }
+#endif
 }

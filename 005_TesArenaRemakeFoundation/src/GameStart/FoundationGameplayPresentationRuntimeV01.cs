@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace TesArenaRemake.Foundation.GameStart
 {
+// Duplicate copy left out of the build; the built copy is in ArenaClassicCursorPresentationRuntimeV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     /// <summary>
     /// Renders the original cursor strips in the nine classic mouse states.
     /// </summary>
@@ -85,6 +87,7 @@ namespace TesArenaRemake.Foundation.GameStart
             };
         }
     }
+#endif
 
     public readonly record struct ArenaClassicDirectionalInputV01(
         float Horizontal,

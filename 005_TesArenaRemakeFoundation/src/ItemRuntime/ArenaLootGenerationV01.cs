@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 namespace TesArenaRemake.Foundation.ItemRuntime;
+// Duplicate copy left out of the build; the built copy is in ArenaSourceLootAuthorityV02.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
 /// <summary>
 /// AllZones builds a new array on every read, so cache it when looping. RequireZone matches ids
 /// case-sensitively and throws SOURCE_LOOT_ZONE_NOT_FOUND for an unknown id. Zone's arguments go
@@ -16,6 +18,7 @@ public static string ResolveMapLootTableId(string mifName,string mapFamily)=>Are
 /// </summary>
 public static void Validate(){var zones=AllZones.ToArray();if(zones.Length!=5||zones.Select(value=>value.LootTableId).Distinct(StringComparer.Ordinal).Count()!=5)throw new InvalidOperationException("SOURCE_LOOT_ZONE_DENOMINATOR_INVALID");if(zones.Any(value=>value.GoldChancePercent<0||value.GoldChancePercent>100||value.MagicItemChancePercent<0||value.MagicItemChancePercent>100||value.MundaneEquipmentChancePercent<0||value.MundaneEquipmentChancePercent>100||value.MagicEquipmentChancePercent<0||value.MagicEquipmentChancePercent>100))throw new InvalidOperationException("SOURCE_LOOT_ZONE_CHANCE_INVALID");}
 private static ArenaSourceLootZoneV01 Zone(string id,ArenaSourceLootZoneKindV01 kind,int gold,int magicItem,int mundaneEquipment,int magicEquipment,bool favorable)=>new(){LootTableId=id,ZoneKind=kind,GoldChancePercent=gold,MagicItemChancePercent=magicItem,MundaneEquipmentChancePercent=mundaneEquipment,MagicEquipmentChancePercent=magicEquipment,UsesFavorableConditionPercentages=favorable};}
+#endif
 public sealed class ArenaLootGenerationResultV01 {public List<ArenaItemInstanceV01> Generated{get;}=[];public List<string> FailClosedSlots{get;}=[];public ulong FinalRngState{get;set;}public ulong RngConsumptionCount{get;set;}}
 public sealed class ArenaCreatureLootProfileV01 {public int OriginalCreatureIndex{get;set;}public string CreatureId{get;set;}="";public string ActorTemplateId{get;set;}="";public int RuntimeLevel{get;set;}public bool StandardPathApplicable{get;set;}=true;public int GoldPercent{get;set;}public int MagicItemPercent{get;set;}public int NonMagicEquipmentPercent{get;set;}public int MagicEquipmentPercent{get;set;}}
 public sealed class ArenaCreatureLootProfileRegistryV01 {

@@ -76,13 +76,18 @@ public static class ArenaOriginalVolendrungSecondaryRuntimeV01
     }
 }
 
+// Duplicate copy left out of the build; the built copy is in PlayableActorRuntimeState.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
 public sealed record ArenaOriginalPhysicalWeaponAdmissionResultV01(
     bool Restricted,
     bool Admitted,
     int RequiredMaterialIndex,
     int EquippedMaterialIndex,
     bool SilverAlternative);
+#endif
 
+// Duplicate copy left out of the build; the built copy is in PlayableActorRuntimeState.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
 /// <summary>
 /// Whether a physical weapon's material can hurt a target that requires a
 /// minimum material.  Silver also admits against a Vampire; a target that is
@@ -136,3 +141,4 @@ public static class ArenaOriginalPhysicalWeaponAdmissionRuntimeV01
         return new(true, admitted, required, equipped, silver);
     }
 }
+#endif

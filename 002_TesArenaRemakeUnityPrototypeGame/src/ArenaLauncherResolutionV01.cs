@@ -1,0 +1,9 @@
+namespace TesArenaRemake.Foundation.GameStart;
+
+/// <summary>
+/// One window size the launcher offers, with its label and aspect ratio as shown.
+/// </summary>
+public sealed record ArenaLauncherResolutionV01(int Width, int Height, string AspectRatio)
+{
+    public string Label => Width + " x " + Height;
+}
