@@ -124,7 +124,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// Exact 320x200 ARENA2/FLOPPY.INF page-54 source frame, owned separately from the CLASSIC/FLOPPY route.
         /// Sound and music values are clamped to 0..100 percent.
         /// </summary>
-        public void ComposePause(int soundValue, int musicValue, int detailValue)
+        public void ComposePause(int soundValue, int musicValue, int detailValue = 0)
         {
             var classicFlopp = resources.First("OP");
             Compositor.Canvas.Blit(classicFlopp, 0, 0, false);
@@ -157,7 +157,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 true);
         }
         /// <summary>Schedules the virtual cursor as a post-field overlay; compositing occurs under OnGUI.</summary>
-        public void Present(bool cursorVisible)
+        public void Present(bool cursorVisible = true)
         {
             Color32[] cursorBacking = null;
             if (ArenaClassicLogicalCanvasV01.IsRenderEvent && cursorVisible && TryPointer(out var pointer))
@@ -236,9 +236,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             Compositor.Dispose();
         }
 
-        private (IReadOnlyList<(string text, int x, int y, int answerIndex)> lines,
-            IReadOnlyList<(int answerIndex, RectInt rectangle)> hitRegions,
-            int maximumScrollLine) BuildQuestionnaireLayout(ArenaQuestionV01 question, ArenaClassicBitmapFontV01 font,
+        private (IReadOnlyList<(string text, int x, int y, int answerIndex)> Lines,
+            IReadOnlyList<(int answerIndex, RectInt rectangle)> Answers,
+            int MaximumScrollLine) BuildQuestionnaireLayout(ArenaQuestionV01 question, ArenaClassicBitmapFontV01 font,
             int scrollLine)
         {
             var sourceLines = new List<(string text, int x, int answerIndex)>();
@@ -554,8 +554,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         }
 
         private void DrawRightAligned(ArenaClassicBitmapFontV01 font, string text, RectInt bounds, Color32 color,
-            bool shadow = false)
+            bool shadow = false, bool allowClip = true)
         {
+            // Without clipping, the whole text ends at the right edge even if it starts left of the box.
+            if (!allowClip) { Compositor.Canvas.DrawText(font, text, bounds.xMax - font.Measure(text), bounds.y, color, shadow); return; }
             DrawClippedText(font, text, bounds, color, shadow, true);
         }
 

@@ -125,9 +125,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 if (sourceY >= 34 && sourceY < 42)
                     return sourceX < columns * .5f ? ArenaEnhancedHudActionV01.PreviousSpells : ArenaEnhancedHudActionV01.NextSpells;
                 if (sourceY >= 1 && sourceY < 10)
-                    return ArenaEnhancedHudActionV01.Inventory + Math.Clamp((int)((sourceX - 1) * 3 / (columns - 2)), 0, 2);
+                    return ArenaEnhancedHudActionV01.ItemsTab + Math.Clamp((int)((sourceX - 1) * 3 / (columns - 2)), 0, 2);
                 if (sourceY >= 10 && sourceY < 34)
-                    return ArenaEnhancedHudActionV01.HudEntry0 + (int)((sourceY - 10) / 8);
+                    return ArenaEnhancedHudActionV01.Spell0 + (int)((sourceY - 10) / 8);
             }
             if (EnhancedPanelDestination(presentation, presentation.EnhancedMapRect).Contains(pointer))
                 return ArenaEnhancedHudActionV01.Automap;

@@ -164,12 +164,12 @@ namespace TesArenaRemake.UnityPrototype.GameStart
 			if (!TryPointer(out Vector2Int pointer)) return;
 			DrawCursorAt(pointer);
 		}
-		public void DrawCursorAt(Vector2Int hotspotPoint)
+		public void DrawCursorAt(Vector2Int hotspotPoint, ArenaClassicLogicalCanvasV01 target = null)
 		{
 			// The hotspot is subtracted so that the hotspot pixel, not the top-left corner, lands
 			// on the pointer.
 			Vector2Int origin = hotspotPoint - CursorHotspot;
-			Canvas.BlitIndexed(cursorIndices, 16, 16, 0, origin.x, origin.y, defaultPalette, FullFrame, true);
+			(target ?? Canvas).BlitIndexed(cursorIndices, 16, 16, 0, origin.x, origin.y, defaultPalette, FullFrame, true);
 		}
 		public void DrawHudCompass(int facingHeading)
 		{

@@ -339,8 +339,8 @@ public sealed class ArenaClassicUiResourcesV01
             ArenaNewGameStoryStillV07.Scroll01 => "SCROLL01",
             ArenaNewGameStoryStillV07.Scroll02 => "SCROLL02",
             ArenaNewGameStoryStillV07.Scroll03 => "SCROLL03",
-            >= ArenaNewGameStoryStillV07.IntroPage2 and
-               <= ArenaNewGameStoryStillV07.PrisonVisionStart =>
+            >= ArenaNewGameStoryStillV07.Intro01 and
+               <= ArenaNewGameStoryStillV07.Intro09 =>
                    "INTRO" + ((int)still - 2).ToString("D2"),
             _ => throw new ArgumentOutOfRangeException(nameof(still))
         };

@@ -209,7 +209,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 expectedSession,
                 expectedCharacter,
                 "ACTIVATE_PRE_ADOPTION");
-            RequireBootstrapMap(false, initialBootstrap: true);
+            RequireBootstrapMap(false, atomicFreshSession: true);
             // Retires the transaction only if it still matches after RequireBootstrapMap; a
             // replaced transaction is left alone.
             var retirable = earlyDirectBootstrap.Current;

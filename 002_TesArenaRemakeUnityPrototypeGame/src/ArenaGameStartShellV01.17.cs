@@ -349,8 +349,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         break;
                     case ArenaDirectCinematicNewGameSegmentV07.IntroSlide:
                         // This relies on the intro-slide stills being consecutive enum values that
-                        // start at NightSky. For example, FrameIndex 2 selects NightSky + 2.
-                        RequireNewGameStillV07((ArenaNewGameStoryStillV07)((int)ArenaNewGameStoryStillV07.NightSky + snapshot.FrameIndex));
+                        // start at Intro01. For example, FrameIndex 2 selects Intro01 + 2.
+                        RequireNewGameStillV07((ArenaNewGameStoryStillV07)((int)ArenaNewGameStoryStillV07.Intro01 + snapshot.FrameIndex));
                         if (ScreenState != ArenaGameStartScreenV01.NewGameIntroduction)
                             SetClassicStateImmediate(ArenaGameStartScreenV01.NewGameIntroduction, "NEW GAME INTRODUCTION");
                         break;

@@ -343,7 +343,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             if (ClassicButton(61f, 178f, 55f, 14f, "REROLL"))
             {
                 // Replaces the current candidate with a newly generated one.
-                GenerateCharacterCreationCandidate(incrementTranscript: true, "DrawClassicAttributes");
+                GenerateCharacterCreationCandidate(reroll: true, "DrawClassicAttributes");
             }
             if (ClassicButton(120f, 178f, 44f, 14f, "BACK"))
             {
@@ -400,7 +400,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 ParchmentLabel(4, TextAnchor.MiddleCenter));
             if (ParchmentButton(184f, 166f, 50f, 15f, "REROLL"))
             {
-                GenerateCharacterCreationCandidate(incrementTranscript: true, "DrawClassicDerived");
+                GenerateCharacterCreationCandidate(reroll: true, "DrawClassicDerived");
                 // A reroll here returns to the name screen rather than staying on this screen.
                 ScreenState = ArenaGameStartScreenV01.CharacterCreationName;
             }

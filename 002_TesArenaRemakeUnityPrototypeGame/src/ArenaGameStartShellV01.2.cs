@@ -305,7 +305,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 // phase is active with known segment durations.
                 runtime.ConfigureSpeechPlaybackClock(() =>
                     (RiaPresentationElapsedSeconds(),
-                     riaVoicePhase == SourceVoicePhase.Ria && riaVoiceSequenceDurations.Length != 0));
+                     riaVoicePhase == SourceVoicePhase.Playing && riaVoiceSequenceDurations.Length != 0));
                 if (!ArenaDirectSourceRuntimeV01.Active)
                 {
                     // Frame counts are checked only for imported content, not in direct-source

@@ -544,7 +544,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             {
                 entry.DurationDays = 1;
                 entry.Price = 0;
-                ExecuteSourceServiceEntry(entry, negotiate: false);
+                ExecuteSourceServiceEntry(entry);
                 return;
             }
             // Without a chosen duration the room is parked as pending and the input state resets

@@ -475,7 +475,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour, IArenaMapTra
         restDurationEntryActive = false;
         restDurationEntry = "";
         journalPageIndex = 0;
-        CancelAutomapAnnotation(restoreAvatar: true);
+        CancelAutomapAnnotation(true);
         classicInput.EnterState(Input.GetMouseButton(0));
         // Always unpauses. ExecuteSourceRest pauses again after closing when a timed rest starts.
         ApplyProductSimulationPause(false);

@@ -584,6 +584,11 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 && !string.IsNullOrWhiteSpace(questName)
                     ? questName
                     : "Unknown";
+
+            // The location of this id in the world registry; a blank or unknown id gives null.
+            ArenaWorldLocationDefinitionV02 ir(string id) => string.IsNullOrWhiteSpace(id)
+                ? null
+                : travelLocations?.Locations.FirstOrDefault(value => string.Equals(value.LocationId, id, StringComparison.Ordinal));
         }
 
         private SaveSlotMetadata ReadSaveSlotMetadata(int slot)

@@ -425,7 +425,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             else if (settings.ControlProfile == ArenaControlProfileV01.Classic)
             {
                 ArenaGameplayPresentationGeometryV01 presentation = GameplayPresentation();
-                bool weaponReady = PlayableController is null || PlayableController.State.Player.WeaponState != ArenaWeaponStateV01.Sheathed;
+                bool weaponReady = PlayableController is null || PlayableController.State.Player.WeaponState != ArenaWeaponState.Sheathed;
                 int attackMouseButton = ArenaInputIntentRuntimeV01.ClassicAttackMouseButton(
                     settings.Rebindings.BindingsFor(ArenaControlProfileV01.Classic, ArenaInputIntentV01.Attack).Values);
                 bool mousePressed = Input.GetMouseButtonDown(attackMouseButton);

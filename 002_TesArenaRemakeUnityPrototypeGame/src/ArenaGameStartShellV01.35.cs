@@ -385,7 +385,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             catch (Exception exception)
             {
                 ArenaWildernessTransitionTraceV01.Fail(
-                    exception, false, boundary: true,
+                    exception, false, true,
                     "WILDERNESS_PREPARATION");
                 var failure = "WILDERNESS PREPARATION FAILED: " +
                     exception.Message;

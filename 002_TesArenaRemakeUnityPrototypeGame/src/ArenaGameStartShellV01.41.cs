@@ -470,7 +470,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
                 spellmakerNameEntryActive = false;
                 spellmakerStatus = "NAME ENTRY CANCELLED";
                 break;
-            case "AUTOMAP_NOTE": CancelAutomapAnnotation(closePanel: true); break;
+            case "AUTOMAP_NOTE": CancelAutomapAnnotation(true); break;
             case "WORLD_SEARCH":
                 if (game is not null)
                 {

@@ -11,6 +11,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
 {
     public sealed partial class ArenaGameStartShellV01 : MonoBehaviour, IArenaMapTransitionActivationSinkV01, IArenaWildernessGateActivationSinkV01
     {
+        // built copy: RecoverFailedLoad in ArenaGameStartShellV01.12.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
         private void RecoverFailedLoad(Exception error, long expectedSession, long expectedCharacter)
         {
             // A failure from an earlier session or character is ignored, so a stale coroutine
@@ -34,6 +36,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             ScreenState = ArenaGameStartScreenV01.MainMenu;
             ShowPersistenceError("Could not load the game. Select another save or start a new game." + "\n" + error.Message);
         }
+#endif
         private System.Collections.IEnumerator ActivateLoadedDungeonCore(long expectedSession, long expectedCharacter)
         {
             // This session/character check is repeated after every yield, because a new game or a
@@ -184,6 +187,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             AddMessage("Game loaded.");
             Status = string.Format("SAVE SLOT {0:D2} RESTORED", selectedSaveSlot);
         }
+        // built copies: ArenaGameStartShellV01.12.cs to .14.cs and .Settings.cs (only ActivateLoadedDungeonCore of this file is built)
+#if ARENA_REBUILT_DUPLICATE_COPY
         private void RequireBootstrapMap(bool restoreExistingState, bool atomicFreshSession = false)
         {
             if (game == null || MapLoader == null) throw new InvalidOperationException("Production game state and map loader are required.");
@@ -419,5 +424,6 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             DrawLauncherButton(new RectInt(28, 144, 45, 18), "-", false, true, false, true, false, true); DrawLauncherCentered(string.Format("DEFAULT SPEED {0}", settings.DefaultMovementSpeedTier), 149); DrawLauncherButton(new RectInt(247, 144, 45, 18), "+", false, true, false, true, false, true);
             DrawLauncherButton(LauncherBackRectangle, "BACK", false, true, false, false, false, true);
         }
+#endif
     }
 }

@@ -663,7 +663,8 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
             AudioClip clip = AudioClip.Create(
                 clipName, product.Samples.Length / product.ChannelCount, product.ChannelCount,
                 product.SampleRate, false);
-            if (!clip.SetData(product.Samples, 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
+            // The product holds 16-bit PCM; Unity clips take samples as floats in -1..1.
+            if (!clip.SetData(Array.ConvertAll(product.Samples, sample => sample / 32768f), 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
             return new SourceVoicePreparedClip(
                 index, clipName, expectedDuration, product, product.AudioClipIdentity, clip);
         }

@@ -75,7 +75,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         private int activeAttributeIndex;
         private Vector2 scroll = Vector2.zero;
         private int holidayNoticeRenderedFrames;
-        private ArenaSourceWorldMapButtonV01 selectedWorldMapButton = ArenaSourceWorldMapButtonV01.Cancel;
+        private ArenaSourceWorldMapButtonV01 selectedWorldMapButton = ArenaSourceWorldMapButtonV01.None;
         private bool inGameSettingsOpen;
         private bool launcherOriginalOptionsView;
         private ArenaLauncherPageV01 launcherPage;
@@ -123,7 +123,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// </summary>
         private IReadOnlyList<string> pendingTravelArrivalMessages = Array.Empty<string>();
         private long acceptedTransitionSequence;
-        private ArenaSourceServiceMenuStageV01 activeServiceMenuStage = ArenaSourceServiceMenuStageV01.None;
+        private ArenaSourceServiceMenuStageV01 activeServiceMenuStage = ArenaSourceServiceMenuStageV01.LegacyAll;
         private bool sourceServiceFrameUsesGameplayOverlay;
         private ArenaServiceMenuEntryV01 activeServiceNegotiationEntry;
         private ArenaServiceMenuEntryV01 pendingInnDurationEntry;

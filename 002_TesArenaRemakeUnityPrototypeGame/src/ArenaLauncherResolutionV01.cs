@@ -6,4 +6,7 @@ namespace TesArenaRemake.Foundation.GameStart;
 public sealed record ArenaLauncherResolutionV01(int Width, int Height, string AspectRatio)
 {
     public string Label => Width + " x " + Height;
+    /// <summary>The window (or exclusive display mode) size this entry asks for.</summary>
+    public int OutputWidth => Width;
+    public int OutputHeight => Height;
 }

@@ -26,6 +26,7 @@ public sealed class ArenaQuestNarrativeProductRuntimeV01
     private IReadOnlyList<string> activeSubtitlePages = Array.Empty<string>();
     private IReadOnlyList<double> activeSubtitleCueDurations = Array.Empty<double>();
     private Func<string, IReadOnlyList<string>> subtitlePaginator = text => Paginate(text);
+    private Func<(double ElapsedSeconds, bool Active)> speechPlaybackClock;
     private double activeStartedAt;
     private int activeSequenceIndex;
 
@@ -147,6 +148,15 @@ public sealed class ArenaQuestNarrativeProductRuntimeV01
     public void ConfigureSubtitlePaginator(Func<string, IReadOnlyList<string>> paginator)
     {
         subtitlePaginator = paginator ?? throw new ArgumentNullException(nameof(paginator));
+    }
+
+    /// <summary>
+    /// While the clock reports an active voice phase, subtitles follow its elapsed time instead of
+    /// the time since the cinematic began.
+    /// </summary>
+    public void ConfigureSpeechPlaybackClock(Func<(double ElapsedSeconds, bool Active)> clock)
+    {
+        speechPlaybackClock = clock ?? throw new ArgumentNullException(nameof(clock));
     }
 
     public ArenaQuestTransactionResultV01 Dispatch(ArenaQuestEventV01 questEvent)
@@ -299,7 +309,10 @@ public sealed class ArenaQuestNarrativeProductRuntimeV01
             throw new InvalidDataException("ORIGINAL_SPEECH_SUBTITLE_CUE_BINDING_MISSING");
         }
 
-        var elapsed = Math.Max(0.0, realtimeSeconds - activeStartedAt);
+        var clock = speechPlaybackClock?.Invoke();
+        var elapsed = clock is { Active: true } playback
+            ? Math.Max(0.0, playback.ElapsedSeconds)
+            : Math.Max(0.0, realtimeSeconds - activeStartedAt);
         var cueIndex = ArenaOriginalSpeechSectionDefinitionV01.CueIndexAt(
             activeSubtitleCueDurations,
             elapsed);

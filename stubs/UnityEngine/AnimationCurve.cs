@@ -1,18 +1,19 @@
-// Stand-in for the Unity engine (UnityEngine.AnimationCurve): holds the straight line the code builds;
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.AnimationCurve. Holds the straight line the code builds;
 // audio curves are not applied by the stand-in.
-namespace UnityEngine;
-
-public sealed class AnimationCurve
+namespace UnityEngine
 {
-    private readonly float[] times;
-    private readonly float[] values;
-
-    private AnimationCurve(float[] times, float[] values)
+    public sealed class AnimationCurve
     {
-        this.times = times;
-        this.values = values;
-    }
+        private readonly float[] times;
+        private readonly float[] values;
 
-    public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-        new AnimationCurve(new[] { timeStart, timeEnd }, new[] { valueStart, valueEnd });
+        private AnimationCurve(float[] times, float[] values)
+        {
+            this.times = times;
+            this.values = values;
+        }
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
+            new AnimationCurve(new[] { timeStart, timeEnd }, new[] { valueStart, valueEnd });
+    }
 }

@@ -1,46 +1,47 @@
-// Stand-in for the Unity engine (UnityEngine.Color32): an RGBA colour of four bytes, laid out as
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.Color32. An RGBA colour of four bytes, laid out as
 // the bytes of an RGBA32 texel.
 using System;
 using System.Runtime.InteropServices;
 
-namespace UnityEngine;
-
-[StructLayout(LayoutKind.Sequential)]
-public struct Color32 : IEquatable<Color32>
+namespace UnityEngine
 {
-    public byte r;
-    public byte g;
-    public byte b;
-    public byte a;
-
-    public Color32(byte r, byte g, byte b, byte a)
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Color32 : IEquatable<Color32>
     {
-        this.r = r;
-        this.g = g;
-        this.b = b;
-        this.a = a;
+        public byte r;
+        public byte g;
+        public byte b;
+        public byte a;
+
+        public Color32(byte r, byte g, byte b, byte a)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static implicit operator Color32(Color c) => new Color32(
+            (byte)MathF.Round(Mathf.Clamp01(c.r) * 255f),
+            (byte)MathF.Round(Mathf.Clamp01(c.g) * 255f),
+            (byte)MathF.Round(Mathf.Clamp01(c.b) * 255f),
+            (byte)MathF.Round(Mathf.Clamp01(c.a) * 255f));
+
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+
+        public static Color32 Lerp(Color32 a, Color32 b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color32(
+                (byte)(a.r + (b.r - a.r) * t),
+                (byte)(a.g + (b.g - a.g) * t),
+                (byte)(a.b + (b.b - a.b) * t),
+                (byte)(a.a + (b.a - a.a) * t));
+        }
+
+        public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
+        public override bool Equals(object other) => other is Color32 c && Equals(c);
+        public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
+        public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
     }
-
-    public static implicit operator Color32(Color c) => new Color32(
-        (byte)MathF.Round(Mathf.Clamp01(c.r) * 255f),
-        (byte)MathF.Round(Mathf.Clamp01(c.g) * 255f),
-        (byte)MathF.Round(Mathf.Clamp01(c.b) * 255f),
-        (byte)MathF.Round(Mathf.Clamp01(c.a) * 255f));
-
-    public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-    public static Color32 Lerp(Color32 a, Color32 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color32(
-            (byte)(a.r + (b.r - a.r) * t),
-            (byte)(a.g + (b.g - a.g) * t),
-            (byte)(a.b + (b.b - a.b) * t),
-            (byte)(a.a + (b.a - a.a) * t));
-    }
-
-    public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
-    public override bool Equals(object other) => other is Color32 c && Equals(c);
-    public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
-    public override string ToString() => "RGBA(" + r + ", " + g + ", " + b + ", " + a + ")";
 }

@@ -24,8 +24,8 @@ namespace UnityEngine
 
         public string name
         {
-            get { return objectName; }
-            set { objectName = value ?? string.Empty; }
+            get { return NameCore; }
+            set { NameCore = value ?? string.Empty; }
         }
 
         public HideFlags hideFlags { get; set; }
@@ -37,7 +37,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return objectName + " (" + GetType().FullName + ")";
+            return name + " (" + GetType().FullName + ")";
         }
 
         public override bool Equals(object other)
@@ -159,6 +159,13 @@ namespace UnityEngine
 
         // ---- stand-in internals (used by GameObject, Component and StandInPlayerLoop) ----
 
+        // A component's name is its GameObject's name.
+        internal virtual string NameCore
+        {
+            get { return objectName; }
+            set { objectName = value; }
+        }
+
         internal virtual bool IsActiveForFind
         {
             get { return true; }
@@ -179,7 +186,7 @@ namespace UnityEngine
         {
             var copy = (Object)MemberwiseClone();
             copy.Register();
-            copy.name = objectName + "(Clone)";
+            copy.objectName = objectName + "(Clone)";
             return copy;
         }
 

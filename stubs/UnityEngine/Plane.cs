@@ -1,49 +1,50 @@
-// Stand-in for the Unity engine (UnityEngine.Plane): normal and distance, points with
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.Plane. Normal and distance, points with
 // Dot(normal, p) + distance > 0 are on the positive side.
 using System;
 
-namespace UnityEngine;
-
-public struct Plane
+namespace UnityEngine
 {
-    private Vector3 m_Normal;
-    private float m_Distance;
-
-    public Plane(Vector3 inNormal, Vector3 inPoint)
+    public struct Plane
     {
-        m_Normal = inNormal.normalized;
-        m_Distance = -Vector3.Dot(m_Normal, inPoint);
-    }
+        private Vector3 m_Normal;
+        private float m_Distance;
 
-    public Plane(Vector3 inNormal, float d)
-    {
-        m_Normal = inNormal.normalized;
-        m_Distance = d;
-    }
-
-    public Plane(Vector3 a, Vector3 b, Vector3 c)
-    {
-        m_Normal = Vector3.Cross(b - a, c - a).normalized;
-        m_Distance = -Vector3.Dot(m_Normal, a);
-    }
-
-    public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-    public float distance { get => m_Distance; set => m_Distance = value; }
-
-    public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
-    public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-
-    public bool Raycast(Ray ray, out float enter)
-    {
-        var vdot = Vector3.Dot(ray.direction, m_Normal);
-        var ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
-        if (MathF.Abs(vdot) < 1E-06f)
+        public Plane(Vector3 inNormal, Vector3 inPoint)
         {
-            enter = 0f;
-            return false;
+            m_Normal = inNormal.normalized;
+            m_Distance = -Vector3.Dot(m_Normal, inPoint);
         }
-        enter = ndot / vdot;
-        return enter > 0f;
+
+        public Plane(Vector3 inNormal, float d)
+        {
+            m_Normal = inNormal.normalized;
+            m_Distance = d;
+        }
+
+        public Plane(Vector3 a, Vector3 b, Vector3 c)
+        {
+            m_Normal = Vector3.Cross(b - a, c - a).normalized;
+            m_Distance = -Vector3.Dot(m_Normal, a);
+        }
+
+        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
+        public float distance { get => m_Distance; set => m_Distance = value; }
+
+        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
+
+        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
+
+        public bool Raycast(Ray ray, out float enter)
+        {
+            var vdot = Vector3.Dot(ray.direction, m_Normal);
+            var ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
+            if (MathF.Abs(vdot) < 1E-06f)
+            {
+                enter = 0f;
+                return false;
+            }
+            enter = ndot / vdot;
+            return enter > 0f;
+        }
     }
 }

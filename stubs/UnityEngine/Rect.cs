@@ -1,92 +1,93 @@
-// Stand-in for the Unity engine (UnityEngine.Rect): a float rectangle (x, y = minimum corner).
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.Rect. A float rectangle (x, y = minimum corner).
 using System;
 using System.Globalization;
 
-namespace UnityEngine;
-
-public struct Rect : IEquatable<Rect>
+namespace UnityEngine
 {
-    private float m_XMin;
-    private float m_YMin;
-    private float m_Width;
-    private float m_Height;
-
-    public Rect(float x, float y, float width, float height)
+    public struct Rect : IEquatable<Rect>
     {
-        m_XMin = x;
-        m_YMin = y;
-        m_Width = width;
-        m_Height = height;
-    }
+        private float m_XMin;
+        private float m_YMin;
+        private float m_Width;
+        private float m_Height;
 
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
-    {
-    }
+        public Rect(float x, float y, float width, float height)
+        {
+            m_XMin = x;
+            m_YMin = y;
+            m_Width = width;
+            m_Height = height;
+        }
 
-    public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+        public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
+        {
+        }
 
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
-    public float x { get => m_XMin; set => m_XMin = value; }
-    public float y { get => m_YMin; set => m_YMin = value; }
-    public float width { get => m_Width; set => m_Width = value; }
-    public float height { get => m_Height; set => m_Height = value; }
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-    public Vector2 position
-    {
-        get => new Vector2(m_XMin, m_YMin);
-        set { m_XMin = value.x; m_YMin = value.y; }
-    }
+        public float x { get => m_XMin; set => m_XMin = value; }
+        public float y { get => m_YMin; set => m_YMin = value; }
+        public float width { get => m_Width; set => m_Width = value; }
+        public float height { get => m_Height; set => m_Height = value; }
 
-    public Vector2 size
-    {
-        get => new Vector2(m_Width, m_Height);
-        set { m_Width = value.x; m_Height = value.y; }
-    }
+        public Vector2 position
+        {
+            get => new Vector2(m_XMin, m_YMin);
+            set { m_XMin = value.x; m_YMin = value.y; }
+        }
 
-    public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
-    public Vector2 min => new Vector2(xMin, yMin);
-    public Vector2 max => new Vector2(xMax, yMax);
+        public Vector2 size
+        {
+            get => new Vector2(m_Width, m_Height);
+            set { m_Width = value.x; m_Height = value.y; }
+        }
 
-    public float xMin
-    {
-        get => m_XMin;
-        set { var oldMax = xMax; m_XMin = value; m_Width = oldMax - m_XMin; }
-    }
+        public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
+        public Vector2 min => new Vector2(xMin, yMin);
+        public Vector2 max => new Vector2(xMax, yMax);
 
-    public float yMin
-    {
-        get => m_YMin;
-        set { var oldMax = yMax; m_YMin = value; m_Height = oldMax - m_YMin; }
-    }
+        public float xMin
+        {
+            get => m_XMin;
+            set { var oldMax = xMax; m_XMin = value; m_Width = oldMax - m_XMin; }
+        }
 
-    public float xMax
-    {
-        get => m_Width + m_XMin;
-        set => m_Width = value - m_XMin;
-    }
+        public float yMin
+        {
+            get => m_YMin;
+            set { var oldMax = yMax; m_YMin = value; m_Height = oldMax - m_YMin; }
+        }
 
-    public float yMax
-    {
-        get => m_Height + m_YMin;
-        set => m_Height = value - m_YMin;
-    }
+        public float xMax
+        {
+            get => m_Width + m_XMin;
+            set => m_Width = value - m_XMin;
+        }
 
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        public float yMax
+        {
+            get => m_Height + m_YMin;
+            set => m_Height = value - m_YMin;
+        }
 
-    public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
+        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
-    public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+        public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
 
-    public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);
-    public static bool operator !=(Rect lhs, Rect rhs) => !lhs.Equals(rhs);
+        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
-    public bool Equals(Rect other) => m_XMin.Equals(other.m_XMin) && m_YMin.Equals(other.m_YMin) && m_Width.Equals(other.m_Width) && m_Height.Equals(other.m_Height);
-    public override bool Equals(object other) => other is Rect r && Equals(r);
-    public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
-    public override string ToString()
-    {
-        var c = CultureInfo.InvariantCulture;
-        return "(x:" + x.ToString("F2", c) + ", y:" + y.ToString("F2", c) + ", width:" + width.ToString("F2", c) + ", height:" + height.ToString("F2", c) + ")";
+        public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);
+        public static bool operator !=(Rect lhs, Rect rhs) => !lhs.Equals(rhs);
+
+        public bool Equals(Rect other) => m_XMin.Equals(other.m_XMin) && m_YMin.Equals(other.m_YMin) && m_Width.Equals(other.m_Width) && m_Height.Equals(other.m_Height);
+        public override bool Equals(object other) => other is Rect r && Equals(r);
+        public override int GetHashCode() => HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height);
+        public override string ToString()
+        {
+            var c = CultureInfo.InvariantCulture;
+            return "(x:" + x.ToString("F2", c) + ", y:" + y.ToString("F2", c) + ", width:" + width.ToString("F2", c) + ", height:" + height.ToString("F2", c) + ")";
+        }
     }
 }

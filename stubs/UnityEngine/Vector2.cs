@@ -1,59 +1,60 @@
-// Stand-in for the Unity engine (UnityEngine.Vector2): a plain 2D vector with Unity's semantics.
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.Vector2. A plain 2D vector with Unity's semantics.
 using System;
 using System.Globalization;
 
-namespace UnityEngine;
-
-public struct Vector2 : IEquatable<Vector2>, IFormattable
+namespace UnityEngine
 {
-    public float x;
-    public float y;
-
-    public Vector2(float x, float y)
+    public struct Vector2 : IEquatable<Vector2>, IFormattable
     {
-        this.x = x;
-        this.y = y;
-    }
+        public float x;
+        public float y;
 
-    public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 right => new Vector2(1f, 0f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-
-    public float sqrMagnitude => x * x + y * y;
-    public float magnitude => MathF.Sqrt(x * x + y * y);
-
-    public Vector2 normalized
-    {
-        get
+        public Vector2(float x, float y)
         {
-            var m = magnitude;
-            return m > 1E-05f ? new Vector2(x / m, y / m) : zero;
+            this.x = x;
+            this.y = y;
         }
-    }
 
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 one => new Vector2(1f, 1f);
+        public static Vector2 right => new Vector2(1f, 0f);
+        public static Vector2 left => new Vector2(-1f, 0f);
+        public static Vector2 up => new Vector2(0f, 1f);
+        public static Vector2 down => new Vector2(0f, -1f);
 
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+        public float sqrMagnitude => x * x + y * y;
+        public float magnitude => MathF.Sqrt(x * x + y * y);
 
-    public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
-    public override bool Equals(object other) => other is Vector2 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-    public override string ToString() => ToString(null, null);
-    public string ToString(string format, IFormatProvider formatProvider)
-    {
-        format = string.IsNullOrEmpty(format) ? "F2" : format;
-        formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
-        return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ")";
+        public Vector2 normalized
+        {
+            get
+            {
+                var m = magnitude;
+                return m > 1E-05f ? new Vector2(x / m, y / m) : zero;
+            }
+        }
+
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
+        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
+        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+
+        public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
+        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+        public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
+        public override string ToString() => ToString(null, null);
+        public string ToString(string format, IFormatProvider formatProvider)
+        {
+            format = string.IsNullOrEmpty(format) ? "F2" : format;
+            formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
+            return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ")";
+        }
     }
 }

@@ -1,31 +1,32 @@
-// Stand-in for the Unity engine (UnityEngine.Vector4): a plain 4D vector.
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.Vector4. A plain 4D vector.
 using System;
 
-namespace UnityEngine;
-
-public struct Vector4 : IEquatable<Vector4>
+namespace UnityEngine
 {
-    public float x;
-    public float y;
-    public float z;
-    public float w;
-
-    public Vector4(float x, float y, float z, float w)
+    public struct Vector4 : IEquatable<Vector4>
     {
-        this.x = x;
-        this.y = y;
-        this.z = z;
-        this.w = w;
+        public float x;
+        public float y;
+        public float z;
+        public float w;
+
+        public Vector4(float x, float y, float z, float w)
+        {
+            this.x = x;
+            this.y = y;
+            this.z = z;
+            this.w = w;
+        }
+
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+
+        public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
+        public override bool Equals(object other) => other is Vector4 v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
+        public override string ToString() => "(" + x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
+            + y.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
+            + z.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
+            + w.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
-
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-    public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-
-    public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-    public override bool Equals(object other) => other is Vector4 v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => "(" + x.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
-        + y.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
-        + z.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ", "
-        + w.ToString("F2", System.Globalization.CultureInfo.InvariantCulture) + ")";
 }

@@ -1,0 +1,6 @@
+namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
+{
+    public sealed class ArenaAreaCastResultV01
+    {
+    }
+}

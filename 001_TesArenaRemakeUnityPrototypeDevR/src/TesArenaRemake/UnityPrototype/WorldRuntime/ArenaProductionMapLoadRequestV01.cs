@@ -1,0 +1,6 @@
+namespace TesArenaRemake.UnityPrototype.WorldRuntime
+{
+    public sealed class ArenaProductionMapLoadRequestV01
+    {
+    }
+}

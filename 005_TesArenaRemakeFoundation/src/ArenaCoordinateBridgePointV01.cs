@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation;
+
+public sealed class ArenaCoordinateBridgePointV01
+{
+}

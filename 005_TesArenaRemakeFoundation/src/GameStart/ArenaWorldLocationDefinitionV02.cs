@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation.GameStart;
+
+public sealed class ArenaWorldLocationDefinitionV02
+{
+}

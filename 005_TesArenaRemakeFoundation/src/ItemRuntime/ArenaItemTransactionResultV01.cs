@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation.ItemRuntime;
+
+public sealed class ArenaItemTransactionResultV01
+{
+}

@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation.Modding;
+
+public sealed class ArenaModDiagnosticV01
+{
+}

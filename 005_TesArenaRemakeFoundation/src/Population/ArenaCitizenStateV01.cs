@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation.Population;
+
+public sealed class ArenaCitizenStateV01
+{
+}

@@ -1,0 +1,8 @@
+using System;
+using System.Collections.Generic;
+
+namespace TesArenaRemake.Foundation.RpgSystems;
+
+public sealed class ArenaPreparedCastV01
+{
+}

@@ -1,0 +1,12 @@
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.RuntimeInitializeLoadType.
+namespace UnityEngine
+{
+    public enum RuntimeInitializeLoadType
+    {
+        AfterSceneLoad = 0,
+        BeforeSceneLoad = 1,
+        AfterAssembliesLoaded = 2,
+        BeforeSplashScreen = 3,
+        SubsystemRegistration = 4
+    }
+}

@@ -1,0 +1,89 @@
+using TesArenaRemake.UnityPrototype.DevRoom;
+using UnityEngine;
+using Xunit;
+
+namespace ArenaRebuilt.Tests.DevRoom;
+
+public sealed class DevRoomCatalogPagingTests : IDisposable
+{
+    private readonly string folder = Directory.CreateTempSubdirectory("devroom-catalog-").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    [Fact]
+    public void LoaderReadsWrittenCatalogAndPageControllerPagesIt()
+    {
+        var path = DevRoomTestCatalog.Write(DevRoomTestCatalog.Build(), folder);
+
+        var index = DevRoomCatalogLoader.LoadFromFile(path);
+
+        Assert.Equal(8652, index.Assets.Count);
+        Assert.Equal(41, index.LeafFamilies.Count);
+        Assert.True(index.TryResolveAssetOrAlias("AST-00003", out var record));
+        Assert.Equal(DevRoomTestCatalog.PagedPageKey, record.page);
+
+        // One page root per bounded page of four records, as the dev room generator lays them out.
+        var bounded = Enumerable.Range(0, index.GetRequiredPage(DevRoomTestCatalog.PagedPageKey).bounded_page_count)
+            .Select(page => index.GetBoundedPage(DevRoomTestCatalog.PagedPageKey, page))
+            .ToArray();
+        var roots = bounded.Select((records, page) =>
+        {
+            var root = new GameObject("PAGE_" + page);
+            foreach (var asset in records)
+            {
+                var exhibit = new GameObject(asset.exhibit_id);
+                exhibit.transform.SetParent(root.transform, false);
+                var identity = exhibit.AddComponent<DevRoomStableIdentity>();
+                identity.ExhibitId = asset.exhibit_id;
+                identity.SortKey = asset.sort_key;
+            }
+            return root;
+        }).ToArray();
+        var controller = new GameObject("PAGES").AddComponent<DevRoomPageController>();
+        controller.Configure(roots, 4, "TEST ROOM");
+
+        controller.NextPage();
+
+        Assert.Equal(3, controller.PageCount);
+        Assert.Equal(1, controller.CurrentPageIndex);
+        Assert.Equal(new[] { "EXH-00004", "EXH-00005", "EXH-00006", "EXH-00007" }, controller.VisibleStableExhibitIds);
+        Assert.False(roots[0].activeSelf);
+        Assert.True(roots[1].activeSelf);
+        Assert.Equal(4, controller.FirstVisibleRecordIndex);
+        Assert.Equal("NEXT_PAGE", controller.LastPageChangeTrace.action);
+
+        controller.NextPage();
+        controller.NextPage();
+
+        // The last page holds the remaining two records and paging past it stays there.
+        Assert.Equal(2, controller.CurrentPageIndex);
+        Assert.Equal(new[] { "EXH-00008", "EXH-00009" }, controller.VisibleStableExhibitIds);
+        Assert.False(controller.CanGoNext);
+        Assert.Equal("EXH-00008", controller.SelectedRecordId);
+    }
+
+    [Fact]
+    public void LoaderRejectsCatalogWhoseRecordsDifferFromTheFrozenContract()
+    {
+        var document = DevRoomTestCatalog.Build();
+        document.assets = document.assets.Take(3).ToArray();
+        var path = DevRoomTestCatalog.Write(document, folder);
+
+        var error = Assert.Throws<InvalidDataException>(() => DevRoomCatalogLoader.LoadFromFile(path));
+
+        Assert.Contains("asset count", error.Message);
+        Assert.Contains("is 3, expected 8652", error.Message);
+    }
+
+    [Fact]
+    public void LoaderRejectsOtherSchemaBeforeReadingTheContract()
+    {
+        var document = DevRoomTestCatalog.Build();
+        document.schema_version = "dev-room-unity-catalog-v01";
+        document.contract = new DevRoomRegistryContract();
+
+        var error = Assert.Throws<InvalidDataException>(() => DevRoomCatalogLoader.LoadFromFile(DevRoomTestCatalog.Write(document, folder)));
+
+        Assert.StartsWith("Unsupported Dev Room catalog schema 'dev-room-unity-catalog-v01'", error.Message);
+    }
+}
