@@ -110,7 +110,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 var sourceSlot = ArenaDosSaveReaderV01.ReadSlot(ArenaDirectSourceRuntimeV01.ExternalSourceRoot, selectedDosImportSlot);
                 // A settlement source index is passed only when WorldMode is 4 and
                 // ReturnToWilderness is false. In every other case the converter gets null.
-                SettlementSourceIndexV01 importSettlementSource = sourceSlot.PlayerData.WorldMode == 4
+                var importSettlementSource = sourceSlot.PlayerData.WorldMode == 4
                     && !sourceSlot.PlayerData.ReturnToWilderness
                     ? ArenaDirectSourceRuntimeV01.SettlementSourceIndex
                     : null;

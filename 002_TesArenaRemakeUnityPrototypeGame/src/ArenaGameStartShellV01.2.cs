@@ -13,8 +13,14 @@ using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;
 using TesArenaRemake.UnityPrototype.ItemRuntime;
 using Object = UnityEngine.Object;
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using FoundationArenaCharacterRaceV01 = TesArenaRemake.Foundation.RpgSystems.ArenaCharacterRaceV01;
+#endif
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using FoundationArenaGenderV01 = TesArenaRemake.Foundation.RpgSystems.ArenaGenderV01;
+#endif
 
 namespace TesArenaRemake.UnityPrototype.GameStart
 {

@@ -147,6 +147,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// than trusting the default above.
         /// </summary>
         private static int cachedControllerHardwareFrame = -1;
+        // not built: nothing calls these four, and their struct is declared only in the left-out ArenaGameStartShellV01.31.2.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
         /// <summary>
         /// Surrounding whitespace is removed, then quotes, so values like " \"C:\\Games\" " reduce
         /// to the bare path. Null or empty results are ignored. A path already seen is not added
@@ -168,6 +170,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// that resolves against the working directory.
         /// </summary>
         private static void AddKnownStoreRoots(string programRoot, ref OriginalGamePathSearch search) { if (programRoot.Length == 0) return; AddSteamRoot(Path.Combine(programRoot, "Steam"), ref search); AddOriginalGameCandidate(Path.Combine(programRoot, "GOG Galaxy", "Games", "The Elder Scrolls Arena"), ref search); AddOriginalGameCandidate(Path.Combine(programRoot, "GOG Galaxy", "Games", "Arena"), ref search); AddOriginalGameCandidate(Path.Combine(programRoot, "Bethesda.net Launcher", "games", "Arena"), ref search); AddOriginalGameCandidate(Path.Combine(programRoot, "Bethesda Softworks", "Arena"), ref search); }
+#endif
         private string DescribeRuleEffect(ArenaSpellEffectSlotV01 effect)
         {
             string selected = ArenaSpellmakerRuntimeV01.Subtype(registry, effect.EffectId, effect.Subtype).OriginalName;
@@ -185,7 +188,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// quantity 3 gives 6. A missing weight counts as 0, and a negative one is clamped to 0.
         /// </summary>
         private int ItemWeightContribution(ArenaItemInstanceV01 item) => Math.Max(0, itemCatalog.Require(item.ItemDefinitionId).WeightRaw.GetValueOrDefault()) / 256 * item.Quantity;
+        // not built: nothing calls it, and its struct is declared only in the left-out ArenaGameStartShellV01.31.2.cs
+#if ARENA_REBUILT_DUPLICATE_COPY
         private static void AddCharacterCondition(string adjective, ref CharacterSheetEvidence evidence) { evidence.lines.Add("You are " + adjective + "."); evidence.hasCondition = true; }
+#endif
         /// <summary>
         /// Null or whitespace ids resolve to null. An id matches either the destination map id or
         /// the location id, both compared ordinally, and the first match in list order wins.

@@ -41,7 +41,10 @@ using TesArenaRemake.UnityPrototype.Runtime;
 using TesArenaRemake.UnityPrototype.Audio;
 using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using ArenaCharacterStateV01 = TesArenaRemake.Foundation.RpgSystems.ArenaCharacterStateV01;
+#endif
 
 public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
     , IArenaMapTransitionActivationSinkV01

@@ -15,7 +15,10 @@ using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.Equipment;
 using TesArenaRemake.UnityPrototype.ImportedWorld;
 using UnityEngine;
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using RuntimeCameraPresetV01 = TesArenaRemake.UnityPrototype.DevRoom.MapImport.ArenaGameplayCameraPresetV01;
+#endif
 
 namespace TesArenaRemake.UnityPrototype.GameStart
 {

@@ -4,11 +4,20 @@ using System.IO;
 using System.Linq;
 using TesArenaRemake.Foundation.GameStart;
 using UnityEngine;
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using StartMode=TesArenaRemake.Foundation.GameStart.ArenaLauncherStartModeV01;
+#endif
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using Language=TesArenaRemake.Foundation.GameStart.ArenaGameLanguageV01;
+#endif
 using InputIntent=TesArenaRemake.Foundation.GameStart.ArenaInputIntentV01;
 using ControlProfile=TesArenaRemake.Foundation.GameStart.ArenaControlProfileV01;
+// not built: an alias of a type the other file series used; no file declares it and nothing here uses it
+#if ARENA_REBUILT_DUPLICATE_COPY
 using InputSource=TesArenaRemake.Foundation.GameStart.ArenaInputSourceV01;
+#endif
 using InputSlot=TesArenaRemake.Foundation.GameStart.ArenaInputBindingSlotV01;
 
 namespace TesArenaRemake.UnityPrototype.GameStart;

@@ -1,0 +1,10 @@
+// Stand-in for the Unity engine (not Unity's code): UnityEngine.QueryTriggerInteraction.
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+}
