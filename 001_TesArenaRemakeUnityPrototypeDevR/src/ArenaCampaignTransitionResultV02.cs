@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaCampaignTransitionResultV02
-    {
-    }
+    /// <summary>A campaign state transition; Code names the outcome.</summary>
+    public sealed record ArenaCampaignTransitionResultV02(bool Committed, string Code);
 }

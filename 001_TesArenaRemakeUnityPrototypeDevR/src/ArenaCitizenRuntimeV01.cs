@@ -13,6 +13,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     {
         public Transform CoordinateMapRoot;
         public ArenaCitizenStateV01 State;
+        /// <summary>Map and level the citizen was created on; the controller rebuilds its list when they differ from its own.</summary>
+        public string ActiveMapId = "";
+        public string ActiveLevelId = "";
         public ArenaPopulationVisualBindingV01 LivingVisual;
         public ArenaPopulationVisualBindingV01 CorpseVisual;
         public bool SimulationFrozen;

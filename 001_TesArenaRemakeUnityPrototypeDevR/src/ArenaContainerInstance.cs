@@ -12,6 +12,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public string StableInstanceId { get; set; } = "";
         public string SourceRecordId { get; set; } = "";
         public string ContainerFamilyId { get; set; } = "";
+        public int Level { get; set; }
         public ArenaPopulationCell Cell { get; set; }
         public ArenaPopulationSubcell SubcellPosition { get; set; }
         public float Elevation { get; set; }

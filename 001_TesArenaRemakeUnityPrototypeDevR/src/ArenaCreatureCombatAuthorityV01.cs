@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaCreatureCombatAuthorityV01
-    {
-    }
+    /// <summary>One creature type's combat entry: its level and agility bytes.</summary>
+    public sealed record ArenaCreatureCombatAuthorityV01(byte OriginalDynamicActorType, byte LevelRaw, byte AgilityRaw);
 }

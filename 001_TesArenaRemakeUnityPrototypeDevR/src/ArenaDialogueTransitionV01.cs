@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaDialogueTransitionV01
-    {
-    }
+    /// <summary>A dialogue variable write and the variable's value after it.</summary>
+    public sealed record ArenaDialogueTransitionV01(bool Committed, string CurrentValue);
 }

@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaEnvironmentalDamageResultV02
-    {
-    }
+    /// <summary>Environmental damage applied to the player; Code explains a refusal.</summary>
+    public sealed record ArenaEnvironmentalDamageResultV02(bool Committed, int DamageApplied, string Code);
 }

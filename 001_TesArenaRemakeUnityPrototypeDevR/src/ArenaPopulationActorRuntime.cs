@@ -531,7 +531,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             {
                 foundationState.FixedContents.Add(new ArenaInventoryStackV01
                 {
-                    ItemId = generated.ItemDefinitionId,
+                    ItemId = generated.ItemId,
                     Quantity = generated.Quantity,
                     QualityId = generated.QualityId,
                     MagicEffectId = generated.MagicEffectId

@@ -1750,6 +1750,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             var runtime = value.AddComponent<ArenaCitizenRuntimeV01>();
             runtime.CoordinateMapRoot = RequireCoordinateMapRoot();
             runtime.State = state;
+            runtime.ActiveMapId = GeneratedMapId;
+            runtime.ActiveLevelId = GeneratedLevelId;
             runtime.LivingVisual = visual;
             runtime.CorpseVisual = corpseVisual;
             runtime.SimulationFrozen = SimulationStartsFrozen;

@@ -11,5 +11,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         TriggerHook = 3,
         CitizenNpc = 4,
         QuestItemAnchor = 5,
+        Item,
+        Person,
+        Quest,
+        QuestEvent,
+        Service,
     }
 }

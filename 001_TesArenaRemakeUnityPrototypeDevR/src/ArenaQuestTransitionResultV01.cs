@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaQuestTransitionResultV01
-    {
-    }
+    /// <summary>A quest state transition; Code names the outcome.</summary>
+    public sealed record ArenaQuestTransitionResultV01(bool Committed, string Code);
 }

@@ -77,7 +77,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         private ArenaTheftRuntimeV01 theftRuntime;
         private ArenaItemCatalogV01 itemCatalog;
         private ArenaCreatureLootProfileRegistryV01 creatureLootProfiles;
-        private ArenaItemRuntimeV01 itemLootCompiler;
+        private ArenaWorldLootCompilerV02 itemLootCompiler;
         private bool rootIndependentRuntimeInitialized;
 
         // The bound map.
@@ -164,11 +164,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             citizenDirectionsParentPackage != null
             && string.Equals(citizenDirectionsInteriorMapId, activeMapId, StringComparison.Ordinal);
 
-        /// <summary>Dungeon maps (no citizens, no settlement) share a fixed number of creature slots.</summary>
+        /// <summary>Dungeon maps (neither a settlement nor the wilderness) share a fixed number of creature slots.</summary>
         private bool UsesDungeonCreatureSlots =>
             MapGenerator?.LoadedPackage != null
             && !MapGenerator.LoadedPackage.Identity.MapFamily.StartsWith("SETTLEMENT_", StringComparison.Ordinal)
-            && !MapGenerator.LoadedPackage.Identity.MapFamily.StartsWith("WILDERNESS", StringComparison.Ordinal);
+            && !string.Equals(MapGenerator.LoadedPackage.Identity.MapFamily, "WILDERNESS_COMPOSITION_BASE", StringComparison.Ordinal);
 
         private int ActiveTransientGuardCount =>
             actorRuntimes.Count(value => value != null && transientGuardIds.Contains(value.StableInstanceId)
@@ -199,7 +199,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             if (rootIndependentRuntimeInitialized) return;
             itemCatalog ??= ArenaItemUnityAdapterV01.LoadCatalog();
             creatureLootProfiles ??= ArenaItemUnityAdapterV01.LoadCreatureLootProfiles();
-            itemLootCompiler ??= new ArenaItemRuntimeV01(itemCatalog);
+            itemLootCompiler ??= new ArenaWorldLootCompilerV02(itemCatalog);
             initialPlayerPoint = PlayerPoint();
             initialPlayerHeading = CameraHeading();
             state ??= BuildInitialState();

@@ -11,5 +11,6 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         Quest = 3,
         Cinematic = 4,
         Campaign = 5,
+        Effect,
     }
 }

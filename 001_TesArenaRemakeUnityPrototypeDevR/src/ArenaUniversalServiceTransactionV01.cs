@@ -1,6 +1,5 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
-    public sealed class ArenaUniversalServiceTransactionV01
-    {
-    }
+    /// <summary>A service purchase or pawn credit and the player's gold after it.</summary>
+    public sealed record ArenaUniversalServiceTransactionV01(bool Committed, string ResultCode, long GoldAfter);
 }

@@ -7,5 +7,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     {
         SettlementToWilderness = 0,
         WildernessToSettlement = 1,
+        ExitWilderness,
+        WildernessEntry,
+        WildernessExit,
     }
 }

@@ -12,7 +12,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public int Minute { get; init; }
         public string DayPhase { get; init; } = "";
         public int ProvinceId { get; init; }
-        public int WeatherHookId { get; init; }
+        public string WeatherHookId { get; init; } = "";
         public ArenaOriginalWeatherPresentationV01 WeatherPresentation { get; init; } = new ArenaOriginalWeatherPresentationV01();
     }
 }

@@ -13,7 +13,7 @@ using UnityEngine;
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
     /// <summary>Deterministically materializes a validated normalized map package into renderer-neutral generic Unity geometry.</summary>
-    public sealed class NormalizedMapUnityGenerator : MonoBehaviour
+    public sealed partial class NormalizedMapUnityGenerator : MonoBehaviour
     {
         public const int StartingDungeonClassicOriginalResolvedRendererCount = 5050;
         public const float ContactTransitionVisualCenterOffset = -0.4f;

@@ -84,6 +84,14 @@ public sealed class ArenaQuestActorProductInteractionV01
     /// Set when the quest creature has been defeated, not just met.
     /// </summary>
     public bool Defeated { get; set; }
+    /// <summary>
+    /// Set when the interaction reports damage that was just dealt; Health and MaximumHealth are
+    /// the actor's values after it, and OriginalClassId is -1 for a creature.
+    /// </summary>
+    public bool DamageCommitted { get; set; }
+    public int OriginalClassId { get; set; } = -1;
+    public int Health { get; set; }
+    public int MaximumHealth { get; set; }
 }
 
 public sealed class ArenaQuestRoleProductInteractionV01

@@ -8,7 +8,9 @@ namespace TesArenaRemake.Foundation
     {
         Any,
         WithExceptions,
-        WithoutExceptions
+        WithoutExceptions,
+        All,
+        ExceptionsOnly,
     }
 
     public enum ArenaAutomapCellVisualV02
@@ -27,7 +29,21 @@ namespace TesArenaRemake.Foundation
         TransitionUp,
         TransitionDown,
         TransitionEnter,
-        TransitionExit
+        TransitionExit,
+        Exterior,
+        ExteriorWater,
+        InteriorDecoded,
+        InteriorUnavailable,
+        RuntimeTransition,
+        RuntimeTransitionEntrance,
+        RuntimeTransitionExit,
+        RuntimeTransitionLevelDown,
+        RuntimeTransitionLevelUp,
+        SelectableEmpty,
+        UndiscoveredBlocked,
+        UndiscoveredCavern,
+        UndiscoveredPlain,
+        UndiscoveredUnclear,
     }
 
     public enum ArenaAutomapRevealStatusV02

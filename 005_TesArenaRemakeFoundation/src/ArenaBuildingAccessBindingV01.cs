@@ -1,8 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaBuildingAccessBindingV01
 {
+    public void Validate() { throw new NotImplementedException(); } // TODO {'void': 2}
+    public string BuildingInstanceId { get; set; } = "";
+    public string BuildingFamily { get; set; } = "";
+    public int SourceTypeCode { get; set; }
 }

@@ -1,8 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
-public sealed class ArenaNormalizedCell
+public sealed record ArenaNormalizedCell
 {
+    public bool Solid { get; set; }
+    public bool WalkableWithoutDoors { get; set; }
+    public bool WalkableWhenDoorOpen { get; set; }
+    public int X { get; set; } // name
+    public int Y { get; set; } // name
+    public string CellId { get; set; } = "";
+    public string MapKind { get; set; } = "";
 }

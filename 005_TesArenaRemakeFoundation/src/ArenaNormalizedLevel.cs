@@ -1,8 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
-public sealed class ArenaNormalizedLevel
+public sealed record ArenaNormalizedLevel
 {
+    public int LevelIndex { get; set; }
+    public string LevelId { get; set; } = "";
+    public float Width { get; set; }
+    public float Height { get; set; }
 }

@@ -1,8 +1,24 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementMenuSurfaceBindingV01
 {
+    public string ParentMapId { get; set; } = "";
+    public string SurfaceBindingId { get; set; } = ""; // name
+    public string DispatchDisposition { get; set; } = "";
+    public string InteriorFamily { get; set; } = "";
+    public int X { get; set; }
+    public int Y { get; set; }
+    public string InteriorMapId { get; set; } = "";
 }

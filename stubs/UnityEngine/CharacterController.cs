@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (not Unity's code): UnityEngine.CharacterController. Its capsule is treated as an axis-aligned
 // box; Move slides it along each axis up to the bounds of the enabled non-trigger colliders it meets (colliders it already
-// overlaps, its own GameObject's and ignored pairs do not block), climbs steps up to stepOffset, sets isGrounded and
+// overlaps, its own GameObject's and ignored pairs do not block; a floor it is sunk into by up to stepOffset + skinWidth
+// lifts it out first), climbs steps up to stepOffset, sets isGrounded and
 // collisionFlags, and queues OnTriggerEnter/OnTriggerExit for the trigger colliders it comes into or leaves.
 using System.Collections.Generic;
 
@@ -42,7 +43,8 @@ namespace UnityEngine
             }
 
             var start = WorldBounds();
-            var blockers = new List<Bounds>();
+            var solids = new List<Bounds>();
+            float lift = 0f;
             foreach (var collider in Physics.QueryableColliders())
             {
                 if (collider == this || collider.isTrigger || collider.gameObject == gameObject || Physics.GetIgnoreCollision(this, collider))
@@ -51,14 +53,28 @@ namespace UnityEngine
                 }
 
                 var other = collider.WorldBounds();
-                if (!Overlaps(start, other))
+                solids.Add(other);
+
+                // Sunk a little into a floor: rise onto it first, as Unity's controller pushes itself out.
+                float sunk = other.max.y - start.min.y;
+                if (Overlaps(start, other) && other.max.y < start.center.y && sunk <= stepOffset + skinWidth)
+                {
+                    lift = Mathf.Max(lift, sunk + ContactEpsilon);
+                }
+            }
+
+            var box = start;
+            box.center = box.center + new Vector3(0f, lift, 0f);
+            var blockers = new List<Bounds>();
+            foreach (var other in solids)
+            {
+                if (!Overlaps(box, other))
                 {
                     blockers.Add(other);
                 }
             }
 
             var flags = CollisionFlags.None;
-            var box = start;
             var horizontal = new Vector3(motion.x, 0f, motion.z);
             var plain = box;
             bool sideBlocked = SlideHorizontal(ref plain, horizontal, blockers);
@@ -68,7 +84,7 @@ namespace UnityEngine
                 float raised = Sweep(ref stepped, 1, stepOffset, blockers);
                 bool steppedBlocked = SlideHorizontal(ref stepped, horizontal, blockers);
                 Sweep(ref stepped, 1, -raised, blockers);
-                if (HorizontalDistance(start, stepped) > HorizontalDistance(start, plain) + ContactEpsilon)
+                if (HorizontalDistance(box, stepped) > HorizontalDistance(box, plain) + ContactEpsilon)
                 {
                     plain = stepped;
                     sideBlocked = steppedBlocked;

@@ -423,15 +423,41 @@ namespace UnityEngine
                         continue;
                     }
 
-                    var value = field.GetValue(from);
-                    if (!engineField && (value is Delegate || value is IDictionary))
+                    if (!engineField && !IsSerializable(field.FieldType))
                     {
                         continue;
                     }
 
-                    field.SetValue(to, CopyValue(value, map));
+                    field.SetValue(to, CopyValue(field.GetValue(from), map));
                 }
             }
+        }
+
+        // The field types Unity serializes: primitives, enums, strings, engine objects and value types, [Serializable] types,
+        // and arrays/lists of them (other fields keep the value the new component was constructed with).
+        private static bool IsSerializable(Type type)
+        {
+            if (type.IsPrimitive || type.IsEnum || type == typeof(string) || typeof(Object).IsAssignableFrom(type))
+            {
+                return true;
+            }
+
+            if (type.IsArray)
+            {
+                return type.GetArrayRank() == 1 && IsSerializable(type.GetElementType());
+            }
+
+            if (type.IsGenericType)
+            {
+                return type.GetGenericTypeDefinition() == typeof(List<>) && IsSerializable(type.GetGenericArguments()[0]);
+            }
+
+            if (type.IsValueType && type.Assembly == typeof(Object).Assembly)
+            {
+                return true;
+            }
+
+            return !type.IsAbstract && !type.IsInterface && type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type);
         }
 
         private static object CopyValue(object value, Dictionary<Object, Object> map)
@@ -466,8 +492,15 @@ namespace UnityEngine
                 return listCopy;
             }
 
+            if (value != null && !value.GetType().IsValueType && !(value is string) && value.GetType().IsDefined(typeof(SerializableAttribute), false))
+            {
+                return MemberwiseCloneMethod.Invoke(value, null);
+            }
+
             return value;
         }
+
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private bool MatchesPath(string[] parts, bool fromRoot)
         {

@@ -74,6 +74,11 @@ namespace UnityEngine
             return null;
         }
 
+        internal static void ResetState()
+        {
+            loaded.Clear();
+        }
+
         private static Object LoadFile(string file, Type type)
         {
             var extension = Path.GetExtension(file).ToLowerInvariant();

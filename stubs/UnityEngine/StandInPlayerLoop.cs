@@ -122,7 +122,7 @@ namespace UnityEngine
 
         // One frame: Time advances; Start; trigger messages and WaitForFixedUpdate coroutines (the fixed step); Update;
         // coroutines waiting a frame; LateUpdate; OnGUI once with Event.current as the caller set it; then the Destroy calls
-        // that are due and a scene load asked for in the frame.
+        // that are due, a scene load asked for in the frame, and Input's end of frame (key-down edges cleared).
         public static void Tick(float deltaTime)
         {
             Time.BeginFrame(deltaTime);
@@ -149,12 +149,20 @@ namespace UnityEngine
 
             RunOnGUI();
             EndOfFrame();
+            Input.StandInEndFrame();
         }
 
         // Calls OnGUI on every enabled MonoBehaviour that declares it (Tick calls it once; a host may call it again with
         // another Event.current, as Unity does for each input event).
         public static void RunOnGUI()
         {
+            // Event.current is never null inside OnGUI: without one from the caller, a plain new Event is used for the pass.
+            bool noEvent = Event.current == null;
+            if (noEvent)
+            {
+                Event.current = new Event();
+            }
+
             foreach (var behaviour in OrderedBehaviours())
             {
                 if (behaviour.isActiveAndEnabled)
@@ -162,12 +170,21 @@ namespace UnityEngine
                     SendUnityMessage(behaviour, "OnGUI");
                 }
             }
+
+            if (noEvent)
+            {
+                Event.current = null;
+            }
         }
 
         // Destroys the objects whose Destroy is due and loads a scene asked for with SceneManager.LoadScene.
         public static void EndOfFrame()
         {
-            Object.ProcessPendingDestroy(Time.timeAsDouble);
+            // Objects destroyed in OnDestroy go in the same frame.
+            for (int pass = 0; pass < 16 && Object.ProcessPendingDestroy(Time.timeAsDouble) > 0; pass++)
+            {
+            }
+
             if (pendingSceneLoad != null)
             {
                 var sceneName = pendingSceneLoad;
@@ -176,7 +193,9 @@ namespace UnityEngine
                 {
                     foreach (var candidate in Object.SnapshotLiveObjects())
                     {
-                        if (candidate is GameObject gameObject && !gameObject.isDestroyed && gameObject.transform.parent == null)
+                        // Unity keeps HideFlags.DontSave objects across scene loads.
+                        if (candidate is GameObject gameObject && !gameObject.isDestroyed && gameObject.transform.parent == null
+                            && (gameObject.hideFlags & HideFlags.DontSave) != HideFlags.DontSave)
                         {
                             gameObject.DestroyNow();
                         }
@@ -186,6 +205,26 @@ namespace UnityEngine
                 }
 
                 SceneBuilder?.Invoke(sceneName);
+            }
+        }
+
+        // The window gains or loses focus: Application.isFocused changes and every MonoBehaviour gets OnApplicationFocus(hasFocus)
+        // (Unity sends OnApplicationFocus(true) once after the first scene starts).
+        public static void SendApplicationFocus(bool hasFocus)
+        {
+            IsFocused = hasFocus;
+            foreach (var behaviour in OrderedBehaviours())
+            {
+                SendUnityMessage(behaviour, "OnApplicationFocus", hasFocus);
+            }
+        }
+
+        // The player is paused or resumed: every MonoBehaviour gets OnApplicationPause(paused).
+        public static void SendApplicationPause(bool paused)
+        {
+            foreach (var behaviour in OrderedBehaviours())
+            {
+                SendUnityMessage(behaviour, "OnApplicationPause", paused);
             }
         }
 
@@ -206,8 +245,8 @@ namespace UnityEngine
             }
         }
 
-        // For tests: forgets every object (without messages), coroutine, PlayerPrefs value, Time, input of the frame loop,
-        // the scene name and the quit request. The host settings above stay.
+        // For tests: forgets every object (without messages), coroutine, PlayerPrefs value, loaded resource, Time, Input
+        // state, Event.current, the scene name and the quit request. The host settings above stay.
         public static void Reset()
         {
             Object.ResetRegistry();
@@ -220,9 +259,13 @@ namespace UnityEngine
             Camera.ResetState();
             AudioSource.ResetState();
             PlayerPrefs.ResetState();
+            Resources.ResetState();
             Time.ResetClock();
+            Input.StandInReset();
+            Event.current = null;
             Cursor.visible = true;
             Cursor.lockState = CursorLockMode.None;
+            EventSystems.EventSystem.current = null;
             ActiveSceneName = DefaultSceneName;
         }
 

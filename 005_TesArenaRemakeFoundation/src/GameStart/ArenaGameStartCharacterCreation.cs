@@ -263,7 +263,12 @@ namespace TesArenaRemake.Foundation.GameStart
     public enum ArenaCharacterCreationPathV01
     {
         Questionnaire,
-        DirectClassSelection
+        DirectClassSelection,
+        AnswerQuestions,
+        Direct,
+        DirectClass,
+        Generated,
+        SelectFromList,
     }
 
     /// <summary>
@@ -273,7 +278,21 @@ namespace TesArenaRemake.Foundation.GameStart
     {
         ModernMorrowindStyle,
         ClassicArena,
-        Controller
+        Controller,
+        Classic,
+        ClassicMouse,
+        Gamepad,
+        Keyboard,
+        LegacyInteraction,
+        Modern,
+        ModernController,
+        ModernDesktop,
+        ModernKeyboardMouse,
+        ModernMouse,
+        Morrowind,
+        Mouse,
+        Native,
+        NativeMouseMovement,
     }
 
     /// <summary>
@@ -304,7 +323,8 @@ namespace TesArenaRemake.Foundation.GameStart
         Mace,
         Hammer,
         Bow,
-        Spell
+        Spell,
+        Spellhand,
     }
 
     public enum ArenaFirstPersonActionV01
@@ -315,7 +335,13 @@ namespace TesArenaRemake.Foundation.GameStart
         BowDraw,
         BowRelease,
         SpellReady,
-        SpellCast
+        SpellCast,
+        Casting,
+        Draw,
+        Idle,
+        None,
+        Sheathing,
+        Spellready,
     }
 
 // Duplicate copy left out of the build; the built copy is in ArenaGameplayInputStateMachineV03.cs.
@@ -353,7 +379,12 @@ namespace TesArenaRemake.Foundation.GameStart
     {
         Swap,
         Replace,
-        Cancel
+        Cancel,
+        ClearExisting,
+        KeepExisting,
+        ReassignExisting,
+        Reject,
+        SwapExisting,
     }
 
     /// <summary>
@@ -394,7 +425,28 @@ namespace TesArenaRemake.Foundation.GameStart
         TempleBless,
         GuildIdentify,
         GuildBuySpell,
-        GuildCreateSpell
+        GuildCreateSpell,
+        BuildGuildSpell,
+        BuyInnDrink,
+        BuyStock,
+        CollectRepair,
+        Consume,
+        CreateCustomSpell,
+        EquippedSale,
+        HireInnRoom,
+        HireRepair,
+        IdentificationPurchase,
+        IdentifyGuildItem,
+        Purchase,
+        Repair,
+        RepairCustody,
+        RoomPurchase,
+        Sale,
+        SellGuildSpell,
+        SellInventoryItem,
+        SpellIdentification,
+        SpellPurchase,
+        SpellmakingPurchase,
     }
 
     /// <summary>
@@ -427,7 +479,10 @@ namespace TesArenaRemake.Foundation.GameStart
         Unspecified,
         Equipment,
         MagesGuildPotion,
-        MagesGuildMagicItem
+        MagesGuildMagicItem,
+        ExhibitForSale,
+        MagicTreasure,
+        PotionOrIngredient,
     }
 
 // Duplicate copy left out of the build; the built copy is in ArenaCinematicCommitBoundaryV01.cs.

@@ -77,6 +77,7 @@ namespace TesArenaRemake.Foundation.GameStart
     public enum ArenaGeneratedQuestAdmissionV01
     {
         RandomSelector = 0,
+        Admissible,
     }
     /// <summary>
     /// None is 0, so an unset field reads as no objective rather than a real kind.
@@ -90,6 +91,9 @@ namespace TesArenaRemake.Foundation.GameStart
         CaptureTargetActor = 4,
         RescueTargetActor = 5,
         DefeatTargetActor = 6,
+        InformationIndividual,
+        RescueIndividual,
+        TrackIndividual,
     }
     /// <summary>
     /// None is 0, so an unset field reads as no phase.

@@ -7,7 +7,17 @@ public enum ArenaGameplayInputStateV03
     UiPointerReleased = 3,
     Paused = 4,
     Dead = 5,
-    CinematicInput = 6
+    CinematicInput = 6,
+    BoundaryBlocked,
+    ForegroundWorldClosed,
+    Gameplay,
+    MapTransitionBlocked,
+    Menu,
+    MouseMovementMode,
+    SimulationPause,
+    Transition,
+    TransitionBoundary,
+    WorldMovement,
 }
 
 public sealed record ArenaGameplayInputPolicyV03(

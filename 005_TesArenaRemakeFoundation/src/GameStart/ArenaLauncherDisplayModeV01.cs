@@ -9,4 +9,7 @@ public enum ArenaLauncherDisplayModeV01
     Windowed,
     BorderlessFullscreen,
     ExclusiveFullscreen,
+    Borderless,
+    Exclusive,
+    WindowedBorderless,
 }

@@ -10,5 +10,7 @@ public enum ArenaOriginalWeatherVisualV01
     Overcast,
     Rain,
     Snow,
-    SnowCoveredOvercast
+    SnowCoveredOvercast,
+    HeavySnow,
+    LightSnow,
 }

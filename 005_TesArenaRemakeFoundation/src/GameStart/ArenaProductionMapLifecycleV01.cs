@@ -13,4 +13,6 @@ public enum ArenaProductionMapLifecycleV01
     Active,
     Unloading,
     Failed,
+    ActiveAuthorityLoaded,
+    Resident,
 }

@@ -21,7 +21,24 @@ public enum ArenaStatScreenFieldIdV01
     DerivedToDefend,
     DerivedHealthHeal,
     DerivedHealModifier,
-    DerivedCharisma
+    DerivedCharisma,
+    AttackValue,
+    Charisma,
+    DamageModifier,
+    DefendChance,
+    HealModifier,
+    HealRate,
+    HealthHealValue,
+    MagicDefence,
+    MagicDefense,
+    MaximumHealth,
+    MaximumHits,
+    MaximumMagicka,
+    SpellPoints,
+    StrengthDamageModifier,
+    ToDefendValue,
+    ToHitChance,
+    ToHitValue,
 }
 
 /// <summary>

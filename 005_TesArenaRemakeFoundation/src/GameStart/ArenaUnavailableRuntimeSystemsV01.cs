@@ -6,7 +6,9 @@ namespace TesArenaRemake.Foundation.GameStart
     public enum ArenaMusicOutputModeV01
     {
         Pcm,
-        Midi
+        Midi,
+        BuiltInSynthesis,
+        ExternalMidi,
     }
 
     /// <summary>
@@ -16,6 +18,10 @@ namespace TesArenaRemake.Foundation.GameStart
     {
         NormalRoll,
         SevereRoll,
-        CrossHatch
+        CrossHatch,
+        ScreenTilt,
+        ScreenTint,
+        StrongScreenShake,
+        TransitionOverlay,
     }
 }

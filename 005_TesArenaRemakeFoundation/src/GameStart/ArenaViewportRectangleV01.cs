@@ -1,8 +1,15 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.GameStart;
 
-public sealed class ArenaViewportRectangleV01
+/// <summary>
+/// A rectangle on the screen or in the classic 320x200 space: left, top, width and height.
+/// </summary>
+public readonly record struct ArenaViewportRectangleV01(float X, float Y, float Width, float Height)
 {
+    public float Right => X + Width;
+    public float Bottom => Y + Height;
+
+    public bool Contains(float x, float y)
+    {
+        return x >= X && x < Right && y >= Y && y < Bottom;
+    }
 }

@@ -43,5 +43,6 @@ public enum ArenaTheftOutcomeKindV01
     InventoryFull,
     InvalidTarget,
     StaleState,
-    AuthorityUnresolvedFailClosed
+    AuthorityUnresolvedFailClosed,
+    Open,
 }

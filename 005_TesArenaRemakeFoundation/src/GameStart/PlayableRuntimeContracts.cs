@@ -5,9 +5,9 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// <summary>
 /// Normal is zero, so the default interaction mode is not stealing.
 /// </summary>
-public enum ArenaInteractionModeV01 { Normal, Steal }
+public enum ArenaInteractionModeV01 { Normal, Steal, Choice, DirectAction, Stealth }
 
-public enum ArenaUniversalInteractionKindV01 { Lock, Switch, Trap, Hazard, Water, Transition }
+public enum ArenaUniversalInteractionKindV01 { Lock, Switch, Trap, Hazard, Water, Transition, Passage }
 
 /// <summary>
 /// Inventory sale appears here and in the economy service modes, with different values in each.
@@ -43,4 +43,26 @@ public enum ArenaPlayerMessageTypeV03
     Save,
     Load,
     Spell,
+    Anomaly,
+    Argument,
+    CombatAttack,
+    CombatResult,
+    Consequence,
+    Default,
+    GameplayState,
+    Information,
+    Interaction,
+    ItemPickup,
+    KeyConsumed,
+    KeyRequired,
+    Notification,
+    PopUp,
+    PreservedSourcePage,
+    Rejection,
+    Self,
+    System,
+    SystemError,
+    SystemNotice,
+    SystemOfficial,
+    Warning,
 }

@@ -5,9 +5,9 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// <summary>
 /// The modern profile is zero, so it is the default HUD profile.
 /// </summary>
-public enum ArenaHudProfileV01 { ModernMinimal, ClassicArena }
+public enum ArenaHudProfileV01 { ModernMinimal, ClassicArena, Both, ClassicEnhanced, ClassicVanilla, Modern, ModernEnhanced, Original }
 
-public enum ArenaQuestDialogueChoiceV01 { None, Accept, Decline, Continue, Exit }
+public enum ArenaQuestDialogueChoiceV01 { None, Accept, Decline, Continue, Exit, Back, End }
 
 /// <summary>
 /// Active is zero, so a default journal status is active.
@@ -17,4 +17,4 @@ public enum ArenaJournalStatusV01 { Active, Completed, Failed }
 public enum ArenaVitalIdV03 { Health, Fatigue, MagickaOrSpellPoints }
 
 public enum ArenaServiceFamilyV01
-    { EquipmentStore, Inn, Temple, MagesGuild, NonCommercial }
+    { EquipmentStore, Inn, Temple, MagesGuild, NonCommercial, Equipment, Innkeeper, Mage, Magic, Smith, Tavern }

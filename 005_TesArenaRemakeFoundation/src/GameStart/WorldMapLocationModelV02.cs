@@ -3,7 +3,7 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// <summary>
 /// The three settlement classes come before the dungeon-or-special class.
 /// </summary>
-public enum ArenaWorldLocationClassV02 { CityState, Town, Village, DungeonOrSpecial }
+public enum ArenaWorldLocationClassV02 { CityState, Town, Village, DungeonOrSpecial, City, Dungeon, Wilderness }
 
 /// <summary>
 /// The required disposition is zero, so a default value means the location is required.
@@ -29,4 +29,25 @@ public enum ArenaWorldMapStateV01
     TravelExecution,
     Arrival,
     LocationSearch,
+    ArrivalInformation,
+    ConfirmingTravel,
+    Details,
+    GeographicOverview,
+    InOverworld,
+    Inactive,
+    LocationMap,
+    LocationResults,
+    NearGeneratedDungeon,
+    Open,
+    OpenMap,
+    Options,
+    Search,
+    Searching,
+    Tamriel,
+    TamrielProvinceSelected,
+    TravelInformation,
+    TravelPromptOpen,
+    TravelSummary,
+    Traveling,
+    Travelling,
 }

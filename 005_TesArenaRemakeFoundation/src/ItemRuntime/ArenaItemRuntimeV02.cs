@@ -18,7 +18,11 @@ public enum ArenaItemFamilyV01
     Artifact,
     MagicalItem,
     ChargedItem,
-    Material
+    Material,
+    MagicItem,
+    OghmaInfinium,
+    Scroll,
+    SoulTrap,
 }
 
 /// <summary>

@@ -20,5 +20,7 @@ public enum ArenaItemTransactionKindV01
     GainGold,
     SpendGold,
     ModifyCondition,
-    ModifyCharges
+    ModifyCharges,
+    AddGold,
+    RemoveGold,
 }

@@ -1,8 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
+using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.ItemRuntime;
 
+// DRAFT ctor: C(string, bool, string, string)
 public sealed class ArenaItemTransactionResultV01
 {
+    public bool Committed { get; set; }
+    public string Code { get; set; } = "";
 }

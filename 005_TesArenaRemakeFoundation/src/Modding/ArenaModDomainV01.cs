@@ -1,8 +1,12 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.Modding;
 
-public sealed class ArenaModDomainV01
+/// <summary>
+/// The kind of content a mod patch or override targets.
+/// </summary>
+public enum ArenaModDomainV01
 {
+    Textures,
+    Audio,
+    Quests,
+    PortraitsAndUi
 }

@@ -1,8 +1,20 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.P27;
 
-public sealed class ArenaP27NegotiationOutcome
+/// <summary>
+/// One round of haggling: the disposition, the price shown to the player, the price that is
+/// charged on acceptance, the offers left, the score of the round and whether a random word was
+/// drawn.
+/// </summary>
+public sealed record ArenaP27NegotiationOutcome(
+    ArenaP27NegotiationDisposition Disposition,
+    ushort DisplayedPrice,
+    uint RestoredPrice,
+    int RemainingAttempts,
+    int Score,
+    bool ConsumedRandomWord)
 {
+    /// <summary>
+    /// The price the player pays: set only when the offer is accepted.
+    /// </summary>
+    public uint? TransactionPrice => Disposition == ArenaP27NegotiationDisposition.Accepted ? RestoredPrice : null;
 }

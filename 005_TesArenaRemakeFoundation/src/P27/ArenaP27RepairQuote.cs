@@ -1,8 +1,6 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.P27;
 
-public sealed class ArenaP27RepairQuote
-{
-}
+/// <summary>
+/// A repair offer: the price per day, how many days the repair takes and the price charged.
+/// </summary>
+public sealed record ArenaP27RepairQuote(uint DailyPrice, ushort DurationDays, uint ChargedPrice);

@@ -1,8 +1,7 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.P27;
 
-public sealed class ArenaP27TempleBlessingOutcome
-{
-}
+/// <summary>
+/// Result of a temple donation: whether the blessing applies, the donation timestamp to store,
+/// the donation and the blessing increment it gives.
+/// </summary>
+public sealed record ArenaP27TempleBlessingOutcome(bool BlessingApplied, uint StoredDonationTimestamp, ushort Donation, ushort BlessingIncrement);

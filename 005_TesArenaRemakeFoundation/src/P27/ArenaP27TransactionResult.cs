@@ -1,8 +1,7 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.P27;
 
-public sealed class ArenaP27TransactionResult
-{
-}
+/// <summary>
+/// Outcome of a paid service: the disposition, the gold before and after, and whether the
+/// transaction was committed.
+/// </summary>
+public sealed record ArenaP27TransactionResult(ArenaP27TransactionDisposition Disposition, uint GoldBefore, uint GoldAfter, bool Committed);

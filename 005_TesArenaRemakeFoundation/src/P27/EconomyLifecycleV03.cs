@@ -42,4 +42,6 @@ public enum ArenaP27NegotiationDisposition : byte
     Counteroffered = 2,
     Rejected = 3,
     Cancelled = 4,
+    Countered,
+    Counteroffer,
 }

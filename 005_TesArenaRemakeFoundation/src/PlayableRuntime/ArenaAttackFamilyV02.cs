@@ -10,5 +10,11 @@ public enum ArenaAttackFamilyV02
     DiagonalDownLeft,
     DiagonalDownRight,
     VerticalChop,
-    ForwardThrust
+    ForwardThrust,
+    Block,
+    None,
+    RangedPull,
+    RangedRelease,
+    Slash,
+    Thrust,
 }

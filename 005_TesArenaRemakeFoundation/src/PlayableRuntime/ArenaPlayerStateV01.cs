@@ -1,8 +1,20 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
+using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.PlayableRuntime;
 
 public sealed class ArenaPlayerStateV01
 {
+    public bool HasDoorKey(object arg0) { throw new NotImplementedException(); } // TODO {'bool': 1}
+    public void RemoveDoorKey(object arg0) { throw new NotImplementedException(); } // TODO {'void': 1}
+    public int Quantity(string arg0) { throw new NotImplementedException(); } // TODO {'int': 1}
 }

@@ -10,5 +10,9 @@ public enum ArenaWeaponState
     ReadyIdle,
     Attacking,
     Recovery,
-    Sheathing
+    Sheathing,
+    Ready,
+    Recoiling,
+    Striking,
+    Swinging,
 }

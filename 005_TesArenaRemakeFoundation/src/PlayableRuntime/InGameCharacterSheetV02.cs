@@ -30,7 +30,24 @@ public enum ArenaInGameCharacterSheetFieldIdV01
     Fatigue,
     Gold,
     Experience,
-    Level
+    Level,
+    Agility,
+    Charisma,
+    Damage,
+    Endurance,
+    FatigueRecoveryAndMinimum,
+    Intelligence,
+    Luck,
+    MagicResist,
+    Magicka,
+    MaximumHealth,
+    Personality,
+    RestHealthRegeneration,
+    Speed,
+    Strength,
+    ToDefend,
+    ToHit,
+    Willpower,
 }
 
 public enum ArenaInGameCharacterSheetTextAlignmentV01

@@ -18,7 +18,9 @@ public enum ArenaAiState
     ReturnOrIdle,
     Dead,
     CorpseOrRemnant,
-    Removed
+    Removed,
+    DeathElapsed,
+    DeathPending,
 }
 
 /// <summary>

@@ -7,7 +7,9 @@ public enum ArenaRestModeV02
 {
     CampForAWhile,
     UntilFullyHealed,
-    Cancel
+    Cancel,
+    Spell,
+    Wait,
 }
 
 /// <summary>
@@ -24,5 +26,8 @@ public enum ArenaRestOutcomeV02
     RestCompletedFullyHealed,
     Cancelled,
     InvalidDuration,
-    RestInterruptedByDeath
+    RestInterruptedByDeath,
+    Ambushed,
+    CorpseFound,
+    CorpseRaised,
 }

@@ -1,8 +1,16 @@
-using System;
-using System.Collections.Generic;
-
 namespace TesArenaRemake.Foundation.Population;
 
-public sealed class ArenaPopulationSourceBindingV02
-{
-}
+/// <summary>
+/// How one source asset (with its optional INF entity index) is populated: the anchor kind, its
+/// semantic role, the actor and entity templates, the import disposition and the authority the
+/// rule rests on. Unresolved assets come back with kind UnresolvedBlocking.
+/// </summary>
+public sealed record ArenaPopulationSourceBindingV02(
+    string SourceAssetId,
+    int? OriginalEntityIndex,
+    ArenaPopulationAnchorKindV02 AnchorKind,
+    string SemanticRole,
+    string ActorTemplateId,
+    string EntityTemplateId,
+    string ImportDisposition,
+    string Authority);

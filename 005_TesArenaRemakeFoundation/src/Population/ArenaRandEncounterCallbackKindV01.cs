@@ -6,5 +6,7 @@ namespace TesArenaRemake.Foundation.Population;
 public enum ArenaRandEncounterCallbackKindV01
 {
     Minute,
-    Hour
+    Hour,
+    ChangeArenaNightsEsperance,
+    ChangeRandCallingEnemy,
 }

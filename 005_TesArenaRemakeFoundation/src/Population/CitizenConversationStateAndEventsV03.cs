@@ -10,6 +10,9 @@ public enum ArenaCitizenConversationStageV01 : byte
     WhereIs = 2,
     Rumors = 3,
     Response = 4,
+    Choices,
+    Farewell,
+    RumorInspection,
 }
 
 public enum ArenaCitizenDialogueGenderV01 : byte
@@ -17,4 +20,5 @@ public enum ArenaCitizenDialogueGenderV01 : byte
     Male = 0,
     Female = 1,
     Neuter = 2,
+    Unresolved,
 }

@@ -36,5 +36,7 @@ public enum ArenaEffectResolutionV01
     Resisted,
     Reflected,
     Absorbed,
-    FailClosedPendingAuthority
+    FailClosedPendingAuthority,
+    Failed,
+    InsufficientEnergy,
 }

@@ -1,8 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
+using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+// DRAFT ctor: C(ArenaItemCatalogV01, ?); C(ArenaItemCatalogV01, ArenaAcceptedRpgEquipmentPermissionAuthorityV01); C(ArenaItemCatalogV01, ArenaDefinitionEquipmentPermissionAuthorityV01); C(ArenaItemCatalogV01, IArenaEquipmentPermissionAuthorityV01)
 public sealed class ArenaInventoryTransactionRuntimeV01
 {
+    public ArenaItemTransactionResultV01 Execute(object arg0, ArenaItemTransactionRequestV01 arg1) { throw new NotImplementedException(); } // TODO {'ArenaItemTransactionResultV01': 8, 'void': 1}
 }

@@ -8,5 +8,7 @@ public enum ArenaRpgItemCategoryV01 : byte
     ArmorShield,
     Weapon,
     ConstructedMagicItem,
-    PotionOrMiscellaneous
+    PotionOrMiscellaneous,
+    Armor,
+    Potion,
 }

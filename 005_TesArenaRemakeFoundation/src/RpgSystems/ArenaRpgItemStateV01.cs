@@ -1,8 +1,31 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
+using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaRpgItemStateV01
 {
+    public int ArtifactId { get; set; }
+    public int CurrentCondition { get; set; }
+    public ushort Charges { get; set; }
+    public string ItemId { get; set; } = "";
+    public ArenaRpgItemCategoryV01 OriginalCategory { get; set; }
+    public byte OriginalTypeId { get; set; }
+    public byte Hands { get; set; }
+    public int MaximumCondition { get; set; }
+    public int ArmorSubtype { get; set; }
+    public byte ShieldType { get; set; }
+    public byte ExplicitQualityId { get; set; }
+    public string ExplicitMagicEffectId { get; set; } = ""; // name
+    public bool Equipped { get; set; }
+    public object ArmorContribution { get; set; } // ??
 }

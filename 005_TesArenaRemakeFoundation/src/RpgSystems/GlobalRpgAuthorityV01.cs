@@ -34,7 +34,8 @@ public enum ArenaSpellElementV01 : byte
     Poison,
     Shock,
     Magic,
-    None
+    None,
+    NotApplicable,
 }
 
 public enum ArenaSpellTargetV01 : byte
@@ -44,6 +45,15 @@ public enum ArenaSpellTargetV01 : byte
     Ranged,
     AreaCaster,
     AreaRanged,
+    AreaRangeExplosion,
+    CasterOnly,
+    EntireGroup,
+    Land,
+    Self,
+    Target,
+    TargetRange,
+    TargetTouch,
+    WholeArea,
     /// <summary>
     /// The sentinel uses 255 to stay clear of the implicit values zero to four.
     /// </summary>

@@ -22,4 +22,13 @@ public readonly struct ArenaClassicViewportGeometryV01
             fittedWidth,
             fittedHeight);
     }
+
+    /// <summary>
+    /// Maps a rectangle in the original 320x200 logical screen into the fitted client rectangle.
+    /// </summary>
+    public ArenaViewportRectangleV01 LogicalRect(float x, float y, float width, float height)
+    {
+        float scaleX = ClientRect.Width / 320f, scaleY = ClientRect.Height / 200f;
+        return new ArenaViewportRectangleV01(ClientRect.X + x * scaleX, ClientRect.Y + y * scaleY, width * scaleX, height * scaleY);
+    }
 }

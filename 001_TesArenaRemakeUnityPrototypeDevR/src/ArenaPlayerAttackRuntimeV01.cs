@@ -1,6 +1,0 @@
-namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
-{
-    public sealed class ArenaPlayerAttackRuntimeV01
-    {
-    }
-}

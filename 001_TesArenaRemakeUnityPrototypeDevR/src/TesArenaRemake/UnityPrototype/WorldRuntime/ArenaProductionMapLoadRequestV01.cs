@@ -1,6 +1,0 @@
-namespace TesArenaRemake.UnityPrototype.WorldRuntime
-{
-    public sealed class ArenaProductionMapLoadRequestV01
-    {
-    }
-}

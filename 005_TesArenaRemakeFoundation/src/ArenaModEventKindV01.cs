@@ -1,8 +1,0 @@
-using System;
-using System.Collections.Generic;
-
-namespace TesArenaRemake.Foundation;
-
-public sealed class ArenaModEventKindV01
-{
-}

@@ -1,0 +1,98 @@
+using System.Security.Cryptography;
+using System.Text;
+using ArenaRebuilt.GameHost;
+using TesArenaRemake.Foundation;
+using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.UnityPrototype.GameStart;
+using UnityEngine;
+using Xunit;
+
+namespace ArenaRebuilt.Tests.GameStart;
+
+/// <summary>
+/// The game's first scene as the host builds it, started behind the gate: the test puts the
+/// runtime in the state a verified launch leaves (made-up original files, cache and identity;
+/// the gate itself is never run) and then drives frames through the stand-in.
+/// </summary>
+[Collection("Unity stand-in")]
+public sealed class FirstSceneTests : IDisposable
+{
+    private readonly string folder = Path.Combine(Path.GetTempPath(), "arena-first-scene-" + Guid.NewGuid().ToString("N"));
+
+    public FirstSceneTests()
+    {
+        StandInPlayerLoop.Reset();
+        Input.StandInReset();
+        var install = Path.Combine(folder, "install");
+        StandInPlayerLoop.DataPath = Path.Combine(install, "Arena Rebuilt Game_Data");
+        StandInPlayerLoop.StreamingAssetsPath = Path.Combine(StandInPlayerLoop.DataPath, "StreamingAssets");
+        StandInPlayerLoop.PersistentDataPath = Path.Combine(folder, "persistent");
+        StandInPlayerLoop.IsBatchMode = true;
+        Directory.CreateDirectory(StandInPlayerLoop.StreamingAssetsPath);
+
+        // What the gate leaves on success, built from the test's own made-up folders.
+        var source = Directory.CreateDirectory(Path.Combine(folder, "ARENA")).FullName;
+        var cache = Directory.CreateDirectory(Path.Combine(folder, "cache")).FullName;
+        File.WriteAllBytes(Path.Combine(source, "START.MIF"), Encoding.ASCII.GetBytes("made-up start map"));
+        File.WriteAllBytes(Path.Combine(source, "ACD.EXE"), Encoding.ASCII.GetBytes("made-up executable"));
+        File.WriteAllBytes(Path.Combine(source, "GLOBAL.BSA"), OneEntryArchive("PAL.COL", new byte[] { 1, 2, 3 }));
+        var pins = new[] { "START.MIF", "GLOBAL.BSA", "ACD.EXE" }
+            .ToDictionary(name => name, name => Sha256(File.ReadAllBytes(Path.Combine(source, name))));
+        var identity = Sha256(Encoding.UTF8.GetBytes(string.Join("\n", pins.Values)));
+        var session = ArenaSourceSession.Open(source, identity, pins);
+        ArenaRuntimeContentRootV01.ActivateOnDemandCache(cache);
+        ArenaDirectSourceRuntimeV01.Activate(identity, source, cache, session,
+            new ArenaRuntimeContentService(session, 1 << 20), null, null, ArenaFileProvider.Open(source));
+        ArenaPublicRuntimeBootGuardV01.MarkReady();
+    }
+
+    public void Dispose()
+    {
+        StandInPlayerLoop.Shutdown();
+        StandInPlayerLoop.Reset();
+        Input.StandInReset();
+        Event.current = null;
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void TheFirstSceneReachesItsFirstScreenAndAnswersAKeyPress()
+    {
+        var shell = ArenaFirstSceneV01.Build();
+        for (var frame = 0; frame < 3; frame++) StandInPlayerLoop.Tick(1f / 60f);
+        Assert.Equal(ArenaGameStartScreenV01.Intro, shell.ScreenState);
+
+        Press(KeyCode.Escape);
+        Assert.NotEqual(ArenaGameStartScreenV01.Intro, shell.ScreenState);
+    }
+
+    // One frame with the key going down (Input and the GUI event alike), then released.
+    private static void Press(KeyCode key)
+    {
+        Input.StandInSetKey(key, true);
+        Event.current = new Event { type = EventType.KeyDown, keyCode = key };
+        StandInPlayerLoop.Tick(1f / 60f);
+        Input.StandInSetKey(key, false);
+        Event.current = new Event { type = EventType.Layout };
+        StandInPlayerLoop.Tick(1f / 60f);
+    }
+
+    // GLOBAL.BSA's layout: entry count, the entries' bytes, then 18-byte rows (name, two unused
+    // bytes, length).
+    private static byte[] OneEntryArchive(string name, byte[] bytes)
+    {
+        using var stream = new MemoryStream();
+        using var writer = new BinaryWriter(stream);
+        writer.Write((ushort)1);
+        writer.Write(bytes);
+        var row = new byte[12];
+        Encoding.ASCII.GetBytes(name).CopyTo(row, 0);
+        writer.Write(row);
+        writer.Write((ushort)0);
+        writer.Write((uint)bytes.Length);
+        writer.Flush();
+        return stream.ToArray();
+    }
+
+    private static string Sha256(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+}
