@@ -26,10 +26,19 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public readonly record struct ProxyPlacement(double CenterX, double CenterY, bool RotateQuarterTurn);
 
         /// <summary>
+        /// One approach per building entrance of the package (all levels): its primary source
+        /// approach when that is selected, otherwise its first selected approach.
+        /// </summary>
+        public static IReadOnlyList<ArenaBuildingEntranceApproachV01> ResolveAll(ArenaNormalizedMapPackage package)
+            => ResolveAll(package, null).Values
+                .Select(value => value.SelectedApproaches[0])
+                .ToArray();
+
+        /// <summary>
         /// Every building entrance of the level (all levels when levelId is null) that has at
         /// least one selected approach, keyed by transition id.
         /// </summary>
-        public static IReadOnlyDictionary<string, Resolution> ResolveAll(ArenaNormalizedMapPackage package, string levelId = null)
+        public static IReadOnlyDictionary<string, Resolution> ResolveAll(ArenaNormalizedMapPackage package, string levelId)
         {
             if (package == null) throw new ArgumentNullException(nameof(package));
             var result = new Dictionary<string, Resolution>(StringComparer.Ordinal);
@@ -112,8 +121,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         }
 
         /// <summary>
-        /// Leaving the building puts the player back on the approach cell, facing away from the
-        /// door: north 256, east 128, south 0, west 384 (512 steps per turn, north is -Z).
+        /// Leaving the building puts the player back on the centre of the approach cell, facing
+        /// away from the door: north 256, east 128, south 0, west 384 (512 steps per turn, north
+        /// is -Z).
         /// </summary>
         public static ArenaBuildingReturnPlacementV01 ResolveReciprocalReturnPlacement(
             int approachX,
@@ -121,15 +131,27 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             string direction,
             string approachCellId)
         {
-            int heading = direction switch
-            {
-                "N" => 256,
-                "E" => 128,
-                "S" => 0,
-                "W" => 384,
-                _ => throw new InvalidOperationException("BUILDING_ENTRANCE_DIRECTION_UNSUPPORTED:" + direction),
-            };
-            return new ArenaBuildingReturnPlacementV01(approachX, approachY, approachCellId ?? "", heading);
+            return new ArenaBuildingReturnPlacementV01(
+                approachCellId ?? "",
+                ArenaCoordinateBridgeV01.CanonicalCellCenterToArenaUnits(approachX),
+                ArenaCoordinateBridgeV01.CanonicalCellCenterToArenaUnits(approachY),
+                FacingAwayFromFacadeHeading512(direction));
+        }
+
+        /// <summary>The heading (512 steps per turn) of someone on the given approach side looking away from the facade.</summary>
+        public static int FacingAwayFromFacadeHeading512(string direction) => direction switch
+        {
+            "N" => 256,
+            "E" => 128,
+            "S" => 0,
+            "W" => 384,
+            _ => throw new InvalidOperationException("BUILDING_ENTRANCE_DIRECTION_UNSUPPORTED:" + direction),
+        };
+
+        public static ArenaBuildingReturnPlacementV01 ResolveReciprocalReturnPlacement(ArenaBuildingEntranceApproachV01 approach)
+        {
+            if (approach == null) throw new ArgumentNullException(nameof(approach));
+            return ResolveReciprocalReturnPlacement(approach.ApproachX, approach.ApproachY, approach.Direction, approach.ApproachCellId);
         }
     }
 }

@@ -8,6 +8,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     public sealed class ArenaBuildingEntranceApproachV01
     {
         public string TransitionId { get; init; } = "";
+        /// <summary>The building-entry transition the approach leads into (the same id as TransitionId).</summary>
+        public string SourceTransitionId => TransitionId;
         public string LevelId { get; init; } = "";
         public string Direction { get; init; } = "";
         public int DeltaX { get; init; }

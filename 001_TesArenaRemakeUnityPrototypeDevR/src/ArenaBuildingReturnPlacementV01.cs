@@ -1,8 +1,8 @@
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
     /// <summary>
-    /// Where a player leaving a building stands again: the approach cell in front of the door,
-    /// facing away from it (512 steps per turn).
+    /// Where a player leaving a building stands again: the approach cell in front of the door
+    /// (its id and its centre in Arena units), facing away from the door (512 steps per turn).
     /// </summary>
-    public sealed record ArenaBuildingReturnPlacementV01(int CellX, int CellY, string CellId, int FacingHeading512);
+    public sealed record ArenaBuildingReturnPlacementV01(string ApproachCellId, int ArenaX, int ArenaY, int FacingHeading512);
 }

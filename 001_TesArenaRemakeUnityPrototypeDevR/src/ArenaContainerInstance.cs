@@ -20,5 +20,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         /// <summary>Null when the container draws from no loot table.</summary>
         public string LootTableReference { get; set; }
         public string[] RuntimeContents { get; set; } = Array.Empty<string>();
+        /// <summary>The inventory runtime that owns the contents ("CANONICAL_DETERMINISTIC_LOOT_RUNTIME_V02"); empty for none.</summary>
+        public string InventoryBackend { get; set; } = "";
     }
 }

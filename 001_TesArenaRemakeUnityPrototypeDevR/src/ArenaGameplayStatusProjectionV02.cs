@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
+namespace TesArenaRemake.Foundation.GameStart
 {
     /// <summary>
     /// The conditions the status display shows: the active condition subtypes (0 disease,

@@ -225,7 +225,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 OriginalDynamicActorType = movement.OriginalDynamicActorType,
                 SourceExperienceReward = reward,
                 LevelRaw = combat.LevelRaw,
-                AgilityRaw = combat.AgilityRaw
+                AgilityRaw = combat.AgilityRaw,
+                WillpowerRaw = template.SourceWillpowerRaw
             };
         }
 
@@ -569,6 +570,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             public int? OriginalClassId { get; set; }
             public int? OriginalClassCode { get; set; }
             public int? OriginalEncounterEntityId { get; set; }
+            /// <summary>Source willpower byte of a creature; null for other kinds.</summary>
+            public byte? SourceWillpowerRaw { get; set; }
             public string DisplayName { get; set; } = "";
             public string AnimationFamilyId { get; set; } = "";
             public string OriginalAnimationResourceIdentity { get; set; } = "";

@@ -148,6 +148,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             Viewmodel?.Hide(state.Player.EquippedWeaponId);
             SpellVfx?.PlayPlayerOverlay(ArenaSpellElementV01.Alteration);
             spellPresentationActive = true;
+            SpellCastPresentationActive = false;
             Status = "SPELL READY";
         }
 
@@ -157,6 +158,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             Viewmodel?.Hide(state.Player.EquippedWeaponId);
             SpellVfx?.PlayPlayerOverlay(element);
             spellPresentationActive = true;
+            SpellCastPresentationActive = true;
             Status = "CASTING SPELL";
         }
 
@@ -164,6 +166,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         {
             CancelWeaponActionForSpell();
             spellPresentationActive = false;
+            SpellCastPresentationActive = false;
             SpellVfx?.PlayPlayerOverlay(ArenaSpellElementV01.Alteration);
             Viewmodel?.Hide(state.Player.EquippedWeaponId);
             // CancelWeaponActionForSpell has just set Holstered, so this always takes the draw

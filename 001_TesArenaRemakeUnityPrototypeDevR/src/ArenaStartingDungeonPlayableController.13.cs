@@ -457,6 +457,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             ResetPlayerStrikeTelemetry();
             SelectedAttackFamily = ArenaAttackFamilyV02.ShortReach;
             spellPresentationActive = false;
+            SpellCastPresentationActive = false;
             SpellVfx?.ResetPresentation();
             Viewmodel?.Hide(state.Player.EquippedWeaponId);
             ActiveContainerId = "";

@@ -126,6 +126,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public string ActiveMapId => activeMapId;
         public long CanonicalWorldMinutes => canonicalWorldMinutes;
         public bool SpellPresentationActive => spellPresentationActive;
+        /// <summary>True while the spell presentation shows a cast rather than the ready hand.</summary>
+        public bool SpellCastPresentationActive { get; private set; }
 
         /// <summary>The container the player has open, or null.</summary>
         public ArenaContainerInstanceV01 ActiveContainer =>
@@ -200,8 +202,13 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             itemCatalog ??= ArenaItemUnityAdapterV01.LoadCatalog();
             creatureLootProfiles ??= ArenaItemUnityAdapterV01.LoadCreatureLootProfiles();
             itemLootCompiler ??= new ArenaWorldLootCompilerV02(itemCatalog);
-            initialPlayerPoint = PlayerPoint();
-            initialPlayerHeading = CameraHeading();
+            // An inspector-assigned generator that already built its map gives the initial
+            // transform; otherwise the first bound map's arrival does.
+            if (MapGenerator?.GeneratedRoot != null)
+            {
+                initialPlayerPoint = PlayerPoint();
+                initialPlayerHeading = CameraHeading();
+            }
             state ??= BuildInitialState();
             rng = new ArenaRuntimeRng(state.RngState) { ConsumptionCount = state.RngConsumptionCount };
             rootIndependentRuntimeInitialized = true;
@@ -248,7 +255,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             actorPhysicsSyncFrame = -1;
         }
 
-        /// <summary>Re-reads the citizen runtimes of the bound population, living ones first kept in id order.</summary>
+        /// <summary>Re-reads the citizen runtimes of the bound population, in stable id order.</summary>
         private void RefreshCitizenRuntimes()
         {
             citizenRuntimes = ActivePopulationComponents<ArenaCitizenRuntimeV01>()
@@ -321,7 +328,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         /// <summary>
         /// Binds a loaded map: its generator, population and persistent state become the active
         /// map runtime, saved actor and container state is restored when asked, citizens are
-        /// placed, and the controller is enabled when asked.
+        /// placed, and a disabled controller is enabled when asked.
         /// </summary>
         public void BindActiveMapRuntime(
             NormalizedMapUnityGenerator generator,
@@ -338,7 +345,6 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             if (!string.Equals(package.Identity.MapId, persistent.MapId, StringComparison.Ordinal))
                 throw new InvalidOperationException("PLAYABLE_BIND_PERSISTENT_MAP_MISMATCH");
             EnsureRootIndependentRuntimeInitialized();
-            enabled = false;
             CloseCitizenDialogue();
             ActiveContainerId = "";
             CloseActiveService();
@@ -350,6 +356,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             activeLevelId = !string.IsNullOrEmpty(persistent.LastLevelId)
                 ? persistent.LastLevelId
                 : package.Levels.First().LevelId;
+            // A deterministic reset returns the player to where this map was entered.
+            initialPlayerPoint = new ArenaPoint2(persistent.PlayerPosition.X, persistent.PlayerPosition.Y);
+            initialPlayerHeading = persistent.PlayerFacing;
             actorNavigationCachePackage = null;
             dungeonCreatureSlots.Clear();
             citizenRuntimes = Array.Empty<ArenaCitizenRuntimeV01>();
@@ -385,8 +394,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             PreserveLegacyMapStateForMigration(population.GeneratedRoot, persistent, restoreExistingState);
 
             citizenSimulationAccumulator = 0f;
-            MaterializeTransientCitizens(package, persistent, PlayerPoint(), wildernessCitizenHandoff);
-            if (enableControllerAfterBind) EnableBoundGameplayRuntime();
+            // The loader places the player after binding, so citizens gather around the arrival point.
+            MaterializeTransientCitizens(package, persistent, initialPlayerPoint, wildernessCitizenHandoff);
+            // A controller that is already running (a rebind after a failed load) stays enabled.
+            if (enableControllerAfterBind && !enabled) EnableBoundGameplayRuntime();
         }
 
         /// <summary>Drops the bound map. The controller stays disabled until the next bind.</summary>
@@ -483,6 +494,22 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             while (start > 0 && char.IsDigit(id[start - 1])) start--;
             return start < end && int.TryParse(id.Substring(start, end - start), out int rank) ? rank : int.MaxValue;
         }
+
+        /// <summary>
+        /// Placeholder target for a direction with nothing to point at, for example "Nearest Inn"
+        /// gives id "UNRESOLVED:NEAREST_INN", cell -1,-1, level 0 and a fixed fallback reply.
+        /// </summary>
+        private static ArenaCitizenWhereIsTargetV01 Unresolved(string label)
+            => new ArenaCitizenWhereIsTargetV01(
+                "UNRESOLVED:" + label.ToUpperInvariant().Replace(' ', '_'),
+                "",
+                label,
+                "",
+                0,
+                "I'm not sure. Try asking someone outside.",
+                -1,
+                -1,
+                0);
 
         /// <summary>The closest of the targets (stable id breaks ties), or null when there is none.</summary>
         private static ArenaCitizenWhereIsTargetV01 Nearest(IReadOnlyList<ArenaCitizenWhereIsTargetV01> targets) =>

@@ -28,7 +28,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         {
             // The asset id must match the direction: settlement gates take settlement-gate assets,
             // every other direction takes return-gate assets.
-            bool assetOk = direction == ArenaWildernessGateDirectionV01.SettlementGate
+            bool assetOk = direction == ArenaWildernessGateDirectionV01.SettlementToWilderness
                 ? Foundation.ArenaWildernessProductRuntimeV01.IsSettlementGateAssetId(sourceAssetId)
                 : Foundation.ArenaWildernessProductRuntimeV01.IsWildernessReturnGateAssetId(sourceAssetId);
             // All fields are checked before any is assigned, so a rejected bind leaves the

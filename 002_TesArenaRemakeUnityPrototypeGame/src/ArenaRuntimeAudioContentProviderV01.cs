@@ -12,13 +12,21 @@ namespace TesArenaRemake.UnityPrototype.GameStart
     {
         private const string RegistryKey = "StreamingAssets/ArenaOriginalAudioV01/ARENA_ORIGINAL_AUDIO_REGISTRY_V01.json";
         private static ArenaOriginalAudioRegistryV01 startupRegistry;
+        private static string startupRegistrySession = "";
 
         public static ArenaOriginalAudioRegistryV01 RequireStartupRegistry()
         {
             if (!ArenaDirectSourceRuntimeV01.Active)
                 throw new InvalidOperationException("ORIGINAL_AUDIO_DIRECT_SOURCE_INACTIVE");
-            return startupRegistry ??= ArenaOriginalAudioRegistryV01.Load(
-                File.ReadAllText(ArenaDirectContentRequestV01.RequireAsset(RegistryKey).ArtifactPath));
+            // The registry is read once per validated source session.
+            string session = ArenaDirectSourceRuntimeV01.SourceSessionIdentity;
+            if (startupRegistry == null || !string.Equals(startupRegistrySession, session, StringComparison.Ordinal))
+            {
+                startupRegistry = ArenaOriginalAudioRegistryV01.Load(
+                    File.ReadAllText(ArenaDirectContentRequestV01.RequireAsset(RegistryKey).ArtifactPath));
+                startupRegistrySession = session;
+            }
+            return startupRegistry;
         }
 
         /// <summary>The decoded file of a logical asset ("ArenaOriginalAudio/X.wav"), once it exists.</summary>

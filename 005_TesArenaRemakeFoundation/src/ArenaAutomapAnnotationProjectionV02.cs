@@ -15,8 +15,5 @@ namespace TesArenaRemake.Foundation;
 // DRAFT ctor: C(?, ?, ?, ?)
 public sealed class ArenaAutomapAnnotationProjectionV02
 {
-    public int ArenaX { get; set; } // name
-    public int ArenaY { get; set; } // name
-    public string StableId { get; set; } = "";
-    public string Text { get; set; } = "";
+
 }

@@ -14,8 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaBuildingAccessBindingV01
 {
-    public void Validate() { throw new NotImplementedException(); } // TODO {'void': 2}
-    public string BuildingInstanceId { get; set; } = "";
-    public string BuildingFamily { get; set; } = "";
-    public int SourceTypeCode { get; set; }
+
 }

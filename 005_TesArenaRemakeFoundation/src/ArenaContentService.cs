@@ -1,4 +1,3 @@
-using TesArenaRemake.Foundation.Mobility.Assets;
 
 namespace TesArenaRemake.Foundation
 {

@@ -15,6 +15,5 @@ namespace TesArenaRemake.Foundation;
 // DRAFT ctor: C(?, ?); C(int, int)
 public sealed class ArenaCoordinateBridgePointV01
 {
-    public int X { get; set; }
-    public int Y { get; set; }
+
 }

@@ -14,11 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedCell
 {
-    public bool Solid { get; set; }
-    public bool WalkableWithoutDoors { get; set; }
-    public bool WalkableWhenDoorOpen { get; set; }
-    public int X { get; set; } // name
-    public int Y { get; set; } // name
-    public string CellId { get; set; } = "";
-    public string MapKind { get; set; } = "";
+
 }

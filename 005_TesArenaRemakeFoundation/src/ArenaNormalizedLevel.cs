@@ -14,8 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedLevel
 {
-    public int LevelIndex { get; set; }
-    public string LevelId { get; set; } = "";
-    public float Width { get; set; }
-    public float Height { get; set; }
+
 }

@@ -14,7 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedSourceRecord
 {
-    public string SourceId { get; set; } = "";
-    public string Sha256 { get; set; } = ""; // name
-    public string Role { get; set; } = "";
+
 }

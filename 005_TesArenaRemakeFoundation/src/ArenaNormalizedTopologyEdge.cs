@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedTopologyEdge
 {
-    public int TraversalState { get; set; } // name
-    public string DoorId { get; set; } = "";
+
 }

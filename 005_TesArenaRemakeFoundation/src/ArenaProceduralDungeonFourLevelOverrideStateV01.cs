@@ -15,5 +15,5 @@ namespace TesArenaRemake.Foundation;
 // DRAFT ctor: C(string, ArenaProceduralDungeonFourLevelOverrideKeyV01[])
 public sealed class ArenaProceduralDungeonFourLevelOverrideStateV01
 {
-    public static ArenaProceduralDungeonFourLevelOverrideStateV01 Empty { get; set; }
+
 }

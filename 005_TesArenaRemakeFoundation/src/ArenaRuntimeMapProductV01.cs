@@ -12,15 +12,8 @@ using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
-// DRAFT ctor: C(string, string, string, ?, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, ?, string); C(string, string, string, ?, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string); C(string, string, string, string, ?, ?, ?, string, ?, ?); C(string, string, string, string, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string)
+// DRAFT ctor: C(string, string, string, ?, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, ?, string); C(string, string, string, ?, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string); C(string, string, string, string, ?, ?, ?, string, ?, ?); C(string, string, string, string, ?, ?, ?, string, string, ?); C(string, string, string, string, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string); C(string, string, string, string, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, ?, string); C(string, string, string, string, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string)
 public sealed class ArenaRuntimeMapProductV01
 {
-    public string MapId { get; set; } = "";
-    public string SourceSessionIdentity { get; set; } = "";
-    public ArenaNormalizedMapPackage Package { get; set; }
-    public char[] CanonicalManifestJson { get; set; }
-    public char[] CanonicalPackageJson { get; set; }
-    public string MapFamily { get; set; } = "";
-    public string PackageSha256 { get; set; } = "";
-    public ArenaMapPackageManifestV01 Manifest { get; set; }
+
 }

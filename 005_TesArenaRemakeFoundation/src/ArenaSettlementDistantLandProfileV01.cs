@@ -14,13 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementDistantLandProfileV01
 {
-    public int StaticCardCount { get; set; }
-    public List<string> StaticCards { get; set; } = new(); // coll??
-    public int GeneratorDrawCount { get; set; } // name
-    public string GeneratorIsolationPolicy { get; set; } = "";
-    public string PlacementPolicy { get; set; } = "";
-    public string TransparencyMode { get; set; } = "";
-    public object MorrowindVolcano { get; set; } // ??
-    public string ProfileId { get; set; } = "";
-    public string ClimateFamily { get; set; } = "";
+
 }

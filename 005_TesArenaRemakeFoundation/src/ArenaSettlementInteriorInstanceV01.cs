@@ -14,14 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementInteriorInstanceV01
 {
-    public string ParentMapId { get; set; } = "";
-    public string InteriorMapId { get; set; } = ""; // name
-    public string SourceRecordId { get; set; } = ""; // name
-    public string SourceMifName { get; set; } = "";
-    public string SourceMifSha256 { get; set; } = ""; // name
-    public string InteriorLocationId { get; set; } = ""; // name
-    public string ParentLocationId { get; set; } = ""; // name
-    public int StartingLevelIndex { get; set; } // name
-    public string EntryArrivalAnchorId { get; set; } = ""; // name
-    public object ReturnBinding { get; set; } // ??
+
 }

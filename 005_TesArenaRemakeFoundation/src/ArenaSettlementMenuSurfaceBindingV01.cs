@@ -14,11 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementMenuSurfaceBindingV01
 {
-    public string ParentMapId { get; set; } = "";
-    public string SurfaceBindingId { get; set; } = ""; // name
-    public string DispatchDisposition { get; set; } = "";
-    public string InteriorFamily { get; set; } = "";
-    public int X { get; set; }
-    public int Y { get; set; }
-    public string InteriorMapId { get; set; } = "";
+
 }

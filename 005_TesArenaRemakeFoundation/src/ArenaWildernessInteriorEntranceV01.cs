@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWildernessInteriorEntranceV01
 {
-    public string EntranceId { get; set; } = ""; // name
-    public string DestinationMapId { get; set; } = ""; // name
+
 }

@@ -14,5 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWorldMapSourceCatalogV01
 {
-    public List<string> Records { get; set; } = new(); // coll??
+
 }

@@ -14,7 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWorldMapSourceRecordV01
 {
-    public string SourceRecordId { get; set; } = ""; // name
-    public List<ArenaNormalizedLevel> Levels { get; set; } = new(); // coll-name
-    public string MapFamily { get; set; } = ""; // name
+
 }

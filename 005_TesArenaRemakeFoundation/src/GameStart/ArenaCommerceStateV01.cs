@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
@@ -12,13 +13,25 @@ using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// The saved commerce state: every service's stock and jobs by service id, the haggles in progress
+/// by service id, the ids of committed receipts and the transaction counters.
+/// </summary>
 public sealed class ArenaCommerceStateV01
 {
-    public Dictionary<string, ArenaServiceInstanceStateV01> Services { get; set; } = new(); // coll
-    public long PlayerStateVersion { get; set; }
-    public ArenaCommerceStateV01 Clone() { throw new NotImplementedException(); } // TODO {'ArenaCommerceStateV01': 2}
+    public string SchemaId { get; set; } = "ARENA_COMMERCE_STATE_V01";
+    public Dictionary<string, ArenaServiceInstanceStateV01> Services { get; set; } = new(StringComparer.Ordinal);
+    public Dictionary<string, ArenaP27NegotiationState> Negotiations { get; set; } = new(StringComparer.Ordinal);
+    public List<string> ReceiptHistory { get; set; } = new();
     public long TransactionSequence { get; set; }
-    public string SchemaId { get; set; } = ""; // name
-    public object ReceiptHistory { get; set; } // ??
-    public object Negotiations { get; set; } // ??
+    public long PlayerStateVersion { get; set; }
+
+    /// <summary>
+    /// A deep copy (a JSON round trip), so a transaction can work on the copy and be dropped
+    /// without touching this state.
+    /// </summary>
+    public ArenaCommerceStateV01 Clone()
+    {
+        return JsonSerializer.Deserialize<ArenaCommerceStateV01>(JsonSerializer.Serialize(this));
+    }
 }

@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaCommerceStockEntryV01
 {
-    public object Item { get; set; } // ??
-    public int Quantity { get; set; }
+
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 namespace TesArenaRemake.Foundation.GameStart;
 
 public static class ArenaDosArtifactQuestMigrationV01

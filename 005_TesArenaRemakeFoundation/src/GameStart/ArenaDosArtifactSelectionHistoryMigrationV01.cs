@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 namespace TesArenaRemake.Foundation.GameStart;
 
 public static class ArenaDosArtifactSelectionHistoryMigrationV01

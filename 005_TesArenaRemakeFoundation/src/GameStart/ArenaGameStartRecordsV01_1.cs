@@ -1,4 +1,3 @@
-using TesArenaRemake.Foundation.Save;
 
 namespace TesArenaRemake.Foundation.GameStart
 {

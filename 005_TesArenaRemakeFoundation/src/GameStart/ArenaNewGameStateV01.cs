@@ -14,15 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaNewGameStateV01
 {
-    public ArenaUniversalEngineStateV01 Universal { get; set; } = new();
-    public string CharacterName { get; set; } = "";
-    public bool SexVariant { get; set; }
-    public ArenaGlobalRpgStateV01 Rpg { get; set; }
-    public ArenaModSaveEnvelopeV01 ModState { get; set; }
-    public string PortraitId { get; set; } = "";
-    public object Automap { get; set; } // ??
-    public ArenaGameSettingsV01 Settings { get; set; }
-    public ArenaStartingDungeonStateV01 Dungeon { get; set; }
-    public ArenaJournalStateV01 Journal { get; set; }
-    public byte SelectedSpellId { get; set; }
+
 }

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.Population;
 using System.Buffers.Binary;

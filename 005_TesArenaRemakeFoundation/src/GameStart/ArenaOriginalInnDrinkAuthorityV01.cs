@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.OriginalArtVisibility.Data;
 using TesArenaRemake.Foundation.RpgSystems;
 namespace TesArenaRemake.Foundation.GameStart
 {

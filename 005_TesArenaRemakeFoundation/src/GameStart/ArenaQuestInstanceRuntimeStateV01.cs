@@ -14,11 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaQuestInstanceRuntimeStateV01
 {
-    public string QuestInstanceId { get; set; } = "";
-    public uint OriginalGiverBuildingIdentity { get; set; }
-    public object DialogueContext { get; set; } // ??
-    public ArenaQuestFamilyV01 Family { get; set; }
-    public string OriginalDosRecordSha256 { get; set; } = "";
-    public string GiverRoleId { get; set; } = "";
-    public string SpeakerName { get; set; } = "";
+
 }

@@ -14,13 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaQuestRuntimeStateV01
 {
-    public Dictionary<string, string> OriginalLocalDungeonNames { get; set; } = new(); // coll?
-    public Dictionary<string, string> QuestInstances { get; set; } = new(); // coll?
-    public void ReconcileAfterLoad() { throw new NotImplementedException(); } // TODO {'void': 1}
-    public List<string> RevealedLocationIds { get; set; } = new();
-    public List<string> PendingTextRequests { get; set; } = new(); // coll??
-    public Dictionary<string, string> QuestItems { get; set; } = new(); // coll?
-    public List<string> GeneratedQuestStock { get; set; } = new(); // coll??
-    public object Cinematics { get; set; } // ??
-    public List<string> PendingAudioRequests { get; set; } = new(); // coll??
+
 }

@@ -14,14 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaServiceInstanceStateV01
 {
-    public ArenaServiceFamilyV01 Family { get; set; }
-    public List<byte> InnDrinkMenuOriginalIds { get; set; } = new();
-    public long Version { get; set; }
-    public List<string> Stock { get; set; } = new(); // coll??
-    public byte RoomDurationBound { get; set; }
-    public uint RoomPaidUntil { get; set; }
-    public string ServiceStableId { get; set; } = "";
-    public string ServiceNpcStableId { get; set; } = ""; // name
-    public int VenueValue { get; set; } // name
-    public List<string> RepairJobs { get; set; } = new(); // coll??
+
 }

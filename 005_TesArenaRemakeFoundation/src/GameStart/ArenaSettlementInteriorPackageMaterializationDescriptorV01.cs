@@ -12,23 +12,8 @@ using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
-// DRAFT ctor: C(string, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, string, ?, ?, ?, ?)
+// DRAFT ctor: C(string, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, string, ?, ?, ?, ?); C(string, string, string, string, string, string, string, string, string, string, string, string, int, string, ?, ?); C(string, string, string, string, string, string, string, string, string, string, string, string, int, string, string, string)
 public sealed class ArenaSettlementInteriorPackageMaterializationDescriptorV01
 {
-    public string TemplateMapId { get; set; } = "";
-    public string TemplateLocationId { get; set; } = "";
-    public string SourceMifName { get; set; } = "";
-    public string TargetMapId { get; set; } = "";
-    public string TargetLocationId { get; set; } = "";
-    public string TemplateParentMapId { get; set; } = "";
-    public string TargetParentMapId { get; set; } = "";
-    public string TemplateParentLocationId { get; set; } = "";
-    public string TargetParentLocationId { get; set; } = "";
-    public int StartingLevelIndex { get; set; }
-    public string TargetEntryArrivalAnchorId { get; set; } = "";
-    public string TargetReturnTransitionId { get; set; } = ""; // str
-    public string TargetReturnDestinationId { get; set; } = "";
-    public string Schema { get; set; } = "";
-    public string SourcePrimaryRecordId { get; set; } = "";
-    public string SourceMifSha256 { get; set; } = "";
+
 }

@@ -14,14 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaUniversalEngineStateV01
 {
-    public ArenaUniversalEnginesStateV01 Engines { get; set; } = new();
-    public ArenaWorldMapRuntimeStateV01 WorldMap { get; set; } = new();
-    public ArenaWorldRuntimeStateV01 WorldRuntime { get; set; } = new();
-    public ArenaDosLegacyStateV01 DosLegacy { get; set; } = new();
-    public ArenaDosImportResumeStateV01 DosImportResume { get; set; } = new();
-    public List<string> ExperienceAwardedActorIds { get; set; } = new(); // coll
-    public ArenaTheftStateV01 Theft { get; set; }
-    public ArenaCommerceStateV01 Commerce { get; set; }
-    public Dictionary<string, string> ActorRpgStates { get; set; } = new(); // coll?
-    public Dictionary<string, string> ProductRouteStates { get; set; } = new(); // coll
+
 }

@@ -1,10 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.PlayableRuntime;
+using TesArenaRemake.Foundation.RpgSystems;
+using TesArenaRemake.Foundation.Population;
+using TesArenaRemake.Foundation.Modding;
+using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.CombatSimulation;
+using TesArenaRemake.Foundation;
+
 namespace TesArenaRemake.Foundation.GameStart;
 
-/// <summary>
-/// The saved state of the game's rule engines (work in progress: only the quest runtime is
-/// named by callers so far).
-/// </summary>
 public sealed class ArenaUniversalEnginesStateV01
 {
-    public ArenaQuestRuntimeStateV01 QuestRuntime { get; set; } = new();
+
 }

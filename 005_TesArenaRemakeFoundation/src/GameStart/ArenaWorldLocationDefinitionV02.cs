@@ -14,20 +14,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaWorldLocationDefinitionV02
 {
-    public int ProvinceIndex { get; set; }
-    public string SourceName { get; set; } = "";
-    public ArenaWorldLocationClassV02 LocationClass { get; set; }
-    public string ProvinceId { get; set; } = ""; // name
-    public string LocationId { get; set; } = "";
-    public string SourceSlot { get; set; } = "";
-    public bool Active { get; set; }
-    public bool IsBootstrapLocation { get; set; }
-    public bool HiddenCoordinateCandidate { get; set; }
-    public string QuestDisplayName { get; set; } = "";
-    public string DisplayName { get; set; } = "";
-    public int WorldX { get; set; }
-    public int WorldY { get; set; }
-    public uint SourceSeed { get; set; }
-    public string DestinationMapId { get; set; } = "";
-    public string ArrivalAnchorId { get; set; } = "";
+
 }

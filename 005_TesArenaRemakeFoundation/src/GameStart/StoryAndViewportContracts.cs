@@ -1,4 +1,3 @@
-using TesArenaRemake.Foundation.Arena;
 
 namespace TesArenaRemake.Foundation.GameStart;
 

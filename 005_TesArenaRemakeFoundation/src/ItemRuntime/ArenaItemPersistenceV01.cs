@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TesArenaRemake.Foundation.ItemCatalog;
 
 namespace TesArenaRemake.Foundation.ItemRuntime
 {

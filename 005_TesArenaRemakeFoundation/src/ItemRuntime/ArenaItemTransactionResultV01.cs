@@ -15,6 +15,5 @@ namespace TesArenaRemake.Foundation.ItemRuntime;
 // DRAFT ctor: C(string, bool, string, string)
 public sealed class ArenaItemTransactionResultV01
 {
-    public bool Committed { get; set; }
-    public string Code { get; set; } = "";
+
 }

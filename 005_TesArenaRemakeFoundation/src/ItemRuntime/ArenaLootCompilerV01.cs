@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.ItemCatalog;
-using TesArenaRemake.Foundation.LootTables;
 
 namespace TesArenaRemake.Foundation.ItemRuntime
 {

@@ -1,5 +1,3 @@
-using TesArenaRemake.Foundation.ItemCatalog;
-using TesArenaRemake.Foundation.LootTables;
 
 namespace TesArenaRemake.Foundation.ItemRuntime
 {

@@ -14,13 +14,5 @@ namespace TesArenaRemake.Foundation.P27;
 
 public sealed class ArenaP27NegotiationState
 {
-    public ArenaP27ServiceMode Mode { get; set; }
-    public ArenaP27NegotiationProfile Profile { get; set; }
-    public uint OriginalBasePrice { get; set; }
-    public bool LargePriceScaled { get; set; }
-    public ushort CurrentOffer { get; set; }
-    public ushort AcceptableBoundary { get; set; }
-    public int RemainingAttempts { get; set; }
-    public short CounterofferSlope { get; set; }
-    public bool Terminal { get; set; }
+
 }

@@ -14,46 +14,5 @@ namespace TesArenaRemake.Foundation.PlayableRuntime;
 
 public sealed class ArenaActorRuntimeStateV01
 {
-    public ArenaAiState State { get; set; }
-    public bool TargetAcquired { get; set; }
-    public bool ImpactCommitted { get; set; }
-    public string StableInstanceId { get; set; } = "";
-    public long VolendrungSuppressedUntilWorldMinute { get; set; }
-    public bool OriginalRegenerationInitialized { get; set; }
-    public bool OriginalRegenerationActive { get; set; }
-    public byte OriginalDynamicActorType { get; set; }
-    public int MaximumHealth { get; set; }
-    public int OriginalRegenerationIntervalSeconds { get; set; }
-    public int OriginalRegenerationCountdownSeconds { get; set; }
-    public double OriginalRegenerationSecondAccumulator { get; set; }
-    public int OriginalRegenerationReviveTicksRemaining { get; set; }
-    public int OriginalRegenerationDefeatSequence { get; set; }
-    public bool Alive { get; set; }
-    public int Health { get; set; }
-    public int StateSeconds { get; set; }
-    public int AttackFrame { get; set; }
-    public List<ArenaInventoryStackV01> FixedContents { get; set; } = new(); // coll
-    public bool CorpseLooted { get; set; }
-    public ArenaPoint2 Position { get; set; }
-    public uint RngState { get; set; }
-    public ulong RngConsumptionCount { get; set; }
-    public ArenaHumanoidGenerationInputsV01 HumanoidGenerationInputs { get; set; }
-    public string TemplateId { get; set; } = "";
-    public bool HostileBehavior { get; set; }
-    public bool ActiveHostileBehavior { get; set; }
-    public ArenaPoint2 SpawnPosition { get; set; }
-    public int Heading { get; set; }
-    public bool SimulationFrozen { get; set; }
-    public uint SourceExperienceReward { get; set; }
-    public object LastRequestedDisplacement { get; set; } // ??
-    public object LastAcceptedDisplacement { get; set; } // ??
-    public int ConsecutiveZeroProgressUpdates { get; set; }
-    public string LastMovementOutcome { get; set; } = "";
-    public bool SourceDefeatKeyGranted { get; set; }
-    public int LastPursuitMetric { get; set; }
-    public object LastTargetPosition { get; set; } // ??
-    public int TotalMovementCommits { get; set; }
-    public int TotalRejectedMovementUpdates { get; set; }
-    public int TotalAlternateSteps { get; set; }
-    public int TotalDoorRequests { get; set; }
+
 }

@@ -1,20 +1,66 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.PlayableRuntime;
 
+/// <summary>
+/// The player as the starting-dungeon runtime keeps them: vitals, placement, equipped weapon,
+/// inventory stacks and the door keys held.
+/// </summary>
 public sealed class ArenaPlayerStateV01
 {
-    public bool HasDoorKey(object arg0) { throw new NotImplementedException(); } // TODO {'bool': 1}
-    public void RemoveDoorKey(object arg0) { throw new NotImplementedException(); } // TODO {'void': 1}
-    public int Quantity(string arg0) { throw new NotImplementedException(); } // TODO {'int': 1}
+    public string ProfileId { get; set; } = "";
+    public bool NoncanonicalTemporaryCharacter { get; set; }
+    public bool Alive { get; set; } = true;
+    public int Health { get; set; }
+    public int MaximumHealth { get; set; }
+    public int Magicka { get; set; }
+    public int MaximumMagicka { get; set; }
+    public int Fatigue { get; set; }
+    public int MaximumFatigue { get; set; }
+    public ArenaPoint2 Position { get; set; }
+    public int FacingHeading { get; set; }
+    public bool Wet { get; set; }
+    public ArenaWeaponState WeaponState { get; set; }
+    public string EquippedWeaponId { get; set; } = "";
+    public List<ArenaInventoryStackV01> Inventory { get; set; } = new();
+    public List<int> DoorKeyIds { get; set; } = new();
+
+    public bool HasDoorKey(int keyId) => DoorKeyIds.Contains(keyId);
+
+    /// <summary>
+    /// A key is held at most once.
+    /// </summary>
+    public bool CanAddDoorKey(int keyId) => !DoorKeyIds.Contains(keyId);
+
+    public void AddDoorKey(int keyId)
+    {
+        if (!CanAddDoorKey(keyId)) throw new InvalidOperationException("DOOR_KEY_ALREADY_HELD");
+        DoorKeyIds.Add(keyId);
+    }
+
+    public void RemoveDoorKey(int keyId)
+    {
+        DoorKeyIds.Remove(keyId);
+    }
+
+    /// <summary>
+    /// The total quantity of the stacks of this item (ordinal id match).
+    /// </summary>
+    public int Quantity(string itemId)
+    {
+        return Inventory.Where(stack => string.Equals(stack.ItemId, itemId, StringComparison.Ordinal)).Sum(stack => stack.Quantity);
+    }
+
+    public void EquipWeapon(string itemId)
+    {
+        EquippedWeaponId = itemId ?? "";
+    }
+
+    /// <summary>
+    /// True when a review-only stack sits in the inventory, which a production save must never
+    /// carry.
+    /// </summary>
+    public bool HasProductionSaveLeak() => Inventory.Any(stack => stack.ReviewOnly);
 }

@@ -15,8 +15,5 @@ namespace TesArenaRemake.Foundation.PlayableRuntime;
 // DRAFT ctor: C(?, ?); C(int, int)
 public sealed class ArenaPoint2
 {
-    public int X { get; set; }
-    public int Y { get; set; }
-    public bool HasValue { get; set; }
-    public int Value { get; set; } // name
+
 }

@@ -14,13 +14,17 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaCitizenStateV01
 {
-    public string Identity { get; set; } = ""; // name
+    public float Angle { get; set; }
+    /// <summary>
+    /// A copy of the citizen's own fields; the identity is shared, it does not change after
+    /// generation.
+    /// </summary>
+    public ArenaCitizenStateV01 Clone() => (ArenaCitizenStateV01)MemberwiseClone();
     public ArenaCitizenDispositionV01 Disposition { get; set; }
+    public int Flags { get; set; }
+    public byte Frame { get; set; }
+    public bool HasInteracted { get; set; }
+    public ArenaCitizenIdentityV01 Identity { get; set; }
     public int X { get; set; }
     public int Y { get; set; }
-    public float Angle { get; set; }
-    public byte Frame { get; set; }
-    public int Flags { get; set; }
-    public bool HasInteracted { get; set; }
-    public void Clone() { throw new NotImplementedException(); } // TODO {}
 }

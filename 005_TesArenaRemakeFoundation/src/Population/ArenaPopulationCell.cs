@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaPopulationCell
 {
-    public int X { get; set; }
-    public int Y { get; set; }
+
 }

@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaPopulationSubcell
 {
-    public float X { get; set; }
-    public float Y { get; set; }
+
 }

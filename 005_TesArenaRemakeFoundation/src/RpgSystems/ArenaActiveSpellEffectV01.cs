@@ -14,15 +14,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaActiveSpellEffectV01
 {
-    public int Magnitude { get; set; }
-    public string SourceKind { get; set; } = "";
-    public byte EffectId { get; set; }
-    public int ElementId { get; set; }
-    public int RemainingTicks { get; set; }
-    public byte ResourceSubtype { get; set; }
-    public int ConditionRoundsRemaining { get; set; }
-    public int PeriodicIntervalMinutes { get; set; }
-    public int MinutesUntilNextPulse { get; set; }
-    public byte OriginalConditionId { get; set; }
-    public int[] ConditionPeriodicModifiers { get; set; }
+
 }

@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaDefinitionEquipmentPermissionAuthorityV01
 {
-    public string ClassId { get; set; } = ""; // name
-    public string RaceId { get; set; } = ""; // name
+
 }

@@ -15,5 +15,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 // DRAFT ctor: C(ArenaItemCatalogV01, ?); C(ArenaItemCatalogV01, ArenaAcceptedRpgEquipmentPermissionAuthorityV01); C(ArenaItemCatalogV01, ArenaDefinitionEquipmentPermissionAuthorityV01); C(ArenaItemCatalogV01, IArenaEquipmentPermissionAuthorityV01)
 public sealed class ArenaInventoryTransactionRuntimeV01
 {
-    public ArenaItemTransactionResultV01 Execute(object arg0, ArenaItemTransactionRequestV01 arg1) { throw new NotImplementedException(); } // TODO {'ArenaItemTransactionResultV01': 8, 'void': 1}
+
 }

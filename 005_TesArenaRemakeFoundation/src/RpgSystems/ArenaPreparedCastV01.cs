@@ -12,12 +12,8 @@ using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.RpgSystems;
 
-// DRAFT ctor: C(bool, ?, int, ?, ?, string)
+// DRAFT ctor: C(bool, ?, int, ?, ?, string); C(bool, ?, int, byte, ArenaSpellTargetV01, string)
 public sealed class ArenaPreparedCastV01
 {
-    public int IncomingSpellPointValue { get; set; }
-    public bool Prepared { get; set; }
-    public object Resolution { get; set; } // ??
-    public int MagickaCost { get; set; } // name
-    public object Telemetry { get; set; } // ??
+
 }

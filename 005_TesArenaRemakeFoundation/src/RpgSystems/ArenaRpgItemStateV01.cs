@@ -14,18 +14,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaRpgItemStateV01
 {
-    public int ArtifactId { get; set; }
-    public int CurrentCondition { get; set; }
-    public ushort Charges { get; set; }
-    public string ItemId { get; set; } = "";
-    public ArenaRpgItemCategoryV01 OriginalCategory { get; set; }
-    public byte OriginalTypeId { get; set; }
-    public byte Hands { get; set; }
-    public int MaximumCondition { get; set; }
-    public int ArmorSubtype { get; set; }
-    public byte ShieldType { get; set; }
-    public byte ExplicitQualityId { get; set; }
-    public string ExplicitMagicEffectId { get; set; } = ""; // name
-    public bool Equipped { get; set; }
-    public object ArmorContribution { get; set; } // ??
+
 }

@@ -14,12 +14,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaSpellDefinitionV01
 {
-    public int BehaviorFlagsHigh { get; set; }
-    public int BehaviorFlagsLow { get; set; }
-    public List<string> Effects { get; set; } = new(); // coll??
-    public ArenaSpellElementV01 Element { get; set; }
-    public ArenaSpellTargetV01 Target { get; set; }
-    public int StoredPointCost { get; set; } // name
-    public string OriginalName { get; set; } = "";
-    public string OriginalId { get; set; } = "";
+
 }

@@ -14,6 +14,5 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaSpellmakerSubtypeDefinitionV01
 {
-    public int DescriptionTemplateId { get; set; }
-    public string OriginalName { get; set; } = "";
+
 }
