@@ -21,9 +21,9 @@ namespace TesArenaRemake.Foundation.GameStart
             long gameSessionGenerationId,
             long worldGenerationId,
             long mapGenerationId,
-            bool restoreExistingState,
-            bool placePlayerAtArrival,
-            ArenaMapPositionV01? explicitArrivalPoint = null,
+            bool ReusePersistentMapState,
+            bool RestoreAuthoritativeRuntimeState,
+            ArenaMapPositionV01? OriginalWldArrivalPoint = null,
             string suppressedTransitionCellId = "")
         {
             if (string.IsNullOrWhiteSpace(mapId)) throw new ArgumentException("Map id is required.", nameof(mapId));
@@ -35,9 +35,11 @@ namespace TesArenaRemake.Foundation.GameStart
             GameSessionGenerationId = gameSessionGenerationId;
             WorldGenerationId = worldGenerationId;
             MapGenerationId = mapGenerationId;
-            RestoreExistingState = restoreExistingState;
-            PlacePlayerAtArrival = placePlayerAtArrival;
-            ExplicitArrivalPoint = explicitArrivalPoint;
+            // Callers name the flags after what they restore: the persistent map state is reused,
+            // and the authoritative runtime state (the player at the arrival) is restored.
+            RestoreExistingState = ReusePersistentMapState;
+            PlacePlayerAtArrival = RestoreAuthoritativeRuntimeState;
+            ExplicitArrivalPoint = OriginalWldArrivalPoint;
             SuppressedTransitionCellId = suppressedTransitionCellId ?? "";
         }
 

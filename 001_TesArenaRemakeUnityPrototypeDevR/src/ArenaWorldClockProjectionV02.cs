@@ -10,7 +10,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public int DayIndex { get; init; }
         public int Hour { get; init; }
         public int Minute { get; init; }
-        public string DayPhase { get; init; } = "";
+        public TesArenaRemake.Foundation.GameStart.ArenaDayPhaseV02 DayPhase { get; init; }
         public int ProvinceId { get; init; }
         public string WeatherHookId { get; init; } = "";
         public ArenaOriginalWeatherPresentationV01 WeatherPresentation { get; init; } = new ArenaOriginalWeatherPresentationV01();

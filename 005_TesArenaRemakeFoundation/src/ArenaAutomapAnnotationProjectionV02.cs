@@ -15,5 +15,8 @@ namespace TesArenaRemake.Foundation;
 // DRAFT ctor: C(?, ?, ?, ?)
 public sealed class ArenaAutomapAnnotationProjectionV02
 {
-
+    public int ArenaX { get; set; }
+    public int ArenaY { get; set; }
+    public string StableId { get; set; } = "";
+    public string Text { get; set; } = "";
 }

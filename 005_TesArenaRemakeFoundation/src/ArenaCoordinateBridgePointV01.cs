@@ -1,19 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
-// DRAFT ctor: C(?, ?); C(int, int)
-public sealed class ArenaCoordinateBridgePointV01
-{
-
-}
+/// <summary>
+/// A point in arena units (128 per map cell): X east, Y south.
+/// </summary>
+public sealed record ArenaCoordinateBridgePointV01(int X, int Y);

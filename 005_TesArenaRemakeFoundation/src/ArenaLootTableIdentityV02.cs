@@ -7,9 +7,9 @@ namespace TesArenaRemake.Foundation;
 /// <summary>
 /// Loot table ids of maps: the five source loot zones of ArenaSourceLootAuthorityV02 are the only
 /// valid ids. A map's zone follows from its family and MIF name: dungeons (fixed starting and
-/// story dungeons, random dungeon instances) use the dungeon zone, palaces the palace zone, noble
-/// houses the noble zone, crypts and towers the crypt/tower zone, and every other map the generic
-/// zone.
+/// story dungeons, random dungeon instances) use the dungeon zone; palaces (PALACE, TOWNPAL and
+/// VILPAL) the palace zone; noble houses the noble zone; crypts and towers the crypt/tower zone;
+/// every other map the generic zone.
 /// </summary>
 public static class ArenaLootTableIdentityV02
 {
@@ -35,7 +35,8 @@ public static class ArenaLootTableIdentityV02
         string mif = (mifName ?? "").ToUpperInvariant();
         if (family.Contains("DUNGEON", StringComparison.Ordinal))
             return ArenaSourceLootAuthorityV02.DungeonTableId;
-        if (family.Contains("PALACE", StringComparison.Ordinal) || mif.StartsWith("PALACE", StringComparison.Ordinal))
+        if (family.Contains("PALACE", StringComparison.Ordinal) || mif.StartsWith("PALACE", StringComparison.Ordinal)
+            || mif.StartsWith("TOWNPAL", StringComparison.Ordinal) || mif.StartsWith("VILPAL", StringComparison.Ordinal))
             return ArenaSourceLootAuthorityV02.PalaceTableId;
         if (family.Contains("NOBLE", StringComparison.Ordinal) || mif.StartsWith("NOBLE", StringComparison.Ordinal))
             return ArenaSourceLootAuthorityV02.NobleTableId;

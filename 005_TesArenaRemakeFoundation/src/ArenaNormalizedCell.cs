@@ -14,5 +14,16 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedCell
 {
-
+    public string CellId { get; set; } = "";
+    public string LevelId { get; set; } = ""; // name
+    public int LevelIndex { get; set; }
+    public string MapKind { get; set; } = "";
+    public string RegionId { get; set; } = ""; // name
+    public bool Solid { get; set; }
+    public string VerticalTraversalClass { get; set; } = "";
+    public bool WalkableWhenDoorOpen { get; set; }
+    public bool WalkableWhenWet { get; set; }
+    public bool WalkableWithoutDoors { get; set; }
+    public int X { get; set; }
+    public int Y { get; set; }
 }

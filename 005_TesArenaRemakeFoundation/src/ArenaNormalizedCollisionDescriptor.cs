@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedCollisionDescriptor
 {
-
+    public string Kind { get; set; } = "";
+    public string LevelId { get; set; } = ""; // name
+    public float X { get; set; }
+    public float Y { get; set; }
 }

@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedCoordinateSystem
 {
-
+    public int ArenaUnitsPerCell { get; set; }
+    public string Origin { get; set; } = "";
+    public string XAxis { get; set; } = "";
+    public string YAxis { get; set; } = "";
 }

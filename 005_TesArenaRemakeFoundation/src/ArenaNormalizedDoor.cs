@@ -14,5 +14,19 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedDoor
 {
-
+    public string DoorId { get; set; } = "";
+    public object DoorType { get; set; } // ??
+    public string EndpointA { get; set; } = "";
+    public string EndpointB { get; set; } = "";
+    public int InitialState { get; set; } // name
+    public string LevelId { get; set; } = ""; // name
+    public string Orientation { get; set; } = "";
+    public object OriginalSourceWord { get; set; } // ??
+    public string PaletteId { get; set; } = ""; // name
+    public object RegionA { get; set; } // ??
+    public object RegionB { get; set; } // ??
+    public string TransparencyMode { get; set; } = "";
+    public string VisualFamilyId { get; set; } = "";
+    public float X { get; set; }
+    public float Y { get; set; }
 }

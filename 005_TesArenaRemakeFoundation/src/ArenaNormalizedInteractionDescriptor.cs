@@ -14,5 +14,7 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedInteractionDescriptor
 {
-
+    public string Kind { get; set; } = "";
+    public string LevelId { get; set; } = "";
+    public object OriginalSourceOrdinal { get; set; } // ??
 }

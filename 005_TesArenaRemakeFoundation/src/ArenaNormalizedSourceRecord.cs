@@ -14,5 +14,7 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedSourceRecord
 {
-
+    public string Role { get; set; } = "";
+    public string Sha256 { get; set; } = ""; // name
+    public string SourceId { get; set; } = "";
 }

@@ -14,5 +14,10 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedTopologyEdge
 {
-
+    public string DoorId { get; set; } = "";
+    public string EdgeId { get; set; } = ""; // name
+    public string FromCellId { get; set; } = "";
+    public string LevelId { get; set; } = ""; // name
+    public string ToCellId { get; set; } = "";
+    public int TraversalState { get; set; } // name
 }

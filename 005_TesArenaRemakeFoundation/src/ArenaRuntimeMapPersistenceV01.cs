@@ -27,8 +27,8 @@ public static class ArenaRuntimeMapPersistenceV01
             value => value.Role == "PRIMARY_MAP");
         // Takes the text after the last '#' or '/'. When neither is present, Max yields -1, so the
         // whole id is used. It is uppercased so the match ignores case.
-        string sourceName = primary.SourceId[Math.Max(
-                primary.SourceId.LastIndexOf('#'), primary.SourceId.LastIndexOf('/')) + 1..]
+        string sourceName = primary.SourceId[(Math.Max(
+                primary.SourceId.LastIndexOf('#'), primary.SourceId.LastIndexOf('/')) + 1)..]
             .ToUpperInvariant();
         if (!IsPalaceSourceName(sourceName)
             || primary.SourceId != package.Provenance.PrimarySource

@@ -1,19 +1,19 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
-// DRAFT ctor: C(string, string, string, ?, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, ?, string); C(string, string, string, ?, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string); C(string, string, string, string, ?, ?, ?, string, ?, ?); C(string, string, string, string, ?, ?, ?, string, string, ?); C(string, string, string, string, ?, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string); C(string, string, string, string, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, ?, string); C(string, string, string, string, string, ArenaNormalizedMapPackage, ArenaMapPackageManifestV01, string, string, string)
-public sealed class ArenaRuntimeMapProductV01
-{
-
-}
+/// <summary>
+/// A runtime map as a content provider hands it to the loader: the contract and provider that
+/// made it, the source session it came from, the map's id and family, the package with its
+/// manifest, the canonical package JSON (empty when the provider keeps none), the canonical
+/// manifest JSON and the package's SHA-256.
+/// </summary>
+public sealed record ArenaRuntimeMapProductV01(
+    string ContractId,
+    string ProviderId,
+    string SourceSessionIdentity,
+    string MapId,
+    string MapFamily,
+    ArenaNormalizedMapPackage Package,
+    ArenaMapPackageManifestV01 Manifest,
+    string CanonicalPackageJson,
+    string CanonicalManifestJson,
+    string PackageSha256);

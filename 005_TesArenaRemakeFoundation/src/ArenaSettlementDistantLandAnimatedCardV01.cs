@@ -14,5 +14,9 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementDistantLandAnimatedCardV01
 {
-
+    public int Angle512 { get; set; }
+    public int FrameRate { get; set; }
+    public List<string> FrameTextureIdentities { get; set; } = new();
+    public int RadiusArenaUnits { get; set; }
+    public string SourceFamilyId { get; set; } = "";
 }

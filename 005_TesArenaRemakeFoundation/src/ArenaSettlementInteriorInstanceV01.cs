@@ -14,5 +14,14 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementInteriorInstanceV01
 {
-
+    public string EntryArrivalAnchorId { get; set; } = "";
+    public string InteriorLocationId { get; set; } = "";
+    public string InteriorMapId { get; set; } = "";
+    public string ParentLocationId { get; set; } = "";
+    public string ParentMapId { get; set; } = "";
+    public ArenaSettlementInteriorReturnBindingV01 ReturnBinding { get; set; } = new();
+    public string SourceMifName { get; set; } = "";
+    public string SourceMifSha256 { get; set; } = "";
+    public string SourceRecordId { get; set; } = ""; // name
+    public int StartingLevelIndex { get; set; }
 }

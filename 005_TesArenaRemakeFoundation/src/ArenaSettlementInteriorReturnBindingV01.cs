@@ -14,5 +14,11 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementInteriorReturnBindingV01
 {
-
+    public string ActivationMode { get; set; } = ""; // name
+    public string DestinationId { get; set; } = ""; // name
+    public int LevelIndex { get; set; } // name
+    public string SourceAssetId { get; set; } = ""; // name
+    public string TransitionId { get; set; } = ""; // name
+    public int X { get; set; } // name
+    public int Y { get; set; } // name
 }

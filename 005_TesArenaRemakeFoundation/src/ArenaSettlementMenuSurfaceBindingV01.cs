@@ -14,5 +14,11 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementMenuSurfaceBindingV01
 {
-
+    public string DispatchDisposition { get; set; } = "";
+    public string InteriorFamily { get; set; } = "";
+    public string InteriorMapId { get; set; } = "";
+    public string ParentMapId { get; set; } = "";
+    public string SurfaceBindingId { get; set; } = ""; // name
+    public int X { get; set; }
+    public int Y { get; set; }
 }

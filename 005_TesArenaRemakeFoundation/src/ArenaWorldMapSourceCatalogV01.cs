@@ -14,5 +14,5 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWorldMapSourceCatalogV01
 {
-
+    public List<ArenaWorldMapSourceRecordV01> Records { get; set; } = new();
 }

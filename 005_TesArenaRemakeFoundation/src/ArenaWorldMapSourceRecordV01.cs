@@ -14,5 +14,10 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWorldMapSourceRecordV01
 {
-
+    public List<ArenaNormalizedLevel> Levels { get; set; } = new(); // coll-name
+    public string MapFamily { get; set; } = "";
+    public string MapId { get; set; } = ""; // name
+    public string MifName { get; set; } = ""; // name
+    public string MifSha256 { get; set; } = "";
+    public string SourceRecordId { get; set; } = ""; // name
 }

@@ -29,6 +29,8 @@ namespace UnityEngine
             return found.ToArray();
         }
 
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();

@@ -13,6 +13,8 @@ namespace TesArenaRemake.Foundation.CombatSimulation
         public int HitBonus { get; set; }
         public int DefenceBonus { get; set; }
         public int LuckBonus { get; set; }
+        public int RacialHitBonus { get; set; }
+        public bool UsesMonkOrAcrobatHitAdjustment { get; set; }
         public CombatVector3 Position { get; set; }
         public CombatVector3 Forward { get; set; }
         public bool IsDead { get; set; }

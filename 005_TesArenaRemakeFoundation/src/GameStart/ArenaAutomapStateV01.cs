@@ -14,5 +14,15 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaAutomapStateV01
 {
-
+    public int Level { get; set; }
+    public string LevelId { get; set; } = "";
+    public string MapId { get; set; } = "";
+    public float PanX { get; set; }
+    public float PanY { get; set; }
+    public int PlayerFacing { get; set; }
+    public ArenaPoint2 PlayerLocation { get; set; }
+    public List<ArenaAutomapVisitedLevelV02> RecentVisitedLevels { get; set; } = new();
+    public HashSet<string> RevealedCellIds { get; set; } = new();
+    public int VisitSequence { get; set; } // name
+    public float Zoom { get; set; }
 }

@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaCommerceRepairJobV01
 {
-
+    public uint CompletionTime { get; set; }
+    public ArenaItemInstanceV01 Item { get; set; }
+    public string RepairJobId { get; set; } = "";
+    public bool Retrieved { get; set; }
 }

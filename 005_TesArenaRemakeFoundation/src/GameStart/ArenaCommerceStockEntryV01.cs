@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaCommerceStockEntryV01
 {
-
+    public ArenaItemInstanceV01 Item { get; set; }
+    public int Quantity { get; set; }
+    public string StockEntryId { get; set; } = "";
+    public ArenaCommerceStockKindV01 StockKind { get; set; }
 }

@@ -14,5 +14,15 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaNewGameStateV01
 {
-
+    public ArenaAutomapStateV01 Automap { get; set; } = new();
+    public string CharacterName { get; set; } = "";
+    public ArenaStartingDungeonStateV01 Dungeon { get; set; } = new();
+    public ArenaJournalStateV01 Journal { get; set; } = new();
+    public ArenaModSaveEnvelopeV01 ModState { get; set; }
+    public string PortraitId { get; set; } = "";
+    public ArenaGlobalRpgStateV01 Rpg { get; set; } = new();
+    public byte? SelectedSpellId { get; set; }
+    public ArenaGameSettingsV01 Settings { get; set; } = new();
+    public bool SexVariant { get; set; }
+    public ArenaUniversalEngineStateV01 Universal { get; set; } = new();
 }

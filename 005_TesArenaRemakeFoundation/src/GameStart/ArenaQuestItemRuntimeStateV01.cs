@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaQuestItemRuntimeStateV01
 {
-
+    public string ItemId { get; set; } = "";
+    public bool OwnedByPlayer { get; set; }
+    public string QuestId { get; set; } = "";
+    public string StageId { get; set; } = "";
 }

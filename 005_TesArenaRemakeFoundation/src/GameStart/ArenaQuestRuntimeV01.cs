@@ -26,6 +26,25 @@ public static class ArenaQuestRuntimeV01
         return true;
     }
 
+    /// <summary>
+    /// The provinces whose artifact quest the runtime already holds, one bit per province index
+    /// (bit 0 province 0 … bit 8 the Imperial Province). Instances outside 0 to 8 add nothing.
+    /// </summary>
+    public static ushort ArtifactSelectionHistory(ArenaQuestRegistryV01 registry, ArenaQuestRuntimeStateV01 state)
+    {
+        if (registry == null) throw new ArgumentNullException(nameof(registry));
+        if (state == null) throw new ArgumentNullException(nameof(state));
+        int mask = 0;
+        foreach (ArenaQuestInstanceRuntimeStateV01 instance in state.QuestInstances.Values)
+        {
+            bool artifact = instance.Family is ArenaQuestFamilyV01.Artifact or ArenaQuestFamilyV01.ArtifactQuest
+                or ArenaQuestFamilyV01.ArtifactFetch or ArenaQuestFamilyV01.ArtifactRetrieval;
+            if (artifact && instance.SourceProvinceIndex is >= 0 and < 9)
+                mask |= 1 << instance.SourceProvinceIndex;
+        }
+        return (ushort)mask;
+    }
+
     /// <summary>Removes the pending audio request of eventId; false when none is pending.</summary>
     public static bool CompleteAudio(ArenaQuestRuntimeStateV01 state, string eventId)
     {

@@ -14,5 +14,14 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaServiceInstanceStateV01
 {
-
+    public ArenaServiceFamilyV01 Family { get; set; }
+    public List<byte> InnDrinkMenuOriginalIds { get; set; } = new();
+    public List<ArenaCommerceRepairJobV01> RepairJobs { get; set; } = new();
+    public byte RoomDurationBound { get; set; }
+    public uint RoomPaidUntil { get; set; }
+    public string ServiceNpcStableId { get; set; } = ""; // name
+    public string ServiceStableId { get; set; } = "";
+    public List<ArenaCommerceStockEntryV01> Stock { get; set; } = new();
+    public int VenueValue { get; set; } // name
+    public long Version { get; set; }
 }

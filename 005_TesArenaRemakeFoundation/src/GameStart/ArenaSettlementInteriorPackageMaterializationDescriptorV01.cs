@@ -1,19 +1,24 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.GameStart;
 
-// DRAFT ctor: C(string, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, string, ?, ?, ?, ?); C(string, string, string, string, string, string, string, string, string, string, string, string, int, string, ?, ?); C(string, string, string, string, string, string, string, string, string, string, string, string, int, string, string, string)
-public sealed class ArenaSettlementInteriorPackageMaterializationDescriptorV01
-{
-
-}
+/// <summary>
+/// How one settlement interior package is materialized from a template interior: the template's
+/// four identities, the target's identities and source MIF, the source record, the starting level,
+/// the entry anchor and the return transition.
+/// </summary>
+public sealed record ArenaSettlementInteriorPackageMaterializationDescriptorV01(
+    string Schema,
+    string TemplateMapId,
+    string TemplateLocationId,
+    string TemplateParentMapId,
+    string TemplateParentLocationId,
+    string TargetMapId,
+    string TargetLocationId,
+    string TargetParentMapId,
+    string TargetParentLocationId,
+    string SourceMifName,
+    string SourceMifSha256,
+    string SourcePrimaryRecordId,
+    int StartingLevelIndex,
+    string TargetEntryArrivalAnchorId,
+    string TargetReturnTransitionId,
+    string TargetReturnDestinationId);

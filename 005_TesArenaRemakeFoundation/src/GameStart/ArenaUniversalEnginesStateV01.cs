@@ -14,5 +14,7 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaUniversalEnginesStateV01
 {
-
+    public ArenaInteractionModeStateV01 InteractionMode { get; set; } = new();
+    public Dictionary<string, string> ProductRouteStates { get; set; } = new();
+    public ArenaQuestRuntimeStateV01 QuestRuntime { get; set; } = new();
 }

@@ -14,5 +14,11 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaWorldProvinceDefinitionV02
 {
-
+    public int ContinentalHeight { get; set; }
+    public int ContinentalWidth { get; set; }
+    public int ContinentalX { get; set; }
+    public int ContinentalY { get; set; }
+    public string ProvinceId { get; set; } = "";
+    public int ProvinceIndex { get; set; }
+    public string SourceName { get; set; } = "";
 }

@@ -23,4 +23,5 @@ public enum ArenaItemTransactionKindV01
     ModifyCharges,
     AddGold,
     RemoveGold,
+    Consume,
 }

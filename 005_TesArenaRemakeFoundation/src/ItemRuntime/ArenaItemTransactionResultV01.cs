@@ -1,19 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.ItemRuntime;
 
-// DRAFT ctor: C(string, bool, string, string)
-public sealed class ArenaItemTransactionResultV01
-{
-
-}
+/// <summary>
+/// Result of one inventory transaction: its id, whether it was committed, the result code and the
+/// instance id of the item it produced or touched ("" when none).
+/// </summary>
+public sealed record ArenaItemTransactionResultV01(string TransactionId, bool Committed, string Code, string ItemInstanceId);

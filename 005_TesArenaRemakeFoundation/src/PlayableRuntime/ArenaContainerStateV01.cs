@@ -14,5 +14,8 @@ namespace TesArenaRemake.Foundation.PlayableRuntime;
 
 public sealed class ArenaContainerStateV01
 {
-
+    public List<ArenaInventoryStackV01> Contents { get; set; } = new();
+    public bool Looted { get; set; }
+    public bool Opened { get; set; }
+    public string StableInstanceId { get; set; } = "";
 }

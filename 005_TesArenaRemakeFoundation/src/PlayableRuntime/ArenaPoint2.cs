@@ -15,5 +15,8 @@ namespace TesArenaRemake.Foundation.PlayableRuntime;
 // DRAFT ctor: C(?, ?); C(int, int)
 public sealed class ArenaPoint2
 {
-
+    public bool HasValue { get; set; }
+    public ArenaPoint2 Value { get; set; }
+    public int X { get; set; }
+    public int Y { get; set; }
 }

@@ -18,6 +18,7 @@ namespace TesArenaRemake.Foundation.PlayableRuntime
         {
             if (registry == null) throw new ArgumentNullException(nameof(registry));
             if (rpg == null) throw new ArgumentNullException(nameof(rpg));
+            if (rpg.Derived == null) throw new InvalidOperationException("RPG_DERIVED_STATS_REQUIRED");
             for (int tick = 0; tick < ticks; tick++)
             {
                 // A dead character does not recover.
@@ -39,6 +40,7 @@ namespace TesArenaRemake.Foundation.PlayableRuntime
         {
             if (registry == null) throw new ArgumentNullException(nameof(registry));
             if (rpg == null) throw new ArgumentNullException(nameof(rpg));
+            if (rpg.Derived == null) throw new InvalidOperationException("RPG_DERIVED_STATS_REQUIRED");
             return rpg.Health >= rpg.Derived.MaximumHealth
                 && rpg.Magicka >= rpg.Derived.MaximumMagicka
                 && rpg.FatigueStored >= rpg.Derived.MaximumFatigueStored

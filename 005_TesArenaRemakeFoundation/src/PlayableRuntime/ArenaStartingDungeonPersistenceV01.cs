@@ -7,9 +7,11 @@ using System.Text.Json.Serialization;
 namespace TesArenaRemake.Foundation.PlayableRuntime
 {
     /// <summary>
-    /// Saves and loads the starting-dungeon state as snake_case JSON. A production save refuses a
-    /// state that still carries the review-only loadout or a noncanonical temporary character, so
-    /// review material never reaches a game save; review saves (production false) take any state.
+    /// Saves and loads the starting-dungeon state as snake_case JSON: an envelope holding the
+    /// persistence schema id and the state. A production save refuses a state that still carries
+    /// review material (the review-only loadout, a noncanonical temporary character or review-only
+    /// inventory), so it never reaches a game save; a review save (production false) takes any
+    /// state. Load accepts only the schema id this class writes.
     /// </summary>
     public static class ArenaStartingDungeonPersistenceV01
     {
@@ -20,31 +22,45 @@ namespace TesArenaRemake.Foundation.PlayableRuntime
             Converters = { new JsonStringEnumConverter() }
         };
 
+        private sealed class Envelope
+        {
+            public string Schema { get; set; } = "";
+            public ArenaStartingDungeonStateV01 State { get; set; }
+        }
+
         public static string Save(ArenaStartingDungeonStateV01 state, bool production = true)
         {
             if (state == null) throw new ArgumentNullException(nameof(state));
             if (production && (state.ReviewOnlyLoadoutEnabled
-                || (state.Player != null && state.Player.NoncanonicalTemporaryCharacter)))
+                || (state.Player != null
+                    && (state.Player.NoncanonicalTemporaryCharacter || state.Player.HasProductionSaveLeak()))))
             {
                 throw new InvalidOperationException("STARTING_DUNGEON_PRODUCTION_SAVE_LEAK");
             }
-            return JsonSerializer.Serialize(state, Options);
+            return JsonSerializer.Serialize(
+                new Envelope { Schema = ArenaPlayableRuntimeAuthority.Schema, State = state },
+                Options);
         }
 
         public static ArenaStartingDungeonStateV01 Load(string json)
         {
             if (string.IsNullOrWhiteSpace(json))
                 throw new InvalidDataException("STARTING_DUNGEON_SAVE_EMPTY");
-            ArenaStartingDungeonStateV01 state;
+            Envelope envelope;
             try
             {
-                state = JsonSerializer.Deserialize<ArenaStartingDungeonStateV01>(json, Options);
+                envelope = JsonSerializer.Deserialize<Envelope>(json, Options);
             }
             catch (JsonException exception)
             {
                 throw new InvalidDataException("STARTING_DUNGEON_SAVE_INVALID", exception);
             }
-            return state ?? throw new InvalidDataException("STARTING_DUNGEON_SAVE_INVALID");
+            if (envelope == null || envelope.State == null
+                || !string.Equals(envelope.Schema, ArenaPlayableRuntimeAuthority.Schema, StringComparison.Ordinal))
+            {
+                throw new InvalidDataException("STARTING_DUNGEON_SAVE_INVALID");
+            }
+            return envelope.State;
         }
 
         /// <summary>

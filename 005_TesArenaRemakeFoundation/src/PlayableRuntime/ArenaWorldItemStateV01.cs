@@ -14,5 +14,9 @@ namespace TesArenaRemake.Foundation.PlayableRuntime;
 
 public sealed class ArenaWorldItemStateV01
 {
-
+    public int? Condition { get; set; }
+    public string ItemId { get; set; } = "";
+    public bool PickedUp { get; set; }
+    public int Quantity { get; set; }
+    public string StableInstanceId { get; set; } = "";
 }

@@ -14,5 +14,9 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaCitizenIdentityV01
 {
-
+    public ArenaCitizenGenderV01 Gender { get; set; }
+    public int NameSeed { get; set; } // name
+    public int PoolOrdinal { get; set; }
+    public string PresentationSourceAssetId { get; set; } = "";
+    public string StableCitizenId { get; set; } = "";
 }

@@ -14,5 +14,6 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaPopulationCell
 {
-
+    public int X { get; set; }
+    public int Y { get; set; }
 }

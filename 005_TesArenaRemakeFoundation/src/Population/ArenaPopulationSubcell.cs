@@ -14,5 +14,6 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaPopulationSubcell
 {
-
+    public float X { get; set; }
+    public float Y { get; set; }
 }

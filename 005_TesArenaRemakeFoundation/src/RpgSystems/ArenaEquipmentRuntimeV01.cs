@@ -3,9 +3,10 @@ using System;
 namespace TesArenaRemake.Foundation.RpgSystems
 {
     /// <summary>
-    /// Equipment rules on the RPG item state: the daily uses of the Skeleton Key and of King
-    /// Orgnum's Coffer. An artifact's Charges holds the day (world minutes / 1440, plus one) of
-    /// its last daily use, 0 when never used, so each can be used once per game day. The coffer's
+    /// Equipment rules on the RPG item state: repair, recharge, items made with a condition, and
+    /// the daily uses of the Skeleton Key and of King Orgnum's Coffer. These artifacts have no
+    /// charge pool, so their Charges holds the day (world minutes / 1440, plus one) of their last
+    /// daily use, 0 when never used, and each can be used once per game day. The coffer's
     /// CurrentCondition is its use state, starting at 10000: each daily use pays a tenth of that
     /// (1000 gold) out of it, and the coffer is gone once the state reaches 0.
     /// </summary>
@@ -42,6 +43,42 @@ namespace TesArenaRemake.Foundation.RpgSystems
             }
             if (coffer.CurrentCondition <= 0) owner.Items.Remove(coffer);
             return used;
+        }
+
+        /// <summary>
+        /// A new RPG item with the given condition, for review and test set-ups.
+        /// </summary>
+        public static ArenaRpgItemStateV01 CreateItemWithCondition(string itemId, int currentCondition, int maximumCondition)
+        {
+            if (string.IsNullOrWhiteSpace(itemId)) throw new ArgumentException("Item id is required.", nameof(itemId));
+            if (maximumCondition < 0 || currentCondition < 0 || currentCondition > maximumCondition)
+                throw new ArgumentOutOfRangeException(nameof(currentCondition));
+            return new ArenaRpgItemStateV01
+            {
+                ItemId = itemId,
+                CurrentCondition = checked((ushort)currentCondition),
+                MaximumCondition = checked((ushort)maximumCondition)
+            };
+        }
+
+        /// <summary>
+        /// Sets the condition a repair reaches, never above the item's maximum.
+        /// </summary>
+        public static void RepairItem(ArenaRpgItemStateV01 item, int repairedCondition)
+        {
+            if (item == null) throw new ArgumentNullException(nameof(item));
+            if (repairedCondition < 0) throw new ArgumentOutOfRangeException(nameof(repairedCondition));
+            item.CurrentCondition = checked((ushort)Math.Min(repairedCondition, (int)item.MaximumCondition));
+        }
+
+        /// <summary>
+        /// Sets the charges a recharge restores.
+        /// </summary>
+        public static void RechargeItem(ArenaRpgItemStateV01 item, int charges)
+        {
+            if (item == null) throw new ArgumentNullException(nameof(item));
+            if (charges < 0) throw new ArgumentOutOfRangeException(nameof(charges));
+            item.Charges = charges;
         }
 
         private static bool TakeDailyUse(ArenaRpgItemStateV01 item, uint originalWorldMinutes)

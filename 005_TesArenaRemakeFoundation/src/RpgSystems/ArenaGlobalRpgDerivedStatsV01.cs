@@ -14,5 +14,9 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaGlobalRpgDerivedStatsV01
 {
-
+    public byte Encumbrance { get; set; }
+    public int MaximumFatigueStored { get; set; }
+    public int MaximumHealth { get; set; }
+    public int MaximumMagicka { get; set; }
+    public int StrengthDamageAddend { get; set; }
 }

@@ -3,9 +3,10 @@ using System;
 namespace TesArenaRemake.Foundation.RpgSystems;
 
 /// <summary>
-/// Shared RPG arithmetic. Attributes are stored encoded on a 0-256 scale for 0-100 percent:
-/// percent = encoded * 100 / 256 (rounded down) and encoded = percent * 256 / 100 (rounded up), so
-/// every percent survives the round trip and 100 percent encodes to 256, above a byte. Levels are
+/// Shared RPG arithmetic. Attributes are stored encoded on a 0-256 scale for 0-100 percent, and
+/// both conversions round to nearest like the thieving skill does: percent = (encoded * 100 +
+/// 128) / 256 and encoded = (percent * 256 + 50) / 100. Every percent survives the round trip,
+/// and 100 percent encodes to 256, above a byte. Levels are
 /// the stored (zero-based) level: the first advance needs the class's threshold seed in
 /// experience, and each later one twice the one before.
 /// </summary>
@@ -14,17 +15,17 @@ public static class ArenaGlobalRpgMathV01
     public static int EncodedToPercentUnsigned(int encoded)
     {
         if (encoded < 0) throw new ArgumentOutOfRangeException(nameof(encoded));
-        return encoded * 100 / 256;
+        return (encoded * 100 + 128) / 256;
     }
 
     public static int PercentToEncodedUnsigned(int percent)
     {
         if (percent < 0) throw new ArgumentOutOfRangeException(nameof(percent));
-        return (percent * 256 + 99) / 100;
+        return (percent * 256 + 50) / 100;
     }
 
     /// <summary>
-    /// The signed form rounds the magnitude up, so -10 percent is -26 like +10 is +26.
+    /// The signed form rounds the magnitude, so -10 percent is -26 like +10 is +26.
     /// </summary>
     public static int PercentToEncodedSigned(int percent)
     {

@@ -15,5 +15,9 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 // DRAFT ctor: C(bool, ?, int, ?, ?, string); C(bool, ?, int, byte, ArenaSpellTargetV01, string)
 public sealed class ArenaPreparedCastV01
 {
-
+    public int IncomingSpellPointValue { get; set; }
+    public int MagickaCost { get; set; }
+    public bool Prepared { get; set; }
+    public ArenaEffectResolutionV01 Resolution { get; set; }
+    public string Telemetry { get; set; } = "";
 }

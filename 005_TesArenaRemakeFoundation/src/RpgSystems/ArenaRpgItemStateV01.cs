@@ -14,5 +14,19 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaRpgItemStateV01
 {
-
+    public int ArmorContribution { get; set; }
+    public int ArmorSubtype { get; set; }
+    public int ArtifactId { get; set; }
+    public int Charges { get; set; }
+    public int CurrentCondition { get; set; }
+    public bool Equipped { get; set; }
+    public byte? ExplicitMagicEffectId { get; set; }
+    public byte ExplicitQualityId { get; set; }
+    public byte Hands { get; set; }
+    public string ItemId { get; set; } = "";
+    public int MaximumCondition { get; set; }
+    public ArenaRpgItemCategoryV01 OriginalCategory { get; set; }
+    public byte OriginalTypeId { get; set; }
+    public byte ShieldType { get; set; }
+    public string StableInstanceId { get; set; } = "";
 }

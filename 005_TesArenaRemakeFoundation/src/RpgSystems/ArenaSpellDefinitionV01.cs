@@ -14,5 +14,12 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaSpellDefinitionV01
 {
-
+    public int BehaviorFlagsHigh { get; set; }
+    public int BehaviorFlagsLow { get; set; }
+    public List<ArenaSpellEffectSlotV01> Effects { get; set; } = new();
+    public ArenaSpellElementV01 Element { get; set; }
+    public byte OriginalId { get; set; }
+    public string OriginalName { get; set; } = "";
+    public int StoredPointCost { get; set; }
+    public ArenaSpellTargetV01 Target { get; set; }
 }

@@ -14,5 +14,9 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 
 public sealed class ArenaSpellmakerSubtypeDefinitionV01
 {
-
+    public int DescriptionTemplateId { get; set; }
+    public string FormulaId { get; set; } = ""; // name
+    public ushort MinimumTarget { get; set; }
+    public byte OriginalId { get; set; }
+    public string OriginalName { get; set; } = "";
 }

@@ -378,6 +378,24 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
             return store != null && store.HasMap(mapId);
         }
 
+        /// <summary>
+        /// Loads a registered map at its starting level and places the player at the named
+        /// arrival anchor; installing the simulation requires the complete runtime bindings.
+        /// </summary>
+        public ArenaProductionMapLoadResultUnityV01 LoadRegisteredMap(
+            ArenaWorldRuntimeStateV01 world,
+            string mapId,
+            string arrivalAnchorId,
+            long sessionId,
+            long worldInstanceGenerationId,
+            long mapGenerationId,
+            bool restoreExistingState,
+            bool installSimulation)
+        {
+            return LoadRegisteredMap(world, mapId, null, arrivalAnchorId, null, sessionId,
+                worldInstanceGenerationId, mapGenerationId, restoreExistingState, true, installSimulation);
+        }
+
         public ArenaProductionMapLoadResultUnityV01 LoadRegisteredMap(
             ArenaWorldRuntimeStateV01 world,
             string mapId,
@@ -1546,18 +1564,19 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
             string packageJson,
             ArenaWorldRuntimeStateV01 world,
             ArenaProductionMapLoadRequestV01 request,
-            bool requireCompleteRuntimeBindings)
+            bool installSimulation)
         {
             RequirePublicDirectSourceBoot();
             ArenaProductionMapLoadPlanV01 finalPlan =
                 ArenaProductionMapLoaderRuntimeV01.Prepare(package, manifest, request, world);
             ArenaPreparedProductionMapUnityV01 prepared = null;
+            // Installing the simulation requires its population, container, item and loot bindings.
             IEnumerator preparation = PreparePackageIncrementally(
                 package,
                 manifest,
                 packageJson,
                 finalPlan.LevelId,
-                requireCompleteRuntimeBindings,
+                installSimulation,
                 int.MaxValue,
                 value => prepared = value);
             // This synchronous path ignores the values the iterator yields. Only the completion

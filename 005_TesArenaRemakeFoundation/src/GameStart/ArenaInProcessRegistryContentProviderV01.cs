@@ -1,0 +1,53 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace TesArenaRemake.Foundation.GameStart;
+
+/// <summary>
+/// Registry content read in process from the validated original files. The normalized ACD
+/// module is the PKLITE-unpacked ACD.EXE, requested through the runtime content service under the
+/// key the population records use, and accepted only when the packed file and the unpacked module
+/// both match their pinned length and SHA-256.
+/// </summary>
+public static class ArenaInProcessRegistryContentProviderV01
+{
+    private const string AcdAssetId = "ACD.EXE";
+    private const int PackedAcdLength = 174429;
+    private const int UnpackedAcdLength = 305520;
+    private const int CompressedStartOffset = 752;
+    private const string PackedAcdSha256 = "40dfed48a66154feeda2dc33b9549570b4392874750101f264e7de25ece98a7d";
+    private const string UnpackedAcdSha256 = "8999c88aef7a55c7d45b0da7383457b2d81e1824509036a8f9032be80ae981ca";
+
+    public static byte[] RequireNormalizedAcdModule()
+    {
+        return ArenaDirectSourceRuntimeV01.RuntimeContentService.Require(new ArenaContentRequest<byte[]>(
+            new ArenaContentKey(ArenaContentKind.RawSource, AcdAssetId, "PKLITE_NORMALIZED_MODULE_V01"),
+            AcdModuleDecoder.Instance));
+    }
+
+    private sealed class AcdModuleDecoder : IArenaContentDecoder<byte[]>
+    {
+        public static readonly AcdModuleDecoder Instance = new();
+        public string Identity => "ARENA_ACD_PKLITE_NORMALIZED_MODULE_DECODER_V01";
+
+        public byte[] Decode(IArenaSourceSession source, ArenaContentKey key)
+        {
+            source.VerifyStillValid();
+            ReadOnlyMemory<byte> packed = source.Open(AcdAssetId).Memory;
+            if (packed.Length != PackedAcdLength || !string.Equals(Sha256(packed.Span), PackedAcdSha256, StringComparison.Ordinal))
+                throw new InvalidDataException("DIRECT_SOURCE_ACD_PACKED_IDENTITY_MISMATCH");
+            byte[] module = PkliteExecutableUnpacker.Unpack(packed.Span, CompressedStartOffset).DecompressedBytes;
+            if (module.Length != UnpackedAcdLength || !string.Equals(Sha256(module), UnpackedAcdSha256, StringComparison.Ordinal))
+                throw new InvalidDataException("DIRECT_SOURCE_ACD_UNPACKED_IDENTITY_MISMATCH");
+            return module;
+        }
+
+        public long MeasureBytes(byte[] content) => content.Length;
+
+        private static string Sha256(ReadOnlySpan<byte> bytes)
+        {
+            return Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+        }
+    }
+}

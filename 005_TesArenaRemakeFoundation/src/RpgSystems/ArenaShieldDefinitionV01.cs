@@ -1,0 +1,9 @@
+namespace TesArenaRemake.Foundation.RpgSystems
+{
+    /// <summary>
+    /// One original shield type and its name.
+    /// </summary>
+    public sealed record ArenaShieldDefinitionV01(
+        byte OriginalType,
+        string OriginalName);
+}
