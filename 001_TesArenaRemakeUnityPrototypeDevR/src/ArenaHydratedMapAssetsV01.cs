@@ -95,8 +95,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                     var path = ResolveAssetPath(PresentationProfileAsset);
                     if (File.Exists(path) || ArenaDirectSourceRuntimeV01.Active)
                     {
-                        profile = ScriptableObject.CreateInstance<ArenaMapPresentationProfileV01>();
-                        JsonUtility.FromJsonOverwrite(ArenaMapReadV01.Text(path), profile);
+                        profile = JsonUtility.FromJson<ArenaMapPresentationProfileV01>(ArenaMapReadV01.Text(path));
                     }
                 }
                 return profile;

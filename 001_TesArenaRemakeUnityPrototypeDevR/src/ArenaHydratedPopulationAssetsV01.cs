@@ -600,18 +600,18 @@ public static class ArenaHydratedPopulationAssetsV01
         {
             for (var column = 0; column < frame.Width; column++)
             {
-                var index = frame.Indices[row * frame.Width + column];
+                var colourIndex = frame.Indices[row * frame.Width + column];
                 // Rows are written bottom-up because Unity textures start at the bottom row. Index
                 // 0 is fully clear. Indices 1 to 13 become black with the opacity of light level
                 // index-1. Indices 14 and 15 are drawn from palette entries 158 and 159. All other
                 // indices use their own palette colour at full alpha.
-                colors[(frame.Height - 1 - row) * frame.Width + column] = index switch
+                colors[(frame.Height - 1 - row) * frame.Width + column] = colourIndex switch
                 {
                     0 => new Color32(0, 0, 0, 0),
-                    >= 1 and <= 13 => new Color32(0, 0, 0, opacity[index - 1]),
+                    >= 1 and <= 13 => new Color32(0, 0, 0, opacity[colourIndex - 1]),
                     14 => SpectralPaletteColor(palette, 14 + 144),
                     15 => SpectralPaletteColor(palette, 15 + 144),
-                    _ => SpectralPaletteColor(palette, index)
+                    _ => SpectralPaletteColor(palette, colourIndex)
                 };
             }
         }

@@ -150,6 +150,18 @@ namespace TesArenaRemake.Foundation.Population
         /// The actor of a humanoid anchor with its class and generation inputs bound: class id is
         /// the anchor's entity index minus 55.
         /// </summary>
+        /// <summary>
+        /// The door key a defeated creature drops, by its stable instance id. The normalized
+        /// package binds no key to any creature anchor (anchors carry no key field), so no creature
+        /// of a compiled package drops one: the result is null for every id.
+        /// </summary>
+        public static int? ResolveCreatureDefeatKey(ArenaNormalizedMapPackage package, string stableInstanceId)
+        {
+            if (package == null) throw new ArgumentNullException(nameof(package));
+            if (string.IsNullOrWhiteSpace(stableInstanceId)) throw new ArgumentException("Stable id is required.", nameof(stableInstanceId));
+            return null;
+        }
+
         public static ArenaActorInstance BuildHumanoidActor(
             ArenaNormalizedMapPackage package,
             ArenaNormalizedAnchor anchor,

@@ -518,6 +518,43 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 .ThenBy(value => value.StableTargetId, StringComparer.Ordinal)
                 .FirstOrDefault();
 
+        /// <summary>
+        /// True while the player carries an active spell effect whose registry name is
+        /// Levitation; the gameplay adapter mirrors it into movement.
+        /// </summary>
+        public bool LevitationActive =>
+            productRpgState != null && productRegistry != null &&
+            productRpgState.ActiveEffects.Any(effect => effect != null && effect.RemainingTicks != 0 &&
+                productRegistry.Effects.Any(definition => definition.OriginalId == effect.EffectId &&
+                    definition.OriginalName.Contains("Levitat", StringComparison.OrdinalIgnoreCase)));
+
+        /// <summary>
+        /// A response whose Back either returns to the conversation's menus (keepMainOnBack) or
+        /// closes the dialogue.
+        /// </summary>
+        private void ShowCitizenResponse(string choice, bool keepMainOnBack, bool retainText = false)
+        {
+            activeCitizenDialogueIsOrdinary = keepMainOnBack;
+            ShowCitizenResponse(choice, retainText);
+        }
+
+        /// <summary>
+        /// The display name of a landmark anchor (guild, palace): a source building name bound to
+        /// the anchor's line id when it needs no generated name, otherwise the fallback noun.
+        /// </summary>
+        private static string CitizenBuildingDisplayName(
+            string lineId,
+            string fallbackDisplayName,
+            IReadOnlyDictionary<string, ArenaSettlementBuildingNameBindingV01> sourceNames)
+        {
+            if (!string.IsNullOrEmpty(lineId) && sourceNames != null &&
+                sourceNames.TryGetValue(lineId, out var binding) &&
+                !string.IsNullOrWhiteSpace(binding.DisplayNameTemplate) &&
+                !binding.DisplayNameTemplate.Contains('%'))
+                return binding.DisplayNameTemplate;
+            return fallbackDisplayName;
+        }
+
         private byte CurrentAttributeEncoded(string attribute) =>
             productRpgState != null && productRpgState.AttributesEncoded.TryGetValue(attribute, out var encoded)
                 ? encoded

@@ -12,20 +12,19 @@ using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
-// DRAFT ctor: C(?, ?, ?, ?, string, string, string, string, bool, string); C(?, string, int, int, string, string, string, string, bool, string); C(string, string, int, int, string, string, string, string, bool, string)
 public sealed record ArenaNormalizedAnchor
 {
     public string AnchorId { get; set; } = "";
     public string Authority { get; set; } = "";
     public string EntityTemplateId { get; set; } = "";
-    public string Family { get; set; } = ""; // name
+    public string Family { get; set; } = "";
     public bool FixtureEligible { get; set; }
-    public string FixtureFamilyId { get; set; } = ""; // name
-    public string Kind { get; set; } = ""; // name
+    public string FixtureFamilyId { get; set; } = "";
+    public string Kind { get; set; } = "";
     public string LevelId { get; set; } = "";
     public string LineId { get; set; } = "";
     public int? OriginalEntityIndex { get; set; }
-    public string RegionId { get; set; } = ""; // name
+    public string RegionId { get; set; } = "";
     public string Role { get; set; } = "";
     public int? SourceFlatProperties { get; set; }
     public int? SourceLightIntensity { get; set; }
@@ -36,9 +35,7 @@ public sealed record ArenaNormalizedAnchor
     public double SubcellY { get; set; }
     public int X { get; set; }
     public int Y { get; set; }
-    public string EntityTemplateId { get; set; } = "";
     public string ImportDisposition { get; set; } = "";
-    public string FixtureFamilyId { get; set; } = "";
     public string AttachmentMode { get; set; } = "";
     public string BillboardMode { get; set; } = "";
     public string CollisionMode { get; set; } = "";

@@ -15,7 +15,7 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedCeilingDescriptor
 {
     public string BindingState { get; set; } = "";
-    public float HeightArenaUnits { get; set; }
+    public int HeightArenaUnits { get; set; }
     public string LevelId { get; set; } = "";
     public string SurfaceId { get; set; } = "";
 }

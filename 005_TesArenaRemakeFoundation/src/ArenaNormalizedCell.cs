@@ -15,10 +15,10 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedCell
 {
     public string CellId { get; set; } = "";
-    public string LevelId { get; set; } = ""; // name
+    public string LevelId { get; set; } = "";
     public int LevelIndex { get; set; }
     public string MapKind { get; set; } = "";
-    public string RegionId { get; set; } = ""; // name
+    public string RegionId { get; set; } = "";
     public bool Solid { get; set; }
     public string VerticalTraversalClass { get; set; } = "";
     public bool WalkableWhenDoorOpen { get; set; }

@@ -15,7 +15,7 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedCollisionDescriptor
 {
     public string Kind { get; set; } = "";
-    public string LevelId { get; set; } = ""; // name
-    public float X { get; set; }
-    public float Y { get; set; }
+    public string LevelId { get; set; } = "";
+    public int X { get; set; }
+    public int Y { get; set; }
 }

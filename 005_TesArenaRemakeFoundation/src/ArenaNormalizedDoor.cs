@@ -15,18 +15,18 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedDoor
 {
     public string DoorId { get; set; } = "";
-    public object DoorType { get; set; } // ??
+    public int DoorType { get; set; }
     public string EndpointA { get; set; } = "";
     public string EndpointB { get; set; } = "";
-    public int InitialState { get; set; } // name
-    public string LevelId { get; set; } = ""; // name
+    public int InitialState { get; set; }
+    public string LevelId { get; set; } = "";
     public string Orientation { get; set; } = "";
-    public object OriginalSourceWord { get; set; } // ??
-    public string PaletteId { get; set; } = ""; // name
-    public object RegionA { get; set; } // ??
-    public object RegionB { get; set; } // ??
+    public int OriginalSourceWord { get; set; }
+    public string PaletteId { get; set; } = "";
+    public string RegionA { get; set; } = "";
+    public string RegionB { get; set; } = "";
     public string TransparencyMode { get; set; } = "";
     public string VisualFamilyId { get; set; } = "";
-    public float X { get; set; }
-    public float Y { get; set; }
+    public int X { get; set; }
+    public int Y { get; set; }
 }

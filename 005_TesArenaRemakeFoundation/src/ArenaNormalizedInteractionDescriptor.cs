@@ -16,5 +16,5 @@ public sealed record ArenaNormalizedInteractionDescriptor
 {
     public string Kind { get; set; } = "";
     public string LevelId { get; set; } = "";
-    public object OriginalSourceOrdinal { get; set; } // ??
+    public int OriginalSourceOrdinal { get; set; }
 }

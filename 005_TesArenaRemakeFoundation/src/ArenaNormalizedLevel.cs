@@ -14,11 +14,11 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedLevel
 {
-    public float Height { get; set; }
+    public int Height { get; set; }
     public bool IsStartingLevel { get; set; }
     public string LevelId { get; set; } = "";
     public int LevelIndex { get; set; }
     public string MapId { get; set; } = "";
-    public string SourceInfoName { get; set; } = ""; // name
-    public float Width { get; set; }
+    public string SourceInfoName { get; set; } = "";
+    public int Width { get; set; }
 }

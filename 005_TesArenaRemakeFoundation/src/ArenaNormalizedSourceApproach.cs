@@ -14,6 +14,6 @@ namespace TesArenaRemake.Foundation;
 
 public sealed record ArenaNormalizedSourceApproach
 {
-    public int X { get; set; } // name
-    public int Y { get; set; } // name
+    public int X { get; set; }
+    public int Y { get; set; }
 }

@@ -15,6 +15,6 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedSourceRecord
 {
     public string Role { get; set; } = "";
-    public string Sha256 { get; set; } = ""; // name
+    public string Sha256 { get; set; } = "";
     public string SourceId { get; set; } = "";
 }

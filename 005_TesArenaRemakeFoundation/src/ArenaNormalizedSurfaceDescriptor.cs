@@ -18,19 +18,19 @@ public sealed record ArenaNormalizedSurfaceDescriptor
     public bool ColliderEnabled { get; set; }
     public string Collision { get; set; } = "";
     public int? EdgeVerticalOffsetArenaUnits { get; set; }
-    public float FloorElevationArenaUnits { get; set; }
+    public int FloorElevationArenaUnits { get; set; }
     public string Kind { get; set; } = "";
     public string LevelId { get; set; } = "";
     public int? LiquidBottomElevationArenaUnits { get; set; }
     public string LiquidFamilyId { get; set; } = "";
     public string LiquidRegionId { get; set; } = "";
-    public float LiquidSurfaceElevationArenaUnits { get; set; }
+    public int LiquidSurfaceElevationArenaUnits { get; set; }
     public int? OriginalVerticalOffsetArenaUnits { get; set; }
     public int? OriginalVerticalSizeArenaUnits { get; set; }
     public string Role { get; set; } = "";
     public string SourceFacing { get; set; } = "";
     public string SourceHandedness { get; set; } = "";
-    public string SurfaceAnimationFamilyId { get; set; } = ""; // name
+    public string SurfaceAnimationFamilyId { get; set; } = "";
     public string SurfaceBindingId { get; set; } = "";
     public string SurfaceId { get; set; } = "";
     public string TopSurfaceBindingId { get; set; } = "";

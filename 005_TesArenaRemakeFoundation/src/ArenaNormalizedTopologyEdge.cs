@@ -15,9 +15,9 @@ namespace TesArenaRemake.Foundation;
 public sealed record ArenaNormalizedTopologyEdge
 {
     public string DoorId { get; set; } = "";
-    public string EdgeId { get; set; } = ""; // name
+    public string EdgeId { get; set; } = "";
     public string FromCellId { get; set; } = "";
-    public string LevelId { get; set; } = ""; // name
+    public string LevelId { get; set; } = "";
     public string ToCellId { get; set; } = "";
-    public int TraversalState { get; set; } // name
+    public int TraversalState { get; set; }
 }

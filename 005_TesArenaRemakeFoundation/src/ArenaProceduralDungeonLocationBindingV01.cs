@@ -17,7 +17,7 @@ public sealed class ArenaProceduralDungeonLocationBindingV01
     public string ArrivalAnchorId { get; set; } = "";
     public int AuthoredFlags { get; set; }
     public string BaseSourceRecordId { get; set; } = "";
-    public string BindingId { get; set; } = ""; // name
+    public string BindingId { get; set; } = "";
     public string DestinationMapId { get; set; } = "";
     public string DirectFootprintAuthority { get; set; } = "";
     public string FourLevelOverrideAuthority { get; set; } = "";
@@ -26,7 +26,7 @@ public sealed class ArenaProceduralDungeonLocationBindingV01
     public string LocationId { get; set; } = "";
     public int ProvinceIndex { get; set; }
     public string SeedAuthority { get; set; } = "";
-    public string SourceName { get; set; } = ""; // str
+    public string SourceName { get; set; } = "";
     public int SourceSlot { get; set; }
     public string TemplateSourceRecordId { get; set; } = "";
     public int WorldX { get; set; }

@@ -1,3 +1,5 @@
+using TesArenaRemake.Foundation.GameStart;
+
 namespace TesArenaRemake.Foundation
 {
     /// <summary>

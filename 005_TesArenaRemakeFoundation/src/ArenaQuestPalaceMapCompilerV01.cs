@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 
 namespace TesArenaRemake.Foundation
 {
@@ -15,6 +18,52 @@ namespace TesArenaRemake.Foundation
         public const string JewelLevelId = PalaceMapId + ":L003";
         public const int JewelLevelIndex = 3;
         public const string JewelSourceItemId = "FIREGEM.DFA#flat:47";
+
+        public const string PalaceMifName = "IMPPAL.MIF";
+        public const string PalaceMapFamily = "LOCATION_OWNED_PALACE_INTERIOR";
+
+        /// <summary>
+        /// The palace's one-record production catalog: IMPPAL.MIF from the selected catalog bound
+        /// to the palace map and location. The selection must hold the palace MIF.
+        /// </summary>
+        public static ArenaWorldMapSourceCatalogV01 BuildProductionCatalog(
+            string arenaDirectory,
+            ArenaWorldMapSourceCatalogV01 selected,
+            IArenaSourceSession source)
+        {
+            if (selected == null) throw new ArgumentNullException(nameof(selected));
+            source?.VerifyStillValid();
+            var record = selected.Records.SingleOrDefault(value => string.Equals(value.MifName, PalaceMifName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new InvalidDataException("QUEST_PALACE_SOURCE_MIF_MISSING:" + PalaceMifName);
+            return new ArenaWorldMapSourceCatalogV01
+            {
+                GlobalBsaSha256 = selected.GlobalBsaSha256,
+                Records = new List<ArenaWorldMapSourceRecordV01>
+                {
+                    ArenaWorldMapSourceCatalogBuilderV01.BindRecord(record, PalaceMapId, PalaceLocationId, PalaceMapFamily, "FIXED_MAP", "Imperial Palace")
+                }
+            };
+        }
+
+        /// <summary>
+        /// The compiled palace must be the palace map, have its fourth level and hold exactly one
+        /// Jewel of Fire placement there.
+        /// </summary>
+        public static void ValidateCompiledPackage(ArenaNormalizedMapPackage package)
+        {
+            if (package == null) throw new ArgumentNullException(nameof(package));
+            if (!string.Equals(package.Identity.MapId, PalaceMapId, StringComparison.Ordinal))
+                throw new InvalidDataException("QUEST_PALACE_PACKAGE_MAP_ID_MISMATCH");
+            if (!package.Levels.Any(value => value.LevelIndex == JewelLevelIndex && value.LevelId == JewelLevelId))
+                throw new InvalidDataException("QUEST_PALACE_JEWEL_LEVEL_MISSING");
+            int jewels = package.ItemAnchors
+                .Concat(package.QuestAnchors)
+                .Concat(package.LootAnchors)
+                .Concat(package.Features)
+                .Count(value => IsJewelOfFireAnchor(package.Identity.MapId, value.LevelId, JewelLevelIndex, value.X, value.Y, value.EntityTemplateId, value.SourceRecordId));
+            if (jewels != 1)
+                throw new InvalidDataException("QUEST_PALACE_JEWEL_ANCHOR_COUNT_INVALID:" + jewels);
+        }
 
         /// <summary>
         /// True for a transition of the Imperial City map into its PALACE building: the current

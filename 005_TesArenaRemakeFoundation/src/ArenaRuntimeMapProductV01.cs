@@ -7,7 +7,7 @@ namespace TesArenaRemake.Foundation;
 /// manifest JSON and the package's SHA-256.
 /// </summary>
 public sealed record ArenaRuntimeMapProductV01(
-    string ContractId,
+    string Schema,
     string ProviderId,
     string SourceSessionIdentity,
     string MapId,

@@ -15,7 +15,7 @@ namespace TesArenaRemake.Foundation;
 public sealed class ArenaSettlementDistantLandCardV01
 {
     public int Angle512 { get; set; }
-    public int CardIndex { get; set; } // name
+    public int CardIndex { get; set; }
     public int RadiusArenaUnits { get; set; }
     public string TextureIdentity { get; set; } = "";
     public string TransparencyMode { get; set; } = "";

@@ -15,12 +15,12 @@ namespace TesArenaRemake.Foundation;
 public sealed class ArenaSettlementDistantLandProfileV01
 {
     public string ClimateFamily { get; set; } = "";
-    public int GeneratorDrawCount { get; set; } // name
+    public int GeneratorDrawCount { get; set; }
     public string GeneratorIsolationPolicy { get; set; } = "";
     public ArenaSettlementDistantLandAnimatedCardV01 MorrowindVolcano { get; set; } = new();
     public string PlacementPolicy { get; set; } = "";
     public string ProfileId { get; set; } = "";
-    public int SkySeed { get; set; } // name
+    public int SkySeed { get; set; }
     public int StaticCardCount { get; set; }
     public List<ArenaSettlementDistantLandCardV01> StaticCards { get; set; } = new();
     public string TransparencyMode { get; set; } = "";

@@ -1,31 +1,125 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
+using System.Text.RegularExpressions;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// The exact settlement sources of one source session: every settlement's location plan (by its
+/// exterior map id), the source record and composite of each exterior, and per exterior the
+/// interior slice (menu surfaces, interior instances and their source records), built on first
+/// use. Interior map ids carry their settlement as "-Ppp-Sss-" (province, source slot).
+/// Lookups match ids ordinally and throw for an unknown id.
+/// </summary>
 public sealed class ArenaSettlementExactSourceIndexV01
 {
-    public void BuildSingleRecordCatalog(ArenaWorldMapSourceRecordV01 arg0) { throw new NotImplementedException(); } // TODO {}
-    public bool CanProvideExterior(string arg0) { throw new NotImplementedException(); } // TODO {'bool': 2}
-    public bool CanProvideInterior(string arg0) { throw new NotImplementedException(); } // TODO {'bool': 2}
-    public static string ComputeCanonicalSha256(ArenaNormalizedMapPackage arg0) { throw new NotImplementedException(); } // TODO {'string': 2}
-    public static ArenaSettlementExactSourceIndexV01 GetOrBuild(IArenaSourceSession arg0) { throw new NotImplementedException(); } // TODO {'ArenaSettlementExactSourceIndexV01': 2}
-    public string GlobalBsaSha256 { get; set; } = ""; // name
-    public ArenaSettlementCompositeResultV01 RequireComposite(string arg0) { throw new NotImplementedException(); } // TODO {'ArenaSettlementCompositeResultV01': 1}
-    public ArenaSettlementLocationPlanV01 RequireExterior(object arg0) { throw new NotImplementedException(); } // TODO {'.PackedLocationSelector': 1, 'ArenaSettlementLocationPlanV01': 4}
-    public ArenaWorldMapSourceRecordV01 RequireExteriorDescriptor(string arg0) { throw new NotImplementedException(); } // TODO {'ArenaWorldMapSourceRecordV01': 1}
-    public object RequireInterior(string arg0) { throw new NotImplementedException(); } // TODO {'.ParentMapId': 1}
-    public void RequireInteriorSlice(object arg0) { throw new NotImplementedException(); } // TODO {}
-    public ArenaWorldMapSourceRecordV01 RequireSourceRecord(object arg0) { throw new NotImplementedException(); } // TODO {'ArenaWorldMapSourceRecordV01': 1}
-    public string SourceSessionIdentity { get; set; } = ""; // name
-    public bool TryGetInterior(object arg0, out object arg1) { throw new NotImplementedException(); } // TODO {'bool': 4}
+    private static readonly ConcurrentDictionary<string, ArenaSettlementExactSourceIndexV01> BySession = new(StringComparer.Ordinal);
+    private static readonly Regex SettlementKey = new(@"-P(\d{2})-S(\d{2})-", RegexOptions.CultureInvariant);
+
+    private readonly Dictionary<string, ArenaSettlementLocationPlanV01> plansByMapId;
+    private readonly IReadOnlyDictionary<string, ArenaWorldMapSourceRecordV01> exteriorDescriptors;
+    private readonly IReadOnlyDictionary<string, ArenaSettlementCompositeResultV01> composites;
+    private readonly Func<ArenaSettlementLocationPlanV01, ArenaSettlementLocationInteriorSliceV01> buildSlice;
+    private readonly ConcurrentDictionary<string, ArenaSettlementLocationInteriorSliceV01> slices = new(StringComparer.Ordinal);
+
+    public ArenaSettlementExactSourceIndexV01(
+        string sourceSessionIdentity,
+        string globalBsaSha256,
+        IEnumerable<ArenaSettlementLocationPlanV01> plans,
+        IReadOnlyDictionary<string, ArenaWorldMapSourceRecordV01> exteriorDescriptors,
+        IReadOnlyDictionary<string, ArenaSettlementCompositeResultV01> composites,
+        Func<ArenaSettlementLocationPlanV01, ArenaSettlementLocationInteriorSliceV01> buildSlice)
+    {
+        SourceSessionIdentity = sourceSessionIdentity ?? throw new ArgumentNullException(nameof(sourceSessionIdentity));
+        GlobalBsaSha256 = globalBsaSha256 ?? throw new ArgumentNullException(nameof(globalBsaSha256));
+        plansByMapId = (plans ?? throw new ArgumentNullException(nameof(plans))).ToDictionary(value => value.MapId, StringComparer.Ordinal);
+        this.exteriorDescriptors = exteriorDescriptors ?? throw new ArgumentNullException(nameof(exteriorDescriptors));
+        this.composites = composites ?? throw new ArgumentNullException(nameof(composites));
+        this.buildSlice = buildSlice ?? throw new ArgumentNullException(nameof(buildSlice));
+    }
+
+    public string SourceSessionIdentity { get; }
+    public string GlobalBsaSha256 { get; }
+
+    /// <summary>
+    /// The index built for this session. The settlement source compilers that build an index from
+    /// the original files are not part of this code base, so a session without an index fails
+    /// closed.
+    /// </summary>
+    public static ArenaSettlementExactSourceIndexV01 GetOrBuild(IArenaSourceSession session)
+    {
+        if (session == null) throw new ArgumentNullException(nameof(session));
+        return BySession.TryGetValue(session.Identity, out var index)
+            ? index
+            : throw new InvalidOperationException("SETTLEMENT_EXACT_SOURCE_INDEX_UNAVAILABLE");
+    }
+
+    public static string ComputeCanonicalSha256(ArenaNormalizedMapPackage package) => ArenaCanonicalJsonHashV01.ComputeSha256(package);
+
+    public bool CanProvideExterior(string mapId) => mapId != null && plansByMapId.ContainsKey(mapId);
+
+    public ArenaSettlementLocationPlanV01 RequireExterior(string mapId) =>
+        mapId != null && plansByMapId.TryGetValue(mapId, out var plan) ? plan : throw new InvalidOperationException("SETTLEMENT_EXTERIOR_NOT_FOUND:" + mapId);
+
+    public ArenaWorldMapSourceRecordV01 RequireExteriorDescriptor(string mapId) =>
+        mapId != null && exteriorDescriptors.TryGetValue(mapId, out var record) ? record : throw new InvalidOperationException("SETTLEMENT_EXTERIOR_DESCRIPTOR_NOT_FOUND:" + mapId);
+
+    public ArenaSettlementCompositeResultV01 RequireComposite(string mapId) =>
+        mapId != null && composites.TryGetValue(mapId, out var composite) ? composite : throw new InvalidOperationException("SETTLEMENT_COMPOSITE_NOT_FOUND:" + mapId);
+
+    /// <summary>
+    /// The interior slice of one settlement, built once per exterior map.
+    /// </summary>
+    public ArenaSettlementLocationInteriorSliceV01 RequireInteriorSlice(string parentMapId)
+    {
+        var plan = RequireExterior(parentMapId);
+        return slices.GetOrAdd(plan.MapId, _ =>
+        {
+            var slice = buildSlice(plan) ?? throw new InvalidOperationException("SETTLEMENT_INTERIOR_SLICE_MISSING:" + plan.MapId);
+            slice.Validate(plan);
+            return slice;
+        });
+    }
+
+    public bool TryGetInterior(string interiorMapId, out ArenaSettlementInteriorInstanceV01 interior)
+    {
+        interior = null;
+        if (string.IsNullOrWhiteSpace(interiorMapId)) return false;
+        var match = SettlementKey.Match(interiorMapId);
+        if (!match.Success) return false;
+        int province = int.Parse(match.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        int slot = int.Parse(match.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+        var plan = plansByMapId.Values.FirstOrDefault(value => value.ProvinceIndex == province && value.SourceSlot == slot);
+        if (plan == null) return false;
+        interior = RequireInteriorSlice(plan.MapId).InteriorInstances
+            .FirstOrDefault(value => string.Equals(value.InteriorMapId, interiorMapId, StringComparison.Ordinal));
+        return interior != null;
+    }
+
+    public bool CanProvideInterior(string interiorMapId) => TryGetInterior(interiorMapId, out _);
+
+    public ArenaSettlementInteriorInstanceV01 RequireInterior(string interiorMapId) =>
+        TryGetInterior(interiorMapId, out var interior) ? interior : throw new InvalidOperationException("SETTLEMENT_INTERIOR_NOT_FOUND:" + interiorMapId);
+
+    /// <summary>
+    /// The source record an interior instance was compiled from.
+    /// </summary>
+    public ArenaWorldMapSourceRecordV01 RequireSourceRecord(ArenaSettlementInteriorInstanceV01 interior)
+    {
+        if (interior == null) throw new ArgumentNullException(nameof(interior));
+        return RequireInteriorSlice(interior.ParentMapId).SourceRecords
+            .SingleOrDefault(value => string.Equals(value.SourceRecordId, interior.SourceRecordId, StringComparison.Ordinal))
+            ?? throw new InvalidOperationException("SETTLEMENT_INTERIOR_SOURCE_RECORD_NOT_FOUND:" + interior.SourceRecordId);
+    }
+
+    /// <summary>
+    /// A catalog holding only this record.
+    /// </summary>
+    public ArenaWorldMapSourceCatalogV01 BuildSingleRecordCatalog(ArenaWorldMapSourceRecordV01 record)
+    {
+        if (record == null) throw new ArgumentNullException(nameof(record));
+        return new ArenaWorldMapSourceCatalogV01 { Records = new List<ArenaWorldMapSourceRecordV01> { record } };
+    }
 }

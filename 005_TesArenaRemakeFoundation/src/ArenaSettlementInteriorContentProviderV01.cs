@@ -329,7 +329,7 @@ public sealed class ArenaSettlementInteriorContentProviderV01 : IArenaPersistent
                     manifest,
                     target,
                     primarySourceAssetId);
-                runtimePackage = promoted.Package;
+                runtimePackage = promoted.Value;
                 runtimeManifest = promoted.Manifest;
                 manifestJson = ArenaProductionMapPackageStoreCompilerV01.SerializeCanonical(runtimeManifest);
                 // Runtime mode keeps no package JSON, and MeasureBytes then charges a flat 32 MiB.

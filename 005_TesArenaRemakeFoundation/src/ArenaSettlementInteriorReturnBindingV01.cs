@@ -14,11 +14,11 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaSettlementInteriorReturnBindingV01
 {
-    public string ActivationMode { get; set; } = ""; // name
-    public string DestinationId { get; set; } = ""; // name
-    public int LevelIndex { get; set; } // name
-    public string SourceAssetId { get; set; } = ""; // name
-    public string TransitionId { get; set; } = ""; // name
-    public int X { get; set; } // name
-    public int Y { get; set; } // name
+    public string ActivationMode { get; set; } = "";
+    public string DestinationId { get; set; } = "";
+    public int LevelIndex { get; set; }
+    public string SourceAssetId { get; set; } = "";
+    public string TransitionId { get; set; } = "";
+    public int X { get; set; }
+    public int Y { get; set; }
 }

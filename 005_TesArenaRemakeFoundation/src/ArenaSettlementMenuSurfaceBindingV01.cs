@@ -17,8 +17,9 @@ public sealed class ArenaSettlementMenuSurfaceBindingV01
     public string DispatchDisposition { get; set; } = "";
     public string InteriorFamily { get; set; } = "";
     public string InteriorMapId { get; set; } = "";
+    public string ParentLocationId { get; set; } = "";
     public string ParentMapId { get; set; } = "";
-    public string SurfaceBindingId { get; set; } = ""; // name
+    public string SurfaceBindingId { get; set; } = "";
     public int X { get; set; }
     public int Y { get; set; }
 }

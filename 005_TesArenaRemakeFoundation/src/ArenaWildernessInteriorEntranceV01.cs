@@ -14,6 +14,6 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWildernessInteriorEntranceV01
 {
-    public string DestinationMapId { get; set; } = ""; // name
-    public string EntranceId { get; set; } = ""; // name
+    public string DestinationMapId { get; set; } = "";
+    public string EntranceId { get; set; } = "";
 }

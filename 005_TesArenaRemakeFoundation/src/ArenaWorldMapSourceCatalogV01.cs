@@ -15,4 +15,5 @@ namespace TesArenaRemake.Foundation;
 public sealed class ArenaWorldMapSourceCatalogV01
 {
     public List<ArenaWorldMapSourceRecordV01> Records { get; set; } = new();
+    public string GlobalBsaSha256 { get; set; } = "";
 }

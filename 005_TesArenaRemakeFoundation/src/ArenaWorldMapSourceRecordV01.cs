@@ -14,10 +14,13 @@ namespace TesArenaRemake.Foundation;
 
 public sealed class ArenaWorldMapSourceRecordV01
 {
-    public List<ArenaNormalizedLevel> Levels { get; set; } = new(); // coll-name
+    public List<ArenaNormalizedLevel> Levels { get; set; } = new();
     public string MapFamily { get; set; } = "";
-    public string MapId { get; set; } = ""; // name
-    public string MifName { get; set; } = ""; // name
+    public string MapId { get; set; } = "";
+    public string MifName { get; set; } = "";
     public string MifSha256 { get; set; } = "";
-    public string SourceRecordId { get; set; } = ""; // name
+    public string SourceRecordId { get; set; } = "";
+    public string LocationId { get; set; } = "";
+    public string SourceKind { get; set; } = "";
+    public string DisplayName { get; set; } = "";
 }

@@ -135,6 +135,40 @@ public static class ArenaCitizenAuthorityV01
         return new ArenaCitizenMovementDecisionV01(citizen.X + dx * StepUnits, citizen.Y + dy * StepUnits, angle, citizen.Frame, citizen.Flags, false, false);
     }
 
+    /// <summary>
+    /// Applies a hit to a citizen. A lethal hit leaves a corpse carrying gold and queues the guard
+    /// response; a nonlethal hit makes the citizen flee. Plain choice: corpse gold is one draw below
+    /// 50 from the seeded stream; no other outcome draws.
+    /// </summary>
+    public static ArenaCitizenViolenceResultV01 ApplyViolence(
+        ArenaCitizenStateV01 citizen,
+        ArenaCitizenViolenceOutcomeV01 outcome,
+        ArenaCitizenRngV01 rng)
+    {
+        if (citizen == null) throw new ArgumentNullException(nameof(citizen));
+        if (rng == null) throw new ArgumentNullException(nameof(rng));
+        if (citizen.Disposition == ArenaCitizenDispositionV01.Corpse || outcome == ArenaCitizenViolenceOutcomeV01.None)
+            return new ArenaCitizenViolenceResultV01(ArenaCitizenViolenceOutcomeV01.None, citizen.Disposition, false, 0, PresentationState(citizen.Disposition));
+        if (outcome == ArenaCitizenViolenceOutcomeV01.LethalHit)
+        {
+            int gold = rng.NextUInt16() % 50;
+            citizen.Disposition = ArenaCitizenDispositionV01.Corpse;
+            return new ArenaCitizenViolenceResultV01(outcome, citizen.Disposition, true, gold, PresentationState(citizen.Disposition));
+        }
+        citizen.Disposition = ArenaCitizenDispositionV01.Fleeing;
+        return new ArenaCitizenViolenceResultV01(outcome, citizen.Disposition, false, 0, PresentationState(citizen.Disposition));
+    }
+
+    private static string PresentationState(ArenaCitizenDispositionV01 disposition)
+    {
+        return disposition switch
+        {
+            ArenaCitizenDispositionV01.Corpse => "CORPSE",
+            ArenaCitizenDispositionV01.Fleeing => "FLEEING",
+            _ => "WALKING"
+        };
+    }
+
     public static byte AdvanceWalkingFrame(byte frame)
     {
         return (byte)((frame + 1) % WalkingFrameCount);

@@ -23,6 +23,6 @@ public sealed class ArenaAutomapStateV01
     public ArenaPoint2 PlayerLocation { get; set; }
     public List<ArenaAutomapVisitedLevelV02> RecentVisitedLevels { get; set; } = new();
     public HashSet<string> RevealedCellIds { get; set; } = new();
-    public int VisitSequence { get; set; } // name
+    public int VisitSequence { get; set; }
     public float Zoom { get; set; }
 }

@@ -27,7 +27,7 @@ public static class ArenaDosMainCampaignMigrationV01
         bool inProgress = record[0] != 0 || record[1] != 0;
         // The count is capped at 8 so that 9 still marks all eight stages as acquired. For
         // example, record[1] = 9 gives completedCount 8.
-        int completedCount = Math.Min(8, record[1]);
+        int completedCount = Math.Min(8, (int)record[1]);
         // These flags and counts only ever rise, so existing progress in the state is never
         // lowered.
         state.MainCampaign.FirstCampaignStarted |= inProgress;

@@ -1,39 +1,40 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// The game-start save as written: schema id and version, metadata repeated from the state for
+/// the load menu (name, portrait, race, class, level, location, profiles, play time, time stamp),
+/// the RPG and dungeon states as their own JSON documents, and the settings, automap, journal,
+/// selected spell, universal state and mod envelope. A new payload carries the current schema
+/// (version 6); Load accepts versions 3 to 6.
+/// </summary>
 public sealed class ArenaGameStartSavePayloadV01
 {
-    public ArenaAutomapStateV01 Automap { get; set; } = new();
-    public string CharacterName { get; set; } = "";
-    public string ClassId { get; set; } = ""; // name
+    public const string CurrentSchemaId = "ARENA_GAME_START_SAVE_PAYLOAD_V01";
+    public const int CurrentSchemaVersion = 6;
+
+    public string SchemaId { get; set; } = CurrentSchemaId;
+    public int SchemaVersion { get; set; } = CurrentSchemaVersion;
     public string CompatibilityStatus { get; set; } = "";
-    public ArenaControlProfileV01 ControlProfile { get; set; }
-    public int DisplayLevel { get; set; } // name
-    public string DungeonJson { get; set; } = "";
-    public ArenaHudProfileV01 HudProfile { get; set; }
-    public ArenaJournalStateV01 Journal { get; set; } = new();
-    public string LocationId { get; set; } = "";
-    public ArenaModSaveEnvelopeV01 ModState { get; set; } = new();
-    public long PlayTimeSeconds { get; set; }
+    public string CharacterName { get; set; } = "";
+    public bool SexVariant { get; set; }
     public string PortraitId { get; set; } = "";
     public int RaceId { get; set; }
-    public string RpgJson { get; set; } = "";
-    public string SchemaId { get; set; } = "";
-    public int SchemaVersion { get; set; }
-    public byte? SelectedSpellId { get; set; }
-    public ArenaGameSettingsV01 Settings { get; set; } = new();
-    public bool SexVariant { get; set; }
+    public int ClassId { get; set; }
+    public int DisplayLevel { get; set; }
+    public string LocationId { get; set; } = "";
+    public ArenaHudProfileV01 HudProfile { get; set; }
+    public ArenaControlProfileV01 ControlProfile { get; set; }
+    public long PlayTimeSeconds { get; set; }
     public DateTimeOffset TimestampUtc { get; set; }
-    public ArenaUniversalEngineStateV01 Universal { get; set; } = new();
+    public string RpgJson { get; set; } = "";
+    public string DungeonJson { get; set; } = "";
+    public ArenaGameSettingsV01 Settings { get; set; } = new();
+    public ArenaAutomapStateV01 Automap { get; set; } = new();
+    public ArenaJournalStateV01 Journal { get; set; } = new();
+    public byte? SelectedSpellId { get; set; }
+    public ArenaPreMapUniversalStateV01 Universal { get; set; }
+    public ArenaModSaveEnvelopeV01 ModState { get; set; }
 }

@@ -15,18 +15,18 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 public sealed class ArenaGeneratedQuestCandidateV01
 {
-    public string AssignedLocalDungeonName { get; set; } = ""; // name
+    public string AssignedLocalDungeonName { get; set; } = "";
     public string DestinationLocationId { get; set; } = "";
-    public string DestinationMapId { get; set; } = ""; // name
+    public string DestinationMapId { get; set; } = "";
     public Dictionary<string, ArenaCitizenDialogueGenderV01> DialogueGenders { get; set; } = new();
     public Dictionary<string, string> DialogueValues { get; set; } = new();
     public int LocalDungeonVariant { get; set; }
     public int RewardBandIndex { get; set; }
     public int RouteDays { get; set; }
-    public string SourceBuildingRecordIdentity { get; set; } = ""; // name
-    public int SourceDestinationSlot { get; set; } // name
+    public string SourceBuildingRecordIdentity { get; set; } = "";
+    public int SourceDestinationSlot { get; set; }
     public int SourcePoolIndex { get; set; }
-    public int SourceProvinceIndex { get; set; } // name
+    public int SourceProvinceIndex { get; set; }
     public int SourceTargetRowIndex { get; set; }
     public int SourceTargetTypeId { get; set; }
     public string TargetActorId { get; set; } = "";

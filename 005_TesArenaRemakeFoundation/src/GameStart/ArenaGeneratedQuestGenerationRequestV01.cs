@@ -16,16 +16,16 @@ public sealed class ArenaGeneratedQuestGenerationRequestV01
 {
     public ArenaGeneratedQuestAdmissionV01 Admission { get; set; }
     public ArenaQuestDialogueContextSnapshotV01 DialogueContext { get; set; } = new();
-    public int DisplayLevel { get; set; } // name
+    public int DisplayLevel { get; set; }
     public List<ArenaGeneratedQuestCandidateV01> EligibleCandidates { get; set; } = new();
     public ArenaQuestFamilyV01 Family { get; set; }
     public string GiverRoleId { get; set; } = "";
     public int LocalRescueInitialRouteDays { get; set; }
-    public string OriginLocationId { get; set; } = ""; // name
+    public string OriginLocationId { get; set; } = "";
     public string OriginMapId { get; set; } = "";
-    public int OriginProvinceIndex { get; set; } // name
-    public int OriginSourceSlot { get; set; } // name
-    public string OriginalCreatureSpeciesName { get; set; } = ""; // name
+    public int OriginProvinceIndex { get; set; }
+    public int OriginSourceSlot { get; set; }
+    public string OriginalCreatureSpeciesName { get; set; } = "";
     public List<List<string>> OriginalNameChunks { get; set; } = new();
     public uint OriginalOriginNameSeed { get; set; }
     public int PlayerClassCode { get; set; }
@@ -35,5 +35,5 @@ public sealed class ArenaGeneratedQuestGenerationRequestV01
     public int RewardContextIndex { get; set; }
     public string SpeakerName { get; set; } = "";
     public bool UsePreparedOriginalStock { get; set; }
-    public int WorldMinutes { get; set; } // name
+    public int WorldMinutes { get; set; }
 }

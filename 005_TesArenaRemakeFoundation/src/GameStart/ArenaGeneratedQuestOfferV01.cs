@@ -18,7 +18,7 @@ public sealed class ArenaGeneratedQuestOfferV01
     public int ArtifactDungeonAllocationVersion { get; set; }
     public string ArtifactMapItemId { get; set; } = "";
     public byte ArtifactSecondProvinceIndex { get; set; }
-    public uint DeadlineWorldMinutes { get; set; }
+    public long? DeadlineWorldMinutes { get; set; }
     public string DefinitionId { get; set; } = "";
     public string DestinationLocationId { get; set; } = "";
     public ArenaQuestDialogueContextSnapshotV01 DialogueContext { get; set; } = new();
@@ -26,7 +26,7 @@ public sealed class ArenaGeneratedQuestOfferV01
     public string GiverRoleId { get; set; } = "";
     public ArenaGeneratedQuestObjectiveKindV01 ObjectiveKind { get; set; }
     public int OfferPriceGold { get; set; }
-    public string OriginLocationId { get; set; } = ""; // name
+    public string OriginLocationId { get; set; } = "";
     public string OriginMapId { get; set; } = "";
     public byte OriginalGenderFlag { get; set; }
     public uint OriginalGeneratedIdentityCode { get; set; }

@@ -8,10 +8,16 @@ namespace TesArenaRemake.Foundation.GameStart;
 public enum ArenaMainQuestStagePhaseV01
 {
     Unavailable,
+    // Phases the DOS save import and the quest runtime name, in the order their >= checks need.
+    NotOffered = Unavailable,
     LeadAvailable,
     LeadOffered,
+    LeadAccepted,
     LeadActive,
     LeadItemAcquired,
+    SupportTravelEngaged,
+    ArtifactRetained,
     MainLocationRevealed,
+    MainQuestAccepted,
     StaffPieceAcquired,
 }

@@ -18,11 +18,11 @@ public sealed class ArenaNewGameStateV01
     public string CharacterName { get; set; } = "";
     public ArenaStartingDungeonStateV01 Dungeon { get; set; } = new();
     public ArenaJournalStateV01 Journal { get; set; } = new();
-    public ArenaModSaveEnvelopeV01 ModState { get; set; }
+    public ArenaModSaveEnvelopeV01 ModState { get; set; } = new();
     public string PortraitId { get; set; } = "";
     public ArenaGlobalRpgStateV01 Rpg { get; set; } = new();
     public byte? SelectedSpellId { get; set; }
     public ArenaGameSettingsV01 Settings { get; set; } = new();
     public bool SexVariant { get; set; }
-    public ArenaUniversalEngineStateV01 Universal { get; set; } = new();
+    public ArenaPreMapUniversalStateV01 Universal { get; set; } = new();
 }

@@ -15,5 +15,5 @@ namespace TesArenaRemake.Foundation.GameStart;
 public sealed class ArenaQuestCinematicRuntimeStateV01
 {
     public List<ArenaQuestCinematicRequestV01> Pending { get; set; } = new();
-    public List<string> SeenCinematicIds { get; set; } = new(); // coll
+    public List<string> SeenCinematicIds { get; set; } = new();
 }

@@ -26,7 +26,7 @@ public sealed class ArenaQuestRuntimeStateV01
     public List<ArenaGeneratedQuestStockEntryV01> GeneratedQuestStock { get; set; } = new();
     public ulong GeneratedQuestStockSequence { get; set; }
     public ushort? OriginalGeneratedQuestRefreshPhase { get; set; } = 0;
-    public ushort ArtifactQuestSelectionHistoryMask { get; set; }
+    public ushort? ArtifactQuestSelectionHistoryMask { get; set; }
     public Dictionary<string, string> OriginalLocalDungeonNames { get; set; } = new(StringComparer.Ordinal);
     public List<ArenaQuestDialogueRequestV01> PendingTextRequests { get; set; } = new();
     public List<ArenaQuestAudioRequestV01> PendingAudioRequests { get; set; } = new();

@@ -19,9 +19,9 @@ public sealed class ArenaServiceInstanceStateV01
     public List<ArenaCommerceRepairJobV01> RepairJobs { get; set; } = new();
     public byte RoomDurationBound { get; set; }
     public uint RoomPaidUntil { get; set; }
-    public string ServiceNpcStableId { get; set; } = ""; // name
+    public string ServiceNpcStableId { get; set; } = "";
     public string ServiceStableId { get; set; } = "";
     public List<ArenaCommerceStockEntryV01> Stock { get; set; } = new();
-    public int VenueValue { get; set; } // name
+    public int VenueValue { get; set; }
     public long Version { get; set; }
 }

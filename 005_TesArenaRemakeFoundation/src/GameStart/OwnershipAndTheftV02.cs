@@ -45,4 +45,5 @@ public enum ArenaTheftOutcomeKindV01
     StaleState,
     AuthorityUnresolvedFailClosed,
     Open,
+    InventoryUnavailable,
 }

@@ -123,6 +123,8 @@ public enum ArenaInputIntentV01
     VerticalLook,
     Wait,
     WalkOverride,
+    ToggleInteractionCursor,
+    Status,
 }
 
 /// <summary>

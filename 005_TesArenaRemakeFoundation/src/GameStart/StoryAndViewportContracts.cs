@@ -16,4 +16,4 @@ public enum ArenaJournalStatusV01 { Active, Completed, Failed }
 public enum ArenaVitalIdV03 { Health, Fatigue, MagickaOrSpellPoints }
 
 public enum ArenaServiceFamilyV01
-    { EquipmentStore, Inn, Temple, MagesGuild, NonCommercial, Equipment, Innkeeper, Mage, Magic, Smith, Tavern }
+    { EquipmentStore, Inn, Temple, MagesGuild, NonCommercial, Equipment, Innkeeper, Mage, Magic, Smith, Tavern, Store }

@@ -19,7 +19,7 @@ public sealed class ArenaActorRuntimeStateV01
     public int AttackFrame { get; set; }
     public int ConsecutiveZeroProgressUpdates { get; set; }
     public bool CorpseLooted { get; set; }
-    public List<ArenaInventoryStackV01> FixedContents { get; set; } = new(); // coll
+    public List<ArenaInventoryStackV01> FixedContents { get; set; } = new();
     public int Heading { get; set; }
     public int Health { get; set; }
     public bool HostileBehavior { get; set; }
@@ -36,7 +36,7 @@ public sealed class ArenaActorRuntimeStateV01
     public int OriginalRegenerationCountdownSeconds { get; set; }
     public int OriginalRegenerationDefeatSequence { get; set; }
     public bool OriginalRegenerationInitialized { get; set; }
-    public byte OriginalRegenerationIntervalSeconds { get; set; }
+    public int OriginalRegenerationIntervalSeconds { get; set; }
     public int OriginalRegenerationReviveTicksRemaining { get; set; }
     public double OriginalRegenerationSecondAccumulator { get; set; }
     public ArenaPoint2 Position { get; set; }

@@ -21,6 +21,7 @@ public enum ArenaAiState
     Removed,
     DeathElapsed,
     DeathPending,
+    Hit,
 }
 
 /// <summary>

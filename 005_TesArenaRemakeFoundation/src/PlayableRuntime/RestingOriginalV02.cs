@@ -10,6 +10,7 @@ public enum ArenaRestModeV02
     Cancel,
     Spell,
     Wait,
+    ExactHours,
 }
 
 /// <summary>
@@ -30,4 +31,6 @@ public enum ArenaRestOutcomeV02
     Ambushed,
     CorpseFound,
     CorpseRaised,
+    RestComplete,
+    RestCompleteFullyHealed,
 }

@@ -20,4 +20,6 @@ public enum ArenaDoorOpenOutcomeKindV01
     KeyRequired,
     OrdinaryLocked,
     SourceSpecialLocked,
+    MissingKey,
+    SourceSpecialLockUnresolved,
 }

@@ -15,7 +15,7 @@ namespace TesArenaRemake.Foundation.Population;
 public sealed class ArenaCitizenIdentityV01
 {
     public ArenaCitizenGenderV01 Gender { get; set; }
-    public int NameSeed { get; set; } // name
+    public ushort NameSeed { get; set; }
     public int PoolOrdinal { get; set; }
     public string PresentationSourceAssetId { get; set; } = "";
     public string StableCitizenId { get; set; } = "";

@@ -39,4 +39,9 @@ public enum ArenaEffectResolutionV01
     FailClosedPendingAuthority,
     Failed,
     InsufficientEnergy,
+    Accepted,
+    CannotCast,
+    Rejected,
+    Resolved,
+    Suppressed,
 }

@@ -20,7 +20,7 @@ public sealed class ArenaActiveSpellEffectV01
     public int ElementId { get; set; }
     public int Magnitude { get; set; }
     public int MinutesUntilNextPulse { get; set; }
-    public byte OriginalConditionId { get; set; }
+    public byte? OriginalConditionId { get; set; }
     public int PeriodicIntervalMinutes { get; set; }
     public int RemainingTicks { get; set; }
     public byte ResourceSubtype { get; set; }

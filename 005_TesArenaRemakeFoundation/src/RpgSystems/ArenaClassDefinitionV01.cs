@@ -9,5 +9,11 @@ namespace TesArenaRemake.Foundation.RpgSystems
         int OriginalId,
         string OriginalName,
         byte FullClassCode,
-        bool SpellCapable);
+        bool SpellCapable)
+    {
+        /// <summary>
+        /// The class's experience base from which the level thresholds are derived.
+        /// </summary>
+        public long ExperienceThresholdSeed { get; init; }
+    }
 }

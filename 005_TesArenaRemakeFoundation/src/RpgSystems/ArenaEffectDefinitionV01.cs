@@ -10,5 +10,9 @@ namespace TesArenaRemake.Foundation.RpgSystems
         string StableId,
         byte OriginalId,
         string OriginalName,
-        IReadOnlyList<ArenaSpellmakerSubtypeDefinitionV01> Subtypes);
+        IReadOnlyList<ArenaSpellmakerSubtypeDefinitionV01> Subtypes)
+    {
+        /// <summary>Whether the spellmaker asks for the spell's element when this effect is chosen.</summary>
+        public bool ElementSelectorRequired { get; init; }
+    }
 }

@@ -10,5 +10,5 @@ public sealed record ArenaMagicItemUseResultV01(
     bool ItemRemoved,
     int RemainingCondition,
     int RemainingCharges,
-    object CastResult,
+    ArenaCastResultV01 CastResult,
     string Telemetry);

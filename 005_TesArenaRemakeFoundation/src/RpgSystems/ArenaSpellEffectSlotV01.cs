@@ -12,17 +12,23 @@ using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.RpgSystems;
 
-// DRAFT ctor: C(int, int, int, int, int, int, int, int, int, int)
-public sealed class ArenaSpellEffectSlotV01
+/// <summary>
+/// One effect slot of a spell: its slot number in the spell, the effect and subtype ids, the
+/// auxiliary subject selector and the six formula parameters P0 to P5. Slots are values, so the
+/// spellmaker edits them with `with`. A spell record holds three slots; unused ones are inactive.
+/// </summary>
+public sealed record ArenaSpellEffectSlotV01(
+    int Slot,
+    byte EffectId,
+    byte Subtype,
+    int AuxiliarySelector,
+    ushort P0,
+    ushort P1,
+    ushort P2,
+    ushort P3,
+    ushort P4,
+    ushort P5)
 {
-    public bool Active { get; set; }
-    public int AuxiliarySelector { get; set; }
-    public int EffectId { get; set; }
-    public ushort P0 { get; set; }
-    public ushort P1 { get; set; }
-    public ushort P2 { get; set; }
-    public ushort P3 { get; set; }
-    public ushort P4 { get; set; }
-    public ushort P5 { get; set; }
-    public byte Subtype { get; set; }
+    // Plain choice: a slot that is written out is an effect, so slots are active unless marked otherwise.
+    public bool Active { get; init; } = true;
 }

@@ -15,7 +15,7 @@ namespace TesArenaRemake.Foundation.RpgSystems;
 public sealed class ArenaSpellmakerSubtypeDefinitionV01
 {
     public int DescriptionTemplateId { get; set; }
-    public string FormulaId { get; set; } = ""; // name
+    public string FormulaId { get; set; } = "";
     public ushort MinimumTarget { get; set; }
     public byte OriginalId { get; set; }
     public string OriginalName { get; set; } = "";

@@ -36,6 +36,10 @@ public enum ArenaSpellElementV01 : byte
     Magic,
     None,
     NotApplicable,
+    Air,
+    Ice,
+    Paralysis,
+    Alteration,
 }
 
 public enum ArenaSpellTargetV01 : byte
@@ -54,6 +58,12 @@ public enum ArenaSpellTargetV01 : byte
     TargetRange,
     TargetTouch,
     WholeArea,
+    Single,
+    Contact,
+    Area,
+    TargetArea,
+    AreaAtTarget,
+    AreaAtCaster,
     /// <summary>
     /// The sentinel uses 255 to stay clear of the implicit values zero to four.
     /// </summary>

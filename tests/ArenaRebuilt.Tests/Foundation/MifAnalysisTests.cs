@@ -176,4 +176,26 @@ public sealed class MifAnalysisTests
         Assert.Throws<InvalidDataException>(() => MifLayerDimensionResolver.Resolve(64, 64, 0, 10000));
         Assert.Throws<InvalidDataException>(() => MifLayerDimensionResolver.Resolve(0, 64, 1, 0));
     }
+
+    [Fact]
+    public void TriggerBindingAnalyzer_ResolvesTextOnceInKeyRiddleLoreOrderAndSoundsByInf()
+    {
+        var info = InfParser.Parse("L.INF", new ArenaFileBlob("L.INF", "LOOSE", Encoding.ASCII.GetBytes(
+            "@SOUND\nbell.voc 4\n@TEXT\n*TEXT 0\n+2\nkey text\n*TEXT 1\n^riddle\n*TEXT 2\n~lore\n")));
+        byte[] mif = Mif(Header(2, 2), Level(Tag("TRIG", new byte[]
+        {
+            0, 0, 0, 4,     // text 0 is a key text (and lore text): counted as key; sound 4 known
+            1, 0, 1, 5,     // riddle text; sound 5 unknown
+            2, 0, 2, 0xFF,  // lore text; no sound
+            3, 0, 9, 0xFF,  // unknown text
+            4, 0, 0xFF, 4,  // sound only
+        })));
+
+        var summary = Assert.Single(MifTriggerBindingAnalyzer.Analyze(MifInteractionExtractor.Extract(mif), new[] { info }));
+
+        Assert.Equal(
+            (5, 4, 1, 1, 1, 1, 3, 2, 1),
+            (summary.TriggerCount, summary.TextTriggerCount, summary.KeyTextMatchCount, summary.RiddleTextMatchCount, summary.LoreTextMatchCount,
+             summary.UnresolvedTextCount, summary.SoundTriggerCount, summary.SoundMatchCount, summary.UnresolvedSoundCount));
+    }
 }

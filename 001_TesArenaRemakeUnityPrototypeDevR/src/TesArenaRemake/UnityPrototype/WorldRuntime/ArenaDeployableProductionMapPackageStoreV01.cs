@@ -18,7 +18,7 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
     [Serializable]
     public sealed class ArenaProductionMapPackageMaterializationV01
     {
-        public Foundation.ArenaSettlementInteriorPackageMaterializationDescriptorV01 Descriptor { get; set; }
+        public Foundation.GameStart.ArenaSettlementInteriorPackageMaterializationDescriptorV01 Descriptor { get; set; }
         public string Kind { get; set; } = "";
         public string StoredPackageContentSha256 { get; set; } = "";
         public string StoredManifestSha256 { get; set; } = "";

@@ -2138,12 +2138,12 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
             catch (Exception failure)
             {
                 FailedLoads++;
-                ArenaSettlementTransitionTraceV01.Fail(failure, committed: false);
+                ArenaSettlementTransitionTraceV01.Fail(failure, rollbackRequested: false);
                 ArenaWildernessTransitionTraceV01.Fail(
                     failure,
-                    prioritySourceCommitted: false,
-                    rollbackSucceeded: true,
-                    failedUnit: "DESTINATION_PREFLIGHT");
+                    rollbackRequested: false,
+                    sourceRemainedAuthoritative: true,
+                    dependency: "DESTINATION_PREFLIGHT");
                 // The failure happened before the prior map was touched, so only the staging owner
                 // is discarded and nothing is rolled back.
                 prepared.Consumed = true;
@@ -2322,13 +2322,13 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
                 FailedLoads++;
                 ArenaSettlementTransitionTraceV01.Fail(
                     failure,
-                    committed: priorEnvironmentDeactivated);
+                    rollbackRequested: priorEnvironmentDeactivated);
                 ArenaWildernessTransitionTraceV01.Fail(
                     failure,
-                    prioritySourceCommitted: priorEnvironmentDeactivated,
-                    rollbackSucceeded:
+                    rollbackRequested: priorEnvironmentDeactivated,
+                    sourceRemainedAuthoritative:
                         !priorEnvironmentDeactivated || rollbackWorld != null,
-                    failedUnit: "DESTINATION_COMMIT");
+                    dependency: "DESTINATION_COMMIT");
                 prepared.Owner.SetActive(false);
                 // Rollback runs only if the prior map was deactivated. An earlier failure leaves
                 // it untouched.
