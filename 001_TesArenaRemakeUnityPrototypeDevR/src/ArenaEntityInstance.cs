@@ -20,7 +20,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public string Disposition { get; set; } = "";
         public string[] AuthorityProvenance { get; set; } = Array.Empty<string>();
         public string EntityTemplateId { get; set; } = "";
-        public int OriginalEntityIndex { get; set; } = -1;
+        public int? OriginalEntityIndex { get; set; }
         public string SemanticRole { get; set; } = "";
         public string SourceVisualId { get; set; } = "";
         public string PresentationDisposition { get; set; } = "";

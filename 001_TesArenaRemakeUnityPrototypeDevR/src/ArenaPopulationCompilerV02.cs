@@ -119,7 +119,7 @@ namespace TesArenaRemake.Foundation.Population
                             Disposition = "SOURCE_PLACED_ENTITY",
                             AuthorityProvenance = new[] { binding.Authority },
                             EntityTemplateId = binding.EntityTemplateId,
-                            OriginalEntityIndex = entityIndex ?? -1,
+                            OriginalEntityIndex = entityIndex,
                             SemanticRole = binding.SemanticRole,
                             SourceVisualId = binding.SourceAssetId,
                             PresentationDisposition = binding.AuthorityStatus,
@@ -236,7 +236,8 @@ namespace TesArenaRemake.Foundation.Population
             float elevation,
             ArenaHumanoidGenerationInputsV01 inputs)
         {
-            int classId = anchor.OriginalEntityIndex - 55;
+            // A class-backed humanoid anchor always carries its entity index (55 + class id).
+            int classId = anchor.OriginalEntityIndex.Value - 55;
             return new ArenaActorInstance
             {
                 SchemaId = InstanceSchemaId,

@@ -76,6 +76,10 @@ namespace TesArenaRemake.Foundation
         public static byte[] RequireActiveOriginalCaptivePng(string member) => RequirePng(member);
         public static byte[] RequireActiveOriginalWorldMapIconPng(string member) => RequirePng(member);
         public static byte[] RequireActivePaperDollGarmentPng(string member) => RequirePng(member);
+        /// <summary>The spellbook screen, source CHARSPEL.</summary>
+        public static byte[] RequireActiveOriginalSpellbookPng() => RequirePng("CHARSPEL.IMG");
+        /// <summary>The spellmaker screen, source SPELLMKR.</summary>
+        public static byte[] RequireActiveOriginalSpellmakerPng() => RequirePng("SPELLMKR.IMG");
 
         /// <summary>The first frame of the member, in its palette, as PNG bytes (8-bit RGBA, top row first).</summary>
         private static byte[] RequirePng(string member)

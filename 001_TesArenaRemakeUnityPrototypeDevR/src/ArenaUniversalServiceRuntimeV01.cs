@@ -13,11 +13,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             string transactionId,
             string serviceStableId,
             ArenaUniversalServiceKindV01 serviceKind,
-            long price,
-            long goldBefore,
+            uint price,
+            uint goldBefore,
             long gameSessionGenerationId)
         {
-            if (price < 0) return new ArenaUniversalServiceTransactionV01(false, "SERVICE PRICE INVALID", goldBefore);
             if (goldBefore < price) return new ArenaUniversalServiceTransactionV01(false, "NOT ENOUGH GOLD", goldBefore);
             if (!ArenaProductRouteStateStoreV01.Claim(engines, transactionId))
                 return new ArenaUniversalServiceTransactionV01(false, "SERVICE TRANSACTION ALREADY APPLIED", goldBefore);
@@ -29,11 +28,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             ArenaUniversalEngineStateV01 engines,
             string transactionId,
             string serviceStableId,
-            long price,
-            long goldBefore,
+            uint price,
+            uint goldBefore,
             long gameSessionGenerationId)
         {
-            if (price < 0) return new ArenaUniversalServiceTransactionV01(false, "SERVICE PRICE INVALID", goldBefore);
+            if (uint.MaxValue - goldBefore < price) return new ArenaUniversalServiceTransactionV01(false, "GOLD LIMIT REACHED", goldBefore);
             if (!ArenaProductRouteStateStoreV01.Claim(engines, transactionId))
                 return new ArenaUniversalServiceTransactionV01(false, "SERVICE TRANSACTION ALREADY APPLIED", goldBefore);
             ArenaProductRouteStateStoreV01.Require(engines)["SERVICE:" + gameSessionGenerationId + ":" + serviceStableId] = "PAWN";

@@ -11,7 +11,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         public int Hour { get; init; }
         public int Minute { get; init; }
         public TesArenaRemake.Foundation.GameStart.ArenaDayPhaseV02 DayPhase { get; init; }
-        public int ProvinceId { get; init; }
+        public string ProvinceId { get; init; } = "";
         public string WeatherHookId { get; init; } = "";
         public ArenaOriginalWeatherPresentationV01 WeatherPresentation { get; init; } = new ArenaOriginalWeatherPresentationV01();
     }

@@ -6,7 +6,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
     /// <summary>
     /// Casting at a world interaction that needs magic (for example a sealed door or a magic
-    /// lever): a silenced caster or one short of magicka is refused; otherwise the interaction moves
+    /// lever): a silenced caster, a spell without the interaction's required effect or a caster short
+    /// of magicka is refused; otherwise the interaction moves
     /// to its destination state and the casting cost is paid. A cast whose interaction does not move
     /// costs nothing.
     /// </summary>
@@ -27,8 +28,12 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             if (spell == null) throw new ArgumentNullException(nameof(spell));
             int cost = ArenaGlobalRpgMathV01.CastingCost(spell.StoredPointCost, caster.StoredLevel);
             if (caster.Silenced) return new ArenaWorldMagicOutcomeV02(false, ArenaEffectResolutionV01.RejectedSilenced, 0, "YOU ARE SILENCED");
+            if (!spell.Effects.Exists(effect => effect.Active && effect.EffectId == requiredWorldSpellEffectId))
+                return new ArenaWorldMagicOutcomeV02(false, ArenaEffectResolutionV01.RejectedInvalidTarget, 0, "THE SPELL HAS NO EFFECT HERE");
             if (caster.Magicka < cost) return new ArenaWorldMagicOutcomeV02(false, ArenaEffectResolutionV01.RejectedNoMagicka, 0, "NOT ENOUGH MAGICKA");
-            if (!ArenaUniversalInteractionRuntimeV01.Transition(engines, interactionStableId, interactionKind + ":MAGIC:" + requiredWorldSpellEffectId,
+            // The same route-table entry the plain interaction moves, so a magic lever and its
+            // ordinary use share one state.
+            if (!ArenaUniversalInteractionRuntimeV01.Transition(engines, interactionStableId, interactionKind,
                     mapGenerationId, expectedState, destinationState))
                 return new ArenaWorldMagicOutcomeV02(false, ArenaEffectResolutionV01.RejectedInvalidTarget, 0, "NOTHING HAPPENS");
             caster.Magicka -= cost;

@@ -1,17 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One placed thing of a normalized map (start point, NPC, monster spawn, item, quest marker,
+/// trigger, feature): where it stands, what it is and the source record and authority it comes
+/// from.
+/// </summary>
 public sealed record ArenaNormalizedAnchor
 {
     public string AnchorId { get; set; } = "";
@@ -30,7 +23,7 @@ public sealed record ArenaNormalizedAnchor
     public int? SourceLightIntensity { get; set; }
     public string SourceRecordId { get; set; } = "";
     public int? SourceTriggerCallbackBSelector { get; set; }
-    public int SourceYOffsetArenaUnits { get; set; }
+    public int? SourceYOffsetArenaUnits { get; set; }
     public double SubcellX { get; set; }
     public double SubcellY { get; set; }
     public int X { get; set; }

@@ -1,27 +1,18 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One door of a normalized map level: its cell, kind, source word and the two regions it joins.
+/// </summary>
 public sealed record ArenaNormalizedDoor
 {
     public string DoorId { get; set; } = "";
-    public int DoorType { get; set; }
+    public string DoorType { get; set; } = "";
     public string EndpointA { get; set; } = "";
     public string EndpointB { get; set; } = "";
-    public int InitialState { get; set; }
+    public string InitialState { get; set; } = "";
     public string LevelId { get; set; } = "";
     public string Orientation { get; set; } = "";
-    public int OriginalSourceWord { get; set; }
+    public string OriginalSourceWord { get; set; } = "";
     public string PaletteId { get; set; } = "";
     public string RegionA { get; set; } = "";
     public string RegionB { get; set; } = "";

@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One interaction point of a normalized map level, with the source ordinal it comes from.
+/// </summary>
 public sealed record ArenaNormalizedInteractionDescriptor
 {
     public string Kind { get; set; } = "";

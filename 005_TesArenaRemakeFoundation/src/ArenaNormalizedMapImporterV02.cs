@@ -555,13 +555,19 @@ public static class ArenaNormalizedMapImporterV02
                 int map2 = At(level.Map2, index);
                 string cellId = CellId(levelId, x, y);
 
-                // FLOR: the high byte is the floor texture number (1-based; 0 means no texture).
-                int floorTexture = ((flor & 0xFF00) >> 8) - 1;
-                string floorKind = floorTexture < 0 ? "Floor"
-                    : floorTexture == wet ? "WetChasm"
-                    : floorTexture == lava ? "LavaChasm"
-                    : floorTexture == dry && includeDryChasmLayer ? "DryChasm"
-                    : "Floor";
+                // FLOR: the high byte is the floor texture number (1-based; 0 means no texture);
+                // 12, 13 and 14 are the dry, wet and lava chasms, as the MIF analysis classes them.
+                int floorByte = (flor & 0xFF00) >> 8;
+                int floorTexture = floorByte - 1;
+                string floorKind = floorByte switch
+                {
+                    13 => "WetChasm",
+                    14 => "LavaChasm",
+                    12 when includeDryChasmLayer => "DryChasm",
+                    _ => "Floor"
+                };
+                // A chasm shows the INF's texture for that chasm kind.
+                floorTexture = floorKind switch { "WetChasm" => wet, "LavaChasm" => lava, "DryChasm" => dry, _ => floorTexture };
                 string floorBinding = Bind(levelId, "FLOOR", "FLOR", floorTexture, textures, "Floor");
                 bool liquid = floorKind is "WetChasm" or "LavaChasm";
                 int chasm = ResolveChasmElevationArenaUnits(request.MapFamily, floorKind);

@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// A map in the normalized form the importer writes and the loader and generator read as snake_case
+/// JSON: its identity and provenance, levels and cells, surfaces, doors, anchors, transitions,
+/// topology and coordinate system.
+/// </summary>
 public sealed record ArenaNormalizedMapPackage
 {
     public IReadOnlyList<ArenaNormalizedAutomapLevel> AutomapTopology { get; set; } = Array.Empty<ArenaNormalizedAutomapLevel>();

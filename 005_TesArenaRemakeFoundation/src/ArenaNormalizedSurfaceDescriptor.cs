@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One floor or wall surface of a normalized map level: its cell, texture, heights and collision.
+/// </summary>
 public sealed record ArenaNormalizedSurfaceDescriptor
 {
     public string BottomSurfaceBindingId { get; set; } = "";
@@ -24,7 +15,7 @@ public sealed record ArenaNormalizedSurfaceDescriptor
     public int? LiquidBottomElevationArenaUnits { get; set; }
     public string LiquidFamilyId { get; set; } = "";
     public string LiquidRegionId { get; set; } = "";
-    public int LiquidSurfaceElevationArenaUnits { get; set; }
+    public int? LiquidSurfaceElevationArenaUnits { get; set; }
     public int? OriginalVerticalOffsetArenaUnits { get; set; }
     public int? OriginalVerticalSizeArenaUnits { get; set; }
     public string Role { get; set; } = "";

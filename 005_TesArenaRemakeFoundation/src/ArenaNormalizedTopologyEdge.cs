@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One edge of a normalized map's region graph.
+/// </summary>
 public sealed record ArenaNormalizedTopologyEdge
 {
     public string DoorId { get; set; } = "";
@@ -19,5 +10,5 @@ public sealed record ArenaNormalizedTopologyEdge
     public string FromCellId { get; set; } = "";
     public string LevelId { get; set; } = "";
     public string ToCellId { get; set; } = "";
-    public int TraversalState { get; set; }
+    public string TraversalState { get; set; } = "";
 }

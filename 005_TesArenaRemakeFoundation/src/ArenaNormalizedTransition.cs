@@ -1,21 +1,16 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One transition of a normalized map (entrance, exit or level change): its cell, destination,
+/// activation and reciprocity policies, approach and building access.
+/// </summary>
 public sealed record ArenaNormalizedTransition
 {
     public string ActivationPolicy { get; set; } = "";
-    public IReadOnlyList<ArenaNormalizedSourceApproach> AdditionalSourceApproaches { get; set; } = Array.Empty<ArenaNormalizedSourceApproach>();
+    public IReadOnlyList<ArenaSourceApproachCellV01> AdditionalSourceApproaches { get; set; } = Array.Empty<ArenaSourceApproachCellV01>();
     public string Authority { get; set; } = "";
     public ArenaBuildingAccessBindingV01 BuildingAccess { get; set; } = new();
     public string DestinationId { get; set; } = "";
@@ -24,8 +19,8 @@ public sealed record ArenaNormalizedTransition
     public string LevelId { get; set; } = "";
     public string ReciprocityPolicy { get; set; } = "";
     public string SourceApproachDirection { get; set; } = "";
-    public int SourceApproachX { get; set; }
-    public int SourceApproachY { get; set; }
+    public int? SourceApproachX { get; set; }
+    public int? SourceApproachY { get; set; }
     public string SourceAssetId { get; set; } = "";
     public string TransitionId { get; set; } = "";
     public int X { get; set; }

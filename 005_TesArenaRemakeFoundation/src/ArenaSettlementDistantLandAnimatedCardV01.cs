@@ -1,17 +1,10 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// An animated distant-land card (a volcano): its frames and frame rate.
+/// </summary>
 public sealed class ArenaSettlementDistantLandAnimatedCardV01
 {
     public int Angle512 { get; set; }

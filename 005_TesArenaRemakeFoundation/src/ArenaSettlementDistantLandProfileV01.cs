@@ -1,17 +1,10 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// The distant land drawn around a settlement: its cards, generator draws and placement policy.
+/// </summary>
 public sealed class ArenaSettlementDistantLandProfileV01
 {
     public string ClimateFamily { get; set; } = "";
@@ -20,7 +13,7 @@ public sealed class ArenaSettlementDistantLandProfileV01
     public ArenaSettlementDistantLandAnimatedCardV01 MorrowindVolcano { get; set; } = new();
     public string PlacementPolicy { get; set; } = "";
     public string ProfileId { get; set; } = "";
-    public int SkySeed { get; set; }
+    public uint SkySeed { get; set; }
     public int StaticCardCount { get; set; }
     public List<ArenaSettlementDistantLandCardV01> StaticCards { get; set; } = new();
     public string TransparencyMode { get; set; } = "";

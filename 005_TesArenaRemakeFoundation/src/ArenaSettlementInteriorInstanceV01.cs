@@ -1,17 +1,11 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One building interior of a settlement: its map and location ids, parent exterior, source MIF,
+/// family and variant, entry anchor, entrances and the binding back to the exterior.
+/// </summary>
 public sealed class ArenaSettlementInteriorInstanceV01
 {
     public List<string> EntranceTransitionIds { get; set; } = new();

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-
 namespace TesArenaRemake.Foundation;
 
+/// <summary>
+/// One building front of a settlement exterior that opens a menu (shop, inn, temple) rather than an
+/// interior map.
+/// </summary>
 public sealed class ArenaSettlementMenuSurfaceBindingV01
 {
     public string DispatchDisposition { get; set; } = "";

@@ -237,7 +237,7 @@ public static class ArenaWildernessProductRuntimeV01
 
     /// <summary>
     /// One 2x2-block window of the location's wilderness as a normalized package: the window's
-    /// template words imported on the climate INF, the settlement's own cells left open.
+    /// template words imported on the climate INF, the settlement's cells replaced by its solid walls.
     /// </summary>
     public static ArenaWildernessRuntimeWindowV01 CompileStreamingWindow(
         IArenaSourceSession source,
@@ -412,11 +412,27 @@ public static class ArenaWildernessProductRuntimeV01
                 int absoluteX = blockX * BlockCells + x - SettlementOriginCell;
                 int absoluteY = blockY * BlockCells + y - SettlementOriginCell;
                 flor[target] = planes[0].Words[sourceIndex];
-                // The settlement's own cells stay open in the wilderness window.
+                // The settlement's own cells are cleared here and get its walls below.
                 bool settlement = absoluteX >= 0 && absoluteY >= 0 && absoluteX < settlementWidth && absoluteY < settlementHeight;
                 map1[target] = settlement ? 0 : planes[1].Words[sourceIndex];
                 map2[target] = settlement ? 0 : planes[2].Words[sourceIndex];
             }
+        }
+        // The settlement's solid walls (its city wall and gates among them) stand in the window as
+        // solid MAP1 words of the same climate INF texture, so the gate leads back from outside.
+        var textureIndex = source.ClimateInfo.VoxelTextureEntries
+            .GroupBy(value => value.Filename, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(group => group.Key, group => group.First().Index, StringComparer.OrdinalIgnoreCase);
+        var bindings = settlementPackage.SurfaceBindings.ToDictionary(value => value.SurfaceBindingId, StringComparer.Ordinal);
+        foreach (var wall in settlementPackage.WallDescriptors.Where(value => value.LevelId == settlementLevel.LevelId
+            && value.Kind == "Solid" && value.Role == "WALL"))
+        {
+            int x = SettlementOriginCell + wall.X - request.WindowBlockX * BlockCells;
+            int y = SettlementOriginCell + wall.Y - request.WindowBlockY * BlockCells;
+            if (x < 0 || y < 0 || x >= WindowCells || y >= WindowCells) continue;
+            if (!bindings.TryGetValue(wall.SurfaceBindingId, out var binding)
+                || !textureIndex.TryGetValue(binding.SourceAssetId ?? "", out int texture) || texture > 0xFE) continue;
+            map1[y * WindowCells + x] = ((texture + 1) << 8) | (texture + 1);
         }
         int centre = ArenaCoordinateBridgeV01.CanonicalCellCenterToArenaUnits(WindowCells / 2);
         var prepared = new ArenaPreparedMapImportV01
@@ -496,7 +512,7 @@ public static class ArenaWildernessProductRuntimeV01
                 Summary("MAP1", map1),
                 Summary("MAP2", map2)
             },
-            new ArenaWildernessGeneratedSettlementV01(request.LocationId, settlementPackage.Provenance.PrimarySource, settlementPackage.Provenance.PrimarySha256, SettlementOriginCell, SettlementOriginCell, "SETTLEMENT_CELLS_LEFT_OPEN"),
+            new ArenaWildernessGeneratedSettlementV01(request.LocationId, settlementPackage.Provenance.PrimarySource, settlementPackage.Provenance.PrimarySha256, SettlementOriginCell, SettlementOriginCell, "SETTLEMENT_SOLID_WALLS_PROJECTED"),
             Array.Empty<ArenaSettlementSourceAuthorityV01>());
         return new ArenaWildernessRuntimeWindowV01(
             mapId,

@@ -38,14 +38,6 @@ public static class ArenaWorldMapSourceCatalogBuilderV01
             File.Exists(bsa) ? Hashing.Sha256File(bsa).ToLowerInvariant() : "");
     }
 
-    /// <summary>Every MIF the session's index lists.</summary>
-    public static ArenaWorldMapSourceCatalogV01 BuildFromSession(IArenaSourceSession source)
-    {
-        if (source == null) throw new ArgumentNullException(nameof(source));
-        source.VerifyStillValid();
-        return BuildFrom(ArenaNormalizedMapImporterV02.SessionReader(source), source.Index.RelativePaths, source.GlobalBsaSha256);
-    }
-
     /// <summary>Only the named MIFs, read through the session; a missing one throws.</summary>
     public static ArenaWorldMapSourceCatalogV01 BuildSelectedFromSession(
         IArenaSourceSession source,

@@ -38,6 +38,8 @@ namespace UnityEngine
             return found.Count > 0 ? found[0] : default(T);
         }
 
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();

@@ -38,6 +38,12 @@ namespace TesArenaRemake.Foundation.GameStart
                 .ToArray();
         }
 
+        /// <summary>Requires the game-start authority group to be materialized in the on-demand cache.</summary>
+        public static void RequireGameStartAuthority()
+        {
+            ArenaDirectContentRequestV01.RequireExactGroupAssetKeys("GAME_START/AUTHORITY");
+        }
+
         public static IReadOnlyList<string> RequireUiSourceFrames(string sourceName)
         {
             if (string.IsNullOrWhiteSpace(sourceName)) throw new ArgumentException("Source name is required.", nameof(sourceName));

@@ -81,7 +81,7 @@ public static class ArenaGuardResponseAuthorityV01
     public static ArenaActorInstance CreateTransientGuard(
         string mapId,
         int levelIndex,
-        int eventSequence,
+        long eventSequence,
         ArenaGuardPlacementResultV01 placement,
         ArenaGuardBatchPlanV01 batch,
         ArenaCitizenRngV01 rng,

@@ -37,10 +37,5 @@ namespace TesArenaRemake.Foundation.CombatSimulation
             if (targetLength <= 0 || forwardLength <= 0) return 0;
             return (tx * forward.X + ty * forward.Y + tz * forward.Z) / (targetLength * forwardLength);
         }
-
-        public override string ToString()
-        {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.###},{1:0.###},{2:0.###})", X, Y, Z);
-        }
     }
 }

@@ -1,17 +1,12 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// The automap as the player left it: the map and level shown, the view's pan and zoom, the
+/// player's marker, the revealed cells and the levels visited recently.
+/// </summary>
 public sealed class ArenaAutomapStateV01
 {
     public int Level { get; set; }

@@ -23,7 +23,7 @@ public sealed class ArenaGeneratedQuestCandidateV01
     public int LocalDungeonVariant { get; set; }
     public int RewardBandIndex { get; set; }
     public int RouteDays { get; set; }
-    public string SourceBuildingRecordIdentity { get; set; } = "";
+    public uint? SourceBuildingRecordIdentity { get; set; }
     public int SourceDestinationSlot { get; set; }
     public int SourcePoolIndex { get; set; }
     public int SourceProvinceIndex { get; set; }

@@ -1,17 +1,11 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// What the quest offer generator needs to build an offer: the giver's location and building, the
+/// RNG state, the time and the dungeons already taken.
+/// </summary>
 public sealed class ArenaGeneratedQuestGenerationRequestV01
 {
     public ArenaGeneratedQuestAdmissionV01 Admission { get; set; }

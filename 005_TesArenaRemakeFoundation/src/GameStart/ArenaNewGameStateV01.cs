@@ -1,17 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
+using TesArenaRemake.Foundation.Modding;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// The whole state of a game in play: the character and their RPG state, the dungeon, settings,
+/// automap, journal, selected spell, the game-wide universal state and the mods' save data.
+/// </summary>
 public sealed class ArenaNewGameStateV01
 {
     public ArenaAutomapStateV01 Automap { get; set; } = new();

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// What the production map loader is about to load: the map, location, level and arrival, the
+/// package identity and the session and world generations.
+/// </summary>
 public sealed class ArenaProductionMapLoadPlanV01
 {
     public string ArrivalAnchorId { get; set; } = "";

@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// One quest item the quest engine tracks: its quest, stage and whether the player holds it.
+/// </summary>
 public sealed class ArenaQuestItemRuntimeStateV01
 {
     public string ItemId { get; set; } = "";

@@ -1,17 +1,12 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// The state of the game's rule engines: quests, commerce, theft, interaction mode, the RPG state
+/// of every actor, the awarded experience and the product routes.
+/// </summary>
 public sealed class ArenaUniversalEngineStateV01
 {
     public Dictionary<string, ArenaGlobalRpgStateV01> ActorRpgStates { get; set; } = new();

@@ -5,11 +5,8 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// </summary>
 public readonly record struct ArenaViewportRectangleV01(float X, float Y, float Width, float Height)
 {
-    public float Right => X + Width;
-    public float Bottom => Y + Height;
-
     public bool Contains(float x, float y)
     {
-        return x >= X && x < Right && y >= Y && y < Bottom;
+        return x >= X && x < X + Width && y >= Y && y < Y + Height;
     }
 }

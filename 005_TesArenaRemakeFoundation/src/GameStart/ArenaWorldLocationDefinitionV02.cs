@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.GameStart;
 
+/// <summary>
+/// One location of the world as the location registry lists it: province and slot, names, class,
+/// world position, seed and the map and anchor travel arrives at.
+/// </summary>
 public sealed class ArenaWorldLocationDefinitionV02
 {
     public bool Active { get; set; }

@@ -20,7 +20,7 @@ public sealed class ArenaWorldLocationRegistryV02
     };
 
     public string SchemaId { get; set; } = "";
-    public List<ArenaWorldProvinceDefinitionV02> Provinces { get; set; } = new();
+    public List<ArenaProvinceDefinitionV01> Provinces { get; set; } = new();
     public List<ArenaWorldLocationDefinitionV02> Locations { get; set; } = new();
 
     /// <summary>
@@ -49,7 +49,7 @@ public sealed class ArenaWorldLocationRegistryV02
             ?? throw new InvalidOperationException("WORLD_LOCATION_NOT_FOUND:" + locationId);
     }
 
-    public ArenaWorldProvinceDefinitionV02 RequireProvince(string provinceId)
+    public ArenaProvinceDefinitionV01 RequireProvince(string provinceId)
     {
         return Provinces.SingleOrDefault(value => string.Equals(value.ProvinceId, provinceId, StringComparison.Ordinal))
             ?? throw new InvalidOperationException("WORLD_PROVINCE_NOT_FOUND:" + provinceId);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace TesArenaRemake.Foundation.Modding;
 
@@ -11,5 +12,6 @@ public sealed class ArenaModSaveEnvelopeV01
     public List<ArenaModSaveRecordV01> ActiveMods { get; set; } = new();
     public Dictionary<string, Dictionary<string, string>> ModData { get; set; } = new();
 
+    [JsonIgnore]
     public bool IsZeroMod => ActiveMods.Count == 0 && ModData.Count == 0;
 }

@@ -1,17 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.P27;
 
+/// <summary>
+/// One haggle in progress: the service mode and profile, the base and current prices, the
+/// acceptable boundary, attempts left and whether it has ended.
+/// </summary>
 public sealed class ArenaP27NegotiationState
 {
     public ushort AcceptableBoundary { get; set; }

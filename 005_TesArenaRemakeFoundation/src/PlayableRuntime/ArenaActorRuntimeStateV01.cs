@@ -1,17 +1,12 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.PlayableRuntime;
 
+/// <summary>
+/// One actor of the starting dungeon as the playable runtime keeps it: AI state, health, placement,
+/// movement telemetry, regeneration and loot.
+/// </summary>
 public sealed class ArenaActorRuntimeStateV01
 {
     public bool ActiveHostileBehavior { get; set; }

@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.PlayableRuntime;
 
+/// <summary>
+/// A stack of one item in an inventory or container: quantity, condition, charges and magic.
+/// </summary>
 public sealed class ArenaInventoryStackV01
 {
     public int? Condition { get; set; }

@@ -1,17 +1,11 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.PlayableRuntime;
 
+/// <summary>
+/// The record of one loot roll: which container, which seed, what it produced and under which
+/// authority.
+/// </summary>
 public sealed class ArenaLootGenerationProvenanceV02
 {
     public string AuthorityStatus { get; set; } = "";

@@ -53,9 +53,15 @@ public sealed class ArenaPlayerStateV01
         return Inventory.Where(stack => string.Equals(stack.ItemId, itemId, StringComparison.Ordinal)).Sum(stack => stack.Quantity);
     }
 
-    public void EquipWeapon(string itemId)
+    /// <summary>
+    /// Puts the weapon in hand; false, with nothing changed, when it is already in hand.
+    /// </summary>
+    public bool EquipWeapon(string itemId)
     {
-        EquippedWeaponId = itemId ?? "";
+        string next = itemId ?? "";
+        if (string.Equals(EquippedWeaponId, next, StringComparison.Ordinal)) return false;
+        EquippedWeaponId = next;
+        return true;
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ namespace TesArenaRemake.Foundation.Population;
 
 public sealed class ArenaCitizenStateV01
 {
-    public float Angle { get; set; }
+    public int Angle { get; set; }
     /// <summary>
     /// A copy of the citizen's own fields; the identity is shared, it does not change after
     /// generation.

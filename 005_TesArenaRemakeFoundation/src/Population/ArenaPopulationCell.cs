@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.Population;
 
+/// <summary>
+/// One cell of the population grid.
+/// </summary>
 public sealed class ArenaPopulationCell
 {
     public int X { get; set; }

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+/// <summary>
+/// One spell effect running on a character: its effect, magnitude, source, remaining time and
+/// periodic pulse.
+/// </summary>
 public sealed class ArenaActiveSpellEffectV01
 {
     public int[] ConditionPeriodicModifiers { get; set; }

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+/// <summary>
+/// The character values derived from attributes, race, class and level: maximum health, magicka and
+/// fatigue, encumbrance and the strength damage addend.
+/// </summary>
 public sealed class ArenaGlobalRpgDerivedStatsV01
 {
     public byte Encumbrance { get; set; }

@@ -1,17 +1,11 @@
-using System;
 using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
 
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+/// <summary>
+/// A character's RPG state: race, class, level and experience, attributes, vitals, gold, items,
+/// spellbook, active effects, conditions and the RPG random stream.
+/// </summary>
 public sealed class ArenaGlobalRpgStateV01
 {
     public List<ArenaActiveSpellEffectV01> ActiveEffects { get; set; } = new();
@@ -25,7 +19,7 @@ public sealed class ArenaGlobalRpgStateV01
     public uint Experience { get; set; }
     public int FatigueStored { get; set; }
     public List<string> FavoriteItemInstanceIds { get; set; } = new();
-    public List<byte> FavoriteSpellIds { get; set; } = new();
+    public HashSet<byte> FavoriteSpellIds { get; set; } = new();
     public uint Gold { get; set; }
     public bool HasPendingDoorSpell { get; set; }
     public int Health { get; set; }

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+/// <summary>
+/// One item as the RPG rules see it: its category, type, artifact and quality, condition, armor
+/// contribution and magic.
+/// </summary>
 public sealed class ArenaRpgItemStateV01
 {
     public int ArmorContribution { get; set; }

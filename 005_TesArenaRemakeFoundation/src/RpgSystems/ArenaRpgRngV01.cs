@@ -23,13 +23,7 @@ public sealed class ArenaRpgRngV01
     /// </summary>
     public static ArenaRpgRngV01 CreateProductionStream()
     {
-        uint seed;
-        do
-        {
-            seed = (uint)Random.Shared.NextInt64(1, uint.MaxValue);
-        }
-        while (seed == 0);
-        return new ArenaRpgRngV01(seed);
+        return new ArenaRpgRngV01((uint)Random.Shared.NextInt64(1, uint.MaxValue));
     }
 
     public ushort NextUInt16()

@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.PlayableRuntime;
-using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
-using TesArenaRemake.Foundation.CombatSimulation;
-using TesArenaRemake.Foundation;
-
 namespace TesArenaRemake.Foundation.RpgSystems;
 
+/// <summary>
+/// One subtype of a spellmaker effect: its original name and description template.
+/// </summary>
 public sealed class ArenaSpellmakerSubtypeDefinitionV01
 {
     public int DescriptionTemplateId { get; set; }

@@ -49,6 +49,8 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
         public int WorkBatchSize;
         public int MaxBatchesPerFrame;
         public string Error = "";
+        /// <summary>The status line of this progress: the error once one is set, else the stage and percentage.</summary>
+        public string Message => Error.Length != 0 ? Error : Stage + " " + CompletedPercent + "%";
     }
 
     /// <summary>
