@@ -689,9 +689,9 @@ public static class ArenaNormalizedMapImporterV02
                             LevelId = levelId,
                             X = x,
                             Y = y,
-                            DoorType = doorType,
-                            InitialState = 0,
-                            OriginalSourceWord = map1,
+                            DoorType = doorType.ToString(CultureInfo.InvariantCulture),
+                            InitialState = "CLOSED",
+                            OriginalSourceWord = map1.ToString("X4", CultureInfo.InvariantCulture),
                             Orientation = "",
                             PaletteId = "PAL.COL",
                             TransparencyMode = ResolveSourceVoxelTransparencyMode(kind, TextureName(textures, texture)),
@@ -926,7 +926,7 @@ public static class ArenaNormalizedMapImporterV02
                         FromCellId = door.EndpointA,
                         ToCellId = door.EndpointB,
                         DoorId = door.DoorId,
-                        TraversalState = 0
+                        TraversalState = "CLOSED_OR_OPEN"
                     });
                     break;
                 }

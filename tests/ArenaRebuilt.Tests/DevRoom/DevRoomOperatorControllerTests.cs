@@ -71,4 +71,40 @@ public sealed class DevRoomOperatorControllerTests : IDisposable
         Assert.False(rig.UiInputMode);
         Assert.True(rig.transform.position.x > stopped.x + 0.5f);
     }
+
+    [Fact]
+    public void InteractKeyActivatesTheNavigationTargetInViewOnly()
+    {
+        var pages = new[] { new GameObject("PAGE_0"), new GameObject("PAGE_1") };
+        var gallery = new GameObject("GALLERY").AddComponent<DevRoomPageController>();
+        gallery.Configure(pages, 4, "TEST ROOM");
+        // A NEXT_PAGE sign three units ahead (+X) with its collider on a child, as the dev room builds them.
+        var sign = new GameObject("SIGN_NEXT");
+        var target = sign.AddComponent<DevRoomNavigationTarget>();
+        target.Action = "NEXT_PAGE";
+        var plate = new GameObject("PLATE");
+        plate.transform.SetParent(sign.transform, false);
+        plate.transform.position = new Vector3(3f, 1.6f, 0f);
+        plate.AddComponent<BoxCollider>().size = new Vector3(0.2f, 1f, 1f);
+        rig.ViewCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        StandInPlayerLoop.Tick(0.1f);
+
+        Press(KeyCode.E);
+        Assert.Equal(1, gallery.CurrentPageIndex);
+
+        // Turned away (yaw 0 looks along +Z) the ray misses, and with the cursor free nothing is routed.
+        rig.ApplyMouseLook(-90f / DevRoomOperatorController.DefaultMouseSensitivity, 0f);
+        Assert.False(rig.TryActivateNavigation());
+        rig.ApplyMouseLook(90f / DevRoomOperatorController.DefaultMouseSensitivity, 0f);
+        rig.SetUiInputMode(true);
+        Assert.False(rig.TryActivateNavigation());
+        Assert.Equal(1, gallery.CurrentPageIndex);
+    }
+
+    private static void Press(KeyCode key)
+    {
+        Input.StandInSetKey(key, true);
+        StandInPlayerLoop.Tick(0.1f);
+        Input.StandInSetKey(key, false);
+    }
 }
