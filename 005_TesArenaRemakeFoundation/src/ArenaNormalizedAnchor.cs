@@ -7,6 +7,25 @@ namespace TesArenaRemake.Foundation;
 /// </summary>
 public sealed record ArenaNormalizedAnchor
 {
+    public ArenaNormalizedAnchor()
+    {
+    }
+
+    public ArenaNormalizedAnchor(string anchorId, string levelId, int x, int y, string kind, string family,
+        string entityTemplateId, string authority, bool fixtureEligible, string fixtureFamilyId)
+    {
+        AnchorId = anchorId ?? "";
+        LevelId = levelId ?? "";
+        X = x;
+        Y = y;
+        Kind = kind ?? "";
+        Family = family ?? "";
+        EntityTemplateId = entityTemplateId ?? "";
+        Authority = authority ?? "";
+        FixtureEligible = fixtureEligible;
+        FixtureFamilyId = fixtureFamilyId ?? "";
+    }
+
     public string AnchorId { get; set; } = "";
     public string Authority { get; set; } = "";
     public string EntityTemplateId { get; set; } = "";

@@ -7,5 +7,7 @@ public sealed record ArenaNormalizedInteractionDescriptor
 {
     public string Kind { get; set; } = "";
     public string LevelId { get; set; } = "";
-    public int OriginalSourceOrdinal { get; set; }
+    public int? OriginalSourceOrdinal { get; set; }
+    public int X { get; set; }
+    public int Y { get; set; }
 }

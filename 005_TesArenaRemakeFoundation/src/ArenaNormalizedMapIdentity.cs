@@ -12,6 +12,6 @@ public sealed record ArenaNormalizedMapIdentity
     public string DisplayName { get; init; } = "";
     public string SourceKind { get; init; } = "";
     public string LootTableReference { get; init; } = "";
-    public string EncounterEnvironmentProfile { get; init; } = "";
+    public ArenaNormalizedEncounterEnvironmentProfileV01 EncounterEnvironmentProfile { get; init; } = new(0);
     public ArenaSettlementDistantLandProfileV01 DistantLandProfile { get; init; }
 }

@@ -427,9 +427,7 @@ public static class ArenaNormalizedMapImporterV02
                 DisplayName = request.DisplayName,
                 SourceKind = request.SourceKind,
                 LootTableReference = request.LootTableReference,
-                EncounterEnvironmentProfile = request.EncounterEnvironmentProfile == null
-                    ? ""
-                    : "ENVIRONMENT_MODE_05E6:" + request.EncounterEnvironmentProfile.EnvironmentMode05E6.ToString(CultureInfo.InvariantCulture),
+                EncounterEnvironmentProfile = request.EncounterEnvironmentProfile ?? new(0),
                 DistantLandProfile = prepared.DistantLandProfile
             },
             // Plain choice: origin at the north-west cell corner, X east, Y south, 128 units a cell.
@@ -617,7 +615,7 @@ public static class ArenaNormalizedMapImporterV02
                                 DestinationId = inside ? targetLevel : "",
                                 SourceAssetId = TextureName(textures, texture),
                                 Authority = "MIF_MAP1_INF_" + (up ? "LEVELUP" : "LEVELDOWN"),
-                                ActivationPolicy = "ACTIVATE_ON_CONTACT",
+                                ActivationPolicy = "CONTACT_TRIGGER_ON_ENTER",
                                 ReciprocityPolicy = "PAIRED_LEVEL_STAIRS"
                             };
                             // The up stair of the top level leaves the map: a dungeon's exit to the
@@ -697,7 +695,7 @@ public static class ArenaNormalizedMapImporterV02
                             TransparencyMode = ResolveSourceVoxelTransparencyMode(kind, TextureName(textures, texture)),
                             VisualFamilyId = binding
                         });
-                        Interactions.Add(new ArenaNormalizedInteractionDescriptor { Kind = "DOOR", LevelId = levelId, OriginalSourceOrdinal = index });
+                        Interactions.Add(new ArenaNormalizedInteractionDescriptor { Kind = "DOOR", LevelId = levelId, OriginalSourceOrdinal = index, X = x, Y = y });
                         break;
                     }
                     case "EntityOrFlat":
@@ -777,7 +775,7 @@ public static class ArenaNormalizedMapImporterV02
                     DestinationId = rule.DestinationId,
                     Authority = rule.Authority,
                     SourceAssetId = asset,
-                    ActivationPolicy = "ACTIVATE_ON_CONTACT",
+                    ActivationPolicy = "CONTACT_TRIGGER_ON_ENTER",
                     ReciprocityPolicy = string.IsNullOrEmpty(request.TransitionCertification) ? "ONE_WAY" : request.TransitionCertification
                 });
             }

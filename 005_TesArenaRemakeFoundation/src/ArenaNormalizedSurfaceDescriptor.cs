@@ -25,7 +25,7 @@ public sealed record ArenaNormalizedSurfaceDescriptor
     public string SurfaceBindingId { get; set; } = "";
     public string SurfaceId { get; set; } = "";
     public string TopSurfaceBindingId { get; set; } = "";
-    public int UpperBlockBaseTier { get; set; }
+    public int? UpperBlockBaseTier { get; set; }
     public int? UpperBlockCount { get; set; }
     public int? VerticalSurfaceBottomArenaUnits { get; set; }
     public int X { get; set; }

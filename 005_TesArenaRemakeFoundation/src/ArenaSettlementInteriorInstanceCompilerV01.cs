@@ -48,7 +48,7 @@ public static class ArenaSettlementInteriorInstanceCompilerV01
                 DestinationId = interior.InteriorMapId,
                 Authority = "SETTLEMENT_MENU_SURFACE_INTERIOR_BINDING",
                 SourceAssetId = surface.SurfaceBindingId,
-                ActivationPolicy = "ACTIVATE_ON_CONTACT",
+                ActivationPolicy = "CONTACT_TRIGGER_ON_ENTER",
                 ReciprocityPolicy = "INTERIOR_EXIT_RETURNS_TO_ENTRANCE",
                 SourceApproachX = surface.X,
                 SourceApproachY = surface.Y,

@@ -10,7 +10,7 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// The commerce rules that need no bound shop state: copying a trial RPG state back onto the
 /// live one, repair quotes and which offers can be haggled over.
 /// </summary>
-public sealed class ArenaCommerceRuntimeV01
+public sealed partial class ArenaCommerceRuntimeV01
 {
     /// <summary>
     /// Replaces every settable member of target with source's value, so the live state takes

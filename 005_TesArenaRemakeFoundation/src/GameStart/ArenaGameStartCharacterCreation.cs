@@ -405,7 +405,8 @@ namespace TesArenaRemake.Foundation.GameStart
         RunTick,
         Attack,
         Jump,
-        SwimTick
+        SwimTick,
+        HandAttack,
     }
 
     /// <summary>
@@ -446,6 +447,9 @@ namespace TesArenaRemake.Foundation.GameStart
         SpellIdentification,
         SpellPurchase,
         SpellmakingPurchase,
+        StockPurchase,
+        MagesGuildSpellPurchase,
+        GuildIdentification,
     }
 
     /// <summary>

@@ -94,6 +94,15 @@ namespace TesArenaRemake.Foundation.GameStart
         InformationIndividual,
         RescueIndividual,
         TrackIndividual,
+        MagicMisassignmentGuard,
+        CaptureCreature,
+        RescueNpc,
+        ObjectiveTargetNpc,
+        ObjectiveTargetHumanoid,
+        KillNpc,
+        DialogueNpc,
+        DeliverItem,
+        DefeatRequestedPerson,
     }
     /// <summary>
     /// None is 0, so an unset field reads as no phase.

@@ -147,6 +147,12 @@ public sealed class ArenaQuestActorSpawnRequestV01
     /// </summary>
     public int OriginalEntityId { get; set; } = -1;
     public ArenaGeneratedQuestObjectiveKindV01 ObjectiveKind { get; set; }
+    /// <summary>Set for a humanoid (class) actor; null for a creature.</summary>
+    public int? OriginalHumanoidClassId { get; set; }
+    public bool IsObjectiveTarget { get; set; }
+    /// <summary>The original generator's 32-bit identity code; null takes the legacy cell path.</summary>
+    public uint? OriginalGeneratedIdentityCode { get; set; }
+    public int? OriginalStaticEntityIndex { get; set; }
 }
 
 public sealed class ArenaQuestStageDefinitionV01

@@ -26,6 +26,23 @@ public static class ArenaInProcessRegistryContentProviderV01
             AcdModuleDecoder.Instance));
     }
 
+    /// <summary>
+    /// The bytes of a registry asset the content build placed under a Resources folder: the asset
+    /// path's part after "Resources/", without its extension, is loaded as a text asset. A missing
+    /// asset throws with the registry id.
+    /// </summary>
+    public static byte[] BuildCanonicalAsset(string registryId, string assetPath)
+    {
+        if (string.IsNullOrWhiteSpace(assetPath)) throw new ArgumentException("Asset path is required.", nameof(assetPath));
+        const string ResourcesFolder = "Resources/";
+        int start = assetPath.LastIndexOf(ResourcesFolder, StringComparison.Ordinal);
+        string name = start < 0 ? assetPath : assetPath.Substring(start + ResourcesFolder.Length);
+        name = Path.ChangeExtension(name, null);
+        var asset = UnityEngine.Resources.Load<UnityEngine.TextAsset>(name)
+            ?? throw new InvalidOperationException("REGISTRY_ASSET_MISSING:" + registryId);
+        return asset.bytes;
+    }
+
     private sealed class AcdModuleDecoder : IArenaContentDecoder<byte[]>
     {
         public static readonly AcdModuleDecoder Instance = new();

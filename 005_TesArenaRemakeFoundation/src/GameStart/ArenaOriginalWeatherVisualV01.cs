@@ -13,4 +13,6 @@ public enum ArenaOriginalWeatherVisualV01
     SnowCoveredOvercast,
     HeavySnow,
     LightSnow,
+    DriftingSnow,
+    BlizzardSnow,
 }

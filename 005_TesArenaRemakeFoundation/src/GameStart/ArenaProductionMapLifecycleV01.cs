@@ -13,6 +13,8 @@ public enum ArenaProductionMapLifecycleV01
     Active,
     Unloading,
     Failed,
-    ActiveAuthorityLoaded,
-    Resident,
+    // The loader (001) and the game shell (002) name the active state so too; it is Active.
+    ActiveAuthorityLoaded = Active,
+    Resident = Active,
+    ActiveAuthored = Active,
 }

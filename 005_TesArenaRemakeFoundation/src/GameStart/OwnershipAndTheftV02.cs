@@ -46,4 +46,6 @@ public enum ArenaTheftOutcomeKindV01
     AuthorityUnresolvedFailClosed,
     Open,
     InventoryUnavailable,
+    Lockpicked,
+    InvalidRequest,
 }

@@ -21,6 +21,9 @@ public enum ArenaUniversalServiceKindV01
     Recharge,
     Spellmaker,
     GuildService,
+    Spellcraft,
+    Pawn,
+    RentInnRoom,
 }
 
 /// <summary>

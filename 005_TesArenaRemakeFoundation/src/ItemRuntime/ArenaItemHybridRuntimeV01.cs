@@ -23,6 +23,10 @@ namespace TesArenaRemake.Foundation.ItemRuntime
         /// </summary>
         public List<ArenaItemInstanceV01> Contents { get; set; } = new List<ArenaItemInstanceV01>();
         public string RespawnPolicy { get; set; } = "NEVER_WITHIN_MAP_INSTANCE";
+        /// <summary>
+        /// The stable id of the object the container belongs to (a corpse's actor), blank for none.
+        /// </summary>
+        public string ParentObjectId { get; set; } = "";
     }
 
     public sealed class ArenaItemRuntimeStateV01

@@ -39,7 +39,7 @@ namespace TesArenaRemake.Foundation.ItemRuntime
                 state.Hands = checked((byte)Math.Max(0, definition.Hands));
                 state.CurrentCondition = checked((ushort)Math.Max(0, item.CurrentCondition ?? 0));
                 state.MaximumCondition = checked((ushort)Math.Max(0, item.MaximumCondition ?? 0));
-                if (item.CurrentCharges.HasValue) state.Charges = item.CurrentCharges.Value;
+                if (item.CurrentCharges.HasValue) state.Charges = checked((ushort)item.CurrentCharges.Value);
                 state.ArtifactId = ParseArtifactId(item.ArtifactId);
                 state.Equipped = equipped.Contains(item.ItemInstanceId);
                 projected.Add(state);

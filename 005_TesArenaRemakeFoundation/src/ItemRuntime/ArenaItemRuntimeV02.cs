@@ -23,6 +23,8 @@ public enum ArenaItemFamilyV01
     OghmaInfinium,
     Scroll,
     SoulTrap,
+    SpecialWeaponPlaceholder,
+    LockpickOrTool,
 }
 
 /// <summary>

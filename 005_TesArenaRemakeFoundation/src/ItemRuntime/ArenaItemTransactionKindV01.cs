@@ -24,4 +24,12 @@ public enum ArenaItemTransactionKindV01
     AddGold,
     RemoveGold,
     Consume,
+    UpdateCondition,
+    SetEquipmentCondition,
+    ConsumeSingleUseItem,
+    ConsumeMagicItem,
+    ConditionDamageCommit,
+    CommerceGoldDebit,
+    CommerceGoldCredit,
+    ChargeAbility,
 }

@@ -22,6 +22,15 @@ public sealed class ArenaSourceEquipmentLootCompilerV01
         this.catalog = catalog ?? throw new ArgumentNullException(nameof(catalog));
     }
 
+    /// <summary>
+    /// A potion's effect id is its original item id: the potion list is indexed by effect.
+    /// </summary>
+    public static int OriginalPotionEffectId(int originalItemId)
+    {
+        if (originalItemId < 0) throw new ArgumentOutOfRangeException(nameof(originalItemId));
+        return originalItemId;
+    }
+
     public ArenaLootGenerationResultV01 Generate(ArenaContainerInstanceV01 container, ArenaSourceLootZoneV01 zone, int playerLevel, int difficultyIndex)
     {
         if (zone == null) throw new ArgumentNullException(nameof(zone));

@@ -22,7 +22,14 @@ public enum ArenaEquipmentSlotV01
     RingLeft,
     RingRight,
     Amulet,
-    Torc
+    Torc,
+    Weapon = WeaponHand,
+    RightHand = WeaponHand,
+    PrimaryHand = WeaponHand,
+    LeftHand = Shield,
+    Chest = Torso,
+    Neck = Amulet,
+    Ring = RingLeft,
 }
 
 public enum ArenaContainerKindV01

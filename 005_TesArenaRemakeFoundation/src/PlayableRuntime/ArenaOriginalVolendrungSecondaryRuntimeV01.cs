@@ -66,6 +66,15 @@ public static class ArenaOriginalVolendrungSecondaryRuntimeV01
     }
 
     /// <summary>
+    /// Whether a struck target can take the secondary effect: any class actor, and any other
+    /// actor with a non-zero full class code.
+    /// </summary>
+    public static bool IsTargetEligible(byte fullClassCode, bool isClassActor)
+    {
+        return isClassActor || fullClassCode != 0;
+    }
+
+    /// <summary>
     /// True while the stored deadline lies strictly after worldMinutes.
     /// </summary>
     public static bool SuppressesActions(ArenaActorRuntimeStateV01 target, long worldMinutes)

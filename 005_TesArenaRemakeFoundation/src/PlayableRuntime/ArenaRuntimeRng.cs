@@ -14,7 +14,7 @@ public sealed class ArenaRuntimeRng
         State = seed;
     }
 
-    public uint State { get; private set; }
+    public uint State { get; set; }
     public ulong ConsumptionCount { get; set; }
 
     public ushort NextUInt16()

@@ -15,4 +15,12 @@ public enum ArenaWeaponState
     Recoiling,
     Striking,
     Swinging,
+    Spellcasting,
+    Idle,
+    // The weapon put away and the weapon raised go by these names in the dungeon controller and
+    // the viewmodel too; they are the same states.
+    Holstered = Sheathed,
+    Lowered = Sheathed,
+    Hidden = Sheathed,
+    Drawn = Ready,
 }

@@ -22,6 +22,13 @@ public enum ArenaAiState
     DeathElapsed,
     DeathPending,
     Hit,
+    Dying,
+    SpawnRemnant,
+    // The enemy AI and actor runtime (001) name these states so too.
+    MoveTowardTarget = Pursue,
+    Dormant = DormantOrIdle,
+    ReturnToIdle = ReturnOrIdle,
+    PainReaction = Pain,
 }
 
 /// <summary>

@@ -3,7 +3,7 @@ namespace TesArenaRemake.Foundation.Population;
 /// <summary>
 /// Who a generated citizen is: stable id, pool ordinal, gender, name seed and presentation asset.
 /// </summary>
-public sealed class ArenaCitizenIdentityV01
+public sealed record ArenaCitizenIdentityV01
 {
     public ArenaCitizenGenderV01 Gender { get; set; }
     public ushort NameSeed { get; set; }

@@ -13,8 +13,8 @@ public sealed class ArenaCitizenRngV01
         ConsumptionCount = consumptionCount;
     }
 
-    public uint State { get; private set; }
-    public ulong ConsumptionCount { get; private set; }
+    public uint State { get; set; }
+    public ulong ConsumptionCount { get; set; }
 
     public ushort NextUInt16()
     {

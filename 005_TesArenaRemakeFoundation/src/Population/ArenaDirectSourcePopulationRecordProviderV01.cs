@@ -126,6 +126,20 @@ public sealed class ArenaDirectSourcePopulationRecordProviderV01
     }
 
     /// <summary>
+    /// A creature's raw willpower byte. The module offset of that table is not mapped in this
+    /// repository (none of the offsets above holds it), so this fails closed instead of guessing:
+    /// ids outside 0–23 and every mapped id throw.
+    /// </summary>
+    public byte RequireCreatureWillpowerRaw(int creatureId)
+    {
+        if (creatureId < 0 || creatureId >= CreatureCount)
+        {
+            throw new InvalidOperationException("LAZY_CREATURE_ROUTE_MISSING:" + creatureId.ToString(CultureInfo.InvariantCulture));
+        }
+        throw new InvalidOperationException("LAZY_CREATURE_WILLPOWER_TABLE_UNMAPPED:" + creatureId.ToString(CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
     /// Rejects class ids outside 0–17 before touching the session or the module.
     /// </summary>
     public ArenaSourceHumanoidClassRecordV01 RequireHumanoidClass(int classId)

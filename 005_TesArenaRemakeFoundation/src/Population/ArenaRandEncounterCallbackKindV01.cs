@@ -9,4 +9,6 @@ public enum ArenaRandEncounterCallbackKindV01
     Hour,
     ChangeArenaNightsEsperance,
     ChangeRandCallingEnemy,
+    Wilderness,
+    EncounterTable,
 }

@@ -13,6 +13,8 @@ public enum ArenaCitizenConversationStageV01 : byte
     Choices,
     Farewell,
     RumorInspection,
+    Main,
+    Identity,
 }
 
 public enum ArenaCitizenDialogueGenderV01 : byte
@@ -21,4 +23,5 @@ public enum ArenaCitizenDialogueGenderV01 : byte
     Female = 1,
     Neuter = 2,
     Unresolved,
+    Unknown,
 }

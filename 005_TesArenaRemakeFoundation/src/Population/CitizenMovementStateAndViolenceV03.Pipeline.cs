@@ -24,6 +24,10 @@ public enum ArenaCitizenGenerationModeV01 : byte
     Suppressed = 0,
     Settlement = 1,
     WildernessStaticBranch = 2,
+    // The dungeon controller (001) names these so too.
+    WorldMapSettlement = Settlement,
+    Unavailable = Suppressed,
+    DeclaredEmpty = Suppressed,
 }
 
 /// <summary>
@@ -36,6 +40,7 @@ public enum ArenaCitizenTimeBandV01 : byte
     VillageContinuous = 2,
     WildernessContinuous = 3,
     NotApplicable = 4,
+    Noon,
 }
 
 /// <summary>
@@ -46,4 +51,5 @@ public enum ArenaCitizenViolenceOutcomeV01 : byte
     None = 0,
     NonlethalHit = 1,
     LethalHit = 2,
+    Lethal = LethalHit,
 }

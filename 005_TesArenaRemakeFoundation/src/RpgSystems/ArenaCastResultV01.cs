@@ -12,6 +12,6 @@ public sealed class ArenaCastResultV01
     public int MagickaCost { get; set; }
     public int DirectHealthDelta { get; set; }
     public int EffectsApplied { get; set; }
-    public int WorldLightRadiusSourceUnits { get; set; }
+    public ushort WorldLightRadiusSourceUnits { get; set; }
     public string Telemetry { get; set; } = "";
 }

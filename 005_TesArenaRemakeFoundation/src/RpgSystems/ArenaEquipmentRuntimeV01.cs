@@ -10,7 +10,7 @@ namespace TesArenaRemake.Foundation.RpgSystems
     /// CurrentCondition is its use state, starting at 10000: each daily use pays a tenth of that
     /// (1000 gold) out of it, and the coffer is gone once the state reaches 0.
     /// </summary>
-    public static class ArenaEquipmentRuntimeV01
+    public static partial class ArenaEquipmentRuntimeV01
     {
         private const uint MinutesPerDay = 1440;
         private const int CofferPayout = 1000;
@@ -78,14 +78,14 @@ namespace TesArenaRemake.Foundation.RpgSystems
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
             if (charges < 0) throw new ArgumentOutOfRangeException(nameof(charges));
-            item.Charges = charges;
+            item.Charges = checked((ushort)charges);
         }
 
         private static bool TakeDailyUse(ArenaRpgItemStateV01 item, uint originalWorldMinutes)
         {
             int today = checked((int)(originalWorldMinutes / MinutesPerDay) + 1);
             if (item.Charges == today) return false;
-            item.Charges = today;
+            item.Charges = checked((ushort)today);
             return true;
         }
     }

@@ -46,6 +46,8 @@ public sealed class ArenaInventoryTransactionRuntimeV01
             case ArenaItemTransactionKindV01.Remove:
             case ArenaItemTransactionKindV01.Destroy:
             case ArenaItemTransactionKindV01.UseConsumable:
+            case ArenaItemTransactionKindV01.ConsumeSingleUseItem:
+            case ArenaItemTransactionKindV01.ConsumeMagicItem:
             {
                 if (item == null) return Refuse("ITEM_NOT_FOUND");
                 int amount = request.Kind == ArenaItemTransactionKindV01.UseConsumable ? 1 : request.Amount <= 0 ? item.Quantity : request.Amount;
@@ -138,17 +140,22 @@ public sealed class ArenaInventoryTransactionRuntimeV01
             }
             case ArenaItemTransactionKindV01.GainGold:
             case ArenaItemTransactionKindV01.AddGold:
+            case ArenaItemTransactionKindV01.CommerceGoldCredit:
                 if (request.Amount < 0 || request.Amount > int.MaxValue - (long)inventory.Gold) return Refuse("GOLD_OUT_OF_RANGE");
                 inventory.Gold += request.Amount;
                 break;
             case ArenaItemTransactionKindV01.SpendGold:
             case ArenaItemTransactionKindV01.RemoveGold:
+            case ArenaItemTransactionKindV01.CommerceGoldDebit:
                 if (request.Amount < 0) return Refuse("GOLD_OUT_OF_RANGE");
                 if (request.Amount > inventory.Gold) return Refuse("GOLD_INSUFFICIENT");
                 inventory.Gold -= request.Amount;
                 break;
             case ArenaItemTransactionKindV01.ModifyCondition:
             case ArenaItemTransactionKindV01.Consume:
+            case ArenaItemTransactionKindV01.UpdateCondition:
+            case ArenaItemTransactionKindV01.SetEquipmentCondition:
+            case ArenaItemTransactionKindV01.ConditionDamageCommit:
             {
                 // The amount is a change of condition: negative wears the item, positive repairs
                 // it; the result stays between 0 and the maximum.
@@ -160,6 +167,7 @@ public sealed class ArenaInventoryTransactionRuntimeV01
                 break;
             }
             case ArenaItemTransactionKindV01.ModifyCharges:
+            case ArenaItemTransactionKindV01.ChargeAbility:
             {
                 if (item == null) return Refuse("ITEM_NOT_FOUND");
                 if (!item.CurrentCharges.HasValue) return Refuse("ITEM_HAS_NO_CHARGES");

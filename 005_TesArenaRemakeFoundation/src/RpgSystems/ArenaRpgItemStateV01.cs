@@ -10,7 +10,7 @@ public sealed class ArenaRpgItemStateV01
     public int ArmorSubtype { get; set; }
     public byte? ArtifactId { get; set; }
     public bool Broken { get; set; }
-    public int Charges { get; set; }
+    public ushort Charges { get; set; }
     public int CurrentCondition { get; set; }
     public bool Equipped { get; set; }
     public byte? ExplicitMagicEffectId { get; set; }

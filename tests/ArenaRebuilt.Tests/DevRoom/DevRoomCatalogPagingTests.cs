@@ -4,11 +4,18 @@ using Xunit;
 
 namespace ArenaRebuilt.Tests.DevRoom;
 
+[Collection("Unity stand-in")]
 public sealed class DevRoomCatalogPagingTests : IDisposable
 {
     private readonly string folder = Directory.CreateTempSubdirectory("devroom-catalog-").FullName;
 
-    public void Dispose() => Directory.Delete(folder, true);
+    public DevRoomCatalogPagingTests() => StandInPlayerLoop.Reset();
+
+    public void Dispose()
+    {
+        StandInPlayerLoop.Reset();
+        Directory.Delete(folder, true);
+    }
 
     [Fact]
     public void LoaderReadsWrittenCatalogAndPageControllerPagesIt()

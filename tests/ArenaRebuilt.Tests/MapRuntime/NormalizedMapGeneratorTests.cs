@@ -24,7 +24,8 @@ public sealed class NormalizedMapGeneratorTests : IDisposable
         host = new GameObject("MAP_GENERATOR_TEST");
         generator = host.AddComponent<NormalizedMapUnityGenerator>();
         // The classic presentation: the profile's own defaults and a catalog holding the meshes
-        // and the dry-chasm material the compiler requires (the stand-in's cube mesh).
+        // and the dry-chasm material the compiler requires (the stand-in's cube mesh), and the
+        // transition's material.
         var compiler = host.AddComponent<ArenaMapPresentationCompilerV01>();
         compiler.Profile = ScriptableObject.CreateInstance<ArenaMapPresentationProfileV01>();
         compiler.AssetCatalog = ScriptableObject.CreateInstance<ArenaPresentationAssetCatalogV01>();
@@ -32,6 +33,15 @@ public sealed class NormalizedMapGeneratorTests : IDisposable
         compiler.AssetCatalog.UvStableBoxMesh = cube.GetComponent<MeshFilter>().sharedMesh;
         compiler.AssetCatalog.TwoSidedDoorPlaneMesh = cube.GetComponent<MeshFilter>().sharedMesh;
         compiler.AssetCatalog.DryChasmMaterial = new Material(Shader.Find("Standard"));
+        compiler.AssetCatalog.Materials = new[]
+        {
+            new ArenaPresentationMaterialEntryV01
+            {
+                TextureIdentity = TestMapPackage.TransitionTextureIdentity,
+                TransparencyMode = "OPAQUE",
+                Material = new Material(Shader.Find("Standard"))
+            }
+        };
         UnityEngine.Object.Destroy(cube);
         generator.PresentationCompiler = compiler;
         var package = TestMapPackage.Create();

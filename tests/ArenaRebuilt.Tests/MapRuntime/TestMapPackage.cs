@@ -13,6 +13,8 @@ internal static class TestMapPackage
 {
     internal const string MapId = "ARENA-MAP-TEST-V01";
     internal const string LevelId = "ARENA-MAP-TEST-V01:LEVEL:0";
+    internal const string TransitionAssetId = "TEST-STAIRS";
+    internal const string TransitionTextureIdentity = TransitionAssetId + "#frame:0";
 
     internal static ArenaNormalizedMapPackage Create()
     {
@@ -88,7 +90,18 @@ internal static class TestMapPackage
                     Y = 2,
                     Kind = "LEVEL_UP",
                     DestinationId = "ARENA-MAP-TEST-V01:LEVEL:1",
+                    SourceAssetId = TransitionAssetId,
+                    ActivationPolicy = "CONTACT_TRIGGER_ON_ENTER",
                     BuildingAccess = null
+                }
+            },
+            // Real transitions carry their source texture; its binding names the material the
+            // presentation catalog must hold (TransitionTextureIdentity).
+            SurfaceBindings = new[]
+            {
+                new ArenaNormalizedSurfaceBinding(MapId + ":TRANSITION:1:2", LevelId, "TRANSITION", "MAP1", "", TransitionAssetId, "TEST")
+                {
+                    TextureIdentity = TransitionTextureIdentity
                 }
             },
             MonsterSpawnAnchors = new[]
