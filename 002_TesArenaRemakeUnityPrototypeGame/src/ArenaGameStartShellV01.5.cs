@@ -4,7 +4,6 @@ using System.Text.Json;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.Interiors;
-using TesArenaRemake.Foundation.Mobility;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.Rpg;
 using TesArenaRemake.Foundation.RpgSystems;
