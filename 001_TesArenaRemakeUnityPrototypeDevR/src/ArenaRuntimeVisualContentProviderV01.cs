@@ -81,6 +81,26 @@ namespace TesArenaRemake.Foundation
         /// <summary>The spellmaker screen, source SPELLMKR.</summary>
         public static byte[] RequireActiveOriginalSpellmakerPng() => RequirePng("SPELLMKR.IMG");
 
+        /// <summary>
+        /// The spellmaker's effect description text (source SPELLMKR.TXT, "#N" templates), decoded
+        /// from code page 437.
+        /// </summary>
+        public static string RequireActiveOriginalSpellDescriptionText()
+            => ArenaInProcessNarrativeRuntimeV01.DecodeCp437(Open("SPELLMKR.TXT").ToArray());
+
+        /// <summary>
+        /// The decoder of the original cinematic families for the active session: each call opens
+        /// the family's source member and decodes its frames through ArenaRuntimeVisualCodecsV01.
+        /// The session must be active when the provider is acquired and again at each decode.
+        /// </summary>
+        public static Func<string, ArenaIndexedVisualV01> AcquireDirectCinematicProviderV07()
+        {
+            var session = ArenaDirectSourceRuntimeV01.ValidatedSourceSession
+                ?? throw new InvalidOperationException("DIRECT_SOURCE_SESSION_NOT_ACTIVE");
+            session.VerifyStillValid();
+            return familyId => Decode(familyId);
+        }
+
         /// <summary>The first frame of the member, in its palette, as PNG bytes (8-bit RGBA, top row first).</summary>
         private static byte[] RequirePng(string member)
         {

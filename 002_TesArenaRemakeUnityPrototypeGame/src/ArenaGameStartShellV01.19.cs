@@ -30,8 +30,8 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour, IArenaMapTra
     }
     private void DrawDerived()
     {
-        if(draft?.CandidateRpgState==null) return; ArenaDerivedStatsV01 d=draft.CandidateRpgState.Derived;
-        GUILayout.Label($"Health {d.MaximumHealth}\nMagicka {d.MaximumMagicka}\nFatigue {d.MaximumFatigueDisplay}\nEncumbrance {d.Encumbrance}\nDamage modifier {d.StrengthDamageAddend}",headingStyle);
+        if(draft?.CandidateRpgState==null) return; ArenaGlobalRpgDerivedStatsV01 d=draft.CandidateRpgState.Derived;
+        GUILayout.Label($"Health {d.MaximumHealth}\nMagicka {d.MaximumMagicka}\nFatigue {ArenaFatiguePresentationV01.ToDisplay(d.MaximumFatigueStored)}\nEncumbrance {d.Encumbrance}\nDamage modifier {d.StrengthDamageAddend}",headingStyle);
         if(GUILayout.Button("CONTINUE",GUILayout.Height(48))) ScreenState=ArenaGameStartScreenV01.ConfirmationRows; Back(ArenaGameStartScreenV01.AttributeBudget);
     }
     private void DrawConfirmation()

@@ -67,7 +67,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             else
             {
                 var item = PlayableController?.CanonicalInventory.FirstOrDefault(value => value.ItemInstanceId == itemInstanceId);
-                if (item == null) return; label = CanonicalItemLine(item); added = game.Rpg.FavoriteItemInstanceIds.Add(itemInstanceId); if (!added) game.Rpg.FavoriteItemInstanceIds.Remove(itemInstanceId);
+                if (item == null) return; label = CanonicalItemLine(item); added = !game.Rpg.FavoriteItemInstanceIds.Contains(itemInstanceId); if (added) game.Rpg.FavoriteItemInstanceIds.Add(itemInstanceId); else game.Rpg.FavoriteItemInstanceIds.Remove(itemInstanceId);
             }
             // Zeroing the refresh time makes the next quick-menu refresh rebuild immediately.
             enhancedHudRefreshAt = 0f; AddMessage(label + (added ? " added to favorites." : " removed from favorites."));
@@ -278,7 +278,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 PlayableController.ResolveHolidayTempleName(start));
             // The event id is recorded before the notice is shown, so each holiday notice appears
             // at most once per event id.
-            if (!quests.PresentedTextEventIds.Add(eventId)) return false;
+            if (quests.PresentedTextEventIds.Contains(eventId)) return false;
+            quests.PresentedTextEventIds.Add(eventId);
             ShowSourceBuildingNotice(notice);
             Status = "HOLIDAY NOTICE — " + holiday.Name.ToUpperInvariant();
             return true;

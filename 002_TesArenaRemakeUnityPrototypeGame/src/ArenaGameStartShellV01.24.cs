@@ -30,7 +30,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         ChooseSneakRoomOnSuccess = true,
                         RoomIndex = 0,
                         DurationDays = 1
-                    }, negotiate: false);
+                    });
                 }
                 else
                 {

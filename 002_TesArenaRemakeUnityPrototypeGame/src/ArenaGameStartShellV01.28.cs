@@ -252,7 +252,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 Math.Max(0, itemCatalog.Require(item.ItemDefinitionId).WeightRaw ?? 0) / 256 *
                 item.Quantity) ?? 0;
             // This is clamped because SourceStatusText rejects a negative maximum weight.
-            int maximum = Math.Max(0, game.Rpg.Derived.Encumbrance);
+            int maximum = Math.Max(0, (int)game.Rpg.Derived.Encumbrance);
             ArenaGameplayStatusProjectionV02 gameplayStatus =
                 PlayableController?.CurrentGameplayStatus();
             string status = SourceStatusText(location, minutes, carried, maximum,

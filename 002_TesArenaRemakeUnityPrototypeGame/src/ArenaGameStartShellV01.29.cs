@@ -289,8 +289,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 // If none is found, note entry starts at that cell and the selection is cleared.
                 var note = currentAutomapProjection.Annotations
                     .Select(value => new { Note = value, Anchor = ArenaClassicGameStartRendererV01.AutomapCellPixelCenter(currentAutomapProjection, ArenaCoordinateBridgeV01.ArenaUnitsToCell(value.ArenaX), ArenaCoordinateBridgeV01.ArenaUnitsToCell(value.ArenaY)) })
-                    .Where(value => (value.Anchor - point).sqrMagnitude <= 9)
-                    .OrderBy(value => (value.Anchor - point).sqrMagnitude)
+                    .Where(value => ((Vector2)(value.Anchor - point)).sqrMagnitude <= 9)
+                    .OrderBy(value => ((Vector2)(value.Anchor - point)).sqrMagnitude)
                     .Select(value => value.Note)
                     .FirstOrDefault();
                 if (note is not null) selectedAutomapAnnotationId = note.StableId;

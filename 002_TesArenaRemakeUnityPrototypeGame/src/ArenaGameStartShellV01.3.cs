@@ -677,7 +677,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             if (kind == ArenaQuestEventKindV01.NpcLocationTravelRequested)
             {
                 var gold = PlayableController?.State != null
-                    ? PlayableController.State.ItemRuntime.Inventory.Gold
+                    ? (long)PlayableController.State.ItemRuntime.Inventory.Gold
                     : game.Rpg.Gold;
                 // Gold is clamped into 0..int.MaxValue before the cast, so the checked cast cannot
                 // overflow. For example, 3000000000 becomes 2147483647 and -5 becomes 0.

@@ -348,7 +348,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     "04 SOURCE_SESSION_VALIDATION");
                 TryQueueWildernessWindowPrewarm(
                     source.LocationId, plan.WindowBlockX,
-                    plan.WindowBlockY, boost: true);
+                    plan.WindowBlockY, priority: true);
                 // Steps the prewarm work right away so the boosted window can finish, or record
                 // its failure, within this call.
                 AdvanceWildernessPrewarm();

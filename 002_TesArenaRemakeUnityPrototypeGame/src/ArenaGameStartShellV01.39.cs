@@ -649,7 +649,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour, IArenaMapTra
                 transition.DestinationId,
                 transition.SourceAssetId,
                 access.BuildingInstanceId,
-                access.BuildingFamily,
-                campaign.ImperialPalaceRevealed && !campaign.CampaignComplete);
+                access.BuildingFamily)
+            && campaign.ImperialPalaceRevealed && !campaign.CampaignComplete;
     }
 }

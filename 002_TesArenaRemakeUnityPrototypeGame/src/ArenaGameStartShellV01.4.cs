@@ -116,7 +116,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour,
         if (result.ExperienceDelta != 0)
             ArenaCharacterRuntimeV01.AddExperience(
                 game.Rpg,
-                result.ExperienceDelta);
+                checked((uint)result.ExperienceDelta));
         return true;
     }
 

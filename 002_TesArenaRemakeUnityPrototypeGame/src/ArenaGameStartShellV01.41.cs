@@ -296,13 +296,10 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
 
     private void ApplyControllerTextEntryKey(string context, string key)
     {
-        // For NAME, a typed name character goes in unchanged. Every other NAME key asks ApplyKey
-        // to capitalize.
-        var letterInput = context == "NAME" && key.Length == 1 &&
-            ArenaCharacterCreationRuntimeV01.IsNameCharacter(key[0]);
+        // For NAME, only name characters (letters and space) go in.
         var action = ArenaControllerTextEntryRuntimeV01.ApplyKey(
             ControllerTextEntryValue(context), key, ControllerTextEntryMaximumLength(context),
-            ControllerTextEntryIsNumeric(context), capitalize: context == "NAME" && !letterInput,
+            ControllerTextEntryIsNumeric(context), lettersAndSpaceOnly: context == "NAME",
             out var text);
         // Any other action leaves the state as it is.
         switch (action)
@@ -419,7 +416,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
                 var negotiationId = negotiation.NegotiationId;
                 ResetSourceServiceNegotiation();
                 ExecuteSourceServiceEntry(entry, negotiationId,
-                    outcome.TransactionPrice, advanceAction: false);
+                    outcome.TransactionPrice);
             }
             else
             {

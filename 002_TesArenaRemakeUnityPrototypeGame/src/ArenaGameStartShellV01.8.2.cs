@@ -119,11 +119,11 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     restoredState.LastLevelId, restoredCell,
                     restoredWindow.PackageSha256, activeSessionId,
                     session.WorldInstanceGenerationId,
-                    NextMapGenerationId(), restoreState: true,
-                    sourceExit: restoredState.PlayerPosition);
+                    NextMapGenerationId(), true, true,
+                    restoredState.PlayerPosition);
                 MapLoader.LoadVerifiedWildernessPackage(
                     restoredWindow, game.Universal.WorldRuntime,
-                    restoredRequest);
+                    restoredRequest, true);
             }
             else
             {
@@ -134,7 +134,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         game.Universal.WorldRuntime,
                         restoredMap,
                         restoredState.LastLevelId,
-                        restoreState: true);
+                        null, null,
+                        restoreExistingState: true, placePlayerAtArrival: false);
                 }
                 else
                 {
@@ -143,7 +144,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         null, null, activeSessionId,
                         session.WorldInstanceGenerationId,
                         NextMapGenerationId(),
-                        restoreState: true, restorePlayerTransform: true);
+                        restoreExistingState: true, placePlayerAtArrival: false);
                 }
             }
             // Every load branch has to leave a result behind. A missing result throws instead of

@@ -656,20 +656,23 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
             // A generation change means a newer sequence has started, so this clip is dropped as
             // cancelled. The length check keeps the frame count within int range for each channel
             // count.
+            // Source speech clips are mono: the duration check counts one sample per frame.
+            const int channelCount = 1;
             if (generation != Interlocked.Read(ref riaVoiceGeneration)
                 || product.SampleRate <= 0
-                || product.Samples.Length >= int.MaxValue / product.ChannelCount)
+                || product.Samples.Length >= int.MaxValue / channelCount)
             {
                 throw new OperationCanceledException("SOURCE_AUDIO_SUPERSEDED");
             }
 
             AudioClip clip = AudioClip.Create(
-                clipName, product.Samples.Length / product.ChannelCount, product.ChannelCount,
+                clipName, product.Samples.Length / channelCount, channelCount,
                 product.SampleRate, false);
             // The product holds 16-bit PCM; Unity clips take samples as floats in -1..1.
-            if (!clip.SetData(Array.ConvertAll(product.Samples, sample => sample / 32768f), 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
+            float[] samples = Array.ConvertAll(product.Samples, sample => sample / 32768f);
+            if (!clip.SetData(samples, 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
             return new SourceVoicePreparedClip(
-                index, clipName, expectedDuration, product, product.AudioClipIdentity, clip);
+                index, clipName, expectedDuration, product, samples, clip);
         }
         finally { lock (riaVoicePending) { riaVoicePending.Remove(index); } }
     }

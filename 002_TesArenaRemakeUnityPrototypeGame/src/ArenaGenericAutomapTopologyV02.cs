@@ -41,8 +41,8 @@ public static class ArenaGenericAutomapTopologyV02
         {
             LevelId = level.LevelId,
             LevelIndex = level.LevelIndex,
-            Width = (int)Math.Ceiling(level.Width),
-            Height = (int)Math.Ceiling(level.Height),
+            Width = (int)Math.Ceiling((double)level.Width),
+            Height = (int)Math.Ceiling((double)level.Height),
             Cells = package.CellRegistry
                 .Where(cell => string.Equals(cell.LevelId, level.LevelId, StringComparison.Ordinal))
                 .Select(cell => new ArenaAutomapPackageV02.Cell

@@ -40,7 +40,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 Hour = time.Hour,
                 Minute = time.Minute,
                 DayPhase = PhaseFor(time.Hour),
-                ProvinceId = location?.ProvinceIndex ?? -1,
+                ProvinceId = location?.ProvinceId ?? "",
                 WeatherHookId = band < 0 ? "WEATHER:UNBANDED" : "WEATHER:BAND-" + band,
                 WeatherPresentation = new ArenaOriginalWeatherPresentationV01
                 {

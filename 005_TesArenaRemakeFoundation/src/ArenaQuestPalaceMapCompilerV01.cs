@@ -18,6 +18,7 @@ namespace TesArenaRemake.Foundation
         public const string JewelLevelId = PalaceMapId + ":L003";
         public const int JewelLevelIndex = 3;
         public const string JewelSourceItemId = "FIREGEM.DFA#flat:47";
+        public const int JewelSourceEntityIndex = 47;
 
         public const string PalaceMifName = "IMPPAL.MIF";
         public const string PalaceMapFamily = "LOCATION_OWNED_PALACE_INTERIOR";
@@ -106,6 +107,23 @@ namespace TesArenaRemake.Foundation
                 && cellX >= 0
                 && cellY >= 0
                 && string.Equals(sourceItemId, JewelSourceItemId, StringComparison.Ordinal);
+        }
+
+        /// <summary>
+        /// The same identity for a runtime interaction, which names the placement by its original
+        /// entity index (47 for the FIREGEM flat).
+        /// </summary>
+        public static bool IsJewelOfFireAnchor(
+            string mapId,
+            string levelId,
+            int levelIndex,
+            int cellX,
+            int cellY,
+            int sourceEntityIndex,
+            string sourceRecordId)
+        {
+            return IsJewelOfFireAnchor(mapId, levelId, levelIndex, cellX, cellY,
+                sourceEntityIndex == JewelSourceEntityIndex ? JewelSourceItemId : "", sourceRecordId);
         }
     }
 }

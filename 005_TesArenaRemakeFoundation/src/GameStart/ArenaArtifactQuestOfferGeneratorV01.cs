@@ -13,6 +13,20 @@ namespace TesArenaRemake.Foundation.GameStart;
 public static class ArenaArtifactQuestOfferGeneratorV01
 {
     /// <summary>
+    /// The artifacts the player's class may be offered. Neither registry holds the original
+    /// per-class artifact rule, so no artifact is eligible (the set is empty) once the class is
+    /// confirmed to exist.
+    /// </summary>
+    public static IReadOnlyCollection<string> OriginalClassEligibleArtifacts(ArenaQuestRegistryV01 quests,
+        RpgSystems.ArenaGlobalRpgRegistryV01 rpg, int classId)
+    {
+        if (quests == null) throw new ArgumentNullException(nameof(quests));
+        if (rpg == null) throw new ArgumentNullException(nameof(rpg));
+        rpg.Class(classId);
+        return Array.Empty<string>();
+    }
+
+    /// <summary>
     /// The one active, non-bootstrap location of the province at the world dungeon slot (34-47);
     /// none or more than one throws InvalidDataException.
     /// </summary>

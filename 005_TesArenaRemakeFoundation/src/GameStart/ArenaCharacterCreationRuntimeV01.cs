@@ -28,6 +28,18 @@ public static class ArenaCharacterCreationRuntimeV01
         return draft;
     }
 
+    /// <summary>
+    /// The rolled candidate for the draft's race, class and sex. The code base holds the race
+    /// baselines but not the original roll that turns them into a candidate and a bonus pool, so
+    /// the roll is refused with CHARACTER_CREATION_ROLL_RULE_UNAVAILABLE and the draft is left as it is.
+    /// </summary>
+    public static ArenaGlobalRpgStateV01 GenerateCandidate(ArenaGlobalRpgRegistryV01 registry, ArenaCharacterCreationDraftV01 draft)
+    {
+        if (registry == null) throw new ArgumentNullException(nameof(registry));
+        if (draft == null) throw new ArgumentNullException(nameof(draft));
+        throw new InvalidOperationException("CHARACTER_CREATION_ROLL_RULE_UNAVAILABLE");
+    }
+
     public static bool IsNameCharacter(char value) => value == ' ' || char.IsLetter(value);
 
     public static bool ValidateName(string name, out string message)

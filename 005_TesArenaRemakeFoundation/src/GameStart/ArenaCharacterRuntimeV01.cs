@@ -34,4 +34,59 @@ public static class ArenaCharacterRuntimeV01
         owner.Magicka = Math.Min(owner.Magicka, derived.MaximumMagicka);
         owner.FatigueStored = Math.Min(owner.FatigueStored, derived.MaximumFatigueStored);
     }
+
+    /// <summary>
+    /// Reports whether experience has reached the class threshold above the stored level. The
+    /// code base holds no rule for the size of the original bonus-point pool, so a due level-up
+    /// is not opened: it is refused with LEVEL_UP_BONUS_POOL_RULE_UNAVAILABLE and nothing changes.
+    /// </summary>
+    public static ArenaLevelUpBeginResultV01 TryBeginLevelUp(ArenaGlobalRpgStateV01 player, ArenaClassDefinitionV01 arenaClass)
+    {
+        if (player == null) throw new ArgumentNullException(nameof(player));
+        if (arenaClass == null) throw new ArgumentNullException(nameof(arenaClass));
+        if (player.PendingLevelUp != null) return new ArenaLevelUpBeginResultV01 { Code = "LEVEL_UP_ALREADY_PENDING" };
+        if (player.PendingOghmaAllocation != null) return new ArenaLevelUpBeginResultV01 { Code = "ATTRIBUTE_ALLOCATION_ALREADY_PENDING" };
+        if (ArenaGlobalRpgMathV01.LevelForExperience(arenaClass.ExperienceThresholdSeed, player.Experience) <= player.StoredLevel)
+            return new ArenaLevelUpBeginResultV01 { Code = "LEVEL_UP_NOT_DUE" };
+        return new ArenaLevelUpBeginResultV01 { Code = "LEVEL_UP_BONUS_POOL_RULE_UNAVAILABLE" };
+    }
+
+    /// <summary>
+    /// Moves one bonus point of the pending level-up: +1 takes a point from the pool, -1 returns
+    /// it. An attribute never exceeds 100 and never drops below its value before the level-up.
+    /// </summary>
+    public static ArenaLevelUpAdjustmentResultV01 AdjustPendingLevelUp(ArenaGlobalRpgStateV01 player, ArenaClassDefinitionV01 arenaClass, ArenaAttributeIdV01 attributeId, int delta)
+    {
+        if (player == null) throw new ArgumentNullException(nameof(player));
+        if (arenaClass == null) throw new ArgumentNullException(nameof(arenaClass));
+        var pending = player.PendingLevelUp;
+        if (pending == null) return new ArenaLevelUpAdjustmentResultV01 { Code = "NO_LEVEL_UP_PENDING" };
+        string key = attributeId.ToString();
+        if ((delta != 1 && delta != -1) || !player.AttributesEncoded.TryGetValue(key, out byte baselineEncoded))
+            return new ArenaLevelUpAdjustmentResultV01 { Code = "LEVEL_UP_ADJUSTMENT_INVALID" };
+        byte draft = pending.DraftAttributesEncoded.TryGetValue(key, out byte drafted) ? drafted : baselineEncoded;
+        int value = ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(draft), baseline = ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(baselineEncoded), next = value + delta;
+        if (delta > 0 && (pending.RemainingPoints == 0 || next > 100))
+            return new ArenaLevelUpAdjustmentResultV01 { Completed = pending.RemainingPoints == 0, Code = "ATTRIBUTE_OR_POOL_MAXIMUM" };
+        if (delta < 0 && value <= baseline)
+            return new ArenaLevelUpAdjustmentResultV01 { Code = "ATTRIBUTE_LEVEL_UP_BASELINE" };
+        pending.DraftAttributesEncoded[key] = checked((byte)Math.Min(255, ArenaGlobalRpgMathV01.PercentToEncodedUnsigned(next)));
+        pending.RemainingPoints -= delta;
+        return new ArenaLevelUpAdjustmentResultV01 { Applied = true, Completed = pending.RemainingPoints == 0, Code = pending.RemainingPoints == 0 ? "LEVEL_UP_READY_TO_COMMIT" : "LEVEL_UP_POINT_ALLOCATED" };
+    }
+
+    /// <summary>
+    /// Writes the drafted attributes once every bonus point is spent and closes the level-up; a
+    /// partial draft is refused with LEVEL_UP_POINTS_REMAINING.
+    /// </summary>
+    public static ArenaLevelUpCommitResultV01 CommitPendingLevelUp(ArenaGlobalRpgStateV01 player)
+    {
+        if (player == null) throw new ArgumentNullException(nameof(player));
+        var pending = player.PendingLevelUp;
+        if (pending == null) return new ArenaLevelUpCommitResultV01 { Code = "NO_LEVEL_UP_PENDING" };
+        if (pending.RemainingPoints != 0) return new ArenaLevelUpCommitResultV01 { Code = "LEVEL_UP_POINTS_REMAINING" };
+        foreach (var (key, value) in pending.DraftAttributesEncoded) { player.AttributesEncoded[key] = value; player.AttributeRecoveryCeilingsEncoded[key] = value; }
+        player.PendingLevelUp = null;
+        return new ArenaLevelUpCommitResultV01 { Committed = true, Code = "LEVEL_UP_COMMITTED" };
+    }
 }

@@ -24,4 +24,7 @@ public sealed class ArenaCommerceTransactionRequestV01
     public byte CureMask { get; set; }
     public byte SpellId { get; set; }
     public byte DrinkOriginalId { get; set; }
+    public bool EquippedSaleConfirmed { get; set; }
+    public string CustomSpellRecordBase64 { get; set; } = "";
+    public byte? ReplaceCustomSpellId { get; set; }
 }

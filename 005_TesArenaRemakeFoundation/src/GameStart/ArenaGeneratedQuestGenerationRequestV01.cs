@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace TesArenaRemake.Foundation.GameStart;
@@ -19,9 +20,9 @@ public sealed class ArenaGeneratedQuestGenerationRequestV01
     public string OriginMapId { get; set; } = "";
     public int OriginProvinceIndex { get; set; }
     public int OriginSourceSlot { get; set; }
-    public string OriginalCreatureSpeciesName { get; set; } = "";
-    public List<List<string>> OriginalNameChunks { get; set; } = new();
-    public uint OriginalOriginNameSeed { get; set; }
+    public Func<int, string> OriginalCreatureSpeciesName { get; set; }
+    public IReadOnlyList<List<string>> OriginalNameChunks { get; set; } = Array.Empty<List<string>>();
+    public uint? OriginalOriginNameSeed { get; set; }
     public int PlayerClassCode { get; set; }
     public bool QuestAvailable { get; set; }
     public string QuestInstanceId { get; set; } = "";
@@ -29,5 +30,5 @@ public sealed class ArenaGeneratedQuestGenerationRequestV01
     public int RewardContextIndex { get; set; }
     public string SpeakerName { get; set; } = "";
     public bool UsePreparedOriginalStock { get; set; }
-    public int WorldMinutes { get; set; }
+    public long WorldMinutes { get; set; }
 }

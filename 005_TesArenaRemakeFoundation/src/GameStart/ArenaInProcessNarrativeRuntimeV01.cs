@@ -1,15 +1,83 @@
 using System;
+using System.IO;
+using System.Security.Cryptography;
 using System.Text;
 
 namespace TesArenaRemake.Foundation.GameStart
 {
     /// <summary>
-    /// In-process compiler of the narrative artifacts (descriptive map text, speech sections and
-    /// clips, quest core and records). Only the code-page helper the DOS save importers share is
-    /// written here; the compiler members ArenaNarrativeContentProviderV01 calls are not.
+    /// The narrative artifacts of one source session (descriptive map text, speech sections and
+    /// clips, quest core and records). The on-demand narrative index must be present and match its
+    /// pinned SHA-256, or the runtime is refused. Artifacts are files the content build placed in
+    /// the session's on-demand cache under Narrative/ (Descriptive/MAPID.json, Speech/SECTION.json,
+    /// QuestCore.json, Records/PATH; plain choices for the layout); a missing one is refused with
+    /// its key. The compiler that would build them from the original files, and the speech clip
+    /// decoder, are not in the code base.
     /// </summary>
     public sealed class ArenaInProcessNarrativeRuntimeV01
     {
+        private readonly IArenaRuntimeContentService content;
+        private readonly string narrativeRoot;
+        private readonly Func<string, ArenaNarrativeMapAuthorityV01> mapAuthority;
+
+        public ArenaInProcessNarrativeRuntimeV01(IArenaRuntimeContentService content, string onDemandRoot,
+            string narrativeIndexPath, string descriptiveBlueprintPath, string questBlueprintPath,
+            string speechTimingPath, Func<string, ArenaNarrativeMapAuthorityV01> mapAuthority)
+        {
+            this.content = content ?? throw new ArgumentNullException(nameof(content));
+            this.mapAuthority = mapAuthority ?? throw new ArgumentNullException(nameof(mapAuthority));
+            if (string.IsNullOrWhiteSpace(onDemandRoot)) throw new InvalidOperationException("NARRATIVE_ON_DEMAND_CACHE_NOT_ACTIVE");
+            if (string.IsNullOrWhiteSpace(narrativeIndexPath) || !File.Exists(narrativeIndexPath))
+                throw new InvalidDataException("NARRATIVE_INDEX_MISSING:" + narrativeIndexPath);
+            string sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(narrativeIndexPath))).ToLowerInvariant();
+            if (!string.Equals(sha256, ArenaNarrativeContentProviderV01.NarrativeIndexSha256, StringComparison.Ordinal))
+                throw new InvalidDataException("NARRATIVE_INDEX_IDENTITY_MISMATCH");
+            narrativeRoot = ArenaRuntimeContentRootV01.ResolveOwnedPath(onDemandRoot, "Narrative");
+        }
+
+        public bool HasDescriptiveMap(string mapId)
+        {
+            content.SourceSession.VerifyStillValid();
+            return File.Exists(ArtifactPath("Descriptive/" + SafeName(mapId) + ".json"));
+        }
+
+        public ArenaNarrativeArtifactV01 RequireDescriptiveMap(string mapId) => Require("Descriptive/" + SafeName(mapId) + ".json");
+
+        public ArenaNarrativeArtifactV01 RequireSpeechSection(string sectionId) => Require("Speech/" + SafeName(sectionId) + ".json");
+
+        public ArenaNarrativeArtifactV01 RequireQuestCore() => Require("QuestCore.json");
+
+        public ArenaNarrativeArtifactV01 RequireQuestRecord(string targetPath)
+        {
+            if (string.IsNullOrWhiteSpace(targetPath)) throw new ArgumentException("Quest record path is required.", nameof(targetPath));
+            return Require("Records/" + targetPath.Replace('\\', '/'));
+        }
+
+        public ArenaNarrativeSpeechClipProductV01 RequireSpeechClip(string clipName)
+        {
+            if (string.IsNullOrWhiteSpace(clipName)) throw new ArgumentException("Clip name is required.", nameof(clipName));
+            content.SourceSession.VerifyStillValid();
+            throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_DECODER_UNAVAILABLE:" + clipName);
+        }
+
+        private ArenaNarrativeArtifactV01 Require(string key)
+        {
+            content.SourceSession.VerifyStillValid();
+            string path = ArtifactPath(key);
+            if (!File.Exists(path)) throw new FileNotFoundException("NARRATIVE_ARTIFACT_UNAVAILABLE:" + key, path);
+            return new ArenaNarrativeArtifactV01(key, path);
+        }
+
+        private string ArtifactPath(string key) => ArenaRuntimeContentRootV01.ResolveOwnedPath(narrativeRoot, key);
+
+        private static string SafeName(string id)
+        {
+            if (string.IsNullOrWhiteSpace(id)) throw new ArgumentException("Narrative id is required.", nameof(id));
+            var value = new StringBuilder(id.Length);
+            foreach (char c in id) value.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_');
+            return value.ToString();
+        }
+
         /// <summary>
         /// Decodes DOS code page 437 text: bytes below 128 map to the same code point, higher
         /// bytes through the code page table (0xFF is a no-break space).

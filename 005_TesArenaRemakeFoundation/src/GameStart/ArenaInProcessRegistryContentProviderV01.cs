@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -24,6 +25,28 @@ public static class ArenaInProcessRegistryContentProviderV01
         return ArenaDirectSourceRuntimeV01.RuntimeContentService.Require(new ArenaContentRequest<byte[]>(
             new ArenaContentKey(ArenaContentKind.RawSource, AcdAssetId, "PKLITE_NORMALIZED_MODULE_V01"),
             AcdModuleDecoder.Instance));
+    }
+
+    /// <summary>
+    /// The notices shown on arriving after world travel. The code base does not name the source
+    /// section that holds the original arrival text, so no original text is served: the list is
+    /// empty (nothing is shown) once the source session is confirmed valid, and travel goes on.
+    /// </summary>
+    public static IReadOnlyList<string> RequireTravelArrivalNotice(string destinationName, long projectedWorldMinutes, int travelDays)
+    {
+        if (string.IsNullOrWhiteSpace(destinationName)) throw new ArgumentException("Destination name is required.", nameof(destinationName));
+        ArenaDirectSourceRuntimeV01.RuntimeContentService.SourceSession.VerifyStillValid();
+        return Array.Empty<string>();
+    }
+
+    /// <summary>
+    /// The notice of a palace closed for the night. The code base does not name the source section
+    /// that holds it, so it is refused with PALACE_CLOSED_NOTICE_SOURCE_SECTION_UNAVAILABLE.
+    /// </summary>
+    public static string RequirePalaceClosedNotice()
+    {
+        ArenaDirectSourceRuntimeV01.RuntimeContentService.SourceSession.VerifyStillValid();
+        throw new InvalidDataException("PALACE_CLOSED_NOTICE_SOURCE_SECTION_UNAVAILABLE");
     }
 
     /// <summary>

@@ -1,12 +1,13 @@
 using System;
+using System.Collections.Generic;
 using TesArenaRemake.Foundation.ItemRuntime;
 
 namespace TesArenaRemake.Foundation.GameStart;
 
 /// <summary>
 /// The game-wide state a save carries beside the character and the dungeon: the rule engines,
-/// the world map and world runtime, the DOS import state, the shift gate, the first-person view
-/// and the audio mix.
+/// the world map and world runtime, the DOS import state, the shift gate, the first-person view,
+/// the audio mix and the automap notes.
 /// </summary>
 public sealed class ArenaPreMapUniversalStateV01
 {
@@ -18,6 +19,7 @@ public sealed class ArenaPreMapUniversalStateV01
     public ArenaStartingDungeonShiftGateStateV01 ShiftGate { get; set; } = new();
     public ArenaFirstPersonStateV01 FirstPerson { get; set; } = new();
     public ArenaAudioRuntimeStateV01 Audio { get; set; } = new();
+    public List<ArenaAutomapAnnotationV01> AutomapAnnotations { get; set; } = new();
 
     /// <summary>
     /// Rebuilds the parts that follow from a new game's items and settings: the audio mix, and the

@@ -28,7 +28,7 @@ public sealed class ArenaQuestRuntimeStateV01
     public ushort? OriginalGeneratedQuestRefreshPhase { get; set; } = 0;
     public ushort? ArtifactQuestSelectionHistoryMask { get; set; }
     public Dictionary<string, string> OriginalLocalDungeonNames { get; set; } = new(StringComparer.Ordinal);
-    public List<ArenaQuestDialogueRequestV01> PendingTextRequests { get; set; } = new();
+    public List<ArenaQuestTextRequestV01> PendingTextRequests { get; set; } = new();
     public List<ArenaQuestAudioRequestV01> PendingAudioRequests { get; set; } = new();
     public ArenaQuestCinematicRuntimeStateV01 Cinematics { get; set; } = new();
     public List<string> PresentedTextEventIds { get; set; } = new();

@@ -251,8 +251,6 @@ namespace TesArenaRemake.Foundation.GameStart
         { state.Receipts[receipt.TransactionId] = receipt; return receipt; }
     }
 
-    // Left out of the build: the narrative compiler it serves (ArenaInProcessNarrativeRuntimeV01 members) exists nowhere in the code base; see README.
-#if ARENA_REBUILT_LEFT_OUT
     /// <summary>One in-memory narrative lookup per source session; payloads stay on demand.</summary>
     public static class ArenaNarrativeContentProviderV01
     {
@@ -335,5 +333,4 @@ namespace TesArenaRemake.Foundation.GameStart
             ArenaDirectSourceRuntimeV01.RuntimeContentService.SourceSession.VerifyStillValid();
         }
     }
-#endif
 }

@@ -13,4 +13,6 @@ public sealed class ArenaModSaveCompatibilityReportV01
     public List<string> MissingModIds { get; } = new();
     public List<string> VersionMismatchDetails { get; } = new();
     public List<string> HashChangedModIds { get; } = new();
+    /// <summary>Only a fully compatible save loads without a notice.</summary>
+    public bool SafeWithoutPrompt => Kind == ArenaModSaveCompatibilityKindV01.Compatible;
 }

@@ -64,6 +64,32 @@ namespace TesArenaRemake.Foundation.RpgSystems
         }
 
         /// <summary>
+        /// The equipment's armor in each of the seven body regions: every equipped, unbroken armor
+        /// piece adds its contribution to the region its subtype names, and an equipped shield adds
+        /// its contribution to every region (the rule ArenaRegionalDefenseProductProjectionV02 uses).
+        /// </summary>
+        public static int[] CalculateRegionalArmor(ArenaGlobalRpgRegistryV01 registry, IEnumerable<ArenaRpgItemStateV01> items)
+        {
+            if (registry == null) throw new ArgumentNullException(nameof(registry));
+            if (items == null) throw new ArgumentNullException(nameof(items));
+            const int regionCount = 7;
+            var armor = new int[regionCount];
+            foreach (var item in items)
+            {
+                if (item == null || !item.Equipped || item.Broken || item.ArmorContribution == 0) continue;
+                if (item.ShieldType.HasValue)
+                {
+                    for (int region = 0; region < regionCount; region++) armor[region] += item.ArmorContribution;
+                }
+                else if (item.ArmorSubtype >= 0 && item.ArmorSubtype < regionCount)
+                {
+                    armor[item.ArmorSubtype] += item.ArmorContribution;
+                }
+            }
+            return armor;
+        }
+
+        /// <summary>
         /// The weapon's damage range: the given range, nothing while the weapon is broken.
         /// </summary>
         public static (int Low, int High) CalculateWeaponDamageRange(ArenaGlobalRpgRegistryV01 registry, ArenaRpgItemStateV01 item, int low, int high)

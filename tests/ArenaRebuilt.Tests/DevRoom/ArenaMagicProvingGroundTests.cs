@@ -101,7 +101,7 @@ public sealed class ArenaMagicProvingGroundTests : IDisposable
                 new ArenaSpellDefinitionV01
                 {
                     OriginalId = 61, OriginalName = "TEST FIRE BOLT", Target = ArenaSpellTargetV01.Ranged, Element = ArenaSpellElementV01.Fire, StoredPointCost = 20,
-                    Effects = new() { new ArenaSpellEffectSlotV01 { Active = true, EffectId = 4, P0 = 10, P1 = 10 } },
+                    Effects = new() { new ArenaSpellEffectSlotV01(0, 4, 0, 0, 10, 10, 0, 0, 1, 0) },
                 },
             },
             Qualities = new() { new(0, "TEST PLAIN") },

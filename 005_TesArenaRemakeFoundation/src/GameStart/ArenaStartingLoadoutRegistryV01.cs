@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using TesArenaRemake.Foundation.RpgSystems;
 
-namespace TesArenaRemake.UnityPrototype.GameStart;
+namespace TesArenaRemake.Foundation.GameStart;
 
 /// <summary>
 /// What each class starts the game with, read from ARENA_STARTING_LOADOUT_REGISTRY_V01.json

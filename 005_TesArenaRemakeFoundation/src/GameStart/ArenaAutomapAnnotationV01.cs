@@ -1,6 +1,6 @@
 using TesArenaRemake.Foundation.PlayableRuntime;
 
-namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
+namespace TesArenaRemake.Foundation.GameStart
 {
     /// <summary>A note the player or a direction answer put on the automap of one map level.</summary>
     public sealed class ArenaAutomapAnnotationV01
