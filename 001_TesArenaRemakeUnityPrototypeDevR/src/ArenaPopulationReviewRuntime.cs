@@ -4,9 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Security.Cryptography;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Dungeon;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.CitizenRuntime;
 using UnityEngine;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport;

@@ -8,9 +8,7 @@ using System.Security.Cryptography;
 using System.Collections.Generic;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Dungeon;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.CitizenRuntime;
 using UnityEngine;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TesArenaRemake.Foundation;
-using TesArenaRemake.Foundation.ContentData;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.SourceProvenance;
 using UnityEngine;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport

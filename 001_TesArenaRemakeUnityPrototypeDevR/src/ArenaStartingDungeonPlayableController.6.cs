@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TesArenaRemake.Foundation;
-using TesArenaRemake.Foundation.CombatRuntime;
-using TesArenaRemake.Foundation.EffectRuntime;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;

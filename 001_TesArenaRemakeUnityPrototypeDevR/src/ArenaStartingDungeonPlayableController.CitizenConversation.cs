@@ -2,23 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TesArenaRemake.Foundation;
-using TesArenaRemake.Foundation.Core;
-using TesArenaRemake.Foundation.Combat;
-using TesArenaRemake.Foundation.Journal;
-using TesArenaRemake.Foundation.Gameplay.Trigger;
-using TesArenaRemake.Foundation.Graphics;
-using TesArenaRemake.Foundation.Gameplay.Interaction;
-using TesArenaRemake.Foundation.Gameplay.Infiltration;
-using TesArenaRemake.Foundation.Gameplay.Inventory;
-using TesArenaRemake.Foundation.GameStart.Inventory;
-using TesArenaRemake.Foundation.Localization;
-using TesArenaRemake.Foundation.SourceMedia;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Progression;
-using TesArenaRemake.Foundation.Quest;
-using TesArenaRemake.Unity.Integration;
 using UnityEngine;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.DoorRuntime;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.UnityPrototype.ItemRuntime;

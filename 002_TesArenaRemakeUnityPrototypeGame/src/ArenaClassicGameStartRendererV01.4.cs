@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.Content.Extras;
-using TesArenaRemake.Foundation.Cinematics;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.ItemRuntime;

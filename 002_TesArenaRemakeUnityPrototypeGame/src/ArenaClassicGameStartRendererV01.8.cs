@@ -2,17 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
-using TesArenaRemake.Foundation.AssetAccess;
-using TesArenaRemake.Foundation.GameClientData;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.LocalizationRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Validation;
-using TesArenaRemake.UnityPrototype.AudioRuntime;
 using TesArenaRemake.UnityPrototype.DevRoom;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
-using TesArenaRemake.UnityPrototype.VisualGameplay;
 using UnityEngine;
 using UnityEngine.EventSystems;
 

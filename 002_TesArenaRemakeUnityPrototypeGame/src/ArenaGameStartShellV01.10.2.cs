@@ -10,8 +10,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using TesArenaRemake.Foundation.Classes;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Items;
-using TesArenaRemake.Foundation.Save;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.ItemRuntime;
 using TesArenaRemake.UnityPrototype.WorldRuntime;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.IO;
-using TesArenaRemake.CharacterCreation;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.UnityPrototype.WorldRuntime;

@@ -3,26 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using UnityEngine;
-using TesArenaRemake.Foundation.Interior;
-using TesArenaRemake.Foundation.Save;
-using TesArenaRemake.Foundation.Geography;
-using TesArenaRemake.Foundation.World;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Legacy.Compatibility;
-using TesArenaRemake.Foundation.Legacy.Money;
-using TesArenaRemake.Foundation.Legacy.Time;
-using TesArenaRemake.Foundation.Legacy.NamedItems;
-using TesArenaRemake.Foundation.Legacy.Ownership;
-using TesArenaRemake.Foundation.Legacy.Scripts;
-using TesArenaRemake.Foundation.Legacy.RunningTriggerSelection;
-using TesArenaRemake.Foundation.Legacy.Progression;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.ItemRuntime;
 using TesArenaRemake.UnityPrototype.DevRoom;
-using TesArenaRemake.UnityPrototype.DevRoom.Interior;
-
-
 namespace TesArenaRemake.UnityPrototype.GameStart
 {
     public sealed partial class ArenaGameStartShellV01 : MonoBehaviour

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.DevRoom;
-using TesArenaRemake.Foundation.Audio;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Savegame;

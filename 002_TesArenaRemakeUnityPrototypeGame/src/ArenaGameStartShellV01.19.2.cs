@@ -8,8 +8,6 @@ using TesArenaRemake.Foundation.ArenaScripts;
 using TesArenaRemake.Foundation.Characters.Pickpocketing;
 using TesArenaRemake.Foundation.GameMechanics;
 using TesArenaRemake.Foundation.GameLoop;
-using TesArenaRemake.Foundation.Interiors;
-using TesArenaRemake.Foundation.Items;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.NoGame.Scenes;
 using TesArenaRemake.Foundation.RpgSystems;

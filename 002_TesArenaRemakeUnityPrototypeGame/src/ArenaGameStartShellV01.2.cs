@@ -3,7 +3,6 @@ using System.IO;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TesArenaRemake.Foundation.Geometry;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Population;

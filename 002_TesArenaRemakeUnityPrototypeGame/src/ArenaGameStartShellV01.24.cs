@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TesArenaRemake.Foundation.CharacterCreation;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.P27;

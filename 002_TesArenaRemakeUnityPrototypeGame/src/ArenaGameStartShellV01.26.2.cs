@@ -14,7 +14,6 @@ using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.Encounters;
 using TesArenaRemake.UnityPrototype.Environment;
 using TesArenaRemake.UnityPrototype.Gameplay;
-using TesArenaRemake.UnityPrototype.Presentation;
 using TesArenaRemake.UnityPrototype.Services;
 using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;

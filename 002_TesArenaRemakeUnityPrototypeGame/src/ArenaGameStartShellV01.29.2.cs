@@ -5,10 +5,7 @@ using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.UnityPrototype.ItemRuntime;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.Foundation.FlatsBackground;
-using TesArenaRemake.Foundation.CharacterCreation;
-using TesArenaRemake.Foundation.Travel;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Interior;
 using TesArenaRemake.Foundation.Wilderness;
 using UnityEngine;
 

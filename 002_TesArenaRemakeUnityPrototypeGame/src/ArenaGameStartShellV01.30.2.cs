@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.Diagnostics;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Interior;
 using TesArenaRemake.Foundation.WorldTime;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.PlayableRuntime;

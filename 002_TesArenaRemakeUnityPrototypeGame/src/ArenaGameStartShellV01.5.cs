@@ -3,14 +3,10 @@ using System.Linq;
 using System.Text.Json;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.Interiors;
 using TesArenaRemake.Foundation.Population;
-using TesArenaRemake.Foundation.Rpg;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.UnityPrototype.DevRoom;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
-using TesArenaRemake.UnityPrototype.Provenance;
-using TesArenaRemake.UnityPrototype.Presentation;
 using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;
 

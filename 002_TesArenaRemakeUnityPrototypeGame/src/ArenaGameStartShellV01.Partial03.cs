@@ -4,16 +4,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.NewGamePresentation;
 using TesArenaRemake.Foundation.RpgSystems;
-using TesArenaRemake.Foundation.Audio;
-using TesArenaRemake.Foundation.SweepPhysics;
-using TesArenaRemake.Foundation.MovementIntent;
-using TesArenaRemake.Foundation.Vitals;
-using TesArenaRemake.UnityPrototype.DevRoom.Physics;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
-using TesArenaRemake.UnityPrototype.Equipment;
-using TesArenaRemake.UnityPrototype.ImportedWorld;
 using UnityEngine;
 // not built: an alias of a type the other file series used; no file declares it and nothing here uses it
 #if ARENA_REBUILT_DUPLICATE_COPY
