@@ -41,7 +41,8 @@ public static class ArenaAttributeAllocationTransactionV02
         allocation.Points.TryGetValue(attribute, out int allocated);
         if (delta > 0 && (draft.AttributePool <= 0 || percent >= MaximumPercent)) return false;
         if (delta < 0 && allocated <= 0) return false;
-        state.AttributesEncoded[attribute] = (byte)ArenaGlobalRpgMathV01.PercentToEncodedUnsigned(percent + delta);
+        // 100 percent encodes as 256, one past a byte: the stored byte stops at 255.
+        state.AttributesEncoded[attribute] = (byte)Math.Min(255, ArenaGlobalRpgMathV01.PercentToEncodedUnsigned(percent + delta));
         allocation.Points[attribute] = allocated + delta;
         draft.AttributePool -= delta;
         return true;

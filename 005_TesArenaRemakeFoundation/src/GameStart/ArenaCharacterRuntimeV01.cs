@@ -4,8 +4,8 @@ using TesArenaRemake.Foundation.RpgSystems;
 namespace TesArenaRemake.Foundation.GameStart;
 
 /// <summary>
-/// Character progression on the global RPG state: experience gain and the upkeep after an
-/// attribute changes at a level-up or an Oghma allocation.
+/// Character progression on the global RPG state: experience gain, level-ups and the upkeep
+/// after an attribute changes at a level-up or an Oghma allocation.
 /// </summary>
 public static class ArenaCharacterRuntimeV01
 {
@@ -36,9 +36,11 @@ public static class ArenaCharacterRuntimeV01
     }
 
     /// <summary>
-    /// Reports whether experience has reached the class threshold above the stored level. The
-    /// code base holds no rule for the size of the original bonus-point pool, so a due level-up
-    /// is not opened: it is refused with LEVEL_UP_BONUS_POOL_RULE_UNAVAILABLE and nothing changes.
+    /// Raises the stored level by one once experience has reached the class threshold above it
+    /// (the display level is the stored level + 1, as the DOS import labels a save) and opens the
+    /// level-up's bonus pool, drawn from the character's RPG stream. The draft starts empty: an
+    /// attribute is drafted only once a point moves. When every attribute is already at 100 the
+    /// level is raised with no allocation pending, as the Oghma use opens none.
     /// </summary>
     public static ArenaLevelUpBeginResultV01 TryBeginLevelUp(ArenaGlobalRpgStateV01 player, ArenaClassDefinitionV01 arenaClass)
     {
@@ -48,7 +50,22 @@ public static class ArenaCharacterRuntimeV01
         if (player.PendingOghmaAllocation != null) return new ArenaLevelUpBeginResultV01 { Code = "ATTRIBUTE_ALLOCATION_ALREADY_PENDING" };
         if (ArenaGlobalRpgMathV01.LevelForExperience(arenaClass.ExperienceThresholdSeed, player.Experience) <= player.StoredLevel)
             return new ArenaLevelUpBeginResultV01 { Code = "LEVEL_UP_NOT_DUE" };
-        return new ArenaLevelUpBeginResultV01 { Code = "LEVEL_UP_BONUS_POOL_RULE_UNAVAILABLE" };
+        player.StoredLevel = checked((byte)(player.StoredLevel + 1));
+        player.DisplayLevel = player.StoredLevel + 1;
+        var rng = new ArenaRpgRngV01(player.RngState) { ConsumptionCount = player.RngConsumptionCount };
+        int headroom = 0;
+        foreach (byte value in player.AttributesEncoded.Values) headroom += Math.Max(0, 100 - ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(value));
+        // Plain choice (no pool size in the code base): 10 to 20 points, as at character creation, never more than the attributes can still take below 100.
+        int points = Math.Min(headroom, rng.NextOriginalRangeExclusive(10, 21));
+        player.RngState = rng.State;
+        player.RngConsumptionCount = rng.ConsumptionCount;
+        if (points == 0) return new ArenaLevelUpBeginResultV01 { Advanced = true, Code = "LEVEL_UP_ALL_ATTRIBUTES_MAXIMUM" };
+        player.PendingLevelUp = new ArenaLevelUpAllocationStateV01
+        {
+            TransactionId = $"LEVELUP:{player.DisplayLevel}:{player.Experience}",
+            RemainingPoints = points,
+        };
+        return new ArenaLevelUpBeginResultV01 { Advanced = true, Code = "LEVEL_UP_ALLOCATION_REQUIRED" };
     }
 
     /// <summary>

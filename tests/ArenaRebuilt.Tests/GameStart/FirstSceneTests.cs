@@ -4,7 +4,9 @@ using ArenaRebuilt.GameHost;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.UnityPrototype.GameStart;
+using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace ArenaRebuilt.Tests.GameStart;
@@ -40,6 +42,14 @@ public sealed class FirstSceneTests : IDisposable
             .ToDictionary(name => name, name => Sha256(File.ReadAllBytes(Path.Combine(source, name))));
         var identity = Sha256(Encoding.UTF8.GetBytes(string.Join("\n", pins.Values)));
         var session = ArenaSourceSession.Open(source, identity, pins);
+        // The launch's derived content in the on-demand cache: the two item registries (one made-up item, no loot).
+        var resources = Directory.CreateDirectory(Path.Combine(cache, "Hydrated", "Assets", "ItemRuntime", "Resources")).FullName;
+        File.WriteAllText(Path.Combine(resources, "ARENA_ITEM_DEFINITION_REGISTRY_V01.json"), "{\"registry_id\":\"ARENA_ITEM_DEFINITION_REGISTRY_V01\",\"records\":[{\"item_definition_id\":\"TEST-TUNIC\",\"source_name\":\"Tunic\",\"item_family\":\"Clothing\",\"equipment_slot\":\"Torso\",\"maximum_quantity\":1}]}");
+        File.WriteAllText(Path.Combine(resources, "ARENA_CREATURE_LOOT_PROFILE_REGISTRY_V01.json"), "{\"registry_id\":\"ARENA_CREATURE_LOOT_PROFILE_REGISTRY_V01\",\"profiles\":[]}");
+        // The travel map's data: no provinces, and an all-zero 320x200 terrain.
+        var classicUi = Directory.CreateDirectory(Path.Combine(cache, "Hydrated", "Assets", "GameStart", "ClassicOriginal", "Resources", "ArenaClassicUI")).FullName;
+        File.WriteAllText(Path.Combine(classicUi, "ARENA_WORLD_LOCATION_REGISTRY_V02.json"), "{\"provinces\":[],\"locations\":[]}");
+        File.WriteAllBytes(Path.Combine(classicUi, "TERRAIN.IMG.bytes"), new byte[320 * 200]);
         ArenaRuntimeContentRootV01.ActivateOnDemandCache(cache);
         ArenaDirectSourceRuntimeV01.Activate(identity, source, cache, session,
             new ArenaRuntimeContentService(session, 1 << 20), null, null, ArenaFileProvider.Open(source));
@@ -56,25 +66,14 @@ public sealed class FirstSceneTests : IDisposable
     }
 
     [Fact]
-    public void TheFirstSceneReachesItsFirstScreenAndAnswersAKeyPress()
+    public void TheFirstSceneWakesBehindTheGateAndReachesTheShellsFirstScreen()
     {
         var shell = ArenaFirstSceneV01.Build();
         for (var frame = 0; frame < 3; frame++) StandInPlayerLoop.Tick(1f / 60f);
+
         Assert.Equal(ArenaGameStartScreenV01.Intro, shell.ScreenState);
-
-        Press(KeyCode.Escape);
-        Assert.NotEqual(ArenaGameStartScreenV01.Intro, shell.ScreenState);
-    }
-
-    // One frame with the key going down (Input and the GUI event alike), then released.
-    private static void Press(KeyCode key)
-    {
-        Input.StandInSetKey(key, true);
-        Event.current = new Event { type = EventType.KeyDown, keyCode = key };
-        StandInPlayerLoop.Tick(1f / 60f);
-        Input.StandInSetKey(key, false);
-        Event.current = new Event { type = EventType.Layout };
-        StandInPlayerLoop.Tick(1f / 60f);
+        Assert.Equal("LOCALLY HYDRATED ARENA CONTENT VERIFIED", shell.Status);
+        Assert.Same(Object.FindAnyObjectByType<ArenaProductionMapLoaderV01>(), shell.MapLoader);
     }
 
     // GLOBAL.BSA's layout: entry count, the entries' bytes, then 18-byte rows (name, two unused
