@@ -368,10 +368,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         public ArenaNewGameStateV01 GameState => game;
         /// <summary>
         /// The launcher counts as visible only when it is open and either in-game settings are open
-        /// or the screen is on the climate or province stage. Opening it on any other screen does
-        /// not make it visible.
+        /// or the screen is the first screen (Intro, where Awake opens it) or the climate or province
+        /// stage. Opening it on any other screen does not make it visible.
         /// </summary>
-        public bool LauncherVisible => launcherOpen && (inGameSettingsOpen || ScreenState is ArenaGameStartScreenV01.ClimateStage or ArenaGameStartScreenV01.ProvinceStage);
+        public bool LauncherVisible => launcherOpen && (inGameSettingsOpen || ScreenState is ArenaGameStartScreenV01.Intro or ArenaGameStartScreenV01.ClimateStage or ArenaGameStartScreenV01.ProvinceStage);
         /// <summary>
         /// A null install validation counts as not playable. The classic renderer must also exist
         /// and the loadout blocker must be empty.

@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine (not Unity's code): UnityEngine.Resources, reading the host's folder
 // StandInPlayerLoop.ResourcesFolder: a .png/.jpg as a Texture2D, a PCM .wav as an
 // AudioClip (other extensions, like Unity's .bytes/.txt/.json, are TextAssets). A loaded asset is kept and returned again, as Unity does.
+// Host API (not Unity's): StandInPut places an asset the host built in memory (a ScriptableObject, which the folder
+// cannot hold) at a Resources path; Load finds it first. The reset clears it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,8 +14,15 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Object> loaded = new Dictionary<string, Object>();
 
+        private static readonly Dictionary<string, Object> placed = new Dictionary<string, Object>();
+
         public static T Load<T>(string path) where T : Object
         {
+            if (path != null && placed.TryGetValue(path.Replace('\\', '/'), out var put) && put is T placedAsset)
+            {
+                return placedAsset;
+            }
+
             var folder = StandInPlayerLoop.ResourcesFolder;
             if (string.IsNullOrEmpty(folder) || string.IsNullOrEmpty(path))
             {
@@ -77,6 +86,15 @@ namespace UnityEngine
         internal static void ResetState()
         {
             loaded.Clear();
+            placed.Clear();
+        }
+
+        // ---- Stand-in host API (not part of Unity) ----
+
+        /// <summary>Places an asset at a Resources path (without extension), as a built project's Resources would hold it.</summary>
+        public static void StandInPut(string path, Object asset)
+        {
+            placed[path.Replace('\\', '/')] = asset;
         }
 
         private static Object LoadFile(string file, Type type)

@@ -3,6 +3,7 @@ using System.Text;
 using ArenaRebuilt.GameHost;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
+using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using TesArenaRemake.UnityPrototype.GameStart;
 using TesArenaRemake.UnityPrototype.WorldRuntime;
 using UnityEngine;
@@ -50,6 +51,7 @@ public sealed class FirstSceneTests : IDisposable
         var classicUi = Directory.CreateDirectory(Path.Combine(cache, "Hydrated", "Assets", "GameStart", "ClassicOriginal", "Resources", "ArenaClassicUI")).FullName;
         File.WriteAllText(Path.Combine(classicUi, "ARENA_WORLD_LOCATION_REGISTRY_V02.json"), "{\"provinces\":[],\"locations\":[]}");
         File.WriteAllBytes(Path.Combine(classicUi, "TERRAIN.IMG.bytes"), new byte[320 * 200]);
+        WriteClassicRendererContent(classicUi, Path.Combine(cache, "Hydrated", "Groups"));
         ArenaRuntimeContentRootV01.ActivateOnDemandCache(cache);
         ArenaDirectSourceRuntimeV01.Activate(identity, source, cache, session,
             new ArenaRuntimeContentService(session, 1 << 20), null, null, ArenaFileProvider.Open(source));
@@ -66,7 +68,7 @@ public sealed class FirstSceneTests : IDisposable
     }
 
     [Fact]
-    public void TheFirstSceneWakesBehindTheGateAndReachesTheShellsFirstScreen()
+    public void TheFirstSceneWakesBehindTheGateReachesTheShellsFirstScreenAndAnswersAKeyPress()
     {
         var shell = ArenaFirstSceneV01.Build();
         for (var frame = 0; frame < 3; frame++) StandInPlayerLoop.Tick(1f / 60f);
@@ -74,6 +76,47 @@ public sealed class FirstSceneTests : IDisposable
         Assert.Equal(ArenaGameStartScreenV01.Intro, shell.ScreenState);
         Assert.Equal("LOCALLY HYDRATED ARENA CONTENT VERIFIED", shell.Status);
         Assert.Same(Object.FindAnyObjectByType<ArenaProductionMapLoaderV01>(), shell.MapLoader);
+        Assert.True(shell.LauncherVisible);
+
+        // The launcher answers the keyboard: Tab focuses its first button (DISPLAY), Return opens that page.
+        Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.Tab };
+        StandInPlayerLoop.Tick(1f / 60f);
+        Event.current = new Event { type = EventType.KeyDown, keyCode = KeyCode.Return };
+        StandInPlayerLoop.Tick(1f / 60f);
+
+        Assert.Equal("DISPLAY", shell.Status);
+        Assert.Equal(ArenaGameStartScreenV01.Intro, shell.ScreenState);
+    }
+
+    // What the classic renderer reads, made up in the sizes its loaders check: nine bitmap fonts
+    // (height byte, 94 widths, 100 glyphs of 16-bit rows), the race masks, palettes and small
+    // indexed images, the loot pop-up with its header (x 56, y 10, 200x100), the cursor and the
+    // launcher's backdrop (a 1x1 PNG, listed in its UI source group), and the five water frames
+    // of the presentation catalog, which a built project keeps in Resources.
+    private static void WriteClassicRendererContent(string classicUi, string groups)
+    {
+        var font = new byte[95 + 100 * 8 * 2];
+        Array.Fill(font, (byte)4, 1, 94);
+        font[0] = 8;
+        foreach (var id in new[] { "ARENAFNT", "CHARFNT", "FONT4", "FONT_A", "FONT_B", "FONT_C", "FONT_D", "FONT_S", "TEENYFNT" })
+            File.WriteAllBytes(Path.Combine(classicUi, id + ".DAT.bytes"), font);
+        var dither = new byte[800];
+        Array.Fill(dither, (byte)1);
+        File.WriteAllBytes(Path.Combine(classicUi, "DITHER.IMG.bytes"), dither);
+        var popup = new byte[12 + 200 * 100];
+        new byte[] { 56, 0, 10, 0, 200, 0, 100, 0 }.CopyTo(popup, 0);
+        File.WriteAllBytes(Path.Combine(classicUi, "NEWPOP.IMG.bytes"), popup);
+        foreach (var (name, length) in new[] { ("TAMRIEL.MNU", 42000), ("PARCH.CIF", 3600), ("STARTGAM.MNU", 12 + 768),
+            ("PAL.COL", 776), ("COMPASS.IMG", 658), ("SLIDER.IMG", 2023), ("ARENARW.IMG", 256) })
+            File.WriteAllBytes(Path.Combine(classicUi, name + ".bytes"), new byte[length]);
+        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+        File.WriteAllBytes(Path.Combine(classicUi, "ARENARW__texture-v2-4a562cce7e990098.png"), png);
+        File.WriteAllBytes(Path.Combine(classicUi, "MENUSCRN.png"), png);
+        Directory.CreateDirectory(Path.Combine(groups, "UI_SOURCE"));
+        File.WriteAllText(Path.Combine(groups, "UI_SOURCE", "MENUSCRN.keys"), ArenaHydratedGameStartAssetsV01.ClassicUiAssetRoot + "/MENUSCRN.png\n");
+        var catalog = ScriptableObject.CreateInstance<ArenaPresentationAssetCatalogV01>();
+        catalog.WaterFrames = Enumerable.Range(0, 5).Select(_ => new Texture2D(320, 100)).ToArray();
+        Resources.StandInPut(ArenaHydratedMapAssetsV01.PresentationCatalogResource, catalog);
     }
 
     // GLOBAL.BSA's layout: entry count, the entries' bytes, then 18-byte rows (name, two unused
