@@ -10,6 +10,22 @@ namespace TesArenaRemake.Foundation.GameStart;
 public static class ArenaCharacterRuntimeV01
 {
     /// <summary>
+    /// A ready character for a race, class and sex: the creation roll from the seed, as character
+    /// creation makes it, with its bonus pool left unspent. The portrait id is recorded on the
+    /// creation choice, as the creation screens do.
+    /// </summary>
+    public static ArenaGlobalRpgStateV01 CreateCharacterRpgState(ArenaGlobalRpgRegistryV01 registry, int raceId, int classId, bool female, uint seed, string portraitId)
+    {
+        var draft = new ArenaCharacterCreationDraftV01();
+        draft.Choice.RaceId = raceId;
+        draft.Choice.ClassId = classId;
+        draft.Choice.SexVariant = female;
+        draft.Choice.GenerationSeed = seed;
+        draft.Choice.PortraitId = portraitId ?? string.Empty;
+        return ArenaCharacterCreationRuntimeV01.GenerateCandidate(registry, draft);
+    }
+
+    /// <summary>
     /// Adds experience; the total is an unsigned 32-bit count and an overflow throws, leaving the
     /// state unchanged. No level is raised here: callers compare against the class thresholds.
     /// </summary>

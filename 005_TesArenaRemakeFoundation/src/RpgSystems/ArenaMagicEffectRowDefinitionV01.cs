@@ -7,5 +7,13 @@ namespace TesArenaRemake.Foundation.RpgSystems
     public sealed record ArenaMagicEffectRowDefinitionV01(
         int RowIndex,
         string OriginalName,
-        int? DirectOriginalSpellId);
+        int? DirectOriginalSpellId)
+    {
+        /// <summary>
+        /// The item family the row belongs to, as the registry names it.
+        /// </summary>
+        public string Family { get; init; } = string.Empty;
+
+        public int Index => RowIndex;
+    }
 }

@@ -5,5 +5,11 @@ namespace TesArenaRemake.Foundation.RpgSystems
     /// </summary>
     public sealed record ArenaShieldDefinitionV01(
         byte OriginalType,
-        string OriginalName);
+        string OriginalName)
+    {
+        /// <summary>
+        /// The armour the shield adds to the regions it covers.
+        /// </summary>
+        public int DefenseContribution { get; init; }
+    }
 }

@@ -87,7 +87,7 @@ public sealed class ArenaMagicProvingGroundTests : IDisposable
     private static void WriteRegistry(string root)
     {
         Directory.CreateDirectory(root);
-        var attributes = new[] { "STRENGTH", "INTELLIGENCE", "WILLPOWER", "AGILITY", "SPEED", "ENDURANCE", "PERSONALITY", "LUCK" };
+        var attributes = Enum.GetNames<ArenaAttributeIdV01>();
         IReadOnlyList<IReadOnlyDictionary<string, byte>> baselines = new[] { (IReadOnlyDictionary<string, byte>)attributes.ToDictionary(name => name, _ => (byte)50) };
         var registry = new ArenaGlobalRpgRegistryV01
         {
