@@ -57,14 +57,7 @@ public static class ArenaNormalizedMapImporterV02
     /// <summary>Imports the request's MIF through an open source session.</summary>
     public static ArenaNormalizedMapPackage ImportFromSession(
         ArenaNormalizedMapImportRequestV02 request,
-        IArenaSourceSession sourceSession)
-    {
-        if (request == null) throw new ArgumentNullException(nameof(request));
-        if (sourceSession == null) throw new ArgumentNullException(nameof(sourceSession));
-        sourceSession.VerifyStillValid();
-        var reader = SessionReader(sourceSession);
-        return Build(request, PrepareFromMif(request, reader), reader, sourceSession.GlobalBsaSha256, true);
-    }
+        IArenaSourceSession sourceSession) => ImportFromSession(request, sourceSession, true);
 
     /// <summary>
     /// The import as it was before dry chasms became their own floor kind: dry chasm floors are
@@ -72,13 +65,18 @@ public static class ArenaNormalizedMapImporterV02
     /// </summary>
     public static ArenaNormalizedMapPackage ImportPreDryShaftPackageForFingerprint(
         ArenaNormalizedMapImportRequestV02 request,
-        IArenaSourceSession sourceSession)
+        IArenaSourceSession sourceSession) => ImportFromSession(request, sourceSession, false);
+
+    private static ArenaNormalizedMapPackage ImportFromSession(
+        ArenaNormalizedMapImportRequestV02 request,
+        IArenaSourceSession sourceSession,
+        bool dryChasmFloors)
     {
         if (request == null) throw new ArgumentNullException(nameof(request));
         if (sourceSession == null) throw new ArgumentNullException(nameof(sourceSession));
         sourceSession.VerifyStillValid();
         var reader = SessionReader(sourceSession);
-        return Build(request, PrepareFromMif(request, reader), reader, sourceSession.GlobalBsaSha256, false);
+        return Build(request, PrepareFromMif(request, reader), reader, sourceSession.GlobalBsaSha256, dryChasmFloors);
     }
 
     /// <summary>Imports layers a compositor prepared; INF files are read from the request's folder.</summary>
