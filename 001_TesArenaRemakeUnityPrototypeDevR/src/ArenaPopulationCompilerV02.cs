@@ -9,8 +9,9 @@ namespace TesArenaRemake.Foundation.Population
     /// Compiles the population of one level of a normalized map package. Every monster, NPC,
     /// item and loot anchor of the level is resolved through the source crosswalk
     /// (ArenaPopulationSourceRegistryV02) and becomes an actor, an entity, a container or a fixed
-    /// item; the anchor id is the stable instance id. Containers get no loot table and fixed items
-    /// no item id here: the package names neither. An anchor the crosswalk blocks stops the
+    /// item; the anchor id is the stable instance id. Containers draw from the package's loot
+    /// table through the loot runtime (what the map loader's loot phase checks); fixed items get
+    /// no item id here: the package names none. An anchor the crosswalk blocks stops the
     /// compile. Order follows anchor id, so the same package always gives the same plan.
     /// </summary>
     public static class ArenaPopulationCompilerV02
@@ -90,7 +91,9 @@ namespace TesArenaRemake.Foundation.Population
                             Cell = cell,
                             SubcellPosition = subcell,
                             Elevation = elevation,
-                            LootAuthorityStatus = binding.AuthorityStatus,
+                            LootAuthorityStatus = "SOURCE_PROVEN_ACD_LOCATION_LOOT",
+                            LootTableReference = package.Identity.LootTableReference,
+                            InventoryBackend = "CANONICAL_DETERMINISTIC_LOOT_RUNTIME_V02",
                         });
                         break;
                     case ArenaPopulationAnchorKindV02.FixedItem:
@@ -147,10 +150,6 @@ namespace TesArenaRemake.Foundation.Population
         }
 
         /// <summary>
-        /// The actor of a humanoid anchor with its class and generation inputs bound: class id is
-        /// the anchor's entity index minus 55.
-        /// </summary>
-        /// <summary>
         /// The door key a defeated creature drops, by its stable instance id. The normalized
         /// package binds no key to any creature anchor (anchors carry no key field), so no creature
         /// of a compiled package drops one: the result is null for every id.
@@ -162,6 +161,10 @@ namespace TesArenaRemake.Foundation.Population
             return null;
         }
 
+        /// <summary>
+        /// The actor of a humanoid anchor with its class and generation inputs bound: class id is
+        /// the anchor's entity index minus 55.
+        /// </summary>
         public static ArenaActorInstance BuildHumanoidActor(
             ArenaNormalizedMapPackage package,
             ArenaNormalizedAnchor anchor,
