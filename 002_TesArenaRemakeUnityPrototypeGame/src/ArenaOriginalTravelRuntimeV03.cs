@@ -13,6 +13,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
     /// </summary>
     public static class ArenaOriginalTravelRuntimeV03
     {
+        // Plain choice: the first commit holds no travel rule (distance, speed, terrain or death on the road).
         private const int KilometresPerPixel = 20;
         private const int KilometresPerDay = 60;
         private const int MinutesPerDay = 1440;
@@ -58,7 +59,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             return Math.Max(1, (kilometres + KilometresPerDay - 1) / KilometresPerDay);
         }
 
-        /// <summary>No overland encounter is modelled as lethal: a journey is never cut short.</summary>
+        /// <summary>
+        /// The first commit holds no rule for death on the road (ArenaOriginalTravelInterruptionV03
+        /// only names what a projection carries), so no journey is cut short.
+        /// </summary>
         public static ArenaOriginalTravelInterruptionV03 ProjectLethalInterruption(ArenaWorldMapRuntimeStateV01 world,
             ArenaGlobalRpgStateV01 rpg, ArenaOriginalTravelPlanV03 plan)
         {

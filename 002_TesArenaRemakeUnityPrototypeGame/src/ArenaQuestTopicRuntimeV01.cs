@@ -7,8 +7,9 @@ using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 namespace TesArenaRemake.UnityPrototype.GameStart;
 
 /// <summary>
-/// Quest topics a citizen can be asked about, and their answers. The quest registry defines no
-/// citizen topics, so no topic is offered and no answer is given (null, the shell's "no answer").
+/// Quest topics a citizen can be asked about, and their answers. The registry holds the main-quest
+/// clue sections 1305 to 1314, but the first commit holds no rule for which topics are offered or
+/// which clue answers one, so no topic is offered and no answer is given (null, the shell's "no answer").
 /// </summary>
 public static class ArenaQuestTopicRuntimeV01
 {
