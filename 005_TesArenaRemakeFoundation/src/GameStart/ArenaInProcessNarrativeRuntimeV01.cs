@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace TesArenaRemake.Foundation.GameStart
 {
@@ -11,8 +14,9 @@ namespace TesArenaRemake.Foundation.GameStart
     /// pinned SHA-256, or the runtime is refused. Artifacts are files the content build placed in
     /// the session's on-demand cache under Narrative/ (Descriptive/MAPID.json, Speech/SECTION.json,
     /// QuestCore.json, Records/PATH; plain choices for the layout); a missing one is refused with
-    /// its key. The compiler that would build them from the original files, and the speech clip
-    /// decoder, are not in the code base.
+    /// its key. A speech clip is decoded from its original VOC member, named by the clip's entry in
+    /// a speech section. The compiler that would build the artifacts from the original files is not
+    /// in the code base.
     /// </summary>
     public sealed class ArenaInProcessNarrativeRuntimeV01
     {
@@ -57,8 +61,66 @@ namespace TesArenaRemake.Foundation.GameStart
         {
             if (string.IsNullOrWhiteSpace(clipName)) throw new ArgumentException("Clip name is required.", nameof(clipName));
             content.SourceSession.VerifyStillValid();
-            throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_DECODER_UNAVAILABLE:" + clipName);
+            // The clip's entry (clip_name, source_name) in one of the speech sections names its
+            // source member. RouteSha256 is the hash of that section, and both decoded hashes are
+            // the hash of the decoded 16-bit samples; no WAV file is written (plain choices).
+            string speech = ArtifactPath("Speech");
+            foreach (string section in Directory.Exists(speech) ? Directory.GetFiles(speech, "*.json") : Array.Empty<string>())
+            {
+                byte[] route = File.ReadAllBytes(section);
+                using JsonDocument document = JsonDocument.Parse(route);
+                if (!document.RootElement.TryGetProperty("clips", out JsonElement clips)) continue;
+                foreach (JsonElement clip in clips.EnumerateArray())
+                {
+                    if (!clip.TryGetProperty("clip_name", out JsonElement name) || name.GetString() != clipName) continue;
+                    byte[] source = content.SourceSession.Open(clip.GetProperty("source_name").GetString()).Memory.ToArray();
+                    short[] samples = DecodeVoc(source, clipName, out int sampleRate);
+                    string decoded = Sha256(MemoryMarshal.AsBytes(samples.AsSpan()));
+                    return new ArenaNarrativeSpeechClipProductV01(clipName, Sha256(route), content.SourceSession.Identity,
+                        sampleRate, samples, "", Sha256(source), decoded, decoded);
+                }
+            }
+            throw new FileNotFoundException("NARRATIVE_SPEECH_CLIP_UNAVAILABLE:" + clipName);
         }
+
+        /// <summary>
+        /// Decodes a Creative Voice (VOC) file: "Creative Voice File" and 0x1A, the header size word
+        /// at 0x14, then typed blocks from there, each a type byte and (except the terminator, type
+        /// 0) a 3-byte length. Type 1 is sound data: a time-constant byte (rate 1000000 / (256 - tc))
+        /// and a codec byte, 0 being 8-bit unsigned PCM; type 2 continues it; markers (4) and text (5)
+        /// hold no sound and are skipped. Samples are widened to 16 bits: (b - 128) * 256.
+        /// </summary>
+        private static short[] DecodeVoc(byte[] data, string clipName, out int sampleRate)
+        {
+            if (data.Length < 0x16 || !data.AsSpan(0, 20).SequenceEqual("Creative Voice File\x1A"u8))
+                throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_SIGNATURE_INVALID:" + clipName);
+            var samples = new List<short>();
+            sampleRate = 0;
+            int offset = BitConverter.ToUInt16(data, 0x14);
+            while (offset >= data.Length || data[offset] != 0)
+            {
+                if (offset + 4 > data.Length) throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_TRUNCATED:" + clipName);
+                int type = data[offset], start = offset + 4;
+                offset = start + (data[offset + 1] | data[offset + 2] << 8 | data[offset + 3] << 16);
+                if (offset > data.Length || (type == 1 && offset < start + 2)) throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_TRUNCATED:" + clipName);
+                if (type == 4 || type == 5) continue;
+                if (type == 1)
+                {
+                    // Another codec (ADPCM and the like) is refused; so is a rate change inside one clip.
+                    int rate = 1000000 / (256 - data[start]);
+                    if (data[start + 1] != 0) throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_CODEC_UNSUPPORTED:" + clipName + ":" + data[start + 1]);
+                    if (sampleRate != 0 && rate != sampleRate) throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_RATE_CHANGED:" + clipName);
+                    sampleRate = rate;
+                    start += 2;
+                }
+                else if (type != 2 || sampleRate == 0)
+                    throw new InvalidDataException("NARRATIVE_SPEECH_CLIP_VOC_BLOCK_UNSUPPORTED:" + clipName + ":" + type);
+                for (int index = start; index < offset; index++) samples.Add((short)((data[index] - 128) << 8));
+            }
+            return samples.ToArray();
+        }
+
+        private static string Sha256(ReadOnlySpan<byte> data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
         private ArenaNarrativeArtifactV01 Require(string key)
         {
