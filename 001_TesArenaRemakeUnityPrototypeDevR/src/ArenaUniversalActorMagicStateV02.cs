@@ -13,8 +13,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     public static class ArenaUniversalActorMagicStateV02
     {
         /// <summary>
-        /// Attribute names in the order of ArenaHumanoidCombatProfileV01.BoostedAttributesRaw
-        /// (plain choice; speed is the fifth, as the generator takes it).
+        /// Attribute names in the order of ArenaHumanoidCombatProfileV01.BoostedAttributesRaw: the
+        /// order of the intoxication runtime's attribute ids (agility is the fourth, as the
+        /// population catalog reads it).
         /// </summary>
         private static readonly string[] AttributeOrder =
         {

@@ -4,8 +4,8 @@ namespace TesArenaRemake.Foundation.GameStart;
 
 /// <summary>
 /// Resting in a city: it is allowed only in a room the player has paid for at the inn of the
-/// current map. A service belongs to the current map when its stable id names that map (plain
-/// choice: service ids are prefixed by the map id they stand in).
+/// current map. A service belongs to the current map when its stable id names that map: the
+/// controller's OpenService keys a service "SERVICE:map:level:instance".
 /// </summary>
 public static class ArenaInnRestAuthorityV01
 {
@@ -21,7 +21,7 @@ public static class ArenaInnRestAuthorityV01
         {
             if (service != null
                 && (service.Family == ArenaServiceFamilyV01.Inn || service.Family == ArenaServiceFamilyV01.Innkeeper || service.Family == ArenaServiceFamilyV01.Tavern)
-                && service.ServiceStableId.StartsWith(mapId, StringComparison.Ordinal)
+                && service.ServiceStableId.StartsWith("SERVICE:" + mapId + ":", StringComparison.Ordinal)
                 && service.RoomPaidUntil > worldMinutes)
                 return true;
         }

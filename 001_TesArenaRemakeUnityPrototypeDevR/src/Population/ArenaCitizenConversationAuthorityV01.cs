@@ -35,15 +35,15 @@ public static class ArenaCitizenConversationAuthorityV01
     }
 
     /// <summary>
-    /// One of eight compass points from the player to the target. Plain choice: +Y is north and
-    /// +X is east. A target on the player's own spot is "here".
+    /// One of eight compass points from the player to the target. -Y is north and +X is east, as
+    /// on the map (a cell delta of -1 on Y is north). A target on the player's own spot is "here".
     /// </summary>
     public static string WhereIsDirection(int playerX, int playerY, int targetX, int targetY)
     {
         int dx = targetX - playerX;
         int dy = targetY - playerY;
         if (dx == 0 && dy == 0) return "here";
-        double degrees = Math.Atan2(dx, dy) * 180.0 / Math.PI;
+        double degrees = Math.Atan2(dx, -dy) * 180.0 / Math.PI;
         int sector = (int)Math.Round((degrees + 360.0) % 360.0 / 45.0) % 8;
         return CompassPoints[sector];
     }

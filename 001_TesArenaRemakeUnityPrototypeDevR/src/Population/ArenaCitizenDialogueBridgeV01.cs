@@ -8,9 +8,10 @@ namespace TesArenaRemake.Foundation.Population;
 /// Joins the citizen dialogue catalog, the direction sections and the token resolver. Every line
 /// is drawn from the conversation's seeded stream and its %-tokens are filled from the world
 /// context; a token with no value throws "DIALOGUE_HANDLER_VALUE_REQUIRED:token".
-/// Plain choices: ordinary lines come from the quote sections 0100-0129, a general rumour from
-/// section 0159 and a work rumour from 0160; directions come from section 260 when spoken and 261
-/// when the answer is inscribed on the map, indexed by the eight compass points.
+/// The sections are those the dialogue compiler keeps: quotes 0100-0129, 0159 and 0160, and the
+/// direction sections 260 and 261 of eight lines each. Plain choices: ordinary lines come from
+/// 0100-0129, a general rumour from 0159 and a work rumour from 0160; directions come from 260
+/// when spoken and 261 when inscribed on the map, indexed by the eight compass points.
 /// </summary>
 public sealed class ArenaCitizenDialogueBridgeV01
 {
