@@ -1,4 +1,5 @@
 using System;
+using TesArenaRemake.Foundation.CombatSimulation;
 using TesArenaRemake.Foundation.PlayableRuntime;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
@@ -86,6 +87,16 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                     Enter(state, ArenaAiState.AttackRecovery);
                     state.AttackFrame = RecoveryAttackFrame;
                     if (playerTargetSuppressed || distance > AttackReach) return idle;
+                    // The combat hit rule against the player: the two levels and a monk or acrobat
+                    // player's adjustment (class 9 or 12 in the full class code's low five bits).
+                    if (defense != null)
+                    {
+                        var (chanceOne, chanceTwo) = CombatScenarioState.HitChances(
+                            new CombatActorState { Level = profile.LevelRaw },
+                            new CombatActorState { Level = defense.StoredLevel, UsesMonkOrAcrobatHitAdjustment = (defense.FullClassCode & 0x1F) is 9 or 12 },
+                            0);
+                        if (rng.NextBelow(256) >= Math.Max(chanceOne, chanceTwo)) return idle;
+                    }
                     state.ImpactCommitted = true;
                     int damage = profile.DamageMaximumExclusive > profile.DamageMinimumInclusive
                         ? rng.NextOriginalRangeExclusive(profile.DamageMinimumInclusive, profile.DamageMaximumExclusive)

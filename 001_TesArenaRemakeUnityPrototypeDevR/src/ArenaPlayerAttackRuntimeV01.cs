@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TesArenaRemake.Foundation.CombatSimulation;
 using TesArenaRemake.Foundation.PlayableRuntime;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
@@ -10,13 +11,14 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     /// the weapon-material admission, a critical-strike roll and the strength and critical damage
     /// words) and recovers. A bow shot strikes nothing itself; its snapshot resolves the arrow's
     /// collision later. Draws come from the caller's seeded stream in recipient order.
-    /// Plain choices, stated where made: the phase lengths, the hit chance and the bow recovery.
+    /// The hit roll follows the combat hit rule (CombatScenarioState.HitChances) from the two
+    /// levels and a monk or acrobat target's adjustment.
+    /// Plain choices, stated where made: the phase lengths and the bow recovery.
     /// </summary>
     public sealed class ArenaPlayerAttackRuntimeV01
     {
         public const double WindupSeconds = 0.2;
         public const double MeleeRecoverySeconds = 0.3;
-        public const int HitChancePercent = 75;
 
         private double elapsed;
         private double recoverySeconds = MeleeRecoverySeconds;
@@ -146,7 +148,14 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 
         private ArenaPlayerAttackImpactV01 Resolve(ArenaActorRuntimeStateV01 target, ArenaRuntimeRng rng)
         {
-            bool hit = rng.NextBelow(100) < HitChancePercent;
+            int targetLevel = target.HumanoidGenerationInputs?.SourceActorLevel
+                ?? ArenaCreatureCombatAuthorityRegistryV01.Require(target.OriginalDynamicActorType).LevelRaw;
+            // Classes 9 and 12 are the acrobat and the monk (the source class order).
+            var (chanceOne, chanceTwo) = CombatScenarioState.HitChances(
+                new CombatActorState { Level = storedLevel },
+                new CombatActorState { Level = targetLevel, UsesMonkOrAcrobatHitAdjustment = target.HumanoidGenerationInputs?.OriginalClassId is 9 or 12 },
+                0);
+            bool hit = rng.NextBelow(256) < Math.Max(chanceOne, chanceTwo);
             if (!hit) return new ArenaPlayerAttackImpactV01(target, false, 0, false);
             var admission = ArenaOriginalPhysicalWeaponAdmissionRuntimeV01.Resolve(target.OriginalDynamicActorType, weaponMaterialIndex);
             if (!admission.Admitted)

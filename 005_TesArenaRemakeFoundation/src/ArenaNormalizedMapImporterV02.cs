@@ -823,7 +823,10 @@ public static class ArenaNormalizedMapImporterV02
                 Y = y,
                 SubcellX = 0.5,
                 SubcellY = 0.5,
-                EntityTemplateId = filename + "#flat:" + flatIndex.ToString(CultureInfo.InvariantCulture),
+                // A monster carries its actor template id, the one the population assets' template lookup takes.
+                EntityTemplateId = family == "MONSTER"
+                    ? Population.ArenaPopulationSourceRegistryV02.Resolve(filename, null).ActorTemplateId
+                    : filename + "#flat:" + flatIndex.ToString(CultureInfo.InvariantCulture),
                 OriginalEntityIndex = flatIndex,
                 SourceRecordId = primaryRecordId,
                 Authority = "MIF_MAP1_FLAT_INF_FLATS",

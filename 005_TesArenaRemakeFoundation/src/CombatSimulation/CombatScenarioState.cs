@@ -61,6 +61,29 @@ namespace TesArenaRemake.Foundation.CombatSimulation
         public CombatEventRecord LastResetEvent { get; private set; }
         public int SimulationTick => simulationTick;
 
+        /// <summary>
+        /// The hit rule: the roll (0..255) hits below the larger of the two chances.
+        /// </summary>
+        public static (int ChanceOne, int ChanceTwo) HitChances(CombatActorState actor, CombatActorState target, int effectiveArmorClass)
+        {
+            // Multiplying before dividing keeps the level term exact enough. A level difference of
+            // 3 gives 3*5*256/100 = 38. With equal levels, zero bonuses and AC 15, chanceOne = 128
+            // - 15 = 113.
+            int chanceOne = 128
+                + (actor.Level - target.Level) * 5 * 256 / 100
+                + (actor.LuckBonus - target.LuckBonus)
+                + actor.RacialHitBonus
+                + (actor.HitBonus - target.DefenceBonus)
+                - effectiveArmorClass;
+            // Integer division runs before the level factor. From 113 at target level 1: 113*8/256
+            // = 3, then 3*2 = 6.
+            if (target.UsesMonkOrAcrobatHitAdjustment)
+                chanceOne = chanceOne * 8 / 256 * (target.Level + 1);
+            // A floor on the hit chance. At level 1 it is 256/100 + 51 = 2 + 51 = 53.
+            int chanceTwo = actor.Level * 256 / 100 + 51;
+            return (chanceOne, chanceTwo);
+        }
+
         public CombatAttackResult SubmitAttack(CombatAttackCommand command)
         {
             if (command == null) throw new ArgumentNullException(nameof(command));
@@ -103,21 +126,7 @@ namespace TesArenaRemake.Foundation.CombatSimulation
                 rangeRoll.ToString(CultureInfo.InvariantCulture),
                 target.Health, target.Health, "ARENA_107_RNG_01A3_6E10_AND_6EEE");
 
-            // Multiplying before dividing keeps the level term exact enough. A level difference of
-            // 3 gives 3*5*256/100 = 38. With equal levels, zero bonuses and AC 15, chanceOne = 128
-            // - 15 = 113.
-            int chanceOne = 128
-                + (actor.Level - target.Level) * 5 * 256 / 100
-                + (actor.LuckBonus - target.LuckBonus)
-                + actor.RacialHitBonus
-                + (actor.HitBonus - target.DefenceBonus)
-                - Armor.EffectiveArmorClass;
-            // Integer division runs before the level factor. From 113 at target level 1: 113*8/256
-            // = 3, then 3*2 = 6.
-            if (target.UsesMonkOrAcrobatHitAdjustment)
-                chanceOne = chanceOne * 8 / 256 * (target.Level + 1);
-            // A floor on the hit chance. At level 1 it is 256/100 + 51 = 2 + 51 = 53.
-            int chanceTwo = actor.Level * 256 / 100 + 51;
+            var (chanceOne, chanceTwo) = HitChances(actor, target, Armor.EffectiveArmorClass);
             int threshold = Math.Max(chanceOne, chanceTwo);
             // With threshold 113, a roll of 0..112 hits: 113 of the 256 values.
             bool hit = rangeRoll < threshold;

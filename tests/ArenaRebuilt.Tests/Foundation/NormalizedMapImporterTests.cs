@@ -90,7 +90,7 @@ public sealed class NormalizedMapImporterTests : IDisposable
         var start = Assert.Single(package.PlayerStartAnchors);
         Assert.Equal((1, 2, 0.5, 0.5), (start.X, start.Y, start.SubcellX, start.SubcellY));
         var rat = Assert.Single(package.MonsterSpawnAnchors);
-        Assert.Equal((2, 2, "RAT.DFA#flat:0"), (rat.X, rat.Y, rat.EntityTemplateId));
+        Assert.Equal((2, 2, "ARENA-ACTOR-RAT-V01"), (rat.X, rat.Y, rat.EntityTemplateId));
 
         // One region holds the four open cells and the start.
         var region = Assert.Single(package.TopologyGraph.Regions);
