@@ -6,7 +6,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
     /// <summary>
     /// The seeded state machine of a hostile creature: dormant until the player is near and in
-    /// line of effect, then it walks toward the player, winds up, strikes and recovers; pain
+    /// line of effect, then it walks toward the player, winds up, strikes (a hit roll by the
+    /// combat hit rule, CombatScenarioState.HitChances) and recovers; pain
     /// interrupts it briefly and a killing blow starts the death animation, after which the actor
     /// becomes a corpse. Positions are Arena units (128 per cell).
     /// Plain choices, stated where made: the activation range, reach, walking speed and phase

@@ -92,6 +92,24 @@ public sealed class AnchorAndHitChanceTests : IDisposable
         Assert.Equal(hits, impact.HitRollPassed);
     }
 
+    /// <summary>
+    /// A level-3 creature's blow against a level-1 monk (class 12): the monk adjustment brings
+    /// chanceOne down to 153*8/256*2 = 8, so the floor 58 decides: 57 hits, 58 misses.
+    /// </summary>
+    [Theory]
+    [InlineData(0xbbbd0000u, true)]
+    [InlineData(0x0b620000u, false)]
+    public void AnEnemysBlowRollsTheHitRuleAgainstAMonkPlayer(uint seed, bool hits)
+    {
+        var creature = new ArenaActorRuntimeStateV01 { Alive = true, Health = 10, State = ArenaAiState.AttackImpact, Position = new ArenaPoint2 { X = 64, Y = 0 } };
+        var profile = new ArenaActorProfileV01 { LevelRaw = 3, DamageMinimumInclusive = 1, DamageMaximumExclusive = 4 };
+        var monk = new ArenaEnemyAttackDefenseV01(1, 128, 12, new int[7], 0);
+
+        var tick = ArenaDeterministicEnemyAiV01.Tick(creature, profile, new ArenaPoint2 { X = 0, Y = 0 }, 0.1, null, new ArenaRuntimeRng(seed), monk, false, false);
+
+        Assert.Equal(hits, tick.Impact);
+    }
+
     sealed class DecodedModule(byte[] module) : IArenaContentDecoder<byte[]>
     {
         public string Identity => "ARENA_ACD_PKLITE_NORMALIZED_MODULE_DECODER_V01";
