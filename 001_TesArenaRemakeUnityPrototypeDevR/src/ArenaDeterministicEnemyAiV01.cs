@@ -1,11 +1,13 @@
 using System;
+using TesArenaRemake.Foundation.CombatSimulation;
 using TesArenaRemake.Foundation.PlayableRuntime;
 
 namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 {
     /// <summary>
     /// The seeded state machine of a hostile creature: dormant until the player is near and in
-    /// line of effect, then it walks toward the player, winds up, strikes and recovers; pain
+    /// line of effect, then it walks toward the player, winds up, strikes (a hit roll by the
+    /// combat hit rule, CombatScenarioState.HitChances) and recovers; pain
     /// interrupts it briefly and a killing blow starts the death animation, after which the actor
     /// becomes a corpse. Positions are Arena units (128 per cell).
     /// Plain choices, stated where made: the activation range, reach, walking speed and phase
@@ -86,6 +88,16 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                     Enter(state, ArenaAiState.AttackRecovery);
                     state.AttackFrame = RecoveryAttackFrame;
                     if (playerTargetSuppressed || distance > AttackReach) return idle;
+                    // The combat hit rule against the player: the two levels and a monk or acrobat
+                    // player's adjustment (class 9 or 12 in the full class code's low five bits).
+                    if (defense != null)
+                    {
+                        var (chanceOne, chanceTwo) = CombatScenarioState.HitChances(
+                            new CombatActorState { Level = profile.LevelRaw },
+                            new CombatActorState { Level = defense.StoredLevel, UsesMonkOrAcrobatHitAdjustment = (defense.FullClassCode & 0x1F) is 9 or 12 },
+                            0);
+                        if (rng.NextBelow(256) >= Math.Max(chanceOne, chanceTwo)) return idle;
+                    }
                     state.ImpactCommitted = true;
                     int damage = profile.DamageMaximumExclusive > profile.DamageMinimumInclusive
                         ? rng.NextOriginalRangeExclusive(profile.DamageMinimumInclusive, profile.DamageMaximumExclusive)
