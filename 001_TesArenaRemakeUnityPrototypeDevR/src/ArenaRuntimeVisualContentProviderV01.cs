@@ -9,8 +9,7 @@ namespace TesArenaRemake.Foundation
     /// Visual content of the active direct-source session: sky frames and palettes, the automap
     /// palette and decoded visual products by asset key. Everything is read from the validated
     /// source session, so nothing is served before the verified start. Palettes are decoded here;
-    /// frames go through ArenaRuntimeVisualCodecsV01, whose frame decoders are not part of this
-    /// build, and the PNG routes of the original pictures therefore refuse with the codec's error.
+    /// frames go through ArenaRuntimeVisualCodecsV01.
     /// </summary>
     public static class ArenaRuntimeVisualContentProviderV01
     {

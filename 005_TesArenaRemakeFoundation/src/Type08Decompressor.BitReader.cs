@@ -2,7 +2,7 @@ namespace TesArenaRemake.Foundation
 {
     using System.IO;
 
-    internal static partial class Type08Decompressor
+    public static partial class Type08Decompressor
     {
         private ref partial struct MsbBitReader
         {

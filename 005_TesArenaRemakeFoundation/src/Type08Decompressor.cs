@@ -3,7 +3,7 @@ namespace TesArenaRemake.Foundation
     using System;
     using System.IO;
 
-    internal static partial class Type08Decompressor
+    public static partial class Type08Decompressor
     {
         private const int WindowSize = 4_096;
         private const int WindowMask = WindowSize - 1;
