@@ -86,7 +86,7 @@ public static class ArenaCharacterCreationRuntimeV01
     /// (16384 for 100), encumbrance is strength, and the strength damage addend is one point per
     /// full ten percent above or below 50, as the character screens show a bonus.
     /// </summary>
-    private static void Derive(ArenaGlobalRpgStateV01 candidate, ArenaClassDefinitionV01 arenaClass)
+    internal static void Derive(ArenaGlobalRpgStateV01 candidate, ArenaClassDefinitionV01 arenaClass)
     {
         int Percent(ArenaAttributeIdV01 id) => ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(candidate.AttributesEncoded[id.ToString()]);
         int strength = Percent(ArenaAttributeIdV01.Strength), endurance = Percent(ArenaAttributeIdV01.Endurance);

@@ -209,8 +209,6 @@ namespace TesArenaRemake.Foundation.GameStart
         }
     }
 
-// Duplicate copy left out of the build; the built copy is in ArenaDosSaveReaderV01.cs.
-#if ARENA_REBUILT_DUPLICATE_COPY
     public static class ArenaDosSaveReaderV01
     {
         /// <summary>
@@ -486,5 +484,4 @@ namespace TesArenaRemake.Foundation.GameStart
         /// </summary>
         private static string Sha256(byte[] value) { using (SHA256 sha256 = SHA256.Create()) return BitConverter.ToString(sha256.ComputeHash(value)).Replace("-", "").ToLowerInvariant(); }
     }
-#endif
 }

@@ -120,6 +120,8 @@ namespace TesArenaRemake.Foundation.GameStart
     }
 #endif
 
+// Duplicate copy left out of the build; the built copy is in ArenaDosPlayerRecordV01.cs.
+#if ARENA_REBUILT_DUPLICATE_COPY
     public static class ArenaDosSaveReaderV01
     {
         public const int EngineLength = 17983;
@@ -526,4 +528,5 @@ namespace TesArenaRemake.Foundation.GameStart
             }
         }
     }
+#endif
 }
