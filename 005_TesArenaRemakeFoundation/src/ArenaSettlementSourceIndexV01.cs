@@ -93,9 +93,12 @@ public static class ArenaSettlementSourceIndexV01
     internal static bool IsPalaceMif(string mifName) =>
         mifName != null && mifName.Contains("PAL", StringComparison.OrdinalIgnoreCase);
 
-    // Plain choice: the class name picks the family by the word it holds (city, town, else village).
-    private static string SettlementFamily(string locationClass) =>
-        locationClass != null && locationClass.Contains("CITY", StringComparison.OrdinalIgnoreCase) ? "SETTLEMENT_CITY"
-        : locationClass != null && locationClass.Contains("TOWN", StringComparison.OrdinalIgnoreCase) ? "SETTLEMENT_TOWN"
-        : "SETTLEMENT_VILLAGE";
+    // The plan's class names are those ArenaSettlementBuildingNameAuthorityV01.FormatTemplate reads
+    // (CITYSTATE a city, TOWN a town, VILLAGE a village); plain choice: any other class is a village.
+    private static string SettlementFamily(string locationClass) => locationClass switch
+    {
+        "CITYSTATE" => "SETTLEMENT_CITY",
+        "TOWN" => "SETTLEMENT_TOWN",
+        _ => "SETTLEMENT_VILLAGE",
+    };
 }

@@ -286,10 +286,10 @@ public static class ArenaWildernessProductRuntimeV01
     }
 
     /// <summary>
-    /// Plain choice for the template files and grid, which no source in the project describes:
-    /// templates are WILD001.RMD to WILD070.RMD (three 64x64 word planes FLOR, MAP1, MAP2, raw or
-    /// type-8 compressed), and each of the 64x64 blocks takes template 1 + draw % 70 from the
-    /// original generator seeded with the location's seed, row by row.
+    /// The streaming runtime reads 70 templates of three 64x64 word planes (FLOR, MAP1, MAP2) on a
+    /// 64x64 block grid, row by row. Plain choice for what no source in the project describes:
+    /// the templates are WILD001.RMD to WILD070.RMD (raw or type-8 compressed), and each block
+    /// takes template 1 + draw % 70 from the original generator seeded with the location's seed.
     /// </summary>
     private static ArenaWildernessStreamingSourceV02 CompileSource(
         Func<string, ArenaFileBlob> reader,

@@ -115,27 +115,25 @@ public sealed partial class ArenaCommerceRuntimeV01
     }
 
     /// <summary>
-    /// Healing costs one gold a missing health point at the plain price.
+    /// Healing costs the temple's healing base price for the player's level (the P27 service
+    /// rule), nothing when no health is missing.
     /// </summary>
     public uint QuoteTempleHealForTime(ArenaGlobalRpgStateV01 rpg, uint worldTime)
     {
         if (rpg == null) throw new ArgumentNullException(nameof(rpg));
         uint missing = (uint)Math.Max(0, rpg.Derived.MaximumHealth - rpg.Health);
-        return missing == 0 ? 0U : Price(missing, templeHealingQuarters(worldTime));
+        return missing == 0 ? 0U : Price(ArenaP27ServiceAuthorityV01.ComputeTempleHealingBasePrice(rpg.StoredLevel), templeHealingQuarters(worldTime));
     }
 
     /// <summary>
-    /// A cure costs, for each of the three cure levels set in the mask, that level's multiplier
-    /// times the player's level.
+    /// A cure costs the P27 cure price of the three cure levels set in the mask, for the player's
+    /// level and maximum health; an empty mask costs nothing.
     /// </summary>
     public uint QuoteTempleCureForTime(ArenaGlobalRpgStateV01 rpg, byte cureMask, uint worldTime)
     {
         if (rpg == null) throw new ArgumentNullException(nameof(rpg));
-        uint basis = 0;
-        for (int level = 0; level < ArenaP27ServiceAuthorityV01.TempleCureLevelMultipliers.Length; level++)
-            if ((cureMask & (1 << level)) != 0)
-                basis = checked(basis + (uint)ArenaP27ServiceAuthorityV01.TempleCureLevelMultipliers[level] * Math.Max((byte)1, rpg.StoredLevel));
-        return basis == 0 ? 0U : Price(basis, templeCureQuarters(worldTime));
+        if ((cureMask & 0b111) == 0) return 0U;
+        return Price(ArenaP27ServiceAuthorityV01.ComputeTempleCurePrice(rpg.StoredLevel, unchecked((ushort)rpg.Derived.MaximumHealth), cureMask), templeCureQuarters(worldTime));
     }
 
     /// <summary>
@@ -168,12 +166,13 @@ public sealed partial class ArenaCommerceRuntimeV01
     }
 
     /// <summary>
-    /// A guild spell costs its stored point cost in gold at the guild's price.
+    /// A guild spell costs the P27 Mages Guild spell base price of its stored point cost at the
+    /// guild's price.
     /// </summary>
     public uint QuoteMagesGuildSpell(byte spellId, uint worldTime)
     {
         var spell = registry.Spell(spellId);
-        return Price((uint)Math.Max(1, spell.StoredPointCost), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.MagesGuildSpellPurchase));
+        return Price(ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)Math.Max(1, spell.StoredPointCost))), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.MagesGuildSpellPurchase));
     }
 
     public uint QuoteMagesGuildCustomSpell(ArenaGlobalRpgStateV01 rpg, string customSpellRecordBase64)

@@ -165,14 +165,14 @@ public static class ArenaSpellmakerRuntimeV01
     }
 
     /// <summary>
-    /// The gold the Mages Guild asks for the spell, derived from its stored point cost alone.
+    /// The gold the Mages Guild asks for the spell, derived from its stored point cost alone: the
+    /// P27 Mages Guild spell base price.
     /// </summary>
     public static uint CalculateCustomSpellServiceCost(ArenaCustomSpellSpecificationV01 specification)
     {
         if (specification == null) throw new ArgumentNullException(nameof(specification));
         if (specification.StoredPointCost < 0) throw new InvalidDataException("CUSTOM_SPELL_COST_INVALID");
-        // Plain choice: one gold piece per stored spell point.
-        return (uint)specification.StoredPointCost;
+        return P27.ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)specification.StoredPointCost));
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ namespace TesArenaRemake.Foundation.GameStart;
 /// source; paths stay inside the cache. Assets are files under the cache's Hydrated/Assets folder
 /// by key; a group lists its keys one per line in Hydrated/Groups/GROUP.keys; a map's package
 /// store is Hydrated/Maps with the catalog Hydrated/Maps/MAPID.catalog.json (plain choices for
-/// the layout of the cache).
+/// the Groups and Maps layout; the Assets folder is the one ResolveHydratedAsset names).
 /// </summary>
 public static class ArenaDirectContentRequestV01
 {
