@@ -162,7 +162,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     {
         if (item == null) throw new ArgumentNullException(nameof(item));
         if (item.Identified) throw new InvalidOperationException("ITEM_ALREADY_IDENTIFIED");
-        return Price((uint)Math.Max(1, (item.GeneratedValue ?? 0) / 10), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.GuildIdentification));
+        return Price((uint)Math.Max(1, (item.GeneratedValue ?? 0) / 10), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.GuildIdentify));
     }
 
     /// <summary>
@@ -172,7 +172,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     public uint QuoteMagesGuildSpell(byte spellId, uint worldTime)
     {
         var spell = registry.Spell(spellId);
-        return Price(ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)Math.Max(1, spell.StoredPointCost))), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.MagesGuildSpellPurchase));
+        return Price(ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)Math.Max(1, spell.StoredPointCost))), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.GuildBuySpell));
     }
 
     public uint QuoteMagesGuildCustomSpell(ArenaGlobalRpgStateV01 rpg, string customSpellRecordBase64)

@@ -23,7 +23,12 @@ public sealed class PlainChoiceRules005Tests
 
     private static ArenaCommerceRuntimeV01 Commerce(ArenaGlobalRpgRegistryV01 registry) => new(
         new ArenaItemCatalogV01(), new ArenaDefinitionEquipmentPermissionAuthorityV01 { ClassId = "0", RaceId = "0" }, registry,
-        _ => 4, _ => 4, _ => 4, _ => 4, (_, _) => 4, (_, _) => 4, (_, _) => 4, _ => 4);
+        _ => 4, _ => 4, _ => 4, _ => 4, GuildServiceQuarters, (_, _) => 4, (_, _) => 4, _ => 4);
+
+    // The holiday calendar's guild service price takes only these two kinds and throws for any other.
+    private static byte GuildServiceQuarters(uint worldMinutes, ArenaCommerceTransactionKindV01 kind) =>
+        kind is ArenaCommerceTransactionKindV01.GuildBuySpell or ArenaCommerceTransactionKindV01.GuildIdentify
+            ? (byte)4 : throw new ArgumentOutOfRangeException(nameof(kind));
 
     [Fact]
     public void TempleHealingAndCures_ArePricedByTheP27TempleRules()
