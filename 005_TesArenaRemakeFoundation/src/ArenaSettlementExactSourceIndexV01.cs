@@ -44,9 +44,10 @@ public sealed class ArenaSettlementExactSourceIndexV01
     public string GlobalBsaSha256 { get; }
 
     /// <summary>
-    /// The index built for this session. The settlement source compilers that build an index from
-    /// the original files are not part of this code base, so a session without an index fails
-    /// closed.
+    /// The index built for this session. The first commit holds only the records an index is made
+    /// of (location plan, the catalog's checks, composite manifest, interior slice), none of the
+    /// compilers that make them from the original files (settlement list, category grid, template
+    /// binding, composite, environment, distant land, menu surfaces), so a session fails closed.
     /// </summary>
     public static ArenaSettlementExactSourceIndexV01 GetOrBuild(IArenaSourceSession session)
     {
