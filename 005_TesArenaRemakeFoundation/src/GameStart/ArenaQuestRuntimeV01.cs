@@ -66,8 +66,10 @@ public static class ArenaQuestRuntimeV01
     /// nothing again. Arrivals reveal their location; time events expire quests whose deadline
     /// has passed (offers expire, accepted quests fail); objective events mark the named quest's
     /// objective done; a turn-in completes an accepted quest whose objective is done and pays its
-    /// reward; a completed cinematic leaves the pending list. Other events commit without a quest
-    /// change.
+    /// reward; a completed cinematic leaves the pending list. A generated offer request without
+    /// candidates asks for them (the shell fills them in and dispatches once more); the rules that
+    /// pick the candidate, reward and deadline are not in the code base, so a request with
+    /// candidates is refused. Neither commits. Other events commit without a quest change.
     /// </summary>
     public static ArenaQuestTransactionResultV01 Handle(
         ArenaQuestRegistryV01 registry,
@@ -127,6 +129,10 @@ public static class ArenaQuestRuntimeV01
                 SetJournalStatus(journal, turnedIn.QuestInstanceId, ArenaJournalStatusV01.Completed);
                 result.Code = "QUEST_COMPLETED:" + turnedIn.QuestInstanceId;
                 break;
+            case ArenaQuestEventKindV01.GenerateOfferAndAccept:
+                result.Code = questEvent.GeneratedQuestRequest?.EligibleCandidates.Count > 0
+                    ? "GENERATED_QUEST_OFFER_RULE_UNAVAILABLE" : "GENERATED_QUEST_CANDIDATES_REQUIRED";
+                return result;
             case ArenaQuestEventKindV01.CinematicCompleted:
                 state.Cinematics.Pending.RemoveAll(value => string.Equals(value.EventId, questEvent.EventId, StringComparison.Ordinal));
                 result.Code = "QUEST_CINEMATIC_COMPLETED";
