@@ -12,7 +12,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
     /// The shared asset hub of the map runtime. The loader binds itself and the generator in use,
     /// activates the map product whose assets are current, and every presentation compiler loads
     /// its PNGs, profile, catalog and JSON through here. Asset paths are project paths starting with
-    /// "Assets/"; they resolve beside Application.dataPath and are read through ArenaMapReadV01, which
+    /// "Assets/"; they resolve into the active store's Hydrated/Assets, else beside
+    /// Application.dataPath, and are read through ArenaMapReadV01, which
     /// requests a missing file from the direct-source content service when that runtime is active.
     /// </summary>
     public static class ArenaHydratedMapAssetsV01
@@ -179,6 +180,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         private static string ResolveAssetPath(string assetPath)
         {
             if (Path.IsPathRooted(assetPath)) return assetPath;
+            // With a store active the project's Assets folder is the store's, where
+            // ArenaMapReadV01 requests a missing file by the same key.
+            var relative = assetPath.Replace('\\', '/');
+            if (ArenaRuntimeContentRootV01.HydratedStoreActive && relative.StartsWith("Assets/", StringComparison.Ordinal))
+                return ArenaRuntimeContentRootV01.ResolveHydratedAsset(relative.Substring("Assets/".Length));
             var projectRoot = Path.GetDirectoryName(Application.dataPath.TrimEnd('/', '\\')) ?? "";
             return Path.Combine(projectRoot, assetPath.Replace('\\', '/'));
         }

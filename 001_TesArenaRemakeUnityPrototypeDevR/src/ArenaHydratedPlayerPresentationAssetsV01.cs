@@ -62,7 +62,7 @@ public static class ArenaHydratedPlayerPresentationAssetsV01
         { foreach (UnityEngine.Texture2D[] cached in racialViewmodels.Values) foreach (UnityEngine.Texture2D cachedFrame in cached) UnityEngine.Object.Destroy(cachedFrame); racialViewmodels.Clear(); racialViewmodelSession = session; }
         string family = familyIdentity == "BOW" ? "UNARMED" : familyIdentity;
         var key = (female, family); if (racialViewmodels.TryGetValue(key, out UnityEngine.Texture2D[] existing)) return existing;
-        string weapon = family switch { "UNARMED" => "HAND.CIF", "STAFF" => "STAFF.CIF", "SWORD" => "SWORD.CIF", "AXE" => "AXE.CIF", "MACE" => "MACE.CIF", "HAMMER" => "HAMMER.CIF", _ => throw new InvalidDataException("RACIAL_VIEWMODEL_FAMILY_UNOWNED:" + family) };
+        string weapon = ViewmodelSourceMember(family);
         var provider = ArenaFileProvider.Open(ArenaDirectSourceRuntimeV01.ExternalSourceRoot);
         var frames = ArenaRuntimeVisualCodecsV01.Decode(weapon, provider.ReadAllBytes(weapon).Bytes);
         string bodyName = female ? "CHRBKF01.IMG" : "CHARBK01.IMG";
@@ -87,6 +87,8 @@ public static class ArenaHydratedPlayerPresentationAssetsV01
             texture.SetPixels32(pixels); texture.Apply(false, true); textures[index] = texture; }
         racialViewmodels.Add(key, textures); return textures;
     }
+    /// <summary>The source CIF of a hand or weapon family; its frames are the family's frames in order.</summary>
+    internal static string ViewmodelSourceMember(string family) => family switch { "UNARMED" => "HAND.CIF", "STAFF" => "STAFF.CIF", "SWORD" => "SWORD.CIF", "AXE" => "AXE.CIF", "MACE" => "MACE.CIF", "HAMMER" => "HAMMER.CIF", _ => throw new InvalidDataException("RACIAL_VIEWMODEL_FAMILY_UNOWNED:" + family) };
     static UnityEngine.Texture2D[] LoadViewmodelFamily(string familyIdentity)
     {
         // The bow comes from ARROWHLF.CFA, so it requires an active direct source even when other

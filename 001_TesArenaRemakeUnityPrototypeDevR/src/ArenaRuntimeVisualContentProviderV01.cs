@@ -44,27 +44,43 @@ namespace TesArenaRemake.Foundation
             return RequireActiveOriginalSkyPalette(WorldPalette);
         }
 
-        /// <summary>Decoded RGBA products of the asset keys, in the order asked (keys are source members, any folder).</summary>
+        /// <summary>
+        /// Decoded RGBA products of the asset keys, in the order asked. A key names its source member
+        /// by its file name (any folder), first frame; a viewmodel key
+        /// (".../Viewmodels/unarmed/unarmed_03_logical_320x200.png") names frame 3 of the family's
+        /// CIF, placed at its offsets on the 320x200 logical screen with index 0 and the rest clear.
+        /// </summary>
         public static IReadOnlyList<ArenaRuntimeVisualProductV01> RequireActiveVisualProducts(IReadOnlyList<string> assetKeys)
         {
             if (assetKeys == null) throw new ArgumentNullException(nameof(assetKeys));
             var products = new List<ArenaRuntimeVisualProductV01>(assetKeys.Count);
             foreach (string key in assetKeys)
             {
-                string member = System.IO.Path.GetFileName(key).ToUpperInvariant();
-                var frame = Decode(member).Frames[0];
+                string name = System.IO.Path.GetFileName(key);
+                bool viewmodel = key.StartsWith(ArenaHydratedPlayerPresentationAssetsV01.ViewmodelRoot + "/", StringComparison.OrdinalIgnoreCase)
+                    && name.EndsWith("_logical_320x200.png", StringComparison.OrdinalIgnoreCase);
+                string member = viewmodel
+                    ? ArenaHydratedPlayerPresentationAssetsV01.ViewmodelSourceMember(name.Substring(0, name.IndexOf('_')).ToUpperInvariant())
+                    : name.ToUpperInvariant();
+                int frameIndex = viewmodel ? int.Parse(name.Split('_')[1], System.Globalization.CultureInfo.InvariantCulture) : 0;
+                var frame = Decode(member).Frames[frameIndex];
                 byte[] palette = frame.PaletteRgb ?? RequireActiveOriginalSkyPalette(WorldPalette);
-                var rgba = new byte[frame.Width * frame.Height * 4];
-                for (int index = 0; index < frame.Indices.Length; index++)
-                {
-                    int colour = frame.Indices[index] * 3;
-                    rgba[index * 4] = palette[colour];
-                    rgba[index * 4 + 1] = palette[colour + 1];
-                    rgba[index * 4 + 2] = palette[colour + 2];
-                    rgba[index * 4 + 3] = frame.DefaultIndexZeroTransparent && frame.Indices[index] == 0 ? (byte)0 : (byte)255;
-                }
+                int width = viewmodel ? 320 : frame.Width, height = viewmodel ? 200 : frame.Height;
+                var rgba = new byte[width * height * 4];
+                for (int y = 0; y < frame.Height; y++)
+                    for (int x = 0; x < frame.Width; x++)
+                    {
+                        int value = frame.Indices[y * frame.Width + x];
+                        int column = x + (viewmodel ? frame.XOffset : 0), row = y + (viewmodel ? frame.YOffset : 0);
+                        if ((uint)column >= width || (uint)row >= height || (viewmodel && value == 0)) continue;
+                        int target = (row * width + column) * 4, colour = value * 3;
+                        rgba[target] = palette[colour];
+                        rgba[target + 1] = palette[colour + 1];
+                        rgba[target + 2] = palette[colour + 2];
+                        rgba[target + 3] = frame.DefaultIndexZeroTransparent && value == 0 ? (byte)0 : (byte)255;
+                    }
                 products.Add(new ArenaRuntimeVisualProductV01(ArenaRuntimeVisualProductV01.Schema, ArenaDirectSourceRuntimeV01.SourceSessionIdentity,
-                    key, member, System.IO.Path.GetExtension(member), 0, frame.Width, frame.Height, rgba,
+                    key, member, System.IO.Path.GetExtension(member), frameIndex, width, height, rgba,
                     Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(rgba)).ToLowerInvariant(), frame.DefaultIndexZeroTransparent));
             }
             return products;

@@ -10,7 +10,8 @@ namespace ArenaRebuilt.GameHost
 {
     /// <summary>
     /// The game's first scene, built in code (no scene files exist): the player rig, the map loader
-    /// object and the game-start shell root. Each object is filled while inactive and then
+    /// object with the first-person viewmodel and the spell effects as its children, and the
+    /// game-start shell root. Each object is filled while inactive and then
     /// activated, as a scene load wakes its objects: the rig and the loader first, the shell last,
     /// since the shell's Awake looks the other two up.
     /// </summary>
@@ -50,6 +51,10 @@ namespace ArenaRebuilt.GameHost
             loader.BootstrapPopulationCompiler = population;
             loader.PlayableController = playable;
             loader.PlayerRoot = player.transform;
+            // The weapon in view and the spell effects, which the playable controller's Awake finds
+            // among the loader object's children.
+            AddChild<ArenaFirstPersonViewmodelRuntime>(loaderObject, "ArenaFirstPersonViewmodel");
+            AddChild<ArenaSpellVfxRuntime>(loaderObject, "ArenaSpellVfx");
 
             var shellObject = new GameObject("ArenaGameStartShell");
             shellObject.SetActive(false);
@@ -59,6 +64,13 @@ namespace ArenaRebuilt.GameHost
             loaderObject.SetActive(true);
             shellObject.SetActive(true);
             return shell;
+        }
+
+        private static void AddChild<T>(GameObject parent, string name) where T : Component
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.AddComponent<T>();
         }
     }
 }

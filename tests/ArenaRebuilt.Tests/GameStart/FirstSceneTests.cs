@@ -38,7 +38,13 @@ public sealed class FirstSceneTests : IDisposable
         var cache = Directory.CreateDirectory(Path.Combine(folder, "cache")).FullName;
         File.WriteAllBytes(Path.Combine(source, "START.MIF"), Encoding.ASCII.GetBytes("made-up start map"));
         File.WriteAllBytes(Path.Combine(source, "ACD.EXE"), Encoding.ASCII.GetBytes("made-up executable"));
-        File.WriteAllBytes(Path.Combine(source, "GLOBAL.BSA"), OneEntryArchive("PAL.COL", new byte[] { 1, 2, 3 }));
+        // The world palette (an 8-byte head, then 6-bit colours; index 5 is 10, 20, 30) and the
+        // hands: HAND.CIF's 13 frames, frame n a 2x1 strip of indices 0 and 5 at x 10 + n, y 20.
+        var palette = new byte[776];
+        new byte[] { 10, 20, 30 }.CopyTo(palette, 8 + 5 * 3);
+        File.WriteAllBytes(Path.Combine(source, "GLOBAL.BSA"), OneEntryArchive("PAL.COL", palette));
+        File.WriteAllBytes(Path.Combine(source, "HAND.CIF"), Enumerable.Range(0, 13)
+            .SelectMany(frame => new byte[] { (byte)(10 + frame), 0, 20, 0, 2, 0, 1, 0, 0, 0, 2, 0, 0, 5 }).ToArray());
         var pins = new[] { "START.MIF", "GLOBAL.BSA", "ACD.EXE" }
             .ToDictionary(name => name, name => Sha256(File.ReadAllBytes(Path.Combine(source, name))));
         var identity = Sha256(Encoding.UTF8.GetBytes(string.Join("\n", pins.Values)));
@@ -52,6 +58,14 @@ public sealed class FirstSceneTests : IDisposable
         File.WriteAllText(Path.Combine(classicUi, "ARENA_WORLD_LOCATION_REGISTRY_V02.json"), "{\"provinces\":[],\"locations\":[]}");
         File.WriteAllBytes(Path.Combine(classicUi, "TERRAIN.IMG.bytes"), new byte[320 * 200]);
         WriteClassicRendererContent(classicUi, Path.Combine(cache, "Hydrated", "Groups"));
+        // Spell family 00's frames (10 in flight, 12 bursting) and the profile its world material reads.
+        var png = Convert.FromBase64String(OnePixelPng);
+        foreach (var (folder, prefix, count) in new[] { ("Projectiles", "FX_00_", 10), ("Explosions", "EXP_00_", 12) })
+        {
+            var frames = Directory.CreateDirectory(Path.Combine(cache, "Hydrated", "Assets", "Arena", "ClassicOriginal", "Magic", "Textures", folder, "00")).FullName;
+            for (var index = 0; index < count; index++) File.WriteAllBytes(Path.Combine(frames, $"{prefix}frame{index:D3}.png"), png);
+        }
+        Resources.StandInPut(ArenaHydratedMapAssetsV01.PresentationProfileResource, ScriptableObject.CreateInstance<ArenaMapPresentationProfileV01>());
         ArenaRuntimeContentRootV01.ActivateOnDemandCache(cache);
         ArenaDirectSourceRuntimeV01.Activate(identity, source, cache, session,
             new ArenaRuntimeContentService(session, 1 << 20), null, null, ArenaFileProvider.Open(source));
@@ -68,7 +82,7 @@ public sealed class FirstSceneTests : IDisposable
     }
 
     [Fact]
-    public void TheFirstSceneWakesBehindTheGateReachesTheShellsFirstScreenAndAnswersAKeyPress()
+    public void TheFirstSceneWakesBehindTheGateReachesTheShellsFirstScreenAnswersAKeyPressAndHoldsTheViewmodelAndSpellEffects()
     {
         var shell = ArenaFirstSceneV01.Build();
         for (var frame = 0; frame < 3; frame++) StandInPlayerLoop.Tick(1f / 60f);
@@ -86,6 +100,28 @@ public sealed class FirstSceneTests : IDisposable
 
         Assert.Equal("DISPLAY", shell.Status);
         Assert.Equal(ArenaGameStartScreenV01.Intro, shell.ScreenState);
+
+        // The loader object's children: the viewmodel and the spell effects, found by the playable controller.
+        var playable = shell.MapLoader.PlayableController;
+        var loaderObject = shell.MapLoader;
+        Assert.Same(loaderObject.GetComponentInChildren<ArenaFirstPersonViewmodelRuntime>(), playable.Viewmodel);
+        Assert.Same(loaderObject.GetComponentInChildren<ArenaSpellVfxRuntime>(), playable.SpellVfx);
+        Assert.NotNull(playable.Viewmodel);
+        Assert.NotNull(playable.SpellVfx);
+
+        // Start asked for the hands: frame 3 holds index 5 (6-bit 10, 20, 30) at x 14, y 20
+        // (texture row 179), and index 0 beside it stays clear.
+        var hands = playable.Viewmodel.UnarmedFrames;
+        Assert.Equal(13, hands.Length);
+        var pixels = hands[3].GetPixels32();
+        Assert.Equal(new Color32(40, 80, 120, 255), pixels[179 * 320 + 14]);
+        Assert.Equal(0, pixels[179 * 320 + 13].a);
+
+        var camera = Camera.main.transform;
+        Assert.True(playable.SpellVfx.LaunchProjectile(0, camera.position, camera.forward, 12f, camera.root, _ => { }));
+        Assert.Equal(1, playable.SpellVfx.ActiveWorldVfxCount);
+        Assert.False(playable.SpellVfx.LaunchProjectile(-1, camera.position, camera.forward, 12f, camera.root, _ => { }));
+        Assert.Equal(1, playable.SpellVfx.ActiveWorldVfxCount);
     }
 
     // What the classic renderer reads, made up in the sizes its loaders check: nine bitmap fonts
@@ -109,7 +145,7 @@ public sealed class FirstSceneTests : IDisposable
         foreach (var (name, length) in new[] { ("TAMRIEL.MNU", 42000), ("PARCH.CIF", 3600), ("STARTGAM.MNU", 12 + 768),
             ("PAL.COL", 776), ("COMPASS.IMG", 658), ("SLIDER.IMG", 2023), ("ARENARW.IMG", 256) })
             File.WriteAllBytes(Path.Combine(classicUi, name + ".bytes"), new byte[length]);
-        var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+        var png = Convert.FromBase64String(OnePixelPng);
         File.WriteAllBytes(Path.Combine(classicUi, "ARENARW__texture-v2-4a562cce7e990098.png"), png);
         File.WriteAllBytes(Path.Combine(classicUi, "MENUSCRN.png"), png);
         Directory.CreateDirectory(Path.Combine(groups, "UI_SOURCE"));
@@ -118,6 +154,8 @@ public sealed class FirstSceneTests : IDisposable
         catalog.WaterFrames = Enumerable.Range(0, 5).Select(_ => new Texture2D(320, 100)).ToArray();
         Resources.StandInPut(ArenaHydratedMapAssetsV01.PresentationCatalogResource, catalog);
     }
+
+    private const string OnePixelPng = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==";
 
     // GLOBAL.BSA's layout: entry count, the entries' bytes, then 18-byte rows (name, two unused
     // bytes, length).
