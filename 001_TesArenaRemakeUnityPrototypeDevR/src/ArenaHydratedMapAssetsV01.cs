@@ -186,7 +186,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             if (ArenaRuntimeContentRootV01.HydratedStoreActive && relative.StartsWith("Assets/", StringComparison.Ordinal))
                 return ArenaRuntimeContentRootV01.ResolveHydratedAsset(relative.Substring("Assets/".Length));
             var projectRoot = Path.GetDirectoryName(Application.dataPath.TrimEnd('/', '\\')) ?? "";
-            return Path.Combine(projectRoot, assetPath.Replace('\\', '/'));
+            return Path.Combine(projectRoot, relative);
         }
     }
 }
