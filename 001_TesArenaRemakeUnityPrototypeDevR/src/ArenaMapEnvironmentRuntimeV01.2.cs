@@ -86,6 +86,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         private ArenaWeatherSurfaceRuntimeV01[] weatherSurfaces = Array.Empty<ArenaWeatherSurfaceRuntimeV01>();
         private static ArenaMapEnvironmentRuntimeV01 activeOwner;
         private Transform weatherSurfaceOwnerRoot;
+        private bool weatherPresentationNeedsReapply;
 
         public static ArenaMapEnvironmentRuntimeV01 ActiveOwner => activeOwner;
         public static string ActiveMapId => activeOwner == null ? "" : activeOwner.MapId;
@@ -210,6 +211,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 
             if (IsOutdoor)
             {
+                weatherPresentationNeedsReapply = true;
                 ApplyExteriorEnvironment();
             }
             else
@@ -243,6 +245,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             {
                 throw new ArgumentNullException(nameof(projection));
             }
+            if (activeOwner != this || !IsEnvironmentActive)
+            {
+                return;
+            }
             // Indoor maps ignore clock and weather completely, so their Last* fields stay as they
             // are.
             if (!IsOutdoor)
@@ -257,7 +263,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             // The first call after configuration always counts as a change because the hooks start
             // unbound. After that, palette, ambient and weather-surface work reruns only when one
             // of these fields differs.
-            bool hadHooks = WorldClockHookBound && WeatherHookBound;
+            bool hadHooks = WorldClockHookBound && WeatherHookBound && !weatherPresentationNeedsReapply;
+            weatherPresentationNeedsReapply = false;
             bool weatherPresentationChanged = !hadHooks
                 || !string.Equals(LastDayPhase, dayPhase, StringComparison.Ordinal)
                 || !string.Equals(LastWeatherHookId, projection.WeatherHookId, StringComparison.Ordinal)
