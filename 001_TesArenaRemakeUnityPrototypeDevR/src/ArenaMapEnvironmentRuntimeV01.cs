@@ -887,8 +887,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             // distance fog band instead.
             Shader.SetGlobalFloat(ExteriorFullBrightShaderProperty,
                 SourceOutdoorDungeonSky ? 1f : 0f);
+            Shader.SetGlobalFloat(ExteriorHorizonFogBlendShaderProperty, 0f);
             if (SourceOutdoorDungeonSky)
             {
+                Shader.SetGlobalFloat(SettlementSkyFogEnabledShaderProperty, 0f);
                 // Ordinary outdoor dungeons use the player light radii for
                 // the visibility band.
                 ApplyExteriorDistanceFog(fogColor,
