@@ -363,7 +363,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
 						"WILD_DEN_FLAT_INDEX_37",
 						StringComparison.Ordinal))
 				.OrderBy(value =>
-					FamilyRank(value.BuildingAccess.RoomOrBuildingId))
+					FamilyRank(value.BuildingAccess?.RoomOrBuildingId ?? ""))
 				.ThenBy(value => value.TransitionId, StringComparer.Ordinal)
 				.FirstOrDefault();
 
