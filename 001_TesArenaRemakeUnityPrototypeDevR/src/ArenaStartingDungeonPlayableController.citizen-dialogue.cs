@@ -426,7 +426,8 @@ public sealed partial class ArenaStartingDungeonPlayableController : MonoBehavio
         var magesGuild = SingleFamilyTarget("MAGE", "Mages Guild");
         var palace = SingleFamilyTarget("PALACE", "Palace");
         var gates = package.PlayerStartAnchors
-            .OrderBy(value => StringComparer.OrdinalIgnoreCase.Compare(value.AnchorType, "SPAWN_CITY_GATES"))
+            .OrderBy(value => string.Equals(value.AnchorType, "SPAWN_CITY_GATES",
+                StringComparison.OrdinalIgnoreCase) ? 0 : 1)
             .ThenBy(value => value.AnchorId, StringComparer.Ordinal).FirstOrDefault();
         // No player start anchor: the gates stay unresolved.
         var gatesTarget = gates == null ? Unresolved("City gates")
