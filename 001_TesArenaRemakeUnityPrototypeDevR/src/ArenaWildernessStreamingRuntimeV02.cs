@@ -868,10 +868,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 var maxY = y + height;
                 var minZ = z - depth * 0.5f;
                 var maxZ = z + depth * 0.5f;
-                AddQuad(side, new Vector3(minX, minY, maxZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, maxY, maxZ), new Vector3(minX, maxY, maxZ), Vector3.forward, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
-                AddQuad(side, new Vector3(maxX, minY, minZ), new Vector3(minX, minY, minZ), new Vector3(minX, maxY, minZ), new Vector3(maxX, maxY, minZ), Vector3.back, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
-                AddQuad(side, new Vector3(minX, minY, minZ), new Vector3(minX, minY, maxZ), new Vector3(minX, maxY, maxZ), new Vector3(minX, maxY, minZ), Vector3.left, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
-                AddQuad(side, new Vector3(maxX, minY, maxZ), new Vector3(maxX, minY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(maxX, maxY, maxZ), Vector3.right, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
+                AddQuad(side, new Vector3(maxX, minY, maxZ), new Vector3(minX, minY, maxZ), new Vector3(minX, maxY, maxZ), new Vector3(maxX, maxY, maxZ), Vector3.forward, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
+                AddQuad(side, new Vector3(minX, minY, minZ), new Vector3(maxX, minY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(minX, maxY, minZ), Vector3.back, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
+                AddQuad(side, new Vector3(minX, minY, maxZ), new Vector3(minX, minY, minZ), new Vector3(minX, maxY, minZ), new Vector3(minX, maxY, maxZ), Vector3.left, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
+                AddQuad(side, new Vector3(maxX, minY, minZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, maxY, maxZ), new Vector3(maxX, maxY, minZ), Vector3.right, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
                 if (!includeTopBottom) return;
                 AddQuad(top, new Vector3(minX, maxY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(maxX, maxY, maxZ), new Vector3(minX, maxY, maxZ), Vector3.up, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
                 AddQuad(bottom, new Vector3(minX, minY, maxZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, minY, minZ), new Vector3(minX, minY, minZ), Vector3.down, Vector2.zero, Vector2.right, Vector2.one, Vector2.up, false);
@@ -946,10 +946,10 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 var maxY = y + height;
                 var minZ = z - depth * 0.5f;
                 var maxZ = z + depth * 0.5f;
-                AddQuad(new Vector3(minX, minY, maxZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, maxY, maxZ), new Vector3(minX, maxY, maxZ), false);
-                AddQuad(new Vector3(maxX, minY, minZ), new Vector3(minX, minY, minZ), new Vector3(minX, maxY, minZ), new Vector3(maxX, maxY, minZ), false);
-                AddQuad(new Vector3(minX, minY, minZ), new Vector3(minX, minY, maxZ), new Vector3(minX, maxY, maxZ), new Vector3(minX, maxY, minZ), false);
-                AddQuad(new Vector3(maxX, minY, maxZ), new Vector3(maxX, minY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(maxX, maxY, maxZ), false);
+                AddQuad(new Vector3(maxX, minY, maxZ), new Vector3(minX, minY, maxZ), new Vector3(minX, maxY, maxZ), new Vector3(maxX, maxY, maxZ), false);
+                AddQuad(new Vector3(minX, minY, minZ), new Vector3(maxX, minY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(minX, maxY, minZ), false);
+                AddQuad(new Vector3(minX, minY, maxZ), new Vector3(minX, minY, minZ), new Vector3(minX, maxY, minZ), new Vector3(minX, maxY, maxZ), false);
+                AddQuad(new Vector3(maxX, minY, minZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, maxY, maxZ), new Vector3(maxX, maxY, minZ), false);
                 AddQuad(new Vector3(minX, maxY, minZ), new Vector3(maxX, maxY, minZ), new Vector3(maxX, maxY, maxZ), new Vector3(minX, maxY, maxZ), false);
                 AddQuad(new Vector3(minX, minY, maxZ), new Vector3(maxX, minY, maxZ), new Vector3(maxX, minY, minZ), new Vector3(minX, minY, minZ), false);
             }
