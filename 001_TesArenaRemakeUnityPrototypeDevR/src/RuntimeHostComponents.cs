@@ -100,8 +100,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 return null;
             }
 
-            var batch = generatedRoot.GetComponent<ArenaFixtureBillboardBatchRuntime>() ??
-                generatedRoot.gameObject.AddComponent<ArenaFixtureBillboardBatchRuntime>();
+            var batch = generatedRoot.GetComponent<ArenaFixtureBillboardBatchRuntime>();
+            if (batch == null)
+            {
+                batch = generatedRoot.gameObject.AddComponent<ArenaFixtureBillboardBatchRuntime>();
+            }
             batch.Configure(source);
             return batch;
         }
