@@ -2637,8 +2637,11 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
                         StringComparison.Ordinal));
                 GameObject marker = generator.TransitionMarkers[index];
                 ArenaMapTransitionRuntimeV01 runtime =
-                    marker.GetComponent<ArenaMapTransitionRuntimeV01>() ??
-                    marker.AddComponent<ArenaMapTransitionRuntimeV01>();
+                    marker.GetComponent<ArenaMapTransitionRuntimeV01>();
+                if (runtime == null)
+                {
+                    runtime = marker.AddComponent<ArenaMapTransitionRuntimeV01>();
+                }
                 runtime.Bind(transition);
                 runtime.BindActivationSink(transitionActivationSink);
                 runtimes.Add(runtime);
