@@ -204,6 +204,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         private readonly byte[] lootPopupIndices;
         private Vector2Int virtualPointer = new Vector2Int(160, 100);
         private int virtualPrimaryPressFrame = -1;
+        private int directPressFrame = -1;
         private bool waterViewportVisible;
         private bool descriptiveViewportTextVisible;
         private bool restElapsedTextVisible;
@@ -304,10 +305,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // Click on the same frame finds it already consumed.
             bool scripted = virtualPointerActive &&
                 !virtualPrimaryConsumed && virtualPrimaryPressFrame == Time.frameCount;
-            bool realInput = eventInput.type == EventType.MouseDown && eventInput.button == 0;
+            bool realInput = eventInput.type == EventType.MouseDown && eventInput.button == 0 && directPressFrame != Time.frameCount;
             // Some native builds lose the IMGUI mouse-down event when opening
             // the in-game service modal. Keep Input as a bounded recovery path.
-            bool directPress = Input.GetMouseButtonDown(0);
+            bool directPress = Input.GetMouseButtonDown(0) && directPressFrame != Time.frameCount;
             if (!scripted && !realInput && !directPress)
             {
                 return false;
@@ -334,6 +335,10 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 // Using the event stops later IMGUI handlers in this frame from reacting to the
                 // same mouse-down.
                 eventInput.Use();
+            }
+            if (!scripted)
+            {
+                directPressFrame = Time.frameCount;
             }
 
             return true;
@@ -726,7 +731,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
 
         public RectInt ServiceMenuChoiceRectangle(string title, IReadOnlyList<string> choices, int index)
         {
-            return CitizenDialogueChoiceRectangle(title, choices, index);
+            var bounds = SourceDialogueMenuBounds(title, choices, true);
+            return new RectInt(bounds.x, bounds.y + (index + 1) * DialogueMenuRowHeight,
+                bounds.width, DialogueMenuRowHeight);
         }
 
         public void OverlayServiceCounterOffer(string sourcePrompt, string enteredOffer)
@@ -2887,8 +2894,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             ArenaAttributeNativeRowRegistryV03.Validate(registry.Attributes);
             foreach (var row in ArenaAttributeNativeRowRegistryV03.Rows)
             {
-                int percent = displayOverride?.GetValueOrDefault(row.AttributeId) ??
-                    ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(draft.CandidateRpgState.AttributesEncoded[row.StableId]);
+                int percent = displayOverride != null && displayOverride.TryGetValue(row.AttributeId, out var overridePercent)
+                    ? overridePercent
+                    : ArenaGlobalRpgMathV01.EncodedToPercentUnsigned(draft.CandidateRpgState.AttributesEncoded[row.StableId]);
                 var field = ArenaStatScreenFixedFieldRegistryV01.ByAttribute(row.AttributeId);
                 DrawStatField(
                     statFont,
