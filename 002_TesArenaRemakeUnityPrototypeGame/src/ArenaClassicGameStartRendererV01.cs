@@ -85,6 +85,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// -1 means no virtual press is queued.
         /// </summary>
         int virtualPrimaryPressFrame = -1;
+        int immediateMouseDownConsumedFrame = -1;
         /// <summary>
         /// -1 means no frame is selected, and then the texture property returns null.
         /// </summary>
@@ -332,7 +333,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         public IReadOnlyList<ArenaStatScreenDrawTraceV01> LastStatDrawTrace => lastStatDrawTrace;
         public IReadOnlyList<ArenaInGameCharacterSheetDrawTraceV01> LastInGameCharacterSheetDrawTrace => lastInGameCharacterSheetDrawTrace;
         public Texture2D CurrentWaterPresentationTexture =>
-            CurrentWaterPresentationFrame >= 0 && CurrentWaterPresentationFrame < waterFrames.Length ?
+            CurrentWaterPresentationFrame >= 0 && CurrentWaterPresentationFrame < ActiveLiquidFrames.Length ?
                 ActiveLiquidFrames[CurrentWaterPresentationFrame] : null;
 
         public ArenaClassicGameStartRendererV01(ArenaClassicUiResourcesV01 resources,
@@ -427,8 +428,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // A primary press can come from the virtual pointer queued this frame, an IMGUI
             // MouseDown or Input's button-down state.
             var virtualPrimary = virtualPointerActive && !virtualPrimaryConsumed && virtualPrimaryPressFrame == Time.frameCount;
-            var uguiPrimary = e.type == EventType.MouseDown && e.button == 0;
-            var immediateMouseDown = UnityEngine.Input.GetMouseButtonDown(0);
+            var uguiPrimary = e.type == EventType.MouseDown && e.button == 0 && immediateMouseDownConsumedFrame != Time.frameCount;
+            var immediateMouseDown = UnityEngine.Input.GetMouseButtonDown(0) && immediateMouseDownConsumedFrame != Time.frameCount;
             if (!virtualPrimary && !uguiPrimary && !immediateMouseDown)
                 return false;
             if (!TryPointer(out var point))
@@ -441,8 +442,12 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 return false;
             if (virtualPrimary)
                 virtualPrimaryConsumed = true;
-            else if (uguiPrimary)
-                e.Use();
+            else
+            {
+                immediateMouseDownConsumedFrame = Time.frameCount;
+                if (uguiPrimary)
+                    e.Use();
+            }
             return true;
         }
 
