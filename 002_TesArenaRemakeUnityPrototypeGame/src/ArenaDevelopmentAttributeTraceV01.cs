@@ -42,7 +42,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 persistentDataRoot,
                 RelativeDirectory,
                 FileName);
-            Enabled = false;
+            Enabled = CompileTimeEnabled && requestedEnabled;
             if (!Enabled) return;
             if (testLineWriter != null)
             {
