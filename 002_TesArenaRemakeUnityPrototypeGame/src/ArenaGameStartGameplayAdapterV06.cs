@@ -201,6 +201,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             characterController.stepOffset = Mathf.Min(
                 0.25f,
                 characterController.height * 0.49f);
+            dryControllerStepOffset = characterController.stepOffset;
             runExtraDeductions = classId == 7 ? 12 : 30;
             SetLevitationActive(playableController.LevitationActive);
         }
