@@ -501,8 +501,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             while (!session.IsCurrent(expectedSession, expectedCharacter))
                 yield return null;
 
+            string refusal = null;
             if (MapLoader == null ||
-                !MapLoader.TryBeginDirectBootstrapPreparation(out string refusal))
+                !MapLoader.TryBeginDirectBootstrapPreparation(out refusal))
                 throw new InvalidOperationException(
                     string.IsNullOrWhiteSpace(refusal)
                         ? "NEW_GAME_DIRECT_BOOTSTRAP_PREPARATION_NOT_AVAILABLE"
