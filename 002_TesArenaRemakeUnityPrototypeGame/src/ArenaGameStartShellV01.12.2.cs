@@ -528,7 +528,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 // not also act on it.
                 pointer.Use();
             }
-            int reviewedRaceId = raceHoverId >= 0 ? raceHoverId : draft.Choice.RaceId;
+            int reviewedRaceId = raceHoverId >= 0 && !raceConfirmationPending && !raceDescriptionPending
+                ? raceHoverId : draft.Choice.RaceId;
             var reviewedRace = registry.Race(reviewedRaceId);
             var reviewedVariant = reviewedRace.VariantBaselines[
                 draft.Choice.SexVariant ? 1 : 0];
