@@ -24,7 +24,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart { public sealed partial class 
                     // Scoring happens once, on the tenth answer. quizIndex never reaches 10 while
                     // this screen is drawn, because the state switches to the result screen in the
                     // same click.
-                    if (quizIndex == 10) { ArenaQuestionnaireScoreV01 score = ArenaQuestionnaireRuntimeV01.Score(questions.Take(10).ToArray(), quizAnswers, classVectors); draft.Choice.ClassId = score.ClassId; ScreenState = ArenaGameStartScreenV01.QuestionnaireResult; }
+                    if (quizIndex == 10) { ArenaQuestionnaireScoreV01 score = ArenaQuestionnaireRuntimeV01.Score(questions.Take(10).ToArray(), quizAnswers, classVectors); draft.Choice.ClassId = score.ClassId; ScreenState = ArenaGameStartScreenV01.CharacterQuestionnaireResult; }
                 }
             }
             // BACK pops the last answer, so quizAnswers keeps exactly quizIndex entries. On the
