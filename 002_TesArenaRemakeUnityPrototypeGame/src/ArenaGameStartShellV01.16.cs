@@ -390,7 +390,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // Nothing can be chosen without a hovered race.
             if (draft == null || raceHoverId < 0 || (!activate && (current.type != EventType.MouseDown || current.button != 0)))
                 return;
-            if (!classicInput.TryConsumePointerDown()) return;
+            if (!activate && !classicInput.TryConsumePointerDown()) return;
             if (!raceFlow.SelectHoveredRace()) return;
             // The chosen race is frozen here so the province dialogs keep showing it while hover
             // changes underneath them.
