@@ -67,7 +67,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 GUI.Label(classicUi.LogicalRect(58f, 78f, 204f, 38f),
                     "THEN THOU WILT BE KNOWN AS " + draft.Choice.Name.ToUpperInvariant() +
                     ",\nTHE " + registry.Class(draft.Choice.ClassId).OriginalName.ToUpperInvariant() +
-                    " OF " + displayed.OriginalName.ToUpperInvariant() +
+                    " OF " + registry.Race(draft.Choice.RaceId).OriginalName.ToUpperInvariant() +
                     ",\nWHO WOULDST CALL " + names[draft.Choice.RaceId] + " HOME.",
                     ParchmentLabel(4, TextAnchor.MiddleCenter));
                 GUI.Label(classicUi.LogicalRect(58f, 116f, 204f, 8f), "CLICK TO CONTINUE",
@@ -88,7 +88,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 DrawParchmentPanel(50f, 64f, 220f, 104f);
                 GUI.Label(classicUi.LogicalRect(58f, 70f, 204f, 42f),
                     "THOU HAST CHOSEN " + names[draft.Choice.RaceId] + ",\nLAND OF THE " +
-                    displayed.OriginalName.ToUpperInvariant() + ".\nWOULDST THOU ACCEPT THIS AS THY HOME?",
+                    registry.Race(draft.Choice.RaceId).OriginalName.ToUpperInvariant() + ".\nWOULDST THOU ACCEPT THIS AS THY HOME?",
                     ParchmentLabel(5, TextAnchor.MiddleCenter));
                 if (ParchmentButton(60f, 115f, 200f, 19f, "YES"))
                 {
