@@ -86,7 +86,7 @@ if (page.Contains(point))
     // Clicking the page flips the visible choice window by six: the left half goes back, the right
     // half goes forward. With first = 6, left gives 0 and right gives 12, clamped to the last
     // choice.
-    selectedInventoryRow = Math.Clamp(first + direction * 6, 0, choices.Count - 1);
+    selectedInventoryRow = Math.Clamp(first + direction * 6, 0, Math.Max(0, choices.Count - 1));
     return;
 }
 for (var index = 0; index < choices.Count; index++)
