@@ -98,7 +98,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 if (ConsumeSourceMenuNavigation(false) != 0 || IntentDown(ArenaInputIntentV01.Left) ||
                     IntentDown(ArenaInputIntentV01.Right))
                     if (ConsumeSpellmakerAdjustment()) spellmakerResetAccepted = !spellmakerResetAccepted;
-                bool activated = IntentDown(ArenaInputIntentV01.Activate);
+                bool activated = IntentDown(ArenaInputIntentV01.Activate) && ConsumeSpellmakerAdjustment();
                 if (TryConsumeSourcePointer(0, out var resetPointer))
                 {
                     // A click on Yes or No both sets the choice and confirms it. A click anywhere
