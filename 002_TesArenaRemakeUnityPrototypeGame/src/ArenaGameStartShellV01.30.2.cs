@@ -273,6 +273,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // name returns false here.
             if (TryAnalogBindingStrength(binding, out _))
                 return analogBindingDown.GetValueOrDefault(binding);
+            // "Alt" is not a single KeyCode, so either Alt key going down counts.
+            if (binding.Equals("Alt", StringComparison.OrdinalIgnoreCase))
+                return Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt);
             return TryBindingKey(binding, out KeyCode key) && Input.GetKeyDown(key);
         }
 
