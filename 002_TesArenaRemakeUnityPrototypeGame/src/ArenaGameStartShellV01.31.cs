@@ -584,6 +584,8 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour,
         }
         return false;
     }
+    private int sourceJournalKeyPageFrame = -1;
+
     private void DrawSourceJournal()
     {
         string[] records = game.Journal.Entries
@@ -614,19 +616,25 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour,
             return;
         }
         int navigation = ConsumeSourceMenuNavigation(false);
-        if (Input.GetKeyDown(KeyCode.LeftArrow) ||
-            Input.GetKeyDown(KeyCode.PageUp) ||
+        // Frame-wide key state is acted on once per frame, not once per GUI event.
+        bool pagingKeysFree = sourceJournalKeyPageFrame != Time.frameCount;
+        if ((pagingKeysFree &&
+            (Input.GetKeyDown(KeyCode.LeftArrow) ||
+            Input.GetKeyDown(KeyCode.PageUp))) ||
             navigation < 0)
         {
+            sourceJournalKeyPageFrame = Time.frameCount;
             // Paging back stops at the first page.
             journalPageIndex = Math.Max(0, journalPageIndex - 1);
         }
-        else if (IntentDown(ArenaInputIntentV01.Confirm) ||
+        else if ((pagingKeysFree &&
+            (IntentDown(ArenaInputIntentV01.Confirm) ||
             Input.GetKeyDown(KeyCode.Space) ||
             Input.GetKeyDown(KeyCode.RightArrow) ||
-            Input.GetKeyDown(KeyCode.PageDown) ||
+            Input.GetKeyDown(KeyCode.PageDown))) ||
             navigation > 0)
         {
+            sourceJournalKeyPageFrame = Time.frameCount;
             // Advancing past the last page closes the journal instead.
             if (journalPageIndex + 1 < pages.Count)
             {
