@@ -386,7 +386,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 ? translatedPointer
                 : new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
 
-            if (settings.HudProfile != ArenaHudProfileV01.ClassicVanilla)
+            if (settings.HudProfile != ArenaHudProfileV01.ModernMinimal)
             {
                 return presentation.ContainsClassicHud(pointer.x, pointer.y);
             }
