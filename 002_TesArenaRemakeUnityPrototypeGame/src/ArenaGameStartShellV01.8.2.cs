@@ -335,11 +335,11 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             DrawLauncherButton(new RectInt(14, 125, 42, 15), "<", false, launcherResolutionPage > 0, false, true, false, true);
             DrawLauncherCentered(string.Format("PAGE {0}/{1}", launcherResolutionPage + 1, pages), 129);
             DrawLauncherButton(new RectInt(264, 125, 42, 15), ">", false, launcherResolutionPage + 1 < pages, false, true, false, true);
-            // modes and labels do not run in the same order. The second mode is
-            // ExclusiveFullscreen but the second label reads BORDERLESS, so changing either array
+            // modes and labels run in the same order. The second mode is
+            // ExclusiveFullscreen and the second label reads EXCLUSIVE, so changing either array
             // changes which label goes with which mode.
             ArenaLauncherDisplayModeV01[] modes = { ArenaLauncherDisplayModeV01.Windowed, ArenaLauncherDisplayModeV01.ExclusiveFullscreen, ArenaLauncherDisplayModeV01.BorderlessFullscreen };
-            string[] labels = { "WINDOWED", "BORDERLESS", "EXCLUSIVE" };
+            string[] labels = { "WINDOWED", "EXCLUSIVE", "BORDERLESS" };
             for (int index = 0; index < modes.Length; index++) DrawLauncherButton(new RectInt(13 + index * 101, 145, 92, 15), labels[index], launcherDisplayMode == modes[index], true, false, true, false, true);
             DrawLauncherButton(new RectInt(13, 165, 92, 17), launcherVSync ? "VSYNC ON" : "VSYNC OFF", launcherVSync, true, false, true, false, true);
             // A negative frame-rate limit means unlimited.
