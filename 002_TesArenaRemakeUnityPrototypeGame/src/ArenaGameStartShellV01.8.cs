@@ -579,8 +579,8 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
             request = ArenaNarrativeContentProviderV01.RequireSpeechClipAsync;
             expectedSourceIdentity = ArenaDirectSourceRuntimeV01.SourceSessionIdentity;
         }
-        // Asynchronous path: the task is stored in riaVoicePending and removes itself when done.
-        // The synchronous path below fills riaVoiceReady or riaVoiceFailures instead.
+        // Asynchronous path: the task is stored in riaVoicePending, and the frame pump takes it
+        // out once done. The synchronous path below fills riaVoiceReady or riaVoiceFailures instead.
         if (request != null)
         {
             riaVoicePending[index] = PrepareSourceVoiceAsync(index, clipName, expectedDuration,
@@ -619,37 +619,33 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
         Func<string, CancellationToken, Task<ArenaNarrativeSpeechClipProductV01>> request,
         CancellationToken cancellationToken)
     {
-        try
+        ArenaNarrativeSpeechClipProductV01 product = await request(clipName, cancellationToken)
+            .ConfigureAwait(true);
+        ValidateSourceVoiceProduct(
+            product, clipName, expectedDuration, expectedSourceIdentity);
+        // A cancellation that arrives while validating still prevents the clip from being
+        // created.
+        cancellationToken.ThrowIfCancellationRequested();
+        // A generation change means a newer sequence has started, so this clip is dropped as
+        // cancelled. The length check keeps the frame count within int range for each channel
+        // count.
+        // Source speech clips are mono: the duration check counts one sample per frame.
+        const int channelCount = 1;
+        if (generation != Interlocked.Read(ref riaVoiceGeneration)
+            || product.SampleRate <= 0
+            || product.Samples.Length >= int.MaxValue / channelCount)
         {
-            ArenaNarrativeSpeechClipProductV01 product = await request(clipName, cancellationToken)
-                .ConfigureAwait(false);
-            ValidateSourceVoiceProduct(
-                product, clipName, expectedDuration, expectedSourceIdentity);
-            // A cancellation that arrives while validating still prevents the clip from being
-            // created.
-            cancellationToken.ThrowIfCancellationRequested();
-            // A generation change means a newer sequence has started, so this clip is dropped as
-            // cancelled. The length check keeps the frame count within int range for each channel
-            // count.
-            // Source speech clips are mono: the duration check counts one sample per frame.
-            const int channelCount = 1;
-            if (generation != Interlocked.Read(ref riaVoiceGeneration)
-                || product.SampleRate <= 0
-                || product.Samples.Length >= int.MaxValue / channelCount)
-            {
-                throw new OperationCanceledException("SOURCE_AUDIO_SUPERSEDED");
-            }
-
-            AudioClip clip = AudioClip.Create(
-                clipName, product.Samples.Length / channelCount, channelCount,
-                product.SampleRate, false);
-            // The product holds 16-bit PCM; Unity clips take samples as floats in -1..1.
-            float[] samples = Array.ConvertAll(product.Samples, sample => sample / 32768f);
-            if (!clip.SetData(samples, 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
-            return new SourceVoicePreparedClip(
-                index, clipName, expectedDuration, product, samples, clip);
+            throw new OperationCanceledException("SOURCE_AUDIO_SUPERSEDED");
         }
-        finally { lock (riaVoicePending) { riaVoicePending.Remove(index); } }
+
+        AudioClip clip = AudioClip.Create(
+            clipName, product.Samples.Length / channelCount, channelCount,
+            product.SampleRate, false);
+        // The product holds 16-bit PCM; Unity clips take samples as floats in -1..1.
+        float[] samples = Array.ConvertAll(product.Samples, sample => sample / 32768f);
+        if (!clip.SetData(samples, 0)) { throw new IOException("SOURCE_AUDIO_UNITY_INSTALL_FAILED"); }
+        return new SourceVoicePreparedClip(
+            index, clipName, expectedDuration, product, samples, clip);
     }
 
     private static void ValidateSourceVoiceProduct(
