@@ -215,7 +215,8 @@ namespace TesArenaRemake.UnityPrototype.GameStart
 
         private void HandleLauncherHomeInput()
         {
-            if (vanilla.Click(LauncherDisplayRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.Display);
+            if (vanilla.Click(LauncherOriginalGameRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.OriginalGame);
+            else if (vanilla.Click(LauncherDisplayRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.Display);
             else if (vanilla.Click(LauncherControlsRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.Controls);
             else if (vanilla.Click(LauncherAudioRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.Audio);
             else if (vanilla.Click(LauncherGameplayRectangle, classicInput)) OpenLauncherPage(ArenaLauncherPageV01.Gameplay);
