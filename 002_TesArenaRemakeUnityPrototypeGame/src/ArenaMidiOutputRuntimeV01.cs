@@ -162,6 +162,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         {
             // Reset before close silences held notes on the device.
             if (windowsHandle != IntPtr.Zero) { midiOutReset(windowsHandle); midiOutClose(windowsHandle); windowsHandle = IntPtr.Zero; }
+            if (linuxStream != null) AllNotesOff();
             linuxStream?.Dispose(); linuxStream = null; configuredDeviceId = "";
         }
 
