@@ -589,7 +589,11 @@ public sealed class ArenaOriginalAudioProductRuntimeV01 : MonoBehaviour
                 musicSource.loop = false;
             }
             // Restoring waits until no music is still loading and the jingle source has stopped.
-            if (pendingMusic is null && !SourceIsPlaying(musicSource))
+            if (
+                pendingMusic is null
+                && !SourceIsPlaying(musicSource)
+                && (!musicPlaybackDesired || musicPlaybackStartedForProjection)
+            )
             {
                 var restoreContext = ambientContextAfterJingle;
                 settlementJingleActive = false;
@@ -653,8 +657,8 @@ public sealed class ArenaOriginalAudioProductRuntimeV01 : MonoBehaviour
         // this counts as a recovery (or a loop restart under the runtime loop policy).
         var recovering = musicPlaybackStartedForProjection;
         // Runtime-looped music resumes at its loop start, for example 12.5 s, rather than at the
-        // intro; other clips restart at 0.
-        musicSource.time = sourceLoopActive ? (float)ActiveMusicLoopStartSeconds : 0f;
+        // intro when restarting; first playback and other clips start at 0.
+        musicSource.time = sourceLoopActive && recovering ? (float)ActiveMusicLoopStartSeconds : 0f;
         musicSource.Play();
         musicPlaybackStartedForProjection = true;
         if (recovering)
