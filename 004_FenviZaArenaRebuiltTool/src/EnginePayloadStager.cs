@@ -75,7 +75,7 @@ public static class EnginePayloadStager
     {
         string txid = DateTimeOffset.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'") + "-" +
             Guid.NewGuid().ToString("N")[..12];
-        string final = Path.GetFullPath(options.OutputDirectory);
+        string final = Path.TrimEndingDirectorySeparator(Path.GetFullPath(options.OutputDirectory));
         var report = new EnginePayloadStageReport { TransactionId = txid, OutputDirectory = final };
         try
         {
