@@ -485,9 +485,19 @@ public static class HydrationTransaction
             // snapshot then proves nothing was added or removed while evidence was being written.
             var snapshot = SnapshotOwnedTree(candidate);
             var reclaimingName = ".reclaiming-" + transactionId;
-            var manifest = PrepareReclamationEvidence(
-                installRoot, evidenceBase, candidate, directoryName, reclaimingName,
-                attempt.TransactionId, snapshot);
+            FailedStagingReclamationManifest manifest;
+            // A folder whose evidence set falls outside the limits is left in place.
+            try
+            {
+                manifest = PrepareReclamationEvidence(
+                    installRoot, evidenceBase, candidate, directoryName, reclaimingName,
+                    attempt.TransactionId, snapshot);
+            }
+            catch (InvalidDataException exception) when (exception.Message.StartsWith(
+                "FAILED_STAGING_EVIDENCE_SET_INVALID:", StringComparison.Ordinal))
+            {
+                continue;
+            }
             // A second snapshot taken after the manifest exists must match it exactly in file
             // count, directory count, paths and sizes. Only then is the directory renamed, so a
             // staging folder that changed in between is never moved into the reclaiming state.
