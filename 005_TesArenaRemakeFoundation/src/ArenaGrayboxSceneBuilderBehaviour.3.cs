@@ -117,7 +117,7 @@ namespace TesArenaRemake.Foundation
                     var hasMeshIntent = sceneObject.ComponentKinds.Contains("MeshIntent", StringComparer.Ordinal);
                     // When the chunk mesh already draws this object's geometry, the object itself
                     // must not create a second mesh.
-                    var meshOwnedByChunkRoot = UseChunkMeshes && hasMeshIntent && !NeedsStandaloneGeometry(sceneObject);
+                    var meshOwnedByChunkRoot = UseChunkMeshes && meshBuffersByLevel.ContainsKey(grayboxPlan.LevelIndex) && hasMeshIntent && !NeedsStandaloneGeometry(sceneObject);
                     // Objects whose mesh belongs to a chunk are skipped entirely unless markers
                     // are forced on or the object carries gameplay meaning, which keeps the
                     // hierarchy small.
