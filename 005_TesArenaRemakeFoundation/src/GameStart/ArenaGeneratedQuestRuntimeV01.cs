@@ -59,7 +59,7 @@ public sealed class ArenaQuestDialogueTokenContractV01
         if(!Token.StartsWith('%') || string.IsNullOrWhiteSpace(ContextOwner) || string.IsNullOrWhiteSpace(InputType) ||
            string.IsNullOrWhiteSpace(FormatBehavior) || string.IsNullOrWhiteSpace(MissingContextBehavior) ||
            (MandatoryContext && MissingContextBehavior != "DEVELOPMENT_FAIL_CLOSED") ||
-           (!MandatoryContext && FormatBehavior != "TERMINAL_FALLBACK_EMPTY"))
+           (!MandatoryContext && MissingContextBehavior != "TERMINAL_FALLBACK_EMPTY"))
             throw new InvalidDataException("QUEST_DIALOGUE_TOKEN_CONTRACT_INVALID:" + Token);
     }
 }
