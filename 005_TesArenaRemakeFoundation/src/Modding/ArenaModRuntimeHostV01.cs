@@ -465,7 +465,7 @@ public sealed class ArenaModRuntimeHostV01
                 {
                     if (addObj[idPropertyName] is null)
                     {
-                        addObj[idPropertyName] = targetId;
+                        addObj[idPropertyName] = patches.Last(p => p.Operation == ArenaModPatchOperationV01.Add || p.Operation == ArenaModPatchOperationV01.Replace).TargetId;
                     }
 
                     if (requiredKeysForAppend is null || !requiredKeysForAppend.Any(k => !addObj.ContainsKey(k)))
