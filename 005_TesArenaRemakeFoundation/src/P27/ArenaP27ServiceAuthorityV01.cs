@@ -217,7 +217,7 @@ namespace TesArenaRemake.Foundation.P27
                 // The shift happens before the ushort cast, so differences of 256 or more lose
                 // their high bits before division.
                 int excess = (int)((ushort)((acceptableBoundary - enteredOffer) << 8) / denominator);
-                return merchantAttributeA - 128 - excess + (playerPersonalityPercent - 128);
+                return merchantAttributeA - 128 + excess + (playerPersonalityPercent - 128);
             }
         }
 
@@ -450,7 +450,7 @@ namespace TesArenaRemake.Foundation.P27
             // gap and counts as expired.
             if (currentTime - previousDonationTimestamp > RefreshThresholdTicks)
             {
-                return new ArenaP27TempleBlessingOutcome(true, 0, donation, increment);
+                return new ArenaP27TempleBlessingOutcome(true, currentTime, donation, increment);
             }
 
             return new ArenaP27TempleBlessingOutcome(false, previousDonationTimestamp, donation, 0);
