@@ -34,6 +34,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
         private Vector3[] originalSlotPositions = Array.Empty<Vector3>();
         private Quaternion[] originalSlotRotations = Array.Empty<Quaternion>();
         private Vector3[] originalSlotScales = Array.Empty<Vector3>();
+        private readonly Dictionary<DevRoomStableIdentity, (Vector3 position, Quaternion rotation, Vector3 scale)> originalLocalPoses = new Dictionary<DevRoomStableIdentity, (Vector3 position, Quaternion rotation, Vector3 scale)>();
         private GameObject runtimeFilteredRoot;
 
         public string CurrentFilter => currentFilter;
@@ -66,7 +67,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
         /// Removing before adding keeps exactly one subscription when Awake runs after Configure
         /// has already subscribed.
         /// </summary>
-        private void Awake() { CaptureOriginalState(); if (pageController != null) { pageController.PageStateChanged -= OnPageStateChanged; pageController.PageStateChanged += OnPageStateChanged; } ApplyFilter(currentFilter); SetDetailVisible(false); }
+        private void Awake() { CaptureOriginalState(); if (pageController != null) { pageController.PageStateChanged -= OnPageStateChanged; pageController.PageStateChanged += OnPageStateChanged; ApplyFilter(currentFilter); } SetDetailVisible(false); }
         private void OnDestroy() { if (pageController != null) pageController.PageStateChanged -= OnPageStateChanged; }
 
         public IReadOnlyList<string> GetFilteredStableIds(string filter)
@@ -116,6 +117,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                         child.localScale = originalSlotScales[slot];
                     }
                 }
+                foreach (var originalPage in originalPageRoots) if (originalPage != null) originalPage.SetActive(false);
                 pageController.Configure(pages.ToArray(), 4,
                     "UNRESOLVED DATA & PLACEHOLDER DIAGNOSTICS");
             }
@@ -161,7 +163,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
             originalSlotPositions = slots.Select(identity => identity.transform.localPosition).ToArray();
             originalSlotRotations = slots.Select(identity => identity.transform.localRotation).ToArray();
             originalSlotScales = slots.Select(identity => identity.transform.localScale).ToArray();
-            foreach (var identity in orderedRecords) originalParents[identity.ExhibitId] = identity.transform.parent;
+            foreach (var identity in orderedRecords)
+            {
+                originalParents[identity.ExhibitId] = identity.transform.parent;
+                originalLocalPoses[identity] = (identity.transform.localPosition, identity.transform.localRotation, identity.transform.localScale);
+            }
         }
 
         private static bool Matches(DevRoomStableIdentity identity, string filter)
@@ -177,7 +183,15 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
         private void RestoreOriginalParents()
         {
             foreach (var identity in orderedRecords)
+            {
                 if (originalParents.TryGetValue(identity.ExhibitId, out var parent)) identity.transform.SetParent(parent, false);
+                if (originalLocalPoses.TryGetValue(identity, out var pose))
+                {
+                    identity.transform.localPosition = pose.position;
+                    identity.transform.localRotation = pose.rotation;
+                    identity.transform.localScale = pose.scale;
+                }
+            }
         }
 
         private void DestroyRuntimeRoot()
