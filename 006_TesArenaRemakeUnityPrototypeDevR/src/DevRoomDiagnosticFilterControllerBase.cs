@@ -25,6 +25,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
         /// parent.
         /// </summary>
         private readonly Dictionary<string, Transform> originalParents = new(StringComparer.Ordinal);
+        private readonly Dictionary<DevRoomStableIdentity, (Vector3 position, Quaternion rotation, Vector3 scale)> originalLocalPoses = new();
         private GameObject[] originalPageRoots = Array.Empty<GameObject>();
         private DevRoomStableIdentity[] orderedRecords = Array.Empty<DevRoomStableIdentity>();
         private Vector3[] originalSlotPositions = Array.Empty<Vector3>();
@@ -77,8 +78,8 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                 // subscribed.
                 pageController.PageStateChanged -= OnPageStateChanged;
                 pageController.PageStateChanged += OnPageStateChanged;
+                ApplyFilter(currentFilter);
             }
-            ApplyFilter(currentFilter);
             SetDetailVisible(false);
         }
 
@@ -146,6 +147,14 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                         record.localPosition = originalSlotPositions[slot];
                         record.localRotation = originalSlotRotations[slot];
                         record.localScale = originalSlotScales[slot];
+                    }
+                }
+
+                foreach (var originalPage in originalPageRoots)
+                {
+                    if (originalPage != null)
+                    {
+                        originalPage.SetActive(false);
                     }
                 }
 
@@ -220,6 +229,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
             foreach (var identity in orderedRecords)
             {
                 originalParents[identity.ExhibitId] = identity.transform.parent;
+                originalLocalPoses[identity] = (identity.transform.localPosition, identity.transform.localRotation, identity.transform.localScale);
             }
         }
 
@@ -243,6 +253,12 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                 if (originalParents.TryGetValue(identity.ExhibitId, out var parent))
                 {
                     identity.transform.SetParent(parent, false);
+                }
+                if (originalLocalPoses.TryGetValue(identity, out var pose))
+                {
+                    identity.transform.localPosition = pose.position;
+                    identity.transform.localRotation = pose.rotation;
+                    identity.transform.localScale = pose.scale;
                 }
             }
         }
