@@ -23,6 +23,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
         [SerializeField] private Text diagnosticDetailText;
         [SerializeField] private string currentDiagnosticFilter = "ALL";
         private readonly Dictionary<string, Transform> diagnosticOriginalParents = new Dictionary<string, Transform>(StringComparer.Ordinal);
+        private readonly Dictionary<DevRoomStableIdentity, Vector3> diagnosticOriginalLocalPositions = new Dictionary<DevRoomStableIdentity, Vector3>();
+        private readonly Dictionary<DevRoomStableIdentity, Quaternion> diagnosticOriginalLocalRotations = new Dictionary<DevRoomStableIdentity, Quaternion>();
+        private readonly Dictionary<DevRoomStableIdentity, Vector3> diagnosticOriginalLocalScales = new Dictionary<DevRoomStableIdentity, Vector3>();
         private GameObject[] diagnosticOriginalPageRoots = Array.Empty<GameObject>();
         private DevRoomStableIdentity[] diagnosticOrderedRecords = Array.Empty<DevRoomStableIdentity>();
         private Vector3[] diagnosticSlotPositions = Array.Empty<Vector3>();
@@ -186,6 +189,14 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                         record.localPosition = diagnosticSlotPositions[slot];
                         record.localRotation = diagnosticSlotRotations[slot];
                         record.localScale = diagnosticSlotScales[slot];
+                    }
+                }
+
+                foreach (GameObject originalPage in diagnosticOriginalPageRoots)
+                {
+                    if (originalPage != null)
+                    {
+                        originalPage.SetActive(false);
                     }
                 }
 
@@ -387,6 +398,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
             foreach (DevRoomStableIdentity identity in diagnosticOrderedRecords)
             {
                 diagnosticOriginalParents[identity.ExhibitId] = identity.transform.parent;
+                diagnosticOriginalLocalPositions[identity] = identity.transform.localPosition;
+                diagnosticOriginalLocalRotations[identity] = identity.transform.localRotation;
+                diagnosticOriginalLocalScales[identity] = identity.transform.localScale;
             }
         }
 
@@ -415,6 +429,9 @@ namespace TesArenaRemake.UnityPrototype.DevRoom
                 }
 
                 identity.transform.SetParent(parent, false);
+                identity.transform.localPosition = diagnosticOriginalLocalPositions[identity];
+                identity.transform.localRotation = diagnosticOriginalLocalRotations[identity];
+                identity.transform.localScale = diagnosticOriginalLocalScales[identity];
             }
         }
 
