@@ -822,6 +822,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             RenderSettings.fogStartDistance = classicProfile.FogStart;
             RenderSettings.fogEndDistance = classicProfile.FogEnd;
             Shader.SetGlobalFloat(ExteriorFullBrightShaderProperty, 0.0f);
+            Shader.SetGlobalFloat(ExteriorHorizonFogBlendShaderProperty, 0.0f);
             ClearExteriorDistanceFog();
             foreach (Camera camera in Camera.allCameras)
             {
