@@ -111,6 +111,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         private ArenaWeatherSurfaceRuntimeV01[] weatherSurfaces
             = Array.Empty<ArenaWeatherSurfaceRuntimeV01>();
         private Transform? weatherSurfaceOwnerRoot;
+        private bool weatherPresentationNeedsReapply;
 
         public static ArenaMapEnvironmentRuntimeV01? ActiveOwner => activeOwner;
         /// <summary>
@@ -258,6 +259,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             Shader.SetGlobalFloat(PlayerSpellLightEndShaderProperty, 0f);
             if (IsOutdoor)
             {
+                weatherPresentationNeedsReapply = true;
                 ApplyExteriorEnvironment();
             }
             else
@@ -301,6 +303,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 throw new ArgumentNullException(nameof(projection));
             }
 
+            if (!ReferenceEquals(activeOwner, this) || !IsEnvironmentActive)
+            {
+                return;
+            }
+
             if (!IsOutdoor)
             {
                 return;
@@ -314,6 +321,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             // false.
             var weatherChanged = !WorldClockHookBound
                 || !WeatherHookBound
+                || weatherPresentationNeedsReapply
                 || !string.Equals(LastDayPhase, dayPhase,
                     StringComparison.Ordinal)
                 || !string.Equals(LastWeatherHookId,
@@ -342,6 +350,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 = projection.WeatherPresentation.PrecipitationPaletteIndex;
             WorldClockHookBound = true;
             WeatherHookBound = true;
+            weatherPresentationNeedsReapply = false;
 
             // The sky must be created and ticked before ApplyExteriorFog, which reads
             // ClassicSky.LastDaylightFactor. Reordering would make the fog use the previous tick's
