@@ -2242,8 +2242,11 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
                         generator.TransitionIds[index],
                         StringComparison.Ordinal));
                 var owner = generator.TransitionMarkers[index];
-                var runtime = owner.GetComponent<ArenaMapTransitionRuntimeV01>()
-                              ?? owner.AddComponent<ArenaMapTransitionRuntimeV01>();
+                var runtime = owner.GetComponent<ArenaMapTransitionRuntimeV01>();
+                if (runtime == null)
+                {
+                    runtime = owner.AddComponent<ArenaMapTransitionRuntimeV01>();
+                }
                 runtime.Bind(descriptor);
                 runtime.BindActivationSink(transitionActivationSink);
                 runtimes.Add(runtime);
