@@ -24,8 +24,8 @@ public sealed class ArenaFixtureBillboardBatchRuntime : MonoBehaviour
         var sources = generatedRoot.GetComponentsInChildren<ArenaFixtureBillboardRuntime>(true);
         // Returns null without adding a component when the root holds no fixtures.
         if (sources.Length == 0) return null;
-        var runtime = generatedRoot.GetComponent<ArenaFixtureBillboardBatchRuntime>()
-            ?? generatedRoot.gameObject.AddComponent<ArenaFixtureBillboardBatchRuntime>();
+        var runtime = generatedRoot.GetComponent<ArenaFixtureBillboardBatchRuntime>();
+        if (runtime == null) runtime = generatedRoot.gameObject.AddComponent<ArenaFixtureBillboardBatchRuntime>();
         runtime.Configure(sources);
         return runtime;
     }
