@@ -48,10 +48,14 @@ public sealed partial class ArenaClassicGameStartRendererV01 : IDisposable
     }
 
     /// <summary>
-    /// Choice hit areas reuse the citizen dialogue layout, matching how the menu is drawn.
+    /// Choice hit areas follow the unpaged source menu layout the menu is drawn with.
     /// </summary>
-    public RectInt ServiceMenuChoiceRectangle(string title, IReadOnlyList<string> choices, int index) =>
-        CitizenDialogueChoiceRectangle(title, choices, index);
+    public RectInt ServiceMenuChoiceRectangle(string title, IReadOnlyList<string> choices, int index)
+    {
+        RectInt bounds = SourceDialogueMenuBounds(title, choices, true);
+        // The + 1 skips the title row.
+        return new RectInt(bounds.x, bounds.y + (index + 1) * 24, bounds.width, 24);
+    }
 
     public void OverlayServiceCounterOffer(string sourcePrompt, string enteredOffer)
     {
