@@ -137,9 +137,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // left undrawn.
             if (draft.CandidateRpgState == null) return;
             ArenaStatScreenFixedFieldRegistryV01.Validate(); ArenaAttributeNativeRowRegistryV03.Validate(registry.Attributes);
-            // With a display override, an attribute missing from it shows 0. Otherwise the encoded
+            // An attribute in the display override shows its override value. Otherwise the encoded
             // value is converted to a percent.
-            foreach (ArenaAttributeNativeRowV03 row in ArenaAttributeNativeRowRegistryV03.Rows) { int value = displayOverride == null ? ArenaGlobalRpgMathV01.EncodedToPercentUnsigned((int)draft.CandidateRpgState.AttributesEncoded[row.StableId]) : displayOverride.GetValueOrDefault(row.AttributeId); DrawStatField(statFont, statDisplayOverride?.GetValueOrDefault(ArenaStatScreenFixedFieldRegistryV01.ByAttribute(row.AttributeId).FieldId) ?? value.ToString(), ArenaStatScreenFixedFieldRegistryV01.ByAttribute(row.AttributeId)); }
+            foreach (ArenaAttributeNativeRowV03 row in ArenaAttributeNativeRowRegistryV03.Rows) { int value = displayOverride != null && displayOverride.TryGetValue(row.AttributeId, out int overrideValue) ? overrideValue : ArenaGlobalRpgMathV01.EncodedToPercentUnsigned((int)draft.CandidateRpgState.AttributesEncoded[row.StableId]); DrawStatField(statFont, statDisplayOverride?.GetValueOrDefault(ArenaStatScreenFixedFieldRegistryV01.ByAttribute(row.AttributeId).FieldId) ?? value.ToString(), ArenaStatScreenFixedFieldRegistryV01.ByAttribute(row.AttributeId)); }
             // activeAttribute is clamped to an existing row, and the arrows are placed at that
             // row's plus control.
             if (showArrows) { var activeRow = ArenaAttributeNativeRowRegistryV03.ByRow(Math.Clamp(activeAttribute,0,ArenaAttributeNativeRowRegistryV03.Rows.Count-1)); Compositor.Canvas.Blit(resources.First("UPDOWN"),activeRow.PlusControlRectangle.X,activeRow.PlusControlRectangle.Y, true); } Compositor.Canvas.Blit(resources.First("BONUS"), 45, 109, true); Compositor.Canvas.DrawText(font, draft.AttributePool.ToString(), 92, 113, SheetText, false);
