@@ -106,11 +106,11 @@ public sealed class ArenaGameStartGameplayAdapterV06
         dryControllerStepOffset = characterController.stepOffset;
         dryControllerSkinWidth = characterController.skinWidth;
         dryCameraLocalPosition = operatorController.ViewCamera?.transform.localPosition ?? Vector3.zero;
-        // The dry values above are captured before this clamp, so restoring the dry body brings
-        // back the controller's own step offset rather than this clamped one. The clamp keeps the
-        // step below half the capsule height: a height of 2 gives 0.25, and a height of 0.4 gives
-        // 0.196.
+        // The dry step offset is taken again after this clamp, so restoring the dry body keeps the
+        // clamped step. The clamp keeps the step below half the capsule height: a height of 2
+        // gives 0.25, and a height of 0.4 gives 0.196.
         characterController.stepOffset = Mathf.Min(0.25f, characterController.height * 0.49f);
+        dryControllerStepOffset = characterController.stepOffset;
         runExtraDeductions = classId == 7 ? 12 : 30;
         SetLevitationActive(playableController.LevitationActive);
     }
