@@ -410,6 +410,11 @@ public sealed partial class ArenaGameStartShellV01 :
         {
             return analogBindingDown.GetValueOrDefault(binding);
         }
+        // "Alt" accepts either Alt key going down.
+        if (binding.Equals("Alt", StringComparison.OrdinalIgnoreCase))
+        {
+            return Input.GetKeyDown(KeyCode.LeftAlt) || Input.GetKeyDown(KeyCode.RightAlt);
+        }
         return TryBindingKey(binding, out var key) && Input.GetKeyDown(key);
     }
 
