@@ -287,9 +287,9 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 && vanilla.Click(new RectInt(264, 125, 42, WildernessRuntimePreparationBatchSize), classicInput)) { launcherResolutionPage++; return; }
 
             ArenaLauncherDisplayModeV01[] modes = {
-                ArenaLauncherDisplayModeV01.BorderlessFullscreen,
+                ArenaLauncherDisplayModeV01.Windowed,
                 ArenaLauncherDisplayModeV01.ExclusiveFullscreen,
-                ArenaLauncherDisplayModeV01.Windowed
+                ArenaLauncherDisplayModeV01.BorderlessFullscreen
             };
             for (int index = 0; index < modes.Length; index++)
             {
