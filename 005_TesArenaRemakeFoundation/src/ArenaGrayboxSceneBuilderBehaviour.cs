@@ -110,7 +110,7 @@ namespace TesArenaRemake.Foundation
                 foreach (ArenaUnitySceneObjectMetadata sceneObject in adapter.SceneObjects)
                 {
                     bool hasMeshIntent = sceneObject.ComponentKinds.Contains("MeshIntent", StringComparer.Ordinal);
-                    bool usesChunkMesh = UseChunkMeshes && hasMeshIntent && !NeedsStandaloneGeometry(sceneObject);
+                    bool usesChunkMesh = UseChunkMeshes && bufferPlansByLevel.ContainsKey(grayboxScene.LevelIndex) && hasMeshIntent && !NeedsStandaloneGeometry(sceneObject);
                     // An object whose geometry goes into a chunk mesh is skipped unless markers
                     // are forced or it needs a gameplay marker.
                     if (!usesChunkMesh || CreateMeshIntentMarkers || NeedsGameplayMarker(sceneObject))
