@@ -164,6 +164,14 @@ public sealed class ToolCommandTests : IDisposable
     }
 
     [Fact]
+    public void StageEngine_AcceptsAnOutputFolderTypedWithATrailingSeparator()
+    {
+        var output = Temp("installed");
+        Assert.Equal(0, Program.Main(fixture.InstallerArgs("stage-engine", output + Path.DirectorySeparatorChar)));
+        Assert.True(File.Exists(Path.Combine(output, "Arena Rebuilt.exe")));
+    }
+
+    [Fact]
     public void UpdateInstall_UpdatesAnOwnedInstall()
     {
         var output = Temp("installed");
