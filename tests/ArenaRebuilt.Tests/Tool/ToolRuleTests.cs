@@ -59,6 +59,24 @@ public sealed class ToolRuleTests : IDisposable
     }
 
     [Fact]
+    public void Hydrate_LeavesAFailedStagingWithMoreThan128LogsAndStillSucceeds()
+    {
+        var install = Path.Combine(fixture.Root, "install");
+        const string transaction = "20000101T000000Z-aaaaaaaaaaaa";
+        var stage = Path.Combine(install, "ContentStores", "0.9.0", ".staging-" + transaction);
+        var logs = Path.Combine(stage, "PrivateWork", "orchestrator-logs");
+        Directory.CreateDirectory(logs);
+        for (int i = 0; i < 129; i++) File.WriteAllText(Path.Combine(logs, i + ".log"), "log");
+        JsonFile.WriteAtomicRetained(Path.Combine(stage, "hydration-attempt.json"), new HydrationOperationReport
+        {
+            Result = "FAIL", Operation = "HYDRATE", TransactionId = transaction, SourceValidation = "PASS",
+            StagingDirectory = stage, StagingPreserved = true
+        });
+        fixture.Hydrate(install);
+        Assert.True(Directory.Exists(stage));
+    }
+
+    [Fact]
     public void Verify_FailsWhenAHydratedFileChanges()
     {
         var store = fixture.Hydrate(Path.Combine(fixture.Root, "install")).PromotedStoreDirectory;
