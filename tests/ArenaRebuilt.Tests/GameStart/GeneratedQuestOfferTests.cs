@@ -49,4 +49,14 @@ public sealed class GeneratedQuestOfferTests
         Assert.Empty(state.CompletedTransactionIds);
         Assert.Empty(state.QuestInstances);
     }
+
+    [Fact]
+    public void AnOptionalTokenContractWithTheEmptyFallbackIsValid()
+    {
+        new ArenaQuestDialogueTokenContractV01
+        {
+            Token = "%nt", ContextOwner = "QUEST", InputType = "STRING", MandatoryContext = false,
+            FormatBehavior = "PLAIN_TEXT", MissingContextBehavior = "TERMINAL_FALLBACK_EMPTY"
+        }.Validate();
+    }
 }
