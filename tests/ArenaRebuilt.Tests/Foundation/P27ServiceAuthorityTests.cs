@@ -1,0 +1,25 @@
+using TesArenaRemake.Foundation.P27;
+using Xunit;
+
+namespace ArenaRebuilt.Tests.Foundation;
+
+/// <summary>
+/// Town service rules: a sale ask just above the merchant's offer, and a donation after the
+/// blessing period has run out.
+/// </summary>
+public sealed class P27ServiceAuthorityTests
+{
+    [Fact]
+    public void SaleScore_AnAskJustAboveTheOfferScoresNearASureAccept()
+    {
+        Assert.Equal(253, ArenaP27ServiceAuthorityV01.ComputeSaleAcceptanceScore(100, 200, 101, 128, 128));
+    }
+
+    [Fact]
+    public void TempleBlessing_AfterExpiryStoresTheDonationTime()
+    {
+        var outcome = ArenaP27ServiceAuthorityV01.EvaluateTempleBlessing(5000, 1000, 100, 100);
+        Assert.True(outcome.BlessingApplied);
+        Assert.Equal(5000u, outcome.StoredDonationTimestamp);
+    }
+}
