@@ -93,4 +93,46 @@ public sealed class DevRoomCatalogPagingTests : IDisposable
 
         Assert.StartsWith("Unsupported Dev Room catalog schema 'dev-room-unity-catalog-v01'", error.Message);
     }
+
+    private const string Audio = "AUDIO_VALIDATION_REQUIRED";
+
+    [Fact]
+    public void PageControllerFilterHidesOriginalPageAndAllRestoresLayout()
+    {
+        var (root, pages, moved) = BuildDiagnosticPages();
+        var controller = new GameObject("GALLERY").AddComponent<DevRoomPageController>();
+        controller.Configure(pages, 4, "TEST ROOM");
+        controller.ConfigureDiagnosticFiltering(root, null, null, null);
+
+        controller.ApplyFilter(Audio);
+        Assert.Equal(new[] { "EXH-5" }, controller.VisibleStableExhibitIds);
+        Assert.False(pages[0].activeSelf);
+
+        controller.ApplyFilter("ALL");
+        Assert.Same(pages[1].transform, moved.parent);
+        Assert.Equal(new Vector3(1f, 1f, 0f), moved.localPosition);
+    }
+
+    // Two authored pages of four records at (slot, page, 0); only EXH-5 (page 1, slot 1) is an audio record.
+    private static (GameObject Root, GameObject[] Pages, Transform Moved) BuildDiagnosticPages()
+    {
+        var root = new GameObject("ALL_PAGES");
+        var pages = new GameObject[2];
+        for (var page = 0; page < pages.Length; page++)
+        {
+            pages[page] = new GameObject("PAGE_" + page);
+            pages[page].transform.SetParent(root.transform, false);
+            for (var slot = 0; slot < 4; slot++)
+            {
+                var exhibit = new GameObject("EXH-" + (page * 4 + slot));
+                exhibit.transform.SetParent(pages[page].transform, false);
+                exhibit.transform.localPosition = new Vector3(slot, page, 0f);
+                var identity = exhibit.AddComponent<DevRoomStableIdentity>();
+                identity.ExhibitId = exhibit.name;
+                identity.SortKey = "K" + (page * 4 + slot).ToString("D3");
+                exhibit.AddComponent<DevRoomExhibitPresentation>().PrimaryDiagnosticReason = page * 4 + slot == 5 ? Audio : "NONVISUAL_METADATA";
+            }
+        }
+        return (root, pages, pages[1].transform.GetChild(1));
+    }
 }
