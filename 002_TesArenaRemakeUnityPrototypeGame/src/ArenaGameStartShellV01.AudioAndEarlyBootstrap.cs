@@ -492,7 +492,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     (BindingDown("East.Menu") || BindingDown("Menu"));
         }
 
-        // built copy: PrepareDirectBootstrapForSession in ArenaGameStartShellV01.45.cs
+        // built copy: PrepareDirectBootstrapForSession in ArenaGameStartShellV01.PlayableWorldEntry.cs
 #if ARENA_REBUILT_DUPLICATE_COPY
         private IEnumerator PrepareDirectBootstrapForSession(
             long expectedSession,

@@ -11,7 +11,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
 {
     public sealed partial class ArenaGameStartShellV01 : MonoBehaviour, IArenaMapTransitionActivationSinkV01, IArenaWildernessGateActivationSinkV01
     {
-        // built copy: RecoverFailedLoad in ArenaGameStartShellV01.12.cs
+        // built copy: RecoverFailedLoad in ArenaGameStartShellV01.LoadGame.cs
 #if ARENA_REBUILT_DUPLICATE_COPY
         private void RecoverFailedLoad(Exception error, long expectedSession, long expectedCharacter)
         {
@@ -188,7 +188,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             AddMessage("Game loaded.");
             Status = string.Format("SAVE SLOT {0:D2} RESTORED", selectedSaveSlot);
         }
-        // built copies: ArenaGameStartShellV01.12.cs to .14.cs and .Settings.cs (only ActivateLoadedDungeonCore of this file is built)
+        // built copies: ArenaGameStartShellV01.LoadGame.cs, .Launcher.cs, .LauncherPages.cs and .Settings.cs (only ActivateLoadedDungeonCore of this file is built)
 #if ARENA_REBUILT_DUPLICATE_COPY
         private void RequireBootstrapMap(bool restoreExistingState, bool atomicFreshSession = false)
         {
