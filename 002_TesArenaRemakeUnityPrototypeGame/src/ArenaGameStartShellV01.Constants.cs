@@ -147,7 +147,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// than trusting the default above.
         /// </summary>
         private static int cachedControllerHardwareFrame = -1;
-        // not built: nothing calls these four, and their struct is declared only in the left-out ArenaGameStartShellV01.31.2.cs
+        // not built: nothing calls these four, and their struct is declared only in the left-out ArenaGameStartShellV01.PlayableWorldEntryTypes.cs
 #if ARENA_REBUILT_DUPLICATE_COPY
         /// <summary>
         /// Surrounding whitespace is removed, then quotes, so values like " \"C:\\Games\" " reduce
@@ -188,7 +188,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
         /// quantity 3 gives 6. A missing weight counts as 0, and a negative one is clamped to 0.
         /// </summary>
         private int ItemWeightContribution(ArenaItemInstanceV01 item) => Math.Max(0, itemCatalog.Require(item.ItemDefinitionId).WeightRaw.GetValueOrDefault()) / 256 * item.Quantity;
-        // not built: nothing calls it, and its struct is declared only in the left-out ArenaGameStartShellV01.31.2.cs
+        // not built: nothing calls it, and its struct is declared only in the left-out ArenaGameStartShellV01.PlayableWorldEntryTypes.cs
 #if ARENA_REBUILT_DUPLICATE_COPY
         private static void AddCharacterCondition(string adjective, ref CharacterSheetEvidence evidence) { evidence.lines.Add("You are " + adjective + "."); evidence.hasCondition = true; }
 #endif
