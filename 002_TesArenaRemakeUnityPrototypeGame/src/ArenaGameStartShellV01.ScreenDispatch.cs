@@ -263,7 +263,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     vanilla.ComposeName(registry.Class(draft.Choice.ClassId).OriginalName, draft.Choice.Name, Mathf.FloorToInt(Time.unscaledTime*2f)%2==0,classicFade); interactive=true; if(ready) { var evt=Event.current; HandleSourceNameInput(evt); } break;
                 case ArenaGameStartScreenV01.Gender:
                     vanilla.ComposeGender(classicFade); interactive=true; if(ready) HandleSourceGenderInput(); break;
-                case ArenaGameStartScreenV01.RaceMap:
+                case ArenaGameStartScreenV01.RaceSelection:
                     HandleSourceRaceHover();
                     vanilla.ComposeRaceMap(raceHoverId);if(classicFade<1)vanilla.Compositor.Canvas.FadeToBlack(1-classicFade); interactive=true; if(ready) HandleSourceRaceInput(); break;
                 case ArenaGameStartScreenV01.RaceProvinceInformation:
