@@ -173,7 +173,7 @@ public sealed class ArenaPalaceRegistryV01
     }
 
     /// <summary>
-    /// This is a substring match, so TOWNPAL and VILPAL families also count, in any letter case.
+    /// This is a substring match: any family whose name holds PALACE counts, in any letter case.
     /// </summary>
     public static bool IsPalaceMapFamily(string? mapFamily) =>
         !string.IsNullOrWhiteSpace(mapFamily) &&
