@@ -7,7 +7,6 @@ using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
 using TesArenaRemake.Foundation.CombatSimulation;
 
 namespace TesArenaRemake.Foundation;

@@ -6,7 +6,6 @@ using TesArenaRemake.Foundation.ItemRuntime;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
 using TesArenaRemake.Foundation.CombatSimulation;
 using TesArenaRemake.Foundation;
 
