@@ -5,7 +5,7 @@ using UnityEngine;
 using TesArenaRemake.Foundation;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using UnityEngine;
 

@@ -10,7 +10,7 @@ using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Savegame;
 using TesArenaRemake.Foundation.Worldspace.Interior;
 using TesArenaRemake.Foundation.Worldspace.Exterior;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.RuntimeIdentity;
 using TesArenaRemake.UnityPrototype.DevRoom;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using TesArenaRemake.Foundation.GameStart;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.UnityPrototype.DevRoom.MapImport;
 using UnityEngine;

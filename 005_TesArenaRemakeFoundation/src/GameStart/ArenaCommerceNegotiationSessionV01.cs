@@ -1,4 +1,4 @@
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 
 namespace TesArenaRemake.Foundation.GameStart;
 

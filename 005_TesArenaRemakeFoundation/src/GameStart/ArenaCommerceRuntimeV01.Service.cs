@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.RpgSystems;
 
 namespace TesArenaRemake.Foundation.GameStart;

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using TesArenaRemake.Foundation.ItemRuntime;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.RpgSystems;
 
 namespace TesArenaRemake.Foundation.GameStart;

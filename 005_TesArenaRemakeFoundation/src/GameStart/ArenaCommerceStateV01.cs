@@ -7,7 +7,7 @@ using TesArenaRemake.Foundation.PlayableRuntime;
 using TesArenaRemake.Foundation.RpgSystems;
 using TesArenaRemake.Foundation.Population;
 using TesArenaRemake.Foundation.Modding;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.CombatSimulation;
 using TesArenaRemake.Foundation;
 

@@ -1,4 +1,4 @@
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using Xunit;
 
 namespace ArenaRebuilt.Tests.Foundation;

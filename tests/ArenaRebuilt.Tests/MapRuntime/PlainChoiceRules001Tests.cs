@@ -1,5 +1,5 @@
 using TesArenaRemake.Foundation.GameStart;
-using TesArenaRemake.Foundation.P27;
+using TesArenaRemake.Foundation.TownServices;
 using TesArenaRemake.Foundation.Population;
 using Xunit;
 

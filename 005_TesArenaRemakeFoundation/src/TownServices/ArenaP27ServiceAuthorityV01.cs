@@ -1,6 +1,6 @@
 using System;
 
-namespace TesArenaRemake.Foundation.P27
+namespace TesArenaRemake.Foundation.TownServices
 {
     /// <summary>
     /// Pure integer rules for town services; every method works only on its arguments and the

@@ -1,4 +1,4 @@
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// A repair offer: the price per day, how many days the repair takes and the price charged.

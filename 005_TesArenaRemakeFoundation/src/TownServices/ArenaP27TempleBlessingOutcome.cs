@@ -1,4 +1,4 @@
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// Result of a temple donation: whether the blessing applies, the donation timestamp to store,

@@ -1,6 +1,6 @@
 using TesArenaRemake.Foundation.RpgSystems;
 
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// One haggle in progress: the service mode and profile, the base and current prices, the

@@ -1,4 +1,4 @@
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// Merchant and player values one haggle starts from: the venue value, the two merchant

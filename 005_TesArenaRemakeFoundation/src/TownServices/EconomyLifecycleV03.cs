@@ -1,4 +1,4 @@
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// Values start at one, so a default zero value matches no service mode.

@@ -1,4 +1,4 @@
-namespace TesArenaRemake.Foundation.P27;
+namespace TesArenaRemake.Foundation.TownServices;
 
 /// <summary>
 /// Whether a paid inn room still gives rest, and for how many whole hours.
