@@ -42,7 +42,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             return commerceRuntime.QuoteOrdinaryEquipmentSale(item);
         }
 
-        public TesArenaRemake.Foundation.TownServices.ArenaP27RepairQuote QuoteEquipmentRepair(
+        public TesArenaRemake.Foundation.TownServices.ArenaRepairQuote QuoteEquipmentRepair(
             TesArenaRemake.Foundation.ItemRuntime.ArenaItemInstanceV01 item)
         {
             // Repair quotes are static and need no bound product state, so EnsureCommerceRuntime
@@ -162,7 +162,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 request.WorldTime);
         }
 
-        public TesArenaRemake.Foundation.TownServices.ArenaP27NegotiationOutcome
+        public TesArenaRemake.Foundation.TownServices.ArenaNegotiationOutcome
             SubmitActiveServiceNegotiation(string negotiationId, ushort displayedOffer)
         {
             EnsureCommerceRuntime();
@@ -173,7 +173,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 displayedOffer);
         }
 
-        public TesArenaRemake.Foundation.TownServices.ArenaP27NegotiationOutcome
+        public TesArenaRemake.Foundation.TownServices.ArenaNegotiationOutcome
             CancelActiveServiceNegotiation(string negotiationId)
         {
             EnsureCommerceRuntime();

@@ -572,7 +572,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
         /// <summary>
         /// This needs no open service. Repair quotes depend only on the item and the catalog.
         /// </summary>
-        public ArenaP27RepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item)
+        public ArenaRepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item)
         {
             return ArenaCommerceRuntimeV01.QuoteEquipmentRepair(item, itemCatalog);
         }
@@ -702,13 +702,13 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 request.WorldTime);
         }
 
-        public ArenaP27NegotiationOutcome
+        public ArenaNegotiationOutcome
             SubmitActiveServiceNegotiation(
                 string negotiationId,
                 ushort displayedOffer)
         {
             EnsureCommerceRuntime();
-            ArenaP27NegotiationOutcome outcome =
+            ArenaNegotiationOutcome outcome =
                 commerceRuntime.SubmitNegotiationOffer(
                     productEngines.Commerce,
                     productRpgState,
@@ -717,11 +717,11 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
             return outcome;
         }
 
-        public ArenaP27NegotiationOutcome
+        public ArenaNegotiationOutcome
             CancelActiveServiceNegotiation(string negotiationId)
         {
             EnsureCommerceRuntime();
-            ArenaP27NegotiationOutcome outcome =
+            ArenaNegotiationOutcome outcome =
                 commerceRuntime.CancelNegotiation(
                     productEngines.Commerce,
                     negotiationId);

@@ -334,7 +334,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
                 pendingInnDurationEntry = null;
                 pendingInnDurationText = "";
                 if (entry is not null &&
-                    ArenaP27ServiceAuthorityV01.TryParseInnDurationDays(
+                    ArenaTownServiceAuthorityV01.TryParseInnDurationDays(
                         duration, out var days))
                 {
                     entry.DurationDays = days;
@@ -400,7 +400,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
         {
             var outcome = PlayableController.SubmitActiveServiceNegotiation(
                 negotiation.NegotiationId, offeredGold);
-            if (outcome.Disposition == ArenaP27NegotiationDisposition.Countered)
+            if (outcome.Disposition == ArenaNegotiationDisposition.Countered)
             {
                 selectedItemInformation =
                     $"Offer: {outcome.DisplayedPrice} gold.\nOffers remaining: {outcome.RemainingAttempts}.";
@@ -408,7 +408,7 @@ public sealed partial class ArenaGameStartShellV01 : MonoBehaviour
                 activeServiceNegotiationChoiceOpen = true;
                 activeServiceNegotiationChoice = 0;
             }
-            else if (outcome.Disposition == ArenaP27NegotiationDisposition.Accepted)
+            else if (outcome.Disposition == ArenaNegotiationDisposition.Accepted)
             {
                 // Entry and id are read before the reset so the execution gets the values that
                 // held at acceptance.

@@ -142,7 +142,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                                                        InnDurationSelected: true })
                     ? activeServiceNegotiationEntry.DurationDays
                     : (ushort)1;
-                for (int room = 0; room < ArenaP27ServiceAuthorityV01.InnRoomBaseRates.Length; ++room) {
+                for (int room = 0; room < ArenaTownServiceAuthorityV01.InnRoomBaseRates.Length; ++room) {
                     uint quote = PlayableController.QuoteActiveInnRoom(room, preview);
                     entries.Add(new ArenaServiceMenuEntryV01 {
                         Label = sneak
@@ -312,7 +312,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 input.Use();
                 // Pending state is cleared before parsing, so invalid or rejected input just
                 // closes the prompt without a message.
-                if (!ArenaP27ServiceAuthorityV01.TryParseInnDurationDays(
+                if (!ArenaTownServiceAuthorityV01.TryParseInnDurationDays(
                     text, out var days)) return;
                 entry.DurationDays = days;
                 entry.InnDurationSelected = true;
@@ -411,12 +411,12 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         session.NegotiationId, offer);
                     // On a counter-offer the choice menu reopens on its first option, so a single
                     // select accepts the new price.
-                    if (outcome.Disposition == ArenaP27NegotiationDisposition.CounterOffer) {
+                    if (outcome.Disposition == ArenaNegotiationDisposition.CounterOffer) {
                         selectedItemInformation = $"COUNTEROFFER {outcome.DisplayedPrice} — {outcome.RemainingAttempts} TRIES";
                         activeServiceNegotiationOffer = "";
                         activeServiceNegotiationChoiceOpen = true;
                         activeServiceNegotiationChoice = 0;
-                    } else if (outcome.Disposition == ArenaP27NegotiationDisposition.Accepted) {
+                    } else if (outcome.Disposition == ArenaNegotiationDisposition.Accepted) {
                         // The entry and negotiation id are captured before the reset, because the
                         // reset clears the fields that ExecuteSourceServiceEntry needs.
                         var entry = activeServiceNegotiationEntry;
@@ -461,7 +461,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 case 0:
                     var accepted = PlayableController.SubmitActiveServiceNegotiation(
                         session.NegotiationId, session.State.CurrentOffer);
-                    if (accepted.Disposition != ArenaP27NegotiationDisposition.Accepted)
+                    if (accepted.Disposition != ArenaNegotiationDisposition.Accepted)
                         throw new InvalidOperationException("SOURCE_CURRENT_OFFER_ACCEPTANCE_FAILED");
                     var entry = activeServiceNegotiationEntry;
                     string id = session.NegotiationId;

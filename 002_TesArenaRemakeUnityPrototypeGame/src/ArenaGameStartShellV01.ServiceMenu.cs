@@ -379,7 +379,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                             : activeServiceNegotiationEntry.DurationDays;
                     // InnRoomNames is indexed by the same room number, so it must be at least as
                     // long as InnRoomBaseRates.
-                    for (var room = 0; room < ArenaP27ServiceAuthorityV01.InnRoomBaseRates.Length; room++)
+                    for (var room = 0; room < ArenaTownServiceAuthorityV01.InnRoomBaseRates.Length; room++)
                     {
                         var price = PlayableController.QuoteActiveInnRoom(
                             room, rentalDuration);

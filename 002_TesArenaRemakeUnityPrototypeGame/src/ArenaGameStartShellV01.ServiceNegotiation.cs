@@ -51,7 +51,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 pendingInnDurationEntry = null;
                 pendingInnDurationText = "";
                 input.Use();
-                if (!ArenaP27ServiceAuthorityV01.TryParseInnDurationDays(text, out var days))
+                if (!ArenaTownServiceAuthorityV01.TryParseInnDurationDays(text, out var days))
                     return;
                 entry.DurationDays = days;
                 entry.InnDurationSelected = true;
@@ -169,7 +169,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     var outcome = PlayableController.SubmitActiveServiceNegotiation(
                         session.NegotiationId, offer);
                     if (outcome.Disposition ==
-                        ArenaP27NegotiationDisposition.Counteroffer)
+                        ArenaNegotiationDisposition.Counteroffer)
                     {
                         selectedItemInformation =
                             $"Offer: {outcome.DisplayedPrice} gold.\nOffers remaining: {outcome.RemainingAttempts}.";
@@ -178,7 +178,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                         activeServiceNegotiationChoice = 0;
                     }
                     else if (outcome.Disposition ==
-                        ArenaP27NegotiationDisposition.Accepted)
+                        ArenaNegotiationDisposition.Accepted)
                     {
                         // The entry and negotiation id are captured first because
                         // ResetSourceServiceNegotiation nulls the fields they come from.
@@ -235,7 +235,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                     var accepted = PlayableController.SubmitActiveServiceNegotiation(
                         session.NegotiationId, session.State.CurrentOffer);
                     if (accepted.Disposition !=
-                        ArenaP27NegotiationDisposition.Accepted)
+                        ArenaNegotiationDisposition.Accepted)
                         throw new InvalidOperationException(
                             "SOURCE_CURRENT_OFFER_ACCEPTANCE_FAILED");
                     var entry = activeServiceNegotiationEntry;

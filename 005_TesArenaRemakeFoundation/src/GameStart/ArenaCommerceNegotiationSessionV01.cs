@@ -13,5 +13,5 @@ public sealed class ArenaCommerceNegotiationSessionV01
     public ArenaCommerceTransactionKindV01 Kind { get; set; }
     public string StockEntryId { get; set; } = "";
     public uint WorldTime { get; set; }
-    public ArenaP27NegotiationState State { get; set; }
+    public ArenaNegotiationState State { get; set; }
 }

@@ -72,7 +72,7 @@ public sealed partial class ArenaCommerceRuntimeV01
             ServiceStableId = serviceStableId,
             Family = family,
             ServiceNpcStableId = serviceNpcStableId ?? "",
-            VenueValue = ArenaP27ServiceAuthorityV01.GenerateOrdinaryServiceVenueValue(NextWord(rpg), NextWord(rpg)),
+            VenueValue = ArenaTownServiceAuthorityV01.GenerateOrdinaryServiceVenueValue(NextWord(rpg), NextWord(rpg)),
             Version = 1
         };
         if (family == ArenaServiceFamilyV01.Inn)
@@ -94,7 +94,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     public uint QuoteInnRoomForTime(int roomIndex, ushort durationDays, uint worldTime)
     {
         if (durationDays == 0) throw new ArgumentOutOfRangeException(nameof(durationDays));
-        return checked(Price(ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(roomIndex), innRoomQuarters(worldTime)) * durationDays);
+        return checked(Price(ArenaTownServiceAuthorityV01.RequireInnRoomBaseRate(roomIndex), innRoomQuarters(worldTime)) * durationDays);
     }
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     {
         if (rpg == null) throw new ArgumentNullException(nameof(rpg));
         uint missing = (uint)Math.Max(0, rpg.Derived.MaximumHealth - rpg.Health);
-        return missing == 0 ? 0U : Price(ArenaP27ServiceAuthorityV01.ComputeTempleHealingBasePrice(rpg.StoredLevel), templeHealingQuarters(worldTime));
+        return missing == 0 ? 0U : Price(ArenaTownServiceAuthorityV01.ComputeTempleHealingBasePrice(rpg.StoredLevel), templeHealingQuarters(worldTime));
     }
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     {
         if (rpg == null) throw new ArgumentNullException(nameof(rpg));
         if ((cureMask & 0b111) == 0) return 0U;
-        return Price(ArenaP27ServiceAuthorityV01.ComputeTempleCurePrice(rpg.StoredLevel, unchecked((ushort)rpg.Derived.MaximumHealth), cureMask), templeCureQuarters(worldTime));
+        return Price(ArenaTownServiceAuthorityV01.ComputeTempleCurePrice(rpg.StoredLevel, unchecked((ushort)rpg.Derived.MaximumHealth), cureMask), templeCureQuarters(worldTime));
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ public sealed partial class ArenaCommerceRuntimeV01
         catalog.Require(item.ItemDefinitionId);
         int maximum = item.MaximumCondition is > 0 ? item.MaximumCondition.Value : 1;
         int current = item.CurrentCondition ?? maximum;
-        return ArenaP27ServiceAuthorityV01.ComputeOrdinaryEquipmentSaleBasePrice(
+        return ArenaTownServiceAuthorityV01.ComputeOrdinaryEquipmentSaleBasePrice(
             checked((ushort)Math.Clamp(current, 0, maximum)), checked((ushort)maximum), (uint)Math.Max(1, item.GeneratedValue ?? 1)) * (uint)Math.Max(1, item.Quantity);
     }
 
@@ -172,7 +172,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     public uint QuoteMagesGuildSpell(byte spellId, uint worldTime)
     {
         var spell = registry.Spell(spellId);
-        return Price(ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)Math.Max(1, spell.StoredPointCost))), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.GuildBuySpell));
+        return Price(ArenaTownServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)Math.Max(1, spell.StoredPointCost))), guildServiceQuarters(worldTime, ArenaCommerceTransactionKindV01.GuildBuySpell));
     }
 
     public uint QuoteMagesGuildCustomSpell(ArenaGlobalRpgStateV01 rpg, string customSpellRecordBase64)
@@ -245,7 +245,7 @@ public sealed partial class ArenaCommerceRuntimeV01
             case ArenaCommerceTransactionKindV01.InnRoom:
             case ArenaCommerceTransactionKindV01.HireInnRoom:
             case ArenaCommerceTransactionKindV01.RoomPurchase:
-                service.RoomPaidUntil = ArenaP27ServiceAuthorityV01.ComputeInnRoomExpiry(request.WorldTime, request.DurationDays);
+                service.RoomPaidUntil = ArenaTownServiceAuthorityV01.ComputeInnRoomExpiry(request.WorldTime, request.DurationDays);
                 break;
             case ArenaCommerceTransactionKindV01.TempleHeal:
                 rpg.Health = Math.Max(rpg.Health, rpg.Derived.MaximumHealth);
@@ -281,17 +281,17 @@ public sealed partial class ArenaCommerceRuntimeV01
         if (string.IsNullOrWhiteSpace(negotiationId)) throw new ArgumentException("Negotiation id is required.", nameof(negotiationId));
         if (!commerce.Services.TryGetValue(serviceStableId ?? "", out var service)) throw new InvalidOperationException("SERVICE_NOT_READY");
         if (commerce.Negotiations.ContainsKey(negotiationId)) throw new InvalidOperationException("NEGOTIATION_ALREADY_OPEN");
-        ArenaP27ServiceMode mode = kind switch
+        ArenaServiceMode mode = kind switch
         {
             ArenaCommerceTransactionKindV01.Sell or ArenaCommerceTransactionKindV01.Sale or ArenaCommerceTransactionKindV01.SellInventoryItem
-                or ArenaCommerceTransactionKindV01.EquippedSale => ArenaP27ServiceMode.InventorySale,
-            ArenaCommerceTransactionKindV01.InnRoom or ArenaCommerceTransactionKindV01.HireInnRoom or ArenaCommerceTransactionKindV01.RoomPurchase => ArenaP27ServiceMode.TavernRoom,
-            _ when service.Family == ArenaServiceFamilyV01.MagesGuild => ArenaP27ServiceMode.MagesGuildItemPurchase,
-            _ => ArenaP27ServiceMode.EquipmentPurchase
+                or ArenaCommerceTransactionKindV01.EquippedSale => ArenaServiceMode.InventorySale,
+            ArenaCommerceTransactionKindV01.InnRoom or ArenaCommerceTransactionKindV01.HireInnRoom or ArenaCommerceTransactionKindV01.RoomPurchase => ArenaServiceMode.TavernRoom,
+            _ when service.Family == ArenaServiceFamilyV01.MagesGuild => ArenaServiceMode.MagesGuildItemPurchase,
+            _ => ArenaServiceMode.EquipmentPurchase
         };
         byte personality = (byte)Math.Min(100, (int)rpg.AttributesEncoded.GetValueOrDefault("Personality"));
-        var profile = ArenaP27ServiceAuthorityV01.GenerateNegotiationProfile(mode, checked((byte)service.VenueValue), personality, NextWord(rpg), NextWord(rpg));
-        var state = ArenaP27ServiceAuthorityV01.BeginNegotiation(mode, basePrice, profile);
+        var profile = ArenaTownServiceAuthorityV01.GenerateNegotiationProfile(mode, checked((byte)service.VenueValue), personality, NextWord(rpg), NextWord(rpg));
+        var state = ArenaTownServiceAuthorityV01.BeginNegotiation(mode, basePrice, profile);
         commerce.Negotiations[negotiationId] = state;
         var session = new ArenaCommerceNegotiationSessionV01
         {
@@ -306,15 +306,15 @@ public sealed partial class ArenaCommerceRuntimeV01
         return session;
     }
 
-    public ArenaP27NegotiationOutcome SubmitNegotiationOffer(ArenaCommerceStateV01 commerce, ArenaGlobalRpgStateV01 rpg, string negotiationId, ushort displayedOffer)
+    public ArenaNegotiationOutcome SubmitNegotiationOffer(ArenaCommerceStateV01 commerce, ArenaGlobalRpgStateV01 rpg, string negotiationId, ushort displayedOffer)
     {
         if (rpg == null) throw new ArgumentNullException(nameof(rpg));
-        return ArenaP27ServiceAuthorityV01.SubmitNegotiationOffer(RequireNegotiation(commerce, negotiationId), displayedOffer, NextWord(rpg));
+        return ArenaTownServiceAuthorityV01.SubmitNegotiationOffer(RequireNegotiation(commerce, negotiationId), displayedOffer, NextWord(rpg));
     }
 
-    public ArenaP27NegotiationOutcome CancelNegotiation(ArenaCommerceStateV01 commerce, string negotiationId)
+    public ArenaNegotiationOutcome CancelNegotiation(ArenaCommerceStateV01 commerce, string negotiationId)
     {
-        var outcome = ArenaP27ServiceAuthorityV01.CancelNegotiation(RequireNegotiation(commerce, negotiationId));
+        var outcome = ArenaTownServiceAuthorityV01.CancelNegotiation(RequireNegotiation(commerce, negotiationId));
         AbandonNegotiation(commerce, negotiationId);
         return outcome;
     }
@@ -425,7 +425,7 @@ public sealed partial class ArenaCommerceRuntimeV01
         return ("", price, credit);
     }
 
-    private static ArenaP27NegotiationState RequireNegotiation(ArenaCommerceStateV01 commerce, string negotiationId)
+    private static ArenaNegotiationState RequireNegotiation(ArenaCommerceStateV01 commerce, string negotiationId)
     {
         if (commerce == null) throw new ArgumentNullException(nameof(commerce));
         return commerce.Negotiations.TryGetValue(negotiationId ?? "", out var state) ? state : throw new InvalidOperationException("NEGOTIATION_NOT_OPEN");

@@ -46,20 +46,20 @@ public sealed partial class ArenaCommerceRuntimeV01
     /// stands for (the lost condition points when it has no value), quoted by the original
     /// repair rule; an item that needs no repair throws.
     /// </summary>
-    public static ArenaP27RepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item)
+    public static ArenaRepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item)
     {
         if (!NeedsRepair(item)) throw new InvalidOperationException("ITEM_DOES_NOT_NEED_REPAIR");
         long lost = item.MaximumCondition.Value - Math.Max(0, item.CurrentCondition.Value);
         long basis = item.GeneratedValue is > 0
             ? (long)item.GeneratedValue.Value * lost / item.MaximumCondition.Value
             : lost;
-        return ArenaP27ServiceAuthorityV01.ComputeEquipmentRepairQuote((uint)Math.Clamp(basis, 1L, ushort.MaxValue));
+        return ArenaTownServiceAuthorityV01.ComputeEquipmentRepairQuote((uint)Math.Clamp(basis, 1L, ushort.MaxValue));
     }
 
     /// <summary>
     /// As QuoteEquipmentRepair(item), for an item the catalog must know.
     /// </summary>
-    public static ArenaP27RepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item, ArenaItemCatalogV01 catalog)
+    public static ArenaRepairQuote QuoteEquipmentRepair(ArenaItemInstanceV01 item, ArenaItemCatalogV01 catalog)
     {
         if (catalog == null) throw new ArgumentNullException(nameof(catalog));
         if (item == null) throw new ArgumentNullException(nameof(item));

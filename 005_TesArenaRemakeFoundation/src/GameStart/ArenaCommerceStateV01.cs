@@ -21,7 +21,7 @@ public sealed class ArenaCommerceStateV01
 {
     public string SchemaId { get; set; } = "ARENA_COMMERCE_STATE_V01";
     public Dictionary<string, ArenaServiceInstanceStateV01> Services { get; set; } = new(StringComparer.Ordinal);
-    public Dictionary<string, ArenaP27NegotiationState> Negotiations { get; set; } = new(StringComparer.Ordinal);
+    public Dictionary<string, ArenaNegotiationState> Negotiations { get; set; } = new(StringComparer.Ordinal);
     public List<string> ReceiptHistory { get; set; } = new();
     public long TransactionSequence { get; set; }
     public long PlayerStateVersion { get; set; }

@@ -153,7 +153,7 @@ namespace TesArenaRemake.Foundation.GameStart
                 return Record(theftState, Basic(request.TransactionId, request.ServiceStableId, ArenaTheftOutcomeKindV01.NotStealable, "INN_ROOM_SNEAK_NOT_AVAILABLE"));
             // The base-rate lookup is used only as a range check on the room index; its
             // out-of-range exception becomes an invalid-target receipt.
-            try { TownServices.ArenaP27ServiceAuthorityV01.RequireInnRoomBaseRate(request.RoomIndex); }
+            try { TownServices.ArenaTownServiceAuthorityV01.RequireInnRoomBaseRate(request.RoomIndex); }
             catch (ArgumentOutOfRangeException) { return Record(theftState, Basic(request.TransactionId, request.ServiceStableId, ArenaTheftOutcomeKindV01.InvalidTarget, "INN_ROOM_INDEX_INVALID")); }
             ArenaCommerceStateV01 commerceClone = commerce.Clone();
             ArenaServiceInstanceStateV01 cloneService = commerceClone.Services[request.ServiceStableId];
@@ -169,7 +169,7 @@ namespace TesArenaRemake.Foundation.GameStart
             // Hours are capped at 255 to fit a byte; for example 3 days gives 72, while 11 days
             // gives 264 and is stored as 255.
             cloneService.RoomDurationBound = checked((byte)Math.Min(byte.MaxValue, request.DurationDays * 24));
-            cloneService.RoomPaidUntil = TownServices.ArenaP27ServiceAuthorityV01.ComputeInnRoomExpiry(request.WorldTime, request.DurationDays);
+            cloneService.RoomPaidUntil = TownServices.ArenaTownServiceAuthorityV01.ComputeInnRoomExpiry(request.WorldTime, request.DurationDays);
             commerceClone.PlayerStateVersion++; cloneService.Version++; commerceClone.TransactionSequence++; result.Committed = true;
             result.PlayerStateVersionAfter = commerceClone.PlayerStateVersion; result.ServiceStateVersionAfter = cloneService.Version;
             ArenaCommerceRuntimeV01.CopyRpgState(rpg, rpgClone);

@@ -172,7 +172,7 @@ public static class ArenaSpellmakerRuntimeV01
     {
         if (specification == null) throw new ArgumentNullException(nameof(specification));
         if (specification.StoredPointCost < 0) throw new InvalidDataException("CUSTOM_SPELL_COST_INVALID");
-        return TownServices.ArenaP27ServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)specification.StoredPointCost));
+        return TownServices.ArenaTownServiceAuthorityV01.ComputeMagesGuildSpellBasePrice(checked((ushort)specification.StoredPointCost));
     }
 
     /// <summary>

@@ -12,13 +12,13 @@ public sealed class P27ServiceAuthorityTests
     [Fact]
     public void SaleScore_AnAskJustAboveTheOfferScoresNearASureAccept()
     {
-        Assert.Equal(253, ArenaP27ServiceAuthorityV01.ComputeSaleAcceptanceScore(100, 200, 101, 128, 128));
+        Assert.Equal(253, ArenaTownServiceAuthorityV01.ComputeSaleAcceptanceScore(100, 200, 101, 128, 128));
     }
 
     [Fact]
     public void TempleBlessing_AfterExpiryStoresTheDonationTime()
     {
-        var outcome = ArenaP27ServiceAuthorityV01.EvaluateTempleBlessing(5000, 1000, 100, 100);
+        var outcome = ArenaTownServiceAuthorityV01.EvaluateTempleBlessing(5000, 1000, 100, 100);
         Assert.True(outcome.BlessingApplied);
         Assert.Equal(5000u, outcome.StoredDonationTimestamp);
     }

@@ -8,7 +8,7 @@ using Xunit;
 namespace ArenaRebuilt.Tests.Foundation;
 
 /// <summary>
-/// Service prices that follow the first commit's P27 service rules (ArenaP27ServiceAuthorityV01),
+/// Service prices that follow the first commit's P27 service rules (ArenaTownServiceAuthorityV01),
 /// quoted by the commerce runtime as the dev-room controller builds it, at the plain price
 /// (4 quarters, a day without a holiday).
 /// </summary>

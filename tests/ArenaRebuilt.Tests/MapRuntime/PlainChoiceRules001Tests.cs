@@ -16,7 +16,7 @@ public sealed class PlainChoiceRules001Tests
         {
             ServiceStableId = "SERVICE:CITY_A:L0:INNKEEPER",
             Family = ArenaServiceFamilyV01.Inn,
-            RoomPaidUntil = ArenaP27ServiceAuthorityV01.ComputeInnRoomExpiry(600, 1)
+            RoomPaidUntil = ArenaTownServiceAuthorityV01.ComputeInnRoomExpiry(600, 1)
         };
 
         Assert.False(ArenaInnRestAuthorityV01.InCityWithoutActiveRoom(commerce, "CITY_A", "SETTLEMENT_CITY", 600));

@@ -3,7 +3,7 @@ namespace TesArenaRemake.Foundation.TownServices;
 /// <summary>
 /// Values start at one, so a default zero value matches no service mode.
 /// </summary>
-public enum ArenaP27ServiceMode : byte
+public enum ArenaServiceMode : byte
 {
     EquipmentPurchase = 1,
     MagesGuildItemPurchase = 2,
@@ -14,7 +14,7 @@ public enum ArenaP27ServiceMode : byte
 /// <summary>
 /// Committed is zero, so an uninitialised disposition reads as committed.
 /// </summary>
-public enum ArenaP27TransactionDisposition : byte
+public enum ArenaServiceTransactionDisposition : byte
 {
     Committed = 0,
     Cancelled = 1,
@@ -26,7 +26,7 @@ public enum ArenaP27TransactionDisposition : byte
 /// <summary>
 /// Zero is the guard-response case, so a default value selects it.
 /// </summary>
-public enum ArenaP27LegalStateDisposition : byte
+public enum ArenaLegalStateDisposition : byte
 {
     GuardResponseAdmissionOnly = 0,
     NoDedicatedLegalStateProven = 1,
@@ -35,7 +35,7 @@ public enum ArenaP27LegalStateDisposition : byte
 /// <summary>
 /// Explicit byte values keep stored dispositions stable if members are reordered.
 /// </summary>
-public enum ArenaP27NegotiationDisposition : byte
+public enum ArenaNegotiationDisposition : byte
 {
     AskPresented = 0,
     Accepted = 1,

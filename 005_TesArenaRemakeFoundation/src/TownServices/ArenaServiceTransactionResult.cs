@@ -4,4 +4,4 @@ namespace TesArenaRemake.Foundation.TownServices;
 /// Outcome of a paid service: the disposition, the gold before and after, and whether the
 /// transaction was committed.
 /// </summary>
-public sealed record ArenaP27TransactionResult(ArenaP27TransactionDisposition Disposition, uint GoldBefore, uint GoldAfter, bool Committed);
+public sealed record ArenaServiceTransactionResult(ArenaServiceTransactionDisposition Disposition, uint GoldBefore, uint GoldAfter, bool Committed);

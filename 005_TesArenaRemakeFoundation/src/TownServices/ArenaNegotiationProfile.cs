@@ -5,7 +5,7 @@ namespace TesArenaRemake.Foundation.TownServices;
 /// attributes derived from it (A sets the acceptable boundary and attempt budget, B the
 /// counteroffer slope) and the player's personality percent.
 /// </summary>
-public sealed record ArenaP27NegotiationProfile(
+public sealed record ArenaNegotiationProfile(
     byte VenueValue,
     byte MerchantAttributeA,
     byte MerchantAttributeB,

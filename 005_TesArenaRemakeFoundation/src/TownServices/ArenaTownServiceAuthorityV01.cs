@@ -6,7 +6,7 @@ namespace TesArenaRemake.Foundation.TownServices
     /// Pure integer rules for town services; every method works only on its arguments and the
     /// negotiation state passed in, so results depend only on the random words the caller supplies.
     /// </summary>
-    public static class ArenaP27ServiceAuthorityV01
+    public static class ArenaTownServiceAuthorityV01
     {
         public const ushort LargePriceThreshold = 65000;
         public const uint RefreshThresholdTicks = 1440;
@@ -39,8 +39,8 @@ namespace TesArenaRemake.Foundation.TownServices
             return checked((byte)value);
         }
 
-        public static ArenaP27NegotiationProfile GenerateNegotiationProfile(
-            ArenaP27ServiceMode mode,
+        public static ArenaNegotiationProfile GenerateNegotiationProfile(
+            ArenaServiceMode mode,
             byte venueValue,
             byte playerPersonalityPercent,
             ushort firstRandomWord,
@@ -48,33 +48,33 @@ namespace TesArenaRemake.Foundation.TownServices
         {
             // Sale draws 1..100 and 40..60; other modes draw 50..100 and 40..80, each added to the
             // venue value.
-            int firstOffset = mode == ArenaP27ServiceMode.InventorySale
+            int firstOffset = mode == ArenaServiceMode.InventorySale
                 ? 1 + firstRandomWord % 100
                 : 50 + firstRandomWord % 51;
 
-            int secondOffset = mode == ArenaP27ServiceMode.InventorySale
+            int secondOffset = mode == ArenaServiceMode.InventorySale
                 ? 40 + secondRandomWord % 21
                 : 40 + secondRandomWord % 41;
 
             // checked does not reach the byte casts inside the constructor call, so a venue value
             // near 255 wraps rather than throwing.
-            return checked(new ArenaP27NegotiationProfile(
+            return checked(new ArenaNegotiationProfile(
                 venueValue,
                 (byte)(venueValue + secondOffset),
                 (byte)(venueValue + firstOffset),
                 playerPersonalityPercent));
         }
 
-        public static ArenaP27NegotiationState BeginNegotiation(
-            ArenaP27ServiceMode mode,
+        public static ArenaNegotiationState BeginNegotiation(
+            ArenaServiceMode mode,
             uint basePrice,
-            ArenaP27NegotiationProfile profile)
+            ArenaNegotiationProfile profile)
         {
             // Prices above 65000 are halved so negotiation fits in a ushort; outcomes double them
             // back, so an odd large price loses 1.
             ushort currentOffer = ScaleDisplayedPriceForNegotiation(basePrice);
             ushort boundaryFactor = ComputeBoundaryFactor(profile.MerchantAttributeA, profile.PlayerPersonalityPercent);
-            return new ArenaP27NegotiationState
+            return new ArenaNegotiationState
             {
                 Mode = mode,
                 Profile = profile,
@@ -87,8 +87,8 @@ namespace TesArenaRemake.Foundation.TownServices
             };
         }
 
-        public static ArenaP27NegotiationOutcome SubmitNegotiationOffer(
-            ArenaP27NegotiationState state,
+        public static ArenaNegotiationOutcome SubmitNegotiationOffer(
+            ArenaNegotiationState state,
             ushort enteredOffer,
             ushort randomWord)
         {
@@ -102,14 +102,14 @@ namespace TesArenaRemake.Foundation.TownServices
                 throw new InvalidOperationException("NEGOTIATION_ALREADY_TERMINAL");
             }
 
-            bool sale = state.Mode == ArenaP27ServiceMode.InventorySale;
+            bool sale = state.Mode == ArenaServiceMode.InventorySale;
             // A sale accepts offers at or below the current offer and a purchase accepts offers at
             // or above it; acceptance here reports score 256 and uses no random word.
             bool accepted = sale ? enteredOffer <= state.CurrentOffer : enteredOffer >= state.CurrentOffer;
             if (accepted)
             {
                 state.Terminal = true;
-                return NegotiationOutcome(state, ArenaP27NegotiationDisposition.Accepted, enteredOffer, 256, false);
+                return NegotiationOutcome(state, ArenaNegotiationDisposition.Accepted, enteredOffer, 256, false);
             }
 
             // Offers past the boundary score int.MinValue and skip the random roll, but still cost
@@ -125,7 +125,7 @@ namespace TesArenaRemake.Foundation.TownServices
             if (!unacceptable && acceptanceValue < score)
             {
                 state.Terminal = true;
-                return NegotiationOutcome(state, ArenaP27NegotiationDisposition.Accepted, enteredOffer, score, true);
+                return NegotiationOutcome(state, ArenaNegotiationDisposition.Accepted, enteredOffer, score, true);
             }
 
             // Attempts never go below zero, so a state built with zero attempts is rejected on its
@@ -138,7 +138,7 @@ namespace TesArenaRemake.Foundation.TownServices
             if (state.RemainingAttempts == 0)
             {
                 state.Terminal = true;
-                return NegotiationOutcome(state, ArenaP27NegotiationDisposition.Rejected, state.CurrentOffer, score, consumedRandomWord);
+                return NegotiationOutcome(state, ArenaNegotiationDisposition.Rejected, state.CurrentOffer, score, consumedRandomWord);
             }
 
             ushort midpoint = ComputeMidpoint(state.CurrentOffer, enteredOffer);
@@ -149,10 +149,10 @@ namespace TesArenaRemake.Foundation.TownServices
             int lowerBound = Math.Min(state.CurrentOffer, state.AcceptableBoundary);
             int upperBound = Math.Max(state.CurrentOffer, state.AcceptableBoundary);
             state.CurrentOffer = checked((ushort)Math.Clamp(candidate, lowerBound, upperBound));
-            return NegotiationOutcome(state, ArenaP27NegotiationDisposition.Counteroffered, state.CurrentOffer, score, consumedRandomWord);
+            return NegotiationOutcome(state, ArenaNegotiationDisposition.Counteroffered, state.CurrentOffer, score, consumedRandomWord);
         }
 
-        public static ArenaP27NegotiationOutcome CancelNegotiation(ArenaP27NegotiationState state)
+        public static ArenaNegotiationOutcome CancelNegotiation(ArenaNegotiationState state)
         {
             if (state == null)
             {
@@ -167,7 +167,7 @@ namespace TesArenaRemake.Foundation.TownServices
             state.Terminal = true;
             return NegotiationOutcome(
                 state,
-                ArenaP27NegotiationDisposition.Cancelled,
+                ArenaNegotiationDisposition.Cancelled,
                 state.CurrentOffer,
                 0,
                 false);
@@ -221,14 +221,14 @@ namespace TesArenaRemake.Foundation.TownServices
             }
         }
 
-        private static ArenaP27NegotiationOutcome NegotiationOutcome(
-            ArenaP27NegotiationState state,
-            ArenaP27NegotiationDisposition disposition,
+        private static ArenaNegotiationOutcome NegotiationOutcome(
+            ArenaNegotiationState state,
+            ArenaNegotiationDisposition disposition,
             ushort displayedPrice,
             int score,
             bool consumedRandomWord)
         {
-            return new ArenaP27NegotiationOutcome(
+            return new ArenaNegotiationOutcome(
                 disposition,
                 displayedPrice,
                 RestoreDisplayedPrice(displayedPrice, state.LargePriceScaled),
@@ -237,17 +237,17 @@ namespace TesArenaRemake.Foundation.TownServices
                 consumedRandomWord);
         }
 
-        public static ArenaP27RepairQuote ComputeEquipmentRepairQuote(uint sourceBasis)
+        public static ArenaRepairQuote ComputeEquipmentRepairQuote(uint sourceBasis)
         {
             // Bases under 10 are quoted as one unit of the whole base; otherwise ten units of
             // base/10, so the remainder is dropped (e.g. 57 quotes 5 x 10 = 50).
             if (sourceBasis < 10)
             {
-                return new ArenaP27RepairQuote(1, checked((ushort)sourceBasis), sourceBasis);
+                return new ArenaRepairQuote(1, checked((ushort)sourceBasis), sourceBasis);
             }
 
             uint tenth = sourceBasis / 10;
-            return new ArenaP27RepairQuote(tenth, 10, tenth * 10);
+            return new ArenaRepairQuote(tenth, 10, tenth * 10);
         }
 
         public static uint ComputeOrdinaryEquipmentSaleBasePrice(
@@ -332,10 +332,10 @@ namespace TesArenaRemake.Foundation.TownServices
             return unchecked((ushort)((uint)(basePrice * factor) >> 8));
         }
 
-        public static ushort ComputeAcceptableBoundary(ArenaP27ServiceMode mode, ushort basePrice, ushort factor)
+        public static ushort ComputeAcceptableBoundary(ArenaServiceMode mode, ushort basePrice, ushort factor)
         {
             ushort delta = ComputeBoundaryDelta(basePrice, factor);
-            return mode == ArenaP27ServiceMode.InventorySale
+            return mode == ArenaServiceMode.InventorySale
                 ? (ushort)(basePrice + delta)
                 : (ushort)(basePrice - delta);
         }
@@ -381,29 +381,29 @@ namespace TesArenaRemake.Foundation.TownServices
             return wasScaled ? negotiatedPrice * 2u : negotiatedPrice;
         }
 
-        public static ArenaP27TransactionResult CommitGold(uint gold, uint chargedPrice)
+        public static ArenaServiceTransactionResult CommitGold(uint gold, uint chargedPrice)
         {
             // On shortfall gold is unchanged and nothing is committed.
             if (gold < chargedPrice)
             {
-                return new ArenaP27TransactionResult(ArenaP27TransactionDisposition.InsufficientGold, gold, gold, false);
+                return new ArenaServiceTransactionResult(ArenaServiceTransactionDisposition.InsufficientGold, gold, gold, false);
             }
 
-            return new ArenaP27TransactionResult(
-                ArenaP27TransactionDisposition.Committed,
+            return new ArenaServiceTransactionResult(
+                ArenaServiceTransactionDisposition.Committed,
                 gold,
                 gold - chargedPrice,
                 true);
         }
 
-        public static ArenaP27TransactionResult Cancel(uint gold)
+        public static ArenaServiceTransactionResult Cancel(uint gold)
         {
-            return new ArenaP27TransactionResult(ArenaP27TransactionDisposition.Cancelled, gold, gold, false);
+            return new ArenaServiceTransactionResult(ArenaServiceTransactionDisposition.Cancelled, gold, gold, false);
         }
 
-        public static ArenaP27TransactionResult Reject(uint gold)
+        public static ArenaServiceTransactionResult Reject(uint gold)
         {
-            return new ArenaP27TransactionResult(ArenaP27TransactionDisposition.Rejected, gold, gold, false);
+            return new ArenaServiceTransactionResult(ArenaServiceTransactionDisposition.Rejected, gold, gold, false);
         }
 
         public static ushort ComputeTempleHealingBasePrice(byte level)
@@ -432,7 +432,7 @@ namespace TesArenaRemake.Foundation.TownServices
             }
         }
 
-        public static ArenaP27TempleBlessingOutcome EvaluateTempleBlessing(
+        public static ArenaTempleBlessingOutcome EvaluateTempleBlessing(
             uint currentTime,
             uint previousDonationTimestamp,
             ushort donation,
@@ -443,17 +443,17 @@ namespace TesArenaRemake.Foundation.TownServices
             // time is stored.
             if (previousDonationTimestamp == 0)
             {
-                return new ArenaP27TempleBlessingOutcome(true, currentTime, donation, increment);
+                return new ArenaTempleBlessingOutcome(true, currentTime, donation, increment);
             }
 
             // Unsigned subtraction, so a current time earlier than the stored one wraps to a large
             // gap and counts as expired.
             if (currentTime - previousDonationTimestamp > RefreshThresholdTicks)
             {
-                return new ArenaP27TempleBlessingOutcome(true, currentTime, donation, increment);
+                return new ArenaTempleBlessingOutcome(true, currentTime, donation, increment);
             }
 
-            return new ArenaP27TempleBlessingOutcome(false, previousDonationTimestamp, donation, 0);
+            return new ArenaTempleBlessingOutcome(false, previousDonationTimestamp, donation, 0);
         }
 
         public static ushort ComputeMagesGuildSpellBasePrice(ushort storedPointCost)
@@ -493,25 +493,25 @@ namespace TesArenaRemake.Foundation.TownServices
             return currentTime - cachedTimestamp >= RefreshThresholdTicks;
         }
 
-        public static ArenaP27RoomRecoveryResult RecoverRoom(uint currentTime, uint paidUntil, byte durationBound)
+        public static ArenaInnRoomRecoveryResult RecoverRoom(uint currentTime, uint paidUntil, byte durationBound)
         {
             // Less than one hour of paid time left (or already past, via the signed cast) recovers
             // nothing.
             if (unchecked((int)(paidUntil - currentTime)) < 60)
             {
-                return new ArenaP27RoomRecoveryResult(false, 0);
+                return new ArenaInnRoomRecoveryResult(false, 0);
             }
 
             // Rounds remaining minutes up to whole hours, capped by durationBound.
             uint elapsedHours = (paidUntil - currentTime + 59) / 60;
-            return new ArenaP27RoomRecoveryResult(true, checked((byte)Math.Min(elapsedHours, durationBound)));
+            return new ArenaInnRoomRecoveryResult(true, checked((byte)Math.Min(elapsedHours, durationBound)));
         }
 
-        public static ArenaP27LegalStateDisposition ClassifyGuardAdmission(bool guardResponseRequested)
+        public static ArenaLegalStateDisposition ClassifyGuardAdmission(bool guardResponseRequested)
         {
             return guardResponseRequested
-                ? ArenaP27LegalStateDisposition.GuardResponseAdmissionOnly
-                : ArenaP27LegalStateDisposition.NoDedicatedLegalStateProven;
+                ? ArenaLegalStateDisposition.GuardResponseAdmissionOnly
+                : ArenaLegalStateDisposition.NoDedicatedLegalStateProven;
         }
     }
 }

@@ -5,8 +5,8 @@ namespace TesArenaRemake.Foundation.TownServices;
 /// charged on acceptance, the offers left, the score of the round and whether a random word was
 /// drawn.
 /// </summary>
-public sealed record ArenaP27NegotiationOutcome(
-    ArenaP27NegotiationDisposition Disposition,
+public sealed record ArenaNegotiationOutcome(
+    ArenaNegotiationDisposition Disposition,
     ushort DisplayedPrice,
     uint RestoredPrice,
     int RemainingAttempts,
@@ -16,5 +16,5 @@ public sealed record ArenaP27NegotiationOutcome(
     /// <summary>
     /// The price the player pays: set only when the offer is accepted.
     /// </summary>
-    public uint? TransactionPrice => Disposition == ArenaP27NegotiationDisposition.Accepted ? RestoredPrice : null;
+    public uint? TransactionPrice => Disposition == ArenaNegotiationDisposition.Accepted ? RestoredPrice : null;
 }

@@ -6,15 +6,15 @@ namespace TesArenaRemake.Foundation.TownServices;
 /// One haggle in progress: the service mode and profile, the base and current prices, the
 /// acceptable boundary, attempts left and whether it has ended.
 /// </summary>
-public sealed class ArenaP27NegotiationState
+public sealed class ArenaNegotiationState
 {
     public ushort AcceptableBoundary { get; set; }
     public short CounterofferSlope { get; set; }
     public ushort CurrentOffer { get; set; }
     public bool LargePriceScaled { get; set; }
-    public ArenaP27ServiceMode Mode { get; set; }
+    public ArenaServiceMode Mode { get; set; }
     public uint OriginalBasePrice { get; set; }
-    public ArenaP27NegotiationProfile Profile { get; set; }
+    public ArenaNegotiationProfile Profile { get; set; }
     public int RemainingAttempts { get; set; }
     public bool Terminal { get; set; }
 }
