@@ -7,7 +7,7 @@ namespace ArenaRebuilt.Tests.Foundation;
 /// Town service rules: a sale ask just above the merchant's offer, and a donation after the
 /// blessing period has run out.
 /// </summary>
-public sealed class P27ServiceAuthorityTests
+public sealed class TownServiceAuthorityTests
 {
     [Fact]
     public void SaleScore_AnAskJustAboveTheOfferScoresNearASureAccept()

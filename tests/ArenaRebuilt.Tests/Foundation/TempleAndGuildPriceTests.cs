@@ -8,11 +8,11 @@ using Xunit;
 namespace ArenaRebuilt.Tests.Foundation;
 
 /// <summary>
-/// Service prices that follow the first commit's P27 service rules (ArenaTownServiceAuthorityV01),
+/// Service prices that follow the town service rules (ArenaTownServiceAuthorityV01),
 /// quoted by the commerce runtime as the dev-room controller builds it, at the plain price
 /// (4 quarters, a day without a holiday).
 /// </summary>
-public sealed class PlainChoiceRules005Tests
+public sealed class TempleAndGuildPriceTests
 {
     private static ArenaGlobalRpgRegistryV01 Registry() => new()
     {
@@ -31,7 +31,7 @@ public sealed class PlainChoiceRules005Tests
             ? (byte)4 : throw new ArgumentOutOfRangeException(nameof(kind));
 
     [Fact]
-    public void TempleHealingAndCures_ArePricedByTheP27TempleRules()
+    public void TempleHealingAndCures_ArePricedByTheTempleServiceRules()
     {
         var commerce = Commerce(Registry());
         var rpg = new ArenaGlobalRpgStateV01 { StoredLevel = 4, Health = 10, Derived = new ArenaGlobalRpgDerivedStatsV01 { MaximumHealth = 60 } };

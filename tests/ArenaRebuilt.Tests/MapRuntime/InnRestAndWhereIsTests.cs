@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ArenaRebuilt.Tests.MapRuntime;
 
-public sealed class PlainChoiceRules001Tests
+public sealed class InnRestAndWhereIsTests
 {
     [Fact]
     public void ARoomPaidAtThisMapsInnLetsThePlayerRestThereOnly()
