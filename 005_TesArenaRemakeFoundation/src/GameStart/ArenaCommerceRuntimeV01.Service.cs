@@ -115,7 +115,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     }
 
     /// <summary>
-    /// Healing costs the temple's healing base price for the player's level (the P27 service
+    /// Healing costs the temple's healing base price for the player's level (the town service
     /// rule), nothing when no health is missing.
     /// </summary>
     public uint QuoteTempleHealForTime(ArenaGlobalRpgStateV01 rpg, uint worldTime)
@@ -126,8 +126,8 @@ public sealed partial class ArenaCommerceRuntimeV01
     }
 
     /// <summary>
-    /// A cure costs the P27 cure price of the three cure levels set in the mask, for the player's
-    /// level and maximum health; an empty mask costs nothing.
+    /// A cure costs the temple cure price (ArenaTownServiceAuthorityV01) of the three cure levels
+    /// set in the mask, for the player's level and maximum health; an empty mask costs nothing.
     /// </summary>
     public uint QuoteTempleCureForTime(ArenaGlobalRpgStateV01 rpg, byte cureMask, uint worldTime)
     {
@@ -166,7 +166,7 @@ public sealed partial class ArenaCommerceRuntimeV01
     }
 
     /// <summary>
-    /// A guild spell costs the P27 Mages Guild spell base price of its stored point cost at the
+    /// A guild spell costs the Mages Guild spell base price of its stored point cost at the
     /// guild's price.
     /// </summary>
     public uint QuoteMagesGuildSpell(byte spellId, uint worldTime)

@@ -166,7 +166,7 @@ public static class ArenaSpellmakerRuntimeV01
 
     /// <summary>
     /// The gold the Mages Guild asks for the spell, derived from its stored point cost alone: the
-    /// P27 Mages Guild spell base price.
+    /// Mages Guild spell base price (town service rules).
     /// </summary>
     public static uint CalculateCustomSpellServiceCost(ArenaCustomSpellSpecificationV01 specification)
     {
