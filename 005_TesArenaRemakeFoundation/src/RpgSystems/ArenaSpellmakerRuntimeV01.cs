@@ -126,7 +126,7 @@ public static class ArenaSpellmakerRuntimeV01
             ushort[] values = { slot.P0, slot.P1, slot.P2, slot.P3, slot.P4, slot.P5 };
             var clamped = new ushort[6];
             foreach (var rule in profile.Parameters)
-                clamped[rule.ParameterIndex] = checked((ushort)Math.Clamp((int)values[rule.ParameterIndex], rule.Minimum, rule.Maximum));
+                clamped[rule.ParameterIndex] = checked((ushort)Math.Clamp(values[rule.ParameterIndex], rule.Minimum, rule.Maximum));
             if (profile.EnforceP0AtMostP1 && clamped[0] > clamped[1]) clamped[1] = clamped[0];
             if (profile.EnforceP2AtMostP3 && clamped[2] > clamped[3]) clamped[3] = clamped[2];
             canonical.Add(new ArenaSpellEffectSlotV01(index, slot.EffectId, slot.Subtype, slot.AuxiliarySelector & 0xFF,
