@@ -436,7 +436,7 @@ namespace TesArenaRemake.UnityPrototype.DevRoom.MapImport
                 target.ContainerStateById[container.StableInstanceId] = JsonSerializer.Serialize(container, PersistentMapJsonOptions);
             foreach (var item in state.ItemRuntime.WorldItems)
                 target.ItemStateById[item.StableInstanceId] = JsonSerializer.Serialize(item, PersistentMapJsonOptions);
-            target.RngState = (uint)state.RngState;
+            target.RngState = state.RngState;
             target.RngConsumptionCount = state.RngConsumptionCount;
             target.LastLevelId = activeLevelId;
         }

@@ -907,7 +907,7 @@ public static class ArenaNormalizedMapImporterV02
             }
             foreach (var door in Doors)
             {
-                int x = (int)door.X, y = (int)door.Y;
+                int x = door.X, y = door.Y;
                 foreach (var ((ax, ay), (bx, by)) in new[] { ((x - 1, y), (x + 1, y)), ((x, y - 1), (x, y + 1)) })
                 {
                     if (!regionOfCell.TryGetValue(CellId(door.LevelId, ax, ay), out var a)

@@ -99,7 +99,7 @@ public static class ArenaWildernessProductRuntimeV01
         if (package == null) throw new ArgumentNullException(nameof(package));
         var level = package.Levels.FirstOrDefault(value => string.Equals(value.LevelId, levelId, StringComparison.Ordinal))
             ?? throw new InvalidOperationException("WILDERNESS_BOUNDARY_LEVEL_NOT_FOUND:" + levelId);
-        int width = (int)level.Width, height = (int)level.Height;
+        int width = level.Width, height = level.Height;
         if (x < 0 || y < 0 || x >= width || y >= height)
             throw new ArgumentOutOfRangeException(nameof(x), "WILDERNESS_BOUNDARY_CELL_OUT_OF_RANGE");
         var distances = new[] { ("N", height - 1 - y), ("S", y), ("E", x), ("W", width - 1 - x) };
@@ -391,7 +391,7 @@ public static class ArenaWildernessProductRuntimeV01
     {
         string mapId = BuildMapId(request.LocationId, request.WindowBlockX, request.WindowBlockY);
         var settlementLevel = settlementPackage.Levels.FirstOrDefault(value => value.IsStartingLevel) ?? settlementPackage.Levels.First();
-        int settlementWidth = (int)settlementLevel.Width, settlementHeight = (int)settlementLevel.Height;
+        int settlementWidth = settlementLevel.Width, settlementHeight = settlementLevel.Height;
         var flor = new int[WindowCells * WindowCells];
         var map1 = new int[WindowCells * WindowCells];
         var map2 = new int[WindowCells * WindowCells];

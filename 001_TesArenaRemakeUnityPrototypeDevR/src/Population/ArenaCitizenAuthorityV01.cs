@@ -120,7 +120,7 @@ public static class ArenaCitizenAuthorityV01
         ushort obstacleRandom)
     {
         if (citizen == null) throw new ArgumentNullException(nameof(citizen));
-        int angle = NormalizeHeading((int)citizen.Angle);
+        int angle = NormalizeHeading(citizen.Angle);
         if (!control.MovementEnabled || citizen.Disposition == ArenaCitizenDispositionV01.Corpse)
             return new ArenaCitizenMovementDecisionV01(citizen.X, citizen.Y, angle, citizen.Frame, citizen.Flags, true, false);
         if (blocked)

@@ -50,9 +50,9 @@ public sealed class ArenaCitizenDialogueCatalogV01
                 NameChunkSourceSha256 = Require(root, "name_chunk_source_sha256").GetString() ?? "",
                 Sections = sections,
                 Occupations = Strings(Require(root, "occupations")),
-                OccupationDescriptions = Require(root, "occupation_descriptions").EnumerateArray().Select(value => (IReadOnlyList<string>)Strings(value)).ToArray(),
+                OccupationDescriptions = Require(root, "occupation_descriptions").EnumerateArray().Select(value => Strings(value)).ToArray(),
                 Jokes = Strings(Require(root, "jokes")),
-                OathsByProvince = Require(root, "oaths_by_province").EnumerateArray().Select(value => (IReadOnlyList<string>)Strings(value)).ToArray(),
+                OathsByProvince = Require(root, "oaths_by_province").EnumerateArray().Select(value => Strings(value)).ToArray(),
                 NameChunks = Require(root, "name_chunks").EnumerateArray().Select(value => Strings(value).ToList()).ToArray()
             };
             if (catalog.OathsByProvince.Count == 0 || catalog.OathsByProvince.Any(value => value.Count == 0))

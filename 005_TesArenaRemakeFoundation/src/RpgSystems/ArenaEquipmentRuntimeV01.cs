@@ -68,7 +68,7 @@ namespace TesArenaRemake.Foundation.RpgSystems
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
             if (repairedCondition < 0) throw new ArgumentOutOfRangeException(nameof(repairedCondition));
-            item.CurrentCondition = checked((ushort)Math.Min(repairedCondition, (int)item.MaximumCondition));
+            item.CurrentCondition = checked((ushort)Math.Min(repairedCondition, item.MaximumCondition));
         }
 
         /// <summary>
