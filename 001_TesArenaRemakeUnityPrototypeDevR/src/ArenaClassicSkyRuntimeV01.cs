@@ -87,7 +87,7 @@ public sealed class ArenaClassicSkyRuntimeV01 : MonoBehaviour
                 name = "ARENA_CLASSIC_SKY_GRADIENT_MATERIAL_V01",
                 mainTexture = gradientTexture,
                 mainTextureScale = new Vector2(ArenaClassicSkyRuntimeV01.OriginalGradientTileCount, 1f),
-                renderQueue = 1000
+                renderQueue = (int)RenderQueue.Background
             };
             var gradientDome = NewMeshObject("ARENA_CLASSIC_SKY_GRADIENT_DOME_V01",
                 CreateInwardSphere(ClassicMoonPhaseCount, 16), gradientMaterial);
@@ -547,7 +547,7 @@ public sealed class ArenaClassicSkyRuntimeV01 : MonoBehaviour
                 name = materialName,
                 mainTexture = texture,
                 color = Color.white,
-                renderQueue = 1001
+                renderQueue = (int)RenderQueue.Background + 1
             };
             return material;
         }

@@ -168,7 +168,7 @@ public static class ArenaNormalizedMapImporterV02
     {
         "WetChasm" => -16,
         "LavaChasm" => -16,
-        "DryChasm" => -128,
+        "DryChasm" => -ArenaCoordinateBridgeV01.ArenaUnitsPerCell,
         _ => 0
     };
 
