@@ -160,7 +160,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             if (!session.IsCurrent(expectedSession, expectedCharacter) || game == null) yield break;
 
             // Classic bootstrap uses the prepared loader, but it must not
-            // publish a gameplay state or Step 5 tick manager during DungeonActivation.
+            // publish a gameplay state or tick manager during DungeonActivation.
             yield return JoinEarlyDirectBootstrapV01(
                 expectedSession, expectedCharacter);
             if (!session.IsCurrent(expectedSession, expectedCharacter)
