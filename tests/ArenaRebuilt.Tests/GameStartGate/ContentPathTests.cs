@@ -1,7 +1,7 @@
 using TesArenaRemake.Foundation.GameStart;
 using Xunit;
 
-namespace ArenaRebuilt.Tests.GameStart;
+namespace ArenaRebuilt.Tests.GameStartGate;
 
 /// <summary>
 /// The path rules the start and the content readers rest on.

@@ -4,7 +4,7 @@ using System.Text.Json;
 using TesArenaRemake.UnityPrototype.GameStart;
 using Xunit;
 
-namespace ArenaRebuilt.Tests.GameStart;
+namespace ArenaRebuilt.Tests.GameStartGate;
 
 /// <summary>
 /// The game's start gate refuses a start that the launcher did not prepare. Each test sets up

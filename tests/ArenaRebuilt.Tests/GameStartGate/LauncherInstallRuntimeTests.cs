@@ -1,7 +1,7 @@
 using TesArenaRemake.UnityPrototype.GameStart;
 using Xunit;
 
-namespace ArenaRebuilt.Tests.GameStart;
+namespace ArenaRebuilt.Tests.GameStartGate;
 
 /// <summary>
 /// The in-game launcher's check of an original Arena folder, on made-up folders: nothing here is
