@@ -932,6 +932,7 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
 
             bool completed = false;
             bool ownsGeneratedWork = false;
+            bool ownsGeneratedPopulation = false;
             progress.FrameYieldCount++;
             PublishDirectBootstrapProgress(progress, onProgress);
             // One frame is yielded before heavy work, so the first progress report can reach the
@@ -1066,7 +1067,7 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
                 }
                 if (BootstrapPopulationCompiler.GeneratedRoot == null)
                 {
-                    ownsGeneratedWork = true;
+                    ownsGeneratedPopulation = true;
                     var population = BootstrapPopulationCompiler
                         .GenerateFromNormalizedMapIncrementally(
                             package,
@@ -1140,9 +1141,16 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
             }
             finally
             {
-                // Geometry created by this run is unloaded if the run did not finish, whether by
-                // exception or because the caller abandoned the enumerator. Roots that existed
-                // before the run are left alone.
+                // Population and geometry created by this run are unloaded if the run did not
+                // finish, whether by exception or because the caller abandoned the enumerator.
+                // Roots that existed before the run are left alone.
+                if (!completed && ownsGeneratedPopulation
+                    && BootstrapPopulationCompiler.GeneratedRoot != null)
+                {
+                    BootstrapPopulationCompiler.ResetGeneratedRuntimeState();
+                    Destroy(BootstrapPopulationCompiler.GeneratedRoot.gameObject);
+                    BootstrapPopulationCompiler.GeneratedRoot = null;
+                }
                 if (!completed && ownsGeneratedWork
                     && BootstrapGenerator.GeneratedRoot != null)
                     BootstrapGenerator.UnloadGeneratedMap();

@@ -1104,6 +1104,7 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
 
             bool completed = false;
             bool ownsGeneratedWork = false;
+            bool ownsGeneratedPopulation = false;
             // Let the published progress state render before the first large
             // instantiation batch. This pass owns no generated assets yet.
             progress.FrameYieldCount++;
@@ -1249,7 +1250,7 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
                 // coordinate root above are reassigned.
                 if (BootstrapPopulationCompiler.GeneratedRoot == null)
                 {
-                    ownsGeneratedWork = true;
+                    ownsGeneratedPopulation = true;
                     IEnumerator populationGeneration =
                         BootstrapPopulationCompiler.GenerateFromNormalizedMapIncrementally(
                             package,
@@ -1327,7 +1328,14 @@ namespace TesArenaRemake.UnityPrototype.WorldRuntime
             finally
             {
                 // Normal completion transfers both owners to the later bind.
-                // Only the staging step this pass began may be cleared.
+                // Only the staging steps this pass began may be cleared, population first.
+                if (!completed && ownsGeneratedPopulation &&
+                    BootstrapPopulationCompiler.GeneratedRoot != null)
+                {
+                    BootstrapPopulationCompiler.ResetGeneratedRuntimeState();
+                    DestroyOwned(BootstrapPopulationCompiler.GeneratedRoot.gameObject);
+                    BootstrapPopulationCompiler.GeneratedRoot = null;
+                }
                 if (!completed && ownsGeneratedWork &&
                     BootstrapGenerator.GeneratedRoot != null)
                 {
