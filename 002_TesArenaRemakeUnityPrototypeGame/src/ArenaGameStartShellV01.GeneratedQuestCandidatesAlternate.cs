@@ -72,7 +72,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // The quest RNG state is shifted and reduced modulo the province's oath count, giving
             // an index within that list. An empty oath list would make this a division by zero.
             int oathIndex = unchecked((int)((game.Universal.Engines.QuestRuntime.QuestRngState >>
-                WildernessRuntimePreparationBatchSize) %
+                16) %
                 (uint)dialogue.OathsByProvince[provinceIndex].Count));
             context.Values["%oth"] = dialogue.RequireOath(provinceIndex, oathIndex);
             // Speaker-derived tokens are marked neutral whatever the player's gender.

@@ -51,7 +51,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 ArenaQuestInstanceRuntimeStateV01 prepared = family == ArenaQuestFamilyV01.Tavern
                     ? state.QuestInstances.Values
                         .Where(value => value.Family == family
-                            && value.OriginalDosRecordSha256?.Length == WildernessSeamArrivalInsetArenaUnits
+                            && value.OriginalDosRecordSha256?.Length == 64
                             && value.OriginLocationId == game.Universal.WorldMap.CurrentLocationId
                             && value.OriginMapId == currentMap
                             && (value.Lifecycle == ArenaQuestLifecycleV01.OfferAvailable
@@ -227,7 +227,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             // keeps the oath index below that province's oath count. An empty oath list would make
             // the modulo throw.
             int oathProvince = Math.Clamp(origin.ProvinceIndex, 0, catalog.OathsByProvince.Count - 1);
-            int oathIndex = (int)((game.Universal.Engines.QuestRuntime.QuestRngState >> WildernessRuntimePreparationBatchSize)
+            int oathIndex = (int)((game.Universal.Engines.QuestRuntime.QuestRngState >> 16)
                 % (uint)catalog.OathsByProvince[oathProvince].Count);
             // Province 8 takes its oath from the catalog's province resolver, fed the full RNG
             // state, instead of the shifted index.

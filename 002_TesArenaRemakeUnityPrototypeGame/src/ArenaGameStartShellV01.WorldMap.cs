@@ -50,7 +50,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
                 var character = current.character;
                 // Control characters are dropped. Once the entry reaches the length cap, further
                 // characters are ignored and left unconsumed.
-                if (!char.IsControl(character) && automapAnnotationEntry.Length < WildernessSeamArrivalInsetArenaUnits) { automapAnnotationEntry += character; current.Use(); }
+                if (!char.IsControl(character) && automapAnnotationEntry.Length < 64) { automapAnnotationEntry += character; current.Use(); }
             }
         }
 

@@ -329,7 +329,7 @@ namespace TesArenaRemake.UnityPrototype.GameStart
             }
             // Only printable ASCII characters (32 to 126) are accepted. Other keys return false so
             // the caller leaves the event unconsumed.
-            if (typed >= 32 && typed <= 126 && map.SearchText.Length < WildernessSeamArrivalInsetArenaUnits)
+            if (typed >= 32 && typed <= 126 && map.SearchText.Length < 64)
             {
                 map.SearchText += typed.ToString();
                 map.SearchResultIndex = 0;
